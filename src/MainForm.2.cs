@@ -1,0 +1,530 @@
+using System;
+using System.Drawing;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Microsoft.FSharp.Core;
+using Microsoft.FSharp.Collections;
+
+public static partial class MainForm
+{
+    public partial class LauncherForm : global::System.Windows.Forms.Form
+    {
+        [global::Microsoft.FSharp.Core.CompilationArgumentCounts(new int[]
+        {
+            1,
+            1
+        })]
+        internal void showChoices(global::System.Windows.Forms.ContextMenuStrip menu, global::Theme.FlatButton field)
+        {
+            global::Microsoft.FSharp.Collections.FSharpList<global::System.Windows.Forms.ToolStripItem> toolStripItems = global::Microsoft.FSharp.Collections.SeqModule.ToList<global::System.Windows.Forms.ToolStripItem>(global::Microsoft.FSharp.Collections.SeqModule.Cast<global::System.Windows.Forms.ToolStripItem>(menu.Items));
+            int widest = global::Microsoft.FSharp.Collections.ListModule.Fold<global::System.Windows.Forms.ToolStripItem, int>(global::MainForm.MaxItemWidth.Instance, 0, toolStripItems);
+            int itemWidth;
+            int fieldWidth = field.Width - 2;
+            // Every item gets the larger of the widest item and the button's width less 2, so the
+            // menu is never narrower than the button it drops from.
+            itemWidth = widest >= fieldWidth ? widest : fieldWidth;
+            global::Microsoft.FSharp.Collections.FSharpList<global::System.Windows.Forms.ToolStripItem> fSharpList = toolStripItems;
+            // Walks the F# list by hand: the loop stops at the empty list, whose tail is null, so
+            // every real item is sized once.
+            for (global::Microsoft.FSharp.Collections.FSharpList<global::System.Windows.Forms.ToolStripItem> tailOrNull = fSharpList.TailOrNull; tailOrNull != null; tailOrNull = fSharpList.TailOrNull)
+            {
+                global::System.Windows.Forms.ToolStripItem headOrDefault = fSharpList.HeadOrDefault;
+                // AutoSize must be off, or the item recalculates its own size and ignores the
+                // width and height set next.
+                headOrDefault.AutoSize = false;
+                headOrDefault.Size = new global::System.Drawing.Size(itemWidth, field.Height);
+                fSharpList = tailOrNull;
+            }
+            menu.MinimumSize = new global::System.Drawing.Size(field.Width, 0);
+            // Shown at the button's bottom-left corner so it drops down directly below it.
+            menu.Show(field, new global::System.Drawing.Point(0, field.Height));
+        }
+
+        internal global::Microsoft.FSharp.Core.FSharpOption<global::Dramelin.Launcher.BuildVersion> selectedVersion()
+        {
+            int selectedIndex = this.buildList.SelectedIndex;
+            // The range check also covers -1 for no selection, and an index left stale after the
+            // items changed.
+            if (selectedIndex >= 0 && selectedIndex < this.buildList.Items.Count)
+            {
+                return global::Microsoft.FSharp.Core.FSharpOption<global::Dramelin.Launcher.BuildVersion>.Some(global::Microsoft.FSharp.Core.LanguagePrimitives.IntrinsicFunctions.UnboxGeneric<global::Dramelin.Launcher.BuildVersion>(this.buildList.Items[selectedIndex]));
+            }
+            return null;
+        }
+
+        internal global::Microsoft.FSharp.Core.FSharpOption<global::Dramelin.Launcher.Builds.BuildRow> selectedRow()
+        {
+            global::Microsoft.FSharp.Core.FSharpOption<global::Dramelin.Launcher.BuildVersion> fSharpOption = this.selectedVersion();
+            if (fSharpOption == null)
+            {
+                return null;
+            }
+            global::Microsoft.FSharp.Core.FSharpOption<global::Dramelin.Launcher.BuildVersion> fSharpOption2 = fSharpOption;
+            global::Dramelin.Launcher.BuildVersion value = fSharpOption2.Value;
+            // None when the selected version has no row in the current merged list.
+            return global::Microsoft.FSharp.Collections.ListModule.TryFind<global::Dramelin.Launcher.Builds.BuildRow>(new global::MainForm.VersionMatch(value), list.Rows);
+        }
+
+        internal bool isDownloading(global::Dramelin.Launcher.Builds.BuildRow row)
+        {
+            global::Microsoft.FSharp.Core.FSharpOption<global::MainForm.ActiveDownload> fSharpOption = download;
+            if (fSharpOption != null)
+            {
+                global::Microsoft.FSharp.Core.FSharpOption<global::MainForm.ActiveDownload> fSharpOption2 = fSharpOption;
+                global::MainForm.ActiveDownload value = fSharpOption2.Value;
+                // A download counts for a row only when both its channel and its version match, so
+                // the same version number on the other channel is not shown as downloading.
+                if (value.channel3.Equals(channel, global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer))
+                {
+                    return value.version3.Equals(row.Version, global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
+                }
+                return false;
+            }
+            return false;
+        }
+
+        internal bool isChecking(global::Dramelin.Launcher.Builds.BuildRow row)
+        {
+            global::Microsoft.FSharp.Core.FSharpOption<global::MainForm.ActiveCheck> fSharpOption = checking;
+            if (fSharpOption != null)
+            {
+                global::Microsoft.FSharp.Core.FSharpOption<global::MainForm.ActiveCheck> fSharpOption2 = fSharpOption;
+                global::MainForm.ActiveCheck value = fSharpOption2.Value;
+                if (value.channel2.Equals(channel, global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer))
+                {
+                    return value.version2.Equals(row.Version, global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
+                }
+                return false;
+            }
+            return false;
+        }
+
+        internal string stateText(global::Dramelin.Launcher.Builds.BuildRow row)
+        {
+            global::Microsoft.FSharp.Core.FSharpOption<global::MainForm.ActiveDownload> fSharpOption = download;
+            string text;
+            // A running download takes priority over a running check, and both take priority over
+            // the stored state of the row.
+            if (fSharpOption != null && isDownloading(row))
+            {
+                global::MainForm.ActiveDownload value = fSharpOption.Value;
+                text = value.repair2 ? "Recovering" : "Downloading";
+            }
+            else
+            {
+                text = (isChecking(row) ? "Verifying" : global::Dramelin.Launcher.Builds.BuildRowModule.stateText(row));
+            }
+            return text.ToUpperInvariant();
+        }
+
+        internal global::System.Drawing.Color stateColor(global::Dramelin.Launcher.Builds.BuildRow row)
+        {
+            // A new build gets the new badge whatever its state is.
+            if (row.IsNew)
+            {
+                return global::Theme.badgeNew;
+            }
+            switch (row.State.Tag)
+            {
+                default:
+                    return global::Theme.badgeInstalled;
+                case 1:
+                    return global::Theme.badgeBroken;
+                case 4:
+                    return global::Theme.badgeOrphan;
+                case 2:
+                case 3:
+                    break;
+            }
+            return global::Theme.badgePlain;
+        }
+
+        internal void setProgress(int value)
+        {
+            progressBar.Value = value;
+        }
+
+        internal void showProgress(bool running)
+        {
+            progressBar.Visible = running;
+            figures.Visible = running;
+            if (!running)
+            {
+                // Clearing the figures and zeroing the bar on hide means the next show never
+                // briefly displays old numbers.
+                figures.Fields = global::Microsoft.FSharp.Collections.FSharpList<string>.Empty;
+                setProgress(0);
+            }
+        }
+
+        internal void showError(string text)
+        {
+            planLabel.ForeColor = global::Theme.accent;
+            planLabel.Text = text;
+        }
+
+        internal void showInfo(string text)
+        {
+            planLabel.ForeColor = global::Theme.text;
+            planLabel.Text = text;
+        }
+
+        internal void select(global::Dramelin.Launcher.BuildVersion version)
+        {
+            // Does nothing if the version is not in the list, leaving the current selection as it
+            // is.
+            global::Microsoft.FSharp.Core.FSharpOption<int> fSharpOption = global::Microsoft.FSharp.Collections.SeqModule.TryFindIndex<global::Dramelin.Launcher.BuildVersion>(new global::MainForm.SameVersionIndex(version), global::Microsoft.FSharp.Collections.SeqModule.Cast<global::Dramelin.Launcher.BuildVersion>(buildList.Items));
+            if (fSharpOption != null)
+            {
+                global::Microsoft.FSharp.Core.FSharpOption<int> fSharpOption2 = fSharpOption;
+                buildList.SelectedIndex = fSharpOption2.Value;
+            }
+        }
+
+        internal void rebuildList()
+        {
+            // Rows are rebuilt from the fetched index together with the installed, incomplete and
+            // broken builds on disk for the current channel.
+            list = global::Dramelin.Launcher.Builds.merge(listIndex, global::Dramelin.Launcher.Install.installed(layout, channel), global::Dramelin.Launcher.Install.incomplete(layout, channel), global::Dramelin.Launcher.Install.broken(layout, channel));
+            // The selection is read before the items are cleared, because Clear resets
+            // SelectedIndex to -1; it is restored by version afterwards, and is lost if that
+            // version is gone.
+            var selected = selectedVersion();
+            FSharpList<global::Dramelin.Launcher.BuildVersion> versions = ListModule.Map<global::Dramelin.Launcher.Builds.BuildRow, global::Dramelin.Launcher.BuildVersion>(global::MainForm.RowVersion.Instance, this.list.Rows);
+
+            // Check if need reordering / full refresh
+            if (buildList.Items.Count != versions.Length || !SeqModule.ForAll2<global::Dramelin.Launcher.BuildVersion, global::Dramelin.Launcher.BuildVersion>(global::MainForm.VersionEquality.Instance, SeqModule.Cast<global::Dramelin.Launcher.BuildVersion>(buildList.Items), versions))
+            {
+                buildList.BeginUpdate();
+                buildList.Items.Clear();
+                foreach (global::Dramelin.Launcher.BuildVersion version in versions)
+                {
+                    buildList.Items.Add(version);
+                }
+                buildList.EndUpdate();
+
+                if (selected != null)
+                {
+                    select(selected.Value);
+                }
+            }
+            else
+            {
+                buildList.Invalidate();
+            }
+        }
+
+        internal void updateNotice()
+        {
+            var option = global::Dramelin.Launcher.Presentation.notice(channel, offlineSince, fetchError);
+            // The notice has a tinted background only while there is text; otherwise it blends
+            // into the window.
+            if (option is FSharpOption<string> text)
+            {
+                noticeLabel.Text = text.Value;
+                noticeLabel.BackColor = global::Theme.fillHot;
+            }
+            else
+            {
+                noticeLabel.Text = "";
+                noticeLabel.BackColor = global::Theme.bg;
+            }
+        }
+
+        internal void updateControls()
+        {
+            // Any running download, check or removal counts as busy and locks every action that
+            // could touch files or change the channel or mirror.
+            bool busy = (download != null) || (checking != null) || removing;
+            var option = selectedRow();
+            FSharpOption<global::Dramelin.Launcher.Builds.BuildState> state = null;
+            if (option != null)
+            {
+                state = FSharpOption<global::Dramelin.Launcher.Builds.BuildState>.Some(option.Value.State);
+            }
+            bool downloading = option != null && (isDownloading(option.Value) || isChecking(option.Value));
+            bool hasIndex = option != null
+                    && option.Value.Entry != null
+                    && index != null;
+
+            downloadButton.Text = (global::Dramelin.Launcher.Presentation.actionLabel(downloading, hasIndex, state));
+            bool canDownload;
+            if (busy)
+            {
+                // While busy, the action button stays enabled only for the row being downloaded or
+                // checked, so that row's action can still be used; every other row is locked.
+                canDownload = downloading;
+            }
+            else if (state == null)
+            {
+                canDownload = false;
+            }
+            else
+            {
+                switch (state.Value.Tag)
+                {
+                    case 2:
+                    case 3:
+                        // States 2 and 3 need index data to act on, so without an index entry for
+                        // the row, or with no index loaded, the button is disabled.
+                        canDownload = hasIndex;
+                        break;
+                    default:
+                        canDownload = true;
+                        break;
+                }
+            }
+            downloadButton.Enabled = canDownload;
+
+            // Only redraw stored progress when nothing is running, so this never overwrites live
+            // figures that an active download or check is reporting.
+            if (download == null && checking == null && !removing)
+            {
+                if (option != null && option.Value.State.Equals(global::Dramelin.Launcher.Builds.BuildState.Incomplete, global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer))
+                {
+                    global::Dramelin.Launcher.Builds.BuildRow row = option.Value;
+                    long staged = global::Dramelin.Launcher.Install.stagedBytes(layout, channel, row.Version);
+                    FSharpOption<long> totalSize = row.Entry != null ? row.Entry.Value.TotalSize : null;
+                    // Progress for a partial build needs a positive total from the index; a
+                    // missing entry, missing size or zero size would divide by zero below, so the
+                    // bar is hidden instead.
+                    if (totalSize != null && totalSize.Value > 0L)
+                    {
+                        long dlSize = totalSize.Value;
+                        showProgress(true);
+                        FSharpFunc<string, FSharpFunc<string, string>> format = global::Microsoft.FSharp.Core.PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<string, string>>>(new global::Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, global::Microsoft.FSharp.Core.Unit, string, string, global::System.Tuple<string, string>>("%s / %s"));
+                        figures.Fields = global::Microsoft.FSharp.Collections.FSharpList<string>.Cons(global::Microsoft.FSharp.Core.FSharpFunc<string, string>.InvokeFast<string>(new global::MainForm.PartialStringApply(format), global::Dramelin.Launcher.Presentation.sizeText(staged), global::Dramelin.Launcher.Presentation.sizeText(dlSize)), global::Microsoft.FSharp.Collections.FSharpList<string>.Empty);
+                        // The bar runs on a 0..1000 scale: 1000 is full, so 250 MB staged of 1000
+                        // MB is 250. The Min caps it at 1000 when staged bytes exceed the index
+                        // size, which would otherwise throw from ProgressBar.Value.
+                        setProgress((int)global::Microsoft.FSharp.Core.Operators.Min(1000L, staged * 1000L / dlSize));
+                    }
+                    else
+                    {
+                        showProgress(false);
+                    }
+                }
+                else
+                {
+                    showProgress(false);
+                }
+            }
+
+            bool canPlay;
+            if (busy || state == null)
+            {
+                canPlay = false;
+            }
+            else
+            {
+                switch (state.Value.Tag)
+                {
+                    // Play is allowed for states 0, 1 and 4, the same states that stateColor shows
+                    // as installed, broken and orphan; 2 and 3 cannot be launched.
+                    case 0:
+                    case 1:
+                    case 4:
+                        canPlay = true;
+                        break;
+                    default:
+                        canPlay = false;
+                        break;
+                }
+            }
+            playButton.Enabled = canPlay;
+
+            bool canUninstall;
+            if (!busy && state != null)
+            {
+                canUninstall = global::Dramelin.Launcher.Presentation.canUninstall(state.Value);
+            }
+            else
+            {
+                canUninstall = false;
+            }
+            uninstallButton.Enabled = canUninstall;
+            browseConfigButton.Enabled = (!busy);
+            mirrorButton.Enabled = (!busy);
+            channelButton.Enabled = (!busy);
+            // Refresh is also locked while a refresh is running, so two fetches never overlap.
+            refreshButton.Enabled = !busy && !refreshing;
+            if (refreshing)
+            {
+                checkedLabel.Text = "Checking...";
+                return;
+            }
+            FSharpOption<DateTime> checkedAt1 = checkedAt;
+            if (checkedAt1 != null)
+            {
+                DateTime dateTime1 = checkedAt1.Value;
+                // An invariant culture and a fixed pattern keep the timestamp the same on every
+                // system locale.
+                checkedLabel.Text = "Checked " + dateTime1.ToString("yyyy-MM-dd HH:mm", global::System.Globalization.CultureInfo.InvariantCulture);
+            }
+            else
+            {
+                checkedLabel.Text = "";
+            }
+        }
+
+        internal string normalizeNewlines(string text)
+        {
+            // Every newline is first brought to LF and then turned into CRLF, so mixed input ends
+            // up with CRLF throughout and no doubled CR.
+            return text.Replace("\r\n", "\n").Replace("\n", "\r\n");
+        }
+
+        internal FSharpOption<string> chosenMirror()
+        {
+            return global::Dramelin.Launcher.Presentation.mirrorChoice(mirrors, settings.Mirror);
+        }
+
+        internal void updateMirrors()
+        {
+            // The mirror picker is shown only when there is more than one mirror to choose from.
+            bool flag = mirrors.Length > 1;
+            mirrorTitle.Visible = flag;
+            mirrorButton.Visible = flag;
+            mirrorButton.Text = global::Dramelin.Launcher.Presentation.mirrorLabel(mirrors, settings.Mirror);
+        }
+
+        [global::Microsoft.FSharp.Core.CompilationArgumentCounts(new int[]
+        {
+            1,
+            1
+        })]
+        internal void showNotes(global::Dramelin.Launcher.Builds.BuildRow row, FSharpMap<global::Dramelin.Launcher.Locale, string> texts)
+        {
+            bool flag;
+            FSharpOption<global::Dramelin.Launcher.IndexVersion> entry = row.Entry;
+            // A changelog is expected unless the index entry lists none; a row with no index entry
+            // still counts as possibly having one.
+            flag = (entry == null || !entry.Value.Changelogs.IsEmpty);
+            enButton.Accent = notesLocale.Equals(global::Dramelin.Launcher.Locale.En, global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
+            ruButton.Accent = notesLocale.Equals(global::Dramelin.Launcher.Locale.Ru, global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
+            global::Dramelin.Launcher.Changelogs.Shown shown = global::Dramelin.Launcher.Changelogs.choose(texts, notesLocale, flag);
+            string headOrDefault;
+            if (!shown.IsNoChangelog)
+            {
+                if (!shown.IsNotAvailable)
+                {
+                    global::Dramelin.Launcher.Changelogs.Shown.Text text = (global::Dramelin.Launcher.Changelogs.Shown.Text)shown;
+                    FSharpOption<global::Dramelin.Launcher.Locale> fSharpOption = text.fallbackFrom;
+                    if (fSharpOption != null)
+                    {
+                        global::Dramelin.Launcher.Locale value3 = fSharpOption.Value;
+                        string text4 = text.text;
+                        global::Dramelin.Launcher.Locale locale = text.locale;
+                        FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> fSharpFunc = PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>, Unit, string, string, Tuple<string, string, string>>("Not available in %s, showing %s\r\n\r\n%s"));
+                        // Locale tag 1 is Russian and everything else is English, for both the
+                        // locale asked for and the locale shown.
+                        string str = (value3.Tag == 1) ? "Russian" : "English";
+                        headOrDefault = FSharpFunc<string, string>.InvokeFast<string, string>(new global::MainForm.FallbackNoticeFormatter(fSharpFunc), str, (locale.Tag == 1) ? "Russian" : "English", normalizeNewlines(text4));
+                    }
+                    else
+                    {
+                        headOrDefault = normalizeNewlines(text.text);
+                    }
+                }
+                else
+                {
+                    headOrDefault = "The changelog is not available offline";
+                }
+            }
+            else
+            {
+                headOrDefault = "No changelog";
+            }
+            notesBox.Text = headOrDefault;
+        }
+
+        internal void refreshView()
+        {
+            // List first: the controls read the selected row from the rebuilt list.
+            rebuildList();
+            updateNotice();
+            updateMirrors();
+            updateControls();
+        }
+
+        internal Task<Unit> saveSettings()
+        {
+            return global::MainForm.background<Unit>(new global::MainForm.SaveSettingsWork(this));
+        }
+
+        internal void selectInitial()
+        {
+            // The last launched build on this channel is preferred, then the first installed or
+            // local build, then the first row at all; an empty list selects nothing.
+            FSharpList<global::Dramelin.Launcher.Builds.BuildRow> candidates = global::Microsoft.FSharp.Collections.ListModule.Filter<global::Dramelin.Launcher.Builds.BuildRow>(global::MainForm.InstalledOrLocalMatcher.Instance, list.Rows);
+            FSharpOption<global::Dramelin.Launcher.Builds.BuildRow> fSharpOption;
+            var option = settings.LastLaunched;
+            if (option != null
+                && option.Value.Item1.Equals(channel, global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer))
+            {
+                var lastVersion = option.Value.Item2;
+                fSharpOption = global::Microsoft.FSharp.Collections.ListModule.TryFind<global::Dramelin.Launcher.Builds.BuildRow>(new global::MainForm.BuildVersionFilter(lastVersion), candidates);
+            }
+            else
+            {
+                fSharpOption = null;
+            }
+            var rows = list.Rows;
+            if (fSharpOption != null)
+            {
+                select(fSharpOption.Value.Version);
+            }
+            else if (!candidates.IsEmpty)
+            {
+                select(candidates.HeadOrDefault.Version);
+            }
+            else if (!rows.IsEmpty)
+            {
+                select(rows.HeadOrDefault.Version);
+            }
+        }
+
+        internal void selectChannel(global::Dramelin.Launcher.Channel ch)
+        {
+            if (!ch.Equals(this.channel, global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer))
+            {
+                channel = ch;
+                channelButton.Text = ((ch.Tag == 1) ? "Testing" : "Production");
+                global::Dramelin.Launcher.Settings.LauncherConfig current = settings;
+                // Only the channel changes; the other saved settings are carried over. The save is
+                // started but not awaited.
+                settings = new global::Dramelin.Launcher.Settings.LauncherConfig(channel, current.LastLaunched, current.NotesLocale, current.Mirror);
+                saveSettings();
+                // Index data, errors and timestamps from the old channel are dropped so nothing
+                // from it is shown or used on the new one.
+                index = null;
+                listIndex = null;
+                fetchError = null;
+                offlineSince = null;
+                checkedAt = null;
+                buildList.Items.Clear();
+                notesBox.Text = "";
+                showInfo("");
+                refreshView();
+                fire(new global::MainForm.ChannelChangedEvent(this));
+            }
+        }
+
+        internal void toggleChannelField()
+        {
+            // Ignored while busy. Hiding the field always goes back to Production, so a hidden
+            // picker never leaves Testing active.
+            if (download == null && checking == null && !removing)
+            {
+                bool value = !channelButton.Visible;
+                channelTitle.Visible = value;
+                channelButton.Visible = value;
+                if (!value)
+                {
+                    selectChannel(global::Dramelin.Launcher.Channel.Production);
+                }
+            }
+        }
+    }
+}

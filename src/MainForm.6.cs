@@ -1,0 +1,551 @@
+using System;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Microsoft.FSharp.Collections;
+using Microsoft.FSharp.Core;
+using Dramelin.Launcher;
+using Dramelin.Launcher.Builds;
+using Dramelin.Launcher.Settings;
+
+public static partial class MainForm {
+  internal sealed partial class CallbackHolder {
+    /// <summary>
+    /// Calls the two-argument F# callback in one step instead of applying it to the sender and the
+    /// args one at a time.
+    /// </summary>
+    internal void Invoke(object delegateArg0, EventArgs delegateArg1) {
+      FSharpFunc<object, EventArgs>.InvokeFast(callback, delegateArg0, delegateArg1);
+    }
+  }
+
+  [Serializable]
+  internal sealed class CallbackInvokerFactory : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler> {
+    [DebuggerNonUserCode]
+    internal CallbackInvokerFactory() { }
+
+    public override EventHandler Invoke(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) {
+      return new EventHandler(new CallbackHolder(callback).Invoke);
+    }
+
+    internal static readonly CallbackInvokerFactory Instance = new CallbackInvokerFactory();
+  }
+
+  [Serializable]
+  internal sealed class SetRussianLocaleAction : FSharpFunc<EventArgs, Unit> {
+    [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+    public LauncherForm @this;
+
+    /// <summary>
+    /// Switches the interface to Russian; the F# click handler returns unit, given here as null.
+    /// </summary>
+    public override Unit Invoke(EventArgs _arg13) {
+      ApplyLocale(@this, Locale.Ru);
+
+      return null;
+    }
+  }
+
+  [Serializable]
+  internal sealed class FlatButtonClickAdder2 : FSharpFunc<EventHandler, Unit> {
+    [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+    public Theme.FlatButton eventTarget;
+
+    [DebuggerNonUserCode]
+    internal FlatButtonClickAdder2(Theme.FlatButton eventTarget) {
+      this.eventTarget = eventTarget;
+    }
+
+    public override Unit Invoke(EventHandler eventDelegate) {
+      eventTarget.Click += eventDelegate;
+
+      return null;
+    }
+  }
+
+  [Serializable]
+  internal sealed class FlatButtonClickRemover2 : FSharpFunc<EventHandler, Unit> {
+    [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+    public Theme.FlatButton eventTarget;
+
+    [DebuggerNonUserCode]
+    internal FlatButtonClickRemover2(Theme.FlatButton eventTarget) {
+      this.eventTarget = eventTarget;
+    }
+
+    public override Unit Invoke(EventHandler eventDelegate) {
+      eventTarget.Click -= eventDelegate;
+
+      return null;
+    }
+  }
+
+  [Serializable]
+  [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
+  [CompilerGenerated]
+  internal sealed class CallbackForwarder {
+    [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+    public FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback;
+
+    public CallbackForwarder(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) {
+      this.callback = callback;
+    }
+
+    internal void Invoke(object delegateArg0, EventArgs delegateArg1) {
+      FSharpFunc<object, EventArgs>.InvokeFast(callback, delegateArg0, delegateArg1);
+    }
+  }
+
+  [Serializable]
+  internal sealed class CallbackForwarderFactory : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler> {
+    [DebuggerNonUserCode]
+    internal CallbackForwarderFactory() { }
+
+    public override EventHandler Invoke(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) {
+      return new EventHandler(new CallbackForwarder(callback).Invoke);
+    }
+
+    internal static readonly CallbackForwarderFactory Instance = new CallbackForwarderFactory();
+  }
+
+  [Serializable]
+  internal sealed class CancelOrRunSelectedAction : FSharpFunc<EventArgs, Unit> {
+    [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+    public LauncherForm @this;
+
+    public override Unit Invoke(EventArgs _arg14) {
+      // Check order sets priority: a running download is cancelled first, then a running check,
+      // and only with neither does the click act on the selected row, so one button serves as both
+      // Cancel and Play/Download.
+      var download = @this.download;
+      var checking = @this.checking;
+      var row = @this.selectedRow();
+
+      if (download != null) {
+        var _ = download;
+        var d = _.Value;
+        d.cancel.Cancel();
+      } else if (checking != null) {
+        var _ = checking;
+        var c = _.Value;
+        c.cancel.Cancel();
+      } else if (row != null) {
+        var _ = row;
+        var b = _.Value;
+
+        // A build with nothing installed starts a fresh download only when both the index and the
+        // row's entry exist; without them the click falls through to the plain build-selected
+        // path.
+        switch (b.State.Tag) {
+        case InstallState.Tags.NotInstalled:
+          if (@this.index != null && b.Entry != null)
+            @this.fire(new StartDownloadTask(@this, b));
+          else RaiseBuildSelected(@this, b, null);
+          break;
+        case InstallState.Tags.OldVersionInstalled:
+        // An old version and an incomplete install share one path: runDownload with false as its
+        // second argument, where a fresh install passes true.
+        case InstallState.Tags.Incomplete:
+          @this.fire(new StartDownloadWithFlagTask(@this, b));
+          break;
+        default:
+          RaiseBuildSelected(@this, b, null);
+          break;
+        }
+      }
+
+      return null;
+    }
+  }
+
+  [Serializable]
+  internal sealed class StartDownloadTask : FSharpFunc<Unit, Task<Unit>> {
+    [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+    public LauncherForm @this;
+
+    public BuildRow row;
+
+    public override Task<Unit> Invoke(Unit unitVar0) {
+      // Fresh install: runDownload gets true as its second argument.
+      return @this.runDownload(row.Version, true);
+    }
+  }
+
+  [Serializable]
+  internal sealed class StartDownloadWithFlagTask : FSharpFunc<Unit, Task<Unit>> {
+    [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+    public LauncherForm @this;
+
+    public BuildRow row;
+
+    public override Task<Unit> Invoke(Unit unitVar0) {
+      // Update or repair of an existing install: runDownload gets false as its second argument.
+      return @this.runDownload(row.Version, false);
+    }
+  }
+
+  [Serializable]
+  internal sealed class FlatButtonClickAttacher : FSharpFunc<EventHandler, Unit> {
+    [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+    public Theme.FlatButton eventTarget;
+
+    [DebuggerNonUserCode]
+    internal FlatButtonClickAttacher(Theme.FlatButton eventTarget) {
+      this.eventTarget = eventTarget;
+    }
+
+    public override Unit Invoke(EventHandler eventDelegate) {
+      eventTarget.Click += eventDelegate;
+
+      return null;
+    }
+  }
+
+  [Serializable]
+  internal sealed class FlatButtonClickDetacher : FSharpFunc<EventHandler, Unit> {
+    [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+    public Theme.FlatButton eventTarget;
+
+    [DebuggerNonUserCode]
+    internal FlatButtonClickDetacher(Theme.FlatButton eventTarget) {
+      this.eventTarget = eventTarget;
+    }
+
+    public override Unit Invoke(EventHandler eventDelegate) {
+      eventTarget.Click -= eventDelegate;
+
+      return null;
+    }
+  }
+
+  [Serializable]
+  [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
+  [CompilerGenerated]
+  internal sealed class CallbackRelay {
+    [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+    public FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback;
+
+    public CallbackRelay(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) {
+      this.callback = callback;
+    }
+
+    internal void Invoke(object delegateArg0, EventArgs delegateArg1) {
+      FSharpFunc<object, EventArgs>.InvokeFast(callback, delegateArg0, delegateArg1);
+    }
+  }
+
+  [Serializable]
+  internal sealed class CallbackRelayFactory : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler> {
+    [DebuggerNonUserCode]
+    internal CallbackRelayFactory() { }
+
+    public override EventHandler Invoke(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) {
+      return new EventHandler(new CallbackRelay(callback).Invoke);
+    }
+
+    internal static readonly CallbackRelayFactory Instance = new CallbackRelayFactory();
+  }
+
+  [Serializable]
+  internal sealed class MirrorMenuRefresher : FSharpFunc<EventArgs, Unit> {
+    [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+    public LauncherForm @this;
+
+    public override Unit Invoke(EventArgs _arg16) {
+      ToolStripItemCollection items = @this.mirrorMenu.Items;
+
+      // The menu is rebuilt from scratch on every open, so the silent marks and notes reflect the
+      // state at click time and items never pile up.
+      items.Clear();
+
+      // The "Auto" item carries None as its choice, which clears the saved mirror; every other
+      // item carries Some of the mirror's name.
+      items.Add(CreateChoiceMenuItem(@this, "Auto", null));
+      FSharpList<MirrorUrl> urls = ListModule.Map(MirrorEntryToUrl.Instance, Mirrors.known(@this.layout, @this.keys, @this.options.mirrors2));
+      // The rows come out in the order of the known mirror URLs, so the menu order follows
+      // Mirrors.known, not the order in which entries arrived in @this.mirrors.
+      FSharpList<MirrorEntry> row = Presentation.inListOrder(urls, @this.mirrors);
+
+      foreach (var item in row) {
+        var title = MirrorEntryModule.title(item);
+
+        var entry = CreateChoiceMenuItem(@this, title, FSharpOption<string>.Some(item.Name));
+
+        // Silent mirrors stay listed and selectable; they are only drawn in the dimmed colour.
+        if (@this.silentMirrors.Contains(item.Name))
+          entry.ForeColor = Theme.dim;
+
+        var _ = @this.mirrorNotes.TryFind(item.Name);
+
+        if (_ != null) {
+          var _2 = _;
+          var note = _2.Value;
+
+          // The note is shown in the shortcut-key column on the right of the item; mirrors without
+          // a note leave that column empty.
+          entry.ShortcutKeyDisplayString = note;
+        }
+
+        items.Add(entry);
+      }
+
+      // The menu is shown only once it is fully built, so it never appears half-filled.
+      @this.showChoices(@this.mirrorMenu, @this.mirrorButton);
+
+      return null;
+    }
+  }
+
+  [Serializable]
+  internal sealed class MenuItemAddHandler : FSharpFunc<EventHandler, Unit> {
+    public ToolStripMenuItem entry;
+
+    [DebuggerNonUserCode]
+    internal MenuItemAddHandler(ToolStripMenuItem entry) {
+      this.entry = entry;
+    }
+
+    public override Unit Invoke(EventHandler eventDelegate) {
+      entry.Click += eventDelegate;
+
+      return null;
+    }
+  }
+
+  [Serializable]
+  internal sealed class MenuItemClickRemover : FSharpFunc<EventHandler, Unit> {
+    public ToolStripMenuItem entry;
+
+    [DebuggerNonUserCode]
+    internal MenuItemClickRemover(ToolStripMenuItem entry) {
+      this.entry = entry;
+    }
+
+    public override Unit Invoke(EventHandler eventDelegate) {
+      entry.Click -= eventDelegate;
+
+      return null;
+    }
+  }
+
+  [Serializable]
+  [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
+  [CompilerGenerated]
+  internal sealed class CallbackBridge {
+    [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+    public FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback;
+
+    public CallbackBridge(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) {
+      this.callback = callback;
+    }
+
+    internal void Invoke(object delegateArg0, EventArgs delegateArg1) {
+      FSharpFunc<object, EventArgs>.InvokeFast(callback, delegateArg0, delegateArg1);
+    }
+  }
+
+  [Serializable]
+  internal sealed class CallbackBridgeFactory : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler> {
+    [DebuggerNonUserCode]
+    internal CallbackBridgeFactory() { }
+
+    public override EventHandler Invoke(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) {
+      return new EventHandler(new CallbackBridge(callback).Invoke);
+    }
+
+    internal static readonly CallbackBridgeFactory Instance = new CallbackBridgeFactory();
+  }
+
+  [Serializable]
+  internal sealed class ChoiceClickHandler : FSharpFunc<EventArgs, Unit> {
+    public FSharpOption<string> choice;
+
+    [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+    public LauncherForm @this;
+
+    public override Unit Invoke(EventArgs _arg15) {
+      // The settings are replaced and saved only when the choice differs from the stored mirror,
+      // so picking the current item again writes nothing; updateMirrors still runs either way.
+      FSharpOption<string> current = @this.settings.Mirror;
+
+      // F# structural equality compares the two options by content, so None against None and Some
+      // "x" against Some "x" both count as equal.
+      if (!LanguagePrimitives.HashCompare.GenericEqualityIntrinsic(current, choice)) {
+        LauncherConfig config = @this.settings;
+
+        // LauncherConfig is rebuilt rather than mutated: Channel, LastLaunched and NotesLocale are
+        // copied across and only Mirror takes the new choice. A field added to LauncherConfig must
+        // be carried over here too, or it is lost on save.
+        @this.settings = new LauncherConfig(config.Channel, config.LastLaunched, config.NotesLocale, choice);
+        @this.saveSettings();
+      }
+
+      @this.updateMirrors();
+
+      return null;
+    }
+  }
+
+  [Serializable]
+  internal sealed class MirrorEntryToUrl : FSharpFunc<MirrorEntry, MirrorUrl> {
+    [DebuggerNonUserCode]
+    internal MirrorEntryToUrl() { }
+
+    public override MirrorUrl Invoke(MirrorEntry m) {
+      return m.Url;
+    }
+
+    internal static readonly MirrorEntryToUrl Instance = new MirrorEntryToUrl();
+  }
+
+  [Serializable]
+  internal sealed class FlatButtonClickLinker : FSharpFunc<EventHandler, Unit> {
+    [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+    public Theme.FlatButton eventTarget;
+
+    [DebuggerNonUserCode]
+    internal FlatButtonClickLinker(Theme.FlatButton eventTarget) {
+      this.eventTarget = eventTarget;
+    }
+
+    public override Unit Invoke(EventHandler eventDelegate) {
+      eventTarget.Click += eventDelegate;
+
+      return null;
+    }
+  }
+
+  [Serializable]
+  internal sealed class FlatButtonClickUnlinker : FSharpFunc<EventHandler, Unit> {
+    [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+    public Theme.FlatButton eventTarget;
+
+    [DebuggerNonUserCode]
+    internal FlatButtonClickUnlinker(Theme.FlatButton eventTarget) {
+      this.eventTarget = eventTarget;
+    }
+
+    public override Unit Invoke(EventHandler eventDelegate) {
+      eventTarget.Click -= eventDelegate;
+
+      return null;
+    }
+  }
+
+  [Serializable]
+  [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
+  [CompilerGenerated]
+  internal sealed class CallbackAdapter {
+    [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+    public FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback;
+
+    public CallbackAdapter(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) {
+      this.callback = callback;
+    }
+
+    internal void Invoke(object delegateArg0, EventArgs delegateArg1) {
+      FSharpFunc<object, EventArgs>.InvokeFast(callback, delegateArg0, delegateArg1);
+    }
+  }
+
+  [Serializable]
+  internal sealed class CallbackAdapterFactory : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler> {
+    [DebuggerNonUserCode]
+    internal CallbackAdapterFactory() { }
+
+    public override EventHandler Invoke(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) {
+      return new EventHandler(new CallbackAdapter(callback).Invoke);
+    }
+
+    internal static readonly CallbackAdapterFactory Instance = new CallbackAdapterFactory();
+  }
+
+  [Serializable]
+  internal sealed class UninstallRequestAction : FSharpFunc<EventArgs, Unit> {
+    [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+    public LauncherForm @this;
+
+    public override Unit Invoke(EventArgs _arg17) {
+      FSharpOption<BuildRow> row = @this.selectedRow();
+
+      // With no selected row, uninstall does nothing.
+      if (row == null) {
+      } else {
+        var _ = row;
+        var b2 = _.Value;
+
+        @this.fire(new UninstallTask(@this, b2));
+
+        return null;
+      }
+
+      return null;
+    }
+  }
+
+  [Serializable]
+  internal sealed class UninstallTask : FSharpFunc<Unit, Task<Unit>> {
+    [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+    public LauncherForm @this;
+
+    public BuildRow row;
+
+    public override Task<Unit> Invoke(Unit unitVar0) {
+      // The row's state goes along with its version, so uninstall gets the state the row had when
+      // it was clicked.
+      return @this.uninstall(row.Version, row.State);
+    }
+  }
+
+  [Serializable]
+  internal sealed class FlatButtonClickSubscriber : FSharpFunc<EventHandler, Unit> {
+    [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+    public Theme.FlatButton eventTarget;
+
+    [DebuggerNonUserCode]
+    internal FlatButtonClickSubscriber(Theme.FlatButton eventTarget) {
+      this.eventTarget = eventTarget;
+    }
+
+    public override Unit Invoke(EventHandler eventDelegate) {
+      eventTarget.Click += eventDelegate;
+
+      return null;
+    }
+  }
+
+  [Serializable]
+  internal sealed class FlatButtonClickUnsubscriber : FSharpFunc<EventHandler, Unit> {
+    [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+    public Theme.FlatButton eventTarget;
+
+    [DebuggerNonUserCode]
+    internal FlatButtonClickUnsubscriber(Theme.FlatButton eventTarget) {
+      this.eventTarget = eventTarget;
+    }
+
+    public override Unit Invoke(EventHandler eventDelegate) {
+      eventTarget.Click -= eventDelegate;
+
+      return null;
+    }
+  }
+
+  [Serializable]
+  [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
+  [CompilerGenerated]
+  internal sealed class CallbackConnector {
+    [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+    public FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback;
+
+    public CallbackConnector(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) {
+      this.callback = callback;
+    }
+
+    internal void Invoke(object delegateArg0, EventArgs delegateArg1) {
+      FSharpFunc<object, EventArgs>.InvokeFast(callback, delegateArg0, delegateArg1);
+    }
+  }
+}

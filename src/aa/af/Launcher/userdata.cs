@@ -1,0 +1,14 @@
+using System.Diagnostics;
+using System.IO;
+
+namespace aa.af.Launcher
+{
+	internal static class UserData
+	{
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)]
+		internal static readonly string ConfigFilePath = Path.Combine("userdata", "base", "q3config.cfg");
+
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)]
+		internal static int ConfigStatus;
+	}
+}
