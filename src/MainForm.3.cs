@@ -7,7 +7,7 @@ using System.Windows.Forms;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
-using Theme;
+using static Theme;
 
 public static partial class MainForm
 {

@@ -6,8 +6,8 @@ using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Core.CompilerServices;
 using Dramelin.Launcher;
-using Dramelin.Launcher.Builds;
-using Theme;
+using static Dramelin.Launcher.Builds;
+using static Theme;
 
 public static partial class MainForm
 {

@@ -7,8 +7,8 @@ using System.Windows.Forms;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
 using Dramelin.Launcher;
-using Dramelin.Launcher.Builds;
-using Dramelin.Launcher.Settings;
+using static Dramelin.Launcher.Builds;
+using static Dramelin.Launcher.Settings;
 
 public static partial class MainForm {
   internal sealed partial class CallbackHolder {

@@ -9,12 +9,12 @@ using System.Windows.Forms;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
 using Dramelin.Launcher;
-using Dramelin.Launcher.Builds;
-using Dramelin.Launcher.Install;
-using Dramelin.Launcher.Minisign;
-using Dramelin.Launcher.Mirror;
-using Dramelin.Launcher.Presentation;
-using Dramelin.Launcher.Settings;
+using static Dramelin.Launcher.Builds;
+using static Dramelin.Launcher.Install;
+using static Dramelin.Launcher.Minisign;
+using static Dramelin.Launcher.Mirror;
+using static Dramelin.Launcher.Presentation;
+using static Dramelin.Launcher.Settings;
 
 public static partial class MainForm
 {

@@ -16,7 +16,7 @@ public static class Program
         var asmDir = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
         var defaults = new StartOptions(
             root: Install.findRoot(asmDir),
-            mirrors2: Dramelin.Launcher.Mirrors.Source.NewListed(Dramelin.Launcher.Mirrors.builtIn),
+            mirrors: Dramelin.Launcher.Mirrors.Source.NewListed(Dramelin.Launcher.Mirrors.builtIn),
             rules: ManifestModule.strict);
         return ParseOptionTokens(defaults, args);
     }
@@ -41,7 +41,7 @@ public static class Program
                 var path = args.TailOrNull.HeadOrDefault;
                 var newOpts = new StartOptions(
                     root: Path.GetFullPath(path),
-                    mirrors2: opts.mirrors2,
+                    mirrors: opts.mirrors2,
                     rules: opts.rules);
                 args = args.TailOrNull.TailOrNull;
                 opts = newOpts;
@@ -78,7 +78,7 @@ public static class Program
                 }
                 var newOpts = new StartOptions(
                     root: opts.root,
-                    mirrors2: Dramelin.Launcher.Mirrors.Source.NewFixed(mirrors),
+                    mirrors: Dramelin.Launcher.Mirrors.Source.NewFixed(mirrors),
                     rules: opts.rules);
                 args = args.TailOrNull.TailOrNull;
                 opts = newOpts;
@@ -91,7 +91,7 @@ public static class Program
                 args = args.TailOrNull;
                 var newOpts = new StartOptions(
                     root: opts.root,
-                    mirrors2: opts.mirrors2,
+                    mirrors: opts.mirrors2,
                     rules: new ManifestRules(true));
                 opts = newOpts;
                 continue;

@@ -94,12 +94,12 @@ namespace Styling
       // The FSharp.Core lazy runs the provider at most once, on the first Value, with thread-safe
       // publication. An FSharpOption result is null in C# when it is None, so callers must check
       // before using the font family.
-      LazyFontFamily = global::Microsoft.FSharp.Control.LazyExtensions.Create<global::Microsoft.FSharp.Core.FSharpOption<global::System.Drawing.FontFamily>>(global::Styling.Theme.AktFamilyProvider.Instance);
-      LazyIcon = global::Microsoft.FSharp.Control.LazyExtensions.Create<global::Microsoft.FSharp.Core.FSharpOption<Icon>>(global::Styling.Theme.IconLoader.Instance);
+      LazyFontFamily = global::Microsoft.FSharp.Control.LazyExtensions.Create<global::Microsoft.FSharp.Core.FSharpOption<global::System.Drawing.FontFamily>>(global::Theme.AktFamilyProvider.Instance);
+      LazyIcon = global::Microsoft.FSharp.Control.LazyExtensions.Create<global::Microsoft.FSharp.Core.FSharpOption<Icon>>(global::Theme.IconLoader.Instance);
       // The value's type defers the image to the first Value. The file name is passed to art
       // exactly as written.
-      LogoImage = global::Styling.Theme.art("dramelin-logo-3d.png");
-      ResponsiveImage = global::Styling.Theme.art("resp.png");
+      LogoImage = global::Theme.art("dramelin-logo-3d.png");
+      ResponsiveImage = global::Theme.art("resp.png");
     }
   }
 }

@@ -96,6 +96,6 @@ namespace Dramelin.Launcher {
     /// <summary>
     /// "dramelin-" is dropped, so the title is "BUILD " followed by the date and any suffix.
     /// </summary>
-    public static string title(BuildVersion v) => "BUILD " + v.FileName.Substring(prefix.Length);
+    public static string title(BuildVersion v) => "BUILD " + v.Text.Substring(prefix.Length);
   }
 }

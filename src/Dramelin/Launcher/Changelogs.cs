@@ -19,7 +19,7 @@ public static class Changelogs
     public static string languageName(Locale locale)
     {
         // Every locale that is not Russian is labelled English.
-        return locale.IsRussian ? "Russian" : "English";
+        return locale.IsRu ? "Russian" : "English";
     }
 
     public static Changelogs.Shown

@@ -49,14 +49,14 @@ namespace Dramelin.Launcher
                     // A part file may already equal the full size, which gives a rest of 0.
                     // PartBytesLookup never yields a part longer than the file, so with it rest is
                     // never negative.
-                    long rest = plannedFile.File.Bytes - resume.partBytes;
+                    long rest = plannedFile.File.Size - resume.partBytes;
                     // checked makes an overflow throw OverflowException instead of wrapping to a
                     // negative total.
                     downloadBytes = checked(downloadBytes + rest);
                 }
                 else if (step.IsFetch)
                 {
-                    downloadBytes = checked(downloadBytes + plannedFile.File.Bytes);
+                    downloadBytes = checked(downloadBytes + plannedFile.File.Size);
                 }
             }
             // Bytes present before any download: the kept part of each Resume plus the whole size
@@ -71,7 +71,7 @@ namespace Dramelin.Launcher
                 }
                 else if (step.IsStaged)
                 {
-                    carriedBytes = checked(carriedBytes + plannedFile.File.Bytes);
+                    carriedBytes = checked(carriedBytes + plannedFile.File.Size);
                 }
             }
             // The download progress reporter starts its Bytes figure at CarriedBytes, so both
@@ -193,7 +193,7 @@ namespace Dramelin.Launcher
         }
 
         /// <summary>
-        /// True only when the file at path has f.Bytes bytes and its SHA-256 equals f.Sha256.
+        /// True only when the file at path has f.Size bytes and its SHA-256 equals f.Sha256.
         /// IOException and UnauthorizedAccessException give false; cancellation and any other
         /// exception propagate to the caller.
         /// </summary>
@@ -203,7 +203,7 @@ namespace Dramelin.Launcher
             {
                 // The size check comes first, so a file of the wrong length is never read. It also
                 // keeps such files out of the hashed total.
-                if (new FileInfo(path).Length == f.Bytes)
+                if (new FileInfo(path).Length == f.Size)
                 {
                     // The comparison is exact and case-sensitive. The text returned by
                     // Disk.sha256File has to use the same letter case as the manifest.
@@ -243,7 +243,7 @@ namespace Dramelin.Launcher
             Download.CurriedStringFactory curried = new Download.CurriedStringFactory(format);
             // Only tag 1 maps to "testing"; every other tag reads "production".
             string channelName = (channel.Tag == 1) ? "testing" : "production";
-            return FSharpResult<T, UpdateError>.NewError(UpdateError.NewDisk(FSharpFunc<string, string>.InvokeFast<string>(curried, channelName, version.Value)));
+            return FSharpResult<T, UpdateError>.NewError(UpdateError.NewDisk(FSharpFunc<string, string>.InvokeFast<string>(curried, channelName, version.Text)));
         }
 
         /// <summary>
@@ -1580,7 +1580,7 @@ namespace Dramelin.Launcher
                 // Content identity is the pair of SHA-256 text and size. The string part compares
                 // ordinally, so two hashes that differ only in letter case count as different
                 // content.
-                ValueTuple<string, long> arg = new ValueTuple<string, long>(f.Sha256, f.Bytes);
+                ValueTuple<string, long> arg = new ValueTuple<string, long>(f.Sha256, f.Size);
                 FileStep fileStep;
                 // The staged test comes first, so a file already in staging stays Staged even when
                 // an earlier file has the same content.
@@ -1752,7 +1752,7 @@ namespace Dramelin.Launcher
             /// </summary>
             public override FSharpOption<string> Invoke(ManifestFile f)
             {
-                if (sources.TryGetValue(new ValueTuple<string, long>(f.Sha256, f.Bytes), out List<string> value))
+                if (sources.TryGetValue(new ValueTuple<string, long>(f.Sha256, f.Size), out List<string> value))
                 {
                     // SeqModule.TryFind stops at the first match, so later candidates are not
                     // hashed once one passes. Every candidate tried adds its bytes to the shared
@@ -1812,7 +1812,7 @@ namespace Dramelin.Launcher
 
             /// <summary>
             /// Returns the size of a usable part file for f, or None. Any Resume built from this
-            /// holds a length from 1 up to f.Bytes.
+            /// holds a length from 1 up to f.Size.
             /// </summary>
             public override FSharpOption<long> Invoke(ManifestFile f)
             {
@@ -1836,7 +1836,7 @@ namespace Dramelin.Launcher
                 long length = new FileInfo(text).Length;
                 // A part longer than the manifest size cannot be a prefix of the file, so it is
                 // deleted outright.
-                if (length > f.Bytes)
+                if (length > f.Size)
                 {
                     File.Delete(text);
                     return null;
@@ -2453,10 +2453,10 @@ namespace Dramelin.Launcher
             public override FSharpResult<Unit, UpdateError> Invoke(byte[] buffer, int n)
             {
                 // The size check runs before anything is written, so a body larger than the
-                // manifest never grows the part file past f.Bytes. With Bytes at 100 and 90
+                // manifest never grows the part file past f.Size. With Bytes at 100 and 90
                 // written, a chunk of 20 is refused whole, and the 90 bytes and the hash stay as
                 // they were.
-                if (written.contents + n > f.Bytes)
+                if (written.contents + n > f.Size)
                 {
                     return FSharpResult<Unit, UpdateError>.NewError(UpdateError.NewFormat(ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("%s is larger than the manifest says")).Invoke(url)));
                 }

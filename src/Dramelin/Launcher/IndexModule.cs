@@ -31,7 +31,7 @@ public static class IndexModule
 	internal static FSharpMap<Locale, string> changelogs(string what, FSharpOption<Json.JsonValue> v)
 	{
 		// An absent field and an explicit JSON null both give an empty map.
-		if (v == null || v.Value.Tag == Json.JsonValue.Tags.Null)
+		if (v == null || v.Value.Tag == Json.JsonValue.Tags.JNull)
 		{
 			return MapModule.Empty<Locale, string>();
 		}
@@ -61,7 +61,7 @@ public static class IndexModule
 			if (acc.ContainsKey(locale))
 			{
 				// The message names "ru" for that locale and "en" for any other.
-				string language = locale.Tag == Locale.Tags.ru ? "ru" : "en";
+				string language = locale.Tag == Locale.Tags.Ru ? "ru" : "en";
 				_ = Common.fail<FSharpFunc<string, FSharpFunc<string, Unit>>, Unit>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, Unit>>, Unit, string, Unit, Tuple<string, string>>("%s lists the %s changelog twice")).Invoke(what).Invoke(language);
 			}
 
@@ -111,9 +111,9 @@ public static class IndexModule
 		string gtv = Json.Read.str("index channel", Json.Read.field("index", "channel", top));
 		// The comparison is ordinal and case-sensitive, so "Testing" does not match the testing
 		// channel.
-		if (!string.Equals(gtv, channel.Tag == Channel.Tags.testing ? "testing" : "production"))
+		if (!string.Equals(gtv, channel.Tag == Channel.Tags.Testing ? "testing" : "production"))
 		{
-			_ = Common.fail<FSharpFunc<string, FSharpFunc<string, Unit>>, Unit>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, Unit>>, Unit, string, Unit, Tuple<string, string>>("index channel %A is not %A")).Invoke(gtv).Invoke(channel.Tag == Channel.Tags.testing ? "testing" : "production");
+			_ = Common.fail<FSharpFunc<string, FSharpFunc<string, Unit>>, Unit>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, Unit>>, Unit, string, Unit, Tuple<string, string>>("index channel %A is not %A")).Invoke(gtv).Invoke(channel.Tag == Channel.Tags.Testing ? "testing" : "production");
 		}
 
 		string passed_at = DocRules.publishedAt("index", top);

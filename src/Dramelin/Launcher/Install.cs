@@ -50,7 +50,7 @@ namespace Dramelin.Launcher
             /// </summary>
             public string Changelog(Dramelin.Launcher.Channel channel, BuildVersion version, Locale locale) =>
                 Path.Combine(Channel(channel),
-                    $"{version.Text}.changelog.{(locale.IsRussian ? "ru" : "en")}.txt");
+                    $"{version.Text}.changelog.{(locale.IsRu ? "ru" : "en")}.txt");
 
             /// <summary>
             /// Forward slashes in a manifest-relative path become the platform separator:
@@ -301,7 +301,7 @@ namespace Dramelin.Launcher
         public static FSharpOption<SavedIndex> offlineIndex(Layout layout, FSharpList<Minisign.PublicKey> keys, Channel channel, UpdateError error)
         {
             // Every other UpdateError falls back to the saved index.
-            if (error.IsBadResponseStatus) return null;
+            if (error.IsMissing) return null;
             return loadSavedIndex(layout, keys, channel);
         }
 

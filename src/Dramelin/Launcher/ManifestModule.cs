@@ -56,7 +56,7 @@ namespace Dramelin.Launcher
         /// </summary>
         public static string fileName(BuildVersion version)
         {
-            return version.identity + ".manifest.json";
+            return version.Text + ".manifest.json";
         }
 
         /// <summary>
@@ -249,7 +249,7 @@ namespace Dramelin.Launcher
 
             public override string Invoke(ManifestFile f)
             {
-                return f.path;
+                return f.Path;
             }
 
             internal static readonly ManifestFilePathSelector Instance = new ManifestFilePathSelector();
@@ -272,7 +272,7 @@ namespace Dramelin.Launcher
 
             public override bool Invoke(ManifestFile f)
             {
-                return string.Equals(f.path, this.required);
+                return string.Equals(f.Path, this.required);
             }
         }
 
@@ -291,7 +291,7 @@ namespace Dramelin.Launcher
             /// </summary>
             public override long Invoke(long acc, ManifestFile f)
             {
-                return checked(acc + f.size);
+                return checked(acc + f.Size);
             }
 
             internal static readonly FileSizeAccumulator Instance = new FileSizeAccumulator();

@@ -9,7 +9,7 @@ using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using Minisign;
+using static Dramelin.Launcher.Minisign;
 
 namespace Dramelin.Launcher
 {
@@ -68,7 +68,7 @@ namespace Dramelin.Launcher
         channelName = "production";
       }
 
-      return FSharpFunc<string, string>.InvokeFast(curried, item, channelName, Uri.EscapeDataString(version.Value), escapeSegments(path));
+      return FSharpFunc<string, string>.InvokeFast(curried, item, channelName, Uri.EscapeDataString(version.Text), escapeSegments(path));
     }
 
     [CompilationMapping(SourceConstructFlags.Value)]
@@ -125,7 +125,7 @@ namespace Dramelin.Launcher
     public static Task<FSharpResult<SignedDocument<Manifest>, UpdateError>> fetchManifest(MirrorClient client, FSharpList<PublicKey> keys, ManifestRules rules, MirrorUrl mirror, Channel channel, IndexVersion entry, CancellationToken ct) {
       // Manifests get the largest cap, 8 MiB (8_388_608 bytes). The parser is given the index
       // entry's build along with the rules and channel.
-      return fetchSigned<Manifest>(client, keys, documentUrl(mirror, channel, entry.ManifestPath), 8_388_608, new ManifestParser(rules, channel, entry.Build), ct);
+      return fetchSigned<Manifest>(client, keys, documentUrl(mirror, channel, entry.ManifestPath), 8_388_608, new ManifestParser(rules, channel, entry.Version), ct);
     }
 
     /// <summary>

@@ -91,7 +91,7 @@ namespace Dramelin.Launcher
         {
             int rank(MirrorEntry m)
             {
-                var url = m.url;
+                var url = m.Url;
                 var x = ML.TryFindIndex(FSharpFunc<MirrorUrl, bool>.FromConverter(y => url.Equals(y)), listed);
                 return x != null ? x.Value : int.MaxValue;
             }
@@ -112,7 +112,7 @@ namespace Dramelin.Launcher
             // Strips the first nine characters, the length of "dramelin-", without checking them:
             // "dramelin-1.2" gives "BUILD 1.2". A shorter version string throws
             // ArgumentOutOfRangeException.
-            var build = "BUILD " + version.Item.Substring("dramelin-".Length);
+            var build = "BUILD " + version.Text.Substring("dramelin-".Length);
             if (downloadBytes == 0)
                 return $"Installing {build}: everything is on disk";
             // The on-disk part shows only when the total exceeds the download. Example: 2 GiB
@@ -127,12 +127,12 @@ namespace Dramelin.Launcher
 
         static public string recoveringText(BuildVersion version, Microsoft.FSharp.Collections.FSharpList<MirrorEntry> mirrors, long downloadBytes)
         {
-            var build = "BUILD " + version.Item.Substring("dramelin-".Length);
+            var build = "BUILD " + version.Text.Substring("dramelin-".Length);
             return $"Recovering {build}{fromMirrors(mirrors)}: {sizeText(downloadBytes)}";
         }
         static public string installedText(BuildVersion version, Outcome outcome)
         {
-            var build = "BUILD " + version.Item.Substring("dramelin-".Length);
+            var build = "BUILD " + version.Text.Substring("dramelin-".Length);
             if (outcome.IsAlreadyInstalled) return $"{build} is already installed";
             // Any outcome other than AlreadyInstalled is cast to Installed; any other case throws
             // InvalidCastException.
@@ -143,13 +143,13 @@ namespace Dramelin.Launcher
 
         static public string verifiedText(BuildVersion version, Verify.Report report)
         {
-            var build = "BUILD " + version.Item.Substring("dramelin-".Length);
+            var build = "BUILD " + version.Text.Substring("dramelin-".Length);
             return $"Verified {build}: {report.files2} files, {sizeText(report.totalBytes)}";
         }
 
         static public string brokenText(BuildVersion version, Report report)
         {
-            var build = "BUILD " + version.Item.Substring("dramelin-".Length);
+            var build = "BUILD " + version.Text.Substring("dramelin-".Length);
             var broken = sizeText(Verify.ReportModule.brokenBytes(report));
             switch (report.faults.Length)
             {
@@ -160,7 +160,7 @@ namespace Dramelin.Launcher
 
         static public string repairedText(BuildVersion version, Repaired repaired)
         {
-            var build = "BUILD " + version.Item.Substring("dramelin-".Length);
+            var build = "BUILD " + version.Text.Substring("dramelin-".Length);
             switch (repaired.files)
             {
                 // Zero repaired files means nothing was broken, so this reads as a verification.
@@ -201,7 +201,7 @@ namespace Dramelin.Launcher
 
         static public string uninstallQuestion(BuildVersion version, BuildState state)
         {
-            var build = "BUILD " + version.Item.Substring("dramelin-".Length);
+            var build = "BUILD " + version.Text.Substring("dramelin-".Length);
             return state.Tag == BuildState.Tags.Incomplete
                  ? $"Uninstall the unfinished download of {build}?"
                  : $"Uninstall {build}?\n\nSettings, demos and screenshots are shared by all builds and stay.";
@@ -209,7 +209,7 @@ namespace Dramelin.Launcher
 
         static public string uninstalledText(BuildVersion version, Removed removed)
         {
-            var build = "BUILD " + version.Item.Substring("dramelin-".Length);
+            var build = "BUILD " + version.Text.Substring("dramelin-".Length);
             var gone = !removed.installed ? $"Uninstalled the unfinished download of {build}" : $"Uninstalled {build}";
             var kept = removed.kept != null
                      ? (removed.kept.Value.files == 1
@@ -237,7 +237,7 @@ namespace Dramelin.Launcher
             if (fetchError == null)
                 return null;
             // An Empty error is reported as such even when offline.
-            if (fetchError.Value.Tag == UpdateError.Tags.Empty)
+            if (fetchError.Value.Tag == UpdateError.Tags.Missing)
                 return FSharpOption<string>.Some($"The {(channel.Tag == Channel.Tags.Testing ? "testing" : "production")} channel has no builds on the mirrors");
             var error = fetchError.Value;
             // A known offline time takes priority over the error message, and it is shown in local
@@ -254,7 +254,7 @@ namespace Dramelin.Launcher
                 FSharpOption<string> chosen)
         {
             // A chosen name that no mirror carries falls back to every mirror, as with Auto.
-            var m = chosen != null ? ML.TryFind(FSharpFunc<MirrorEntry, bool>.FromConverter(x => x.name == chosen.Value), mirrors) : null;
+            var m = chosen != null ? ML.TryFind(FSharpFunc<MirrorEntry, bool>.FromConverter(x => x.Name == chosen.Value), mirrors) : null;
             if (m != null)
                 return Microsoft.FSharp.Collections.FSharpList<MirrorEntry>.Cons(m.Value, Microsoft.FSharp.Collections.FSharpList<MirrorEntry>.Empty);
             return mirrors;
@@ -278,20 +278,20 @@ namespace Dramelin.Launcher
             if (chosen == null) return null;
             var name = chosen.Value;
             // A choice that is no longer among the mirrors becomes None, which reads as Auto.
-            return ML.Exists(FSharpFunc<MirrorEntry, bool>.FromConverter(m => m.name == name), mirrors) ? FSharpOption<string>.Some(name) : null;
+            return ML.Exists(FSharpFunc<MirrorEntry, bool>.FromConverter(m => m.Name == name), mirrors) ? FSharpOption<string>.Some(name) : null;
         }
 
         static public string mirrorLabel(
             Microsoft.FSharp.Collections.FSharpList<MirrorEntry> mirrors,
             FSharpOption<string> chosen)
         {
-            var m = chosen != null ? ML.TryFind(FSharpFunc<MirrorEntry, bool>.FromConverter(x => x.name == chosen.Value), mirrors) : null;
+            var m = chosen != null ? ML.TryFind(FSharpFunc<MirrorEntry, bool>.FromConverter(x => x.Name == chosen.Value), mirrors) : null;
             var title = m != null ? FSharpOption<string>.Some(MirrorEntryModule.title(m.Value)) : null;
             return title != null ? title.Value : "Auto";
         }
 
         static public string switchToAutoQuestion(MirrorEntry mirror, BuildVersion version)
-            => $"{MirrorEntryModule.title(mirror)} does not have {"BUILD " + version.Item.Substring("dramelin-".Length)}.\n\nSwitch to Auto and download it from the mirrors that have it?";
+            => $"{MirrorEntryModule.title(mirror)} does not have {"BUILD " + version.Text.Substring("dramelin-".Length)}.\n\nSwitch to Auto and download it from the mirrors that have it?";
 
         static public Microsoft.FSharp.Collections.FSharpSet<string>
             silentMirrors(Microsoft.FSharp.Collections.FSharpList<AR> answers)
@@ -300,9 +300,9 @@ namespace Dramelin.Launcher
             // Empty error still counts as an answer.
             FSharpOption<string> choose(AR a)
                 => a.index2 != null
-                && (!a.index2.Value.IsError || a.index2.Value.ErrorValue.IsEmpty)
+                && (!a.index2.Value.IsError || a.index2.Value.ErrorValue.IsMissing)
                  ? null
-                 : FSharpOption<string>.Some(a.mirror.name);
+                 : FSharpOption<string>.Some(a.mirror.Name);
             return new Microsoft.FSharp.Collections.FSharpSet<string>(ML.Choose(FSharpFunc<AR, FSharpOption<string>>.FromConverter(choose), answers));
         }
 
@@ -320,9 +320,9 @@ namespace Dramelin.Launcher
             // A silent mirror shows "no answer" even if it has a round trip. One that answered
             // without a round trip gets no note. With duplicate names, the last answer wins.
             return MM.OfList(
-                ML.Choose(FSharpFunc<AR, FSharpOption<Tuple<string, string>>>.FromConverter(a => silent.Contains(a.mirror.name)
-                             ? FSharpOption<Tuple<string, string>>.Some(new Tuple<string, string>(a.mirror.name, "no answer"))
-                             : (a.roundTrip != null ? FSharpOption<Tuple<string, string>>.Some(new Tuple<string, string>(a.mirror.name, roundTripText(a.roundTrip.Value))) : null)),
+                ML.Choose(FSharpFunc<AR, FSharpOption<Tuple<string, string>>>.FromConverter(a => silent.Contains(a.mirror.Name)
+                             ? FSharpOption<Tuple<string, string>>.Some(new Tuple<string, string>(a.mirror.Name, "no answer"))
+                             : (a.roundTrip != null ? FSharpOption<Tuple<string, string>>.Some(new Tuple<string, string>(a.mirror.Name, roundTripText(a.roundTrip.Value))) : null)),
                               answers));
         }
     }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Win32.SafeHandles;
-using Install;
+using static Dramelin.Launcher.Install;
 
 namespace Dramelin.Launcher
 {

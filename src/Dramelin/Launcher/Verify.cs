@@ -12,7 +12,7 @@ namespace Dramelin.Launcher
         public static FSharpResult<Manifest, UpdateError> localManifest(Install.Layout layout, FSharpList<Minisign.PublicKey> keys, ManifestRules rules, Channel channel, BuildVersion version)
         {
             // The signature sits beside the manifest, at the same path plus ".minisig".
-            string path = Path.Combine(layout.Channel(channel), version.Value + ".manifest.json");
+            string path = Path.Combine(layout.Channel(channel), version.Text + ".manifest.json");
             try
             {
                 byte[] body = File.ReadAllBytes(path);
@@ -116,7 +116,7 @@ namespace Dramelin.Launcher
             if (!SetModule.Contains(version, Install.installed(layout, channel)))
             {
                 string channelName = channel.IsTesting ? "testing" : "production";
-                return FSharpResult<Report, UpdateError>.NewError(UpdateError.NewDisk($"{channelName}/{version.Value} is not installed"));
+                return FSharpResult<Report, UpdateError>.NewError(UpdateError.NewDisk($"{channelName}/{version.Text} is not installed"));
             }
 
             FSharpResult<Manifest, UpdateError> loaded = localManifest(layout, keys, rules, channel, version);
@@ -124,7 +124,7 @@ namespace Dramelin.Launcher
                 return FSharpResult<Report, UpdateError>.NewError(loaded.ErrorValue);
 
             Manifest manifest = loaded.ResultValue;
-            string dir = Path.Combine(layout.Channel(channel), version.Value);
+            string dir = Path.Combine(layout.Channel(channel), version.Text);
             return FSharpResult<Report, UpdateError>.NewOk(new Report(channel, version, manifest.Files.Length, manifest.TotalBytes, files(dir, manifest, report, ct)));
         }
 

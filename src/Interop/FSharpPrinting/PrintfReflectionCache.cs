@@ -17,7 +17,7 @@ namespace Interop.FSharpPrinting
         {
             // GetMethod returns null when no static method of that name exists, so callers must
             // handle a null GenericToStringMethod.
-            GenericToStringMethod = typeof(PrintfImpl.ObjectPrinter).GetMethod("GenericToString", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+            GenericToStringMethod = typeof(FSharpFunc<,>).Assembly.GetType("Microsoft.FSharp.Core.PrintfImpl+ObjectPrinter").GetMethod("GenericToString", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
         }
     }
 }

@@ -12,7 +12,7 @@ namespace Interop.FSharpPrinting
     internal static class ResourceStrings
     {
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal static readonly ResourceManager Manager = new ResourceManager("FSCore", new SR.C(0).GetType().GetTypeInfo().Assembly);
+        internal static readonly ResourceManager Manager = new ResourceManager("FSCore", typeof(FSharpFunc<,>).GetTypeInfo().Assembly);
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         internal static int ResourceVersion = 0;

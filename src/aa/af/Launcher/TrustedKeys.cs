@@ -9,14 +9,14 @@ namespace aa.af.Launcher
     internal static class TrustedKeys
     {
         /// <summary>
-        /// Two keys, in this order; Minisign.publicKey is handed each string when this class is
+        /// Two keys, in this order; Dramelin.Launcher.Minisign.publicKey is handed each string when this class is
         /// first touched.
         /// </summary>
-        internal static readonly FSharpList<Minisign.PublicKey> Keys = FSharpList<Minisign.PublicKey>.Cons(
-            Minisign.publicKey("RWTgmDtTs62l5OBn6eLMwDIdVLyYwRevVXDTXjTnCRFZW/VZjJDZGPh6"),
-            FSharpList<Minisign.PublicKey>.Cons(
-                Minisign.publicKey("RWQ7xr0Vt5xzx7eJH2rquGI+oSR8Lq9LxvV54+cIM3dKPtVjzMMyiwpE"),
-                FSharpList<Minisign.PublicKey>.Empty));
+        internal static readonly FSharpList<Dramelin.Launcher.Minisign.PublicKey> Keys = FSharpList<Dramelin.Launcher.Minisign.PublicKey>.Cons(
+            Dramelin.Launcher.Minisign.publicKey("RWTgmDtTs62l5OBn6eLMwDIdVLyYwRevVXDTXjTnCRFZW/VZjJDZGPh6"),
+            FSharpList<Dramelin.Launcher.Minisign.PublicKey>.Cons(
+                Dramelin.Launcher.Minisign.publicKey("RWQ7xr0Vt5xzx7eJH2rquGI+oSR8Lq9LxvV54+cIM3dKPtVjzMMyiwpE"),
+                FSharpList<Dramelin.Launcher.Minisign.PublicKey>.Empty));
 
         internal static int Version;
 
