@@ -526,5 +526,263 @@ public static partial class MainForm
                 }
             }
         }
+
+        /// <summary>
+        /// Starts a job on the UI thread. The job's awaits come back to the UI thread, so only a
+        /// failure needs handling here: it is shown on the plan line, never rethrown.
+        /// </summary>
+        internal async void fire(FSharpFunc<Unit, Task<Unit>> job)
+        {
+            try
+            {
+                await job.Invoke(null);
+            }
+            catch (Exception e)
+            {
+                showError(e.Message);
+            }
+        }
+
+        /// <summary>
+        /// Ends a download, check or removal: the view follows what changed on disk, and a close
+        /// that FormClosingAction held back goes ahead now that nothing runs.
+        /// </summary>
+        internal void jobEnded()
+        {
+            refreshView();
+            if (closeWhenIdle)
+                Close();
+        }
+
+        internal async Task<Unit> refresh()
+        {
+            // One check at a time; the refresh button is locked while one runs.
+            if (refreshing)
+                return null;
+            refreshing = true;
+            updateControls();
+            global::Dramelin.Launcher.Channel ch = channel;
+            global::Dramelin.Launcher.Mirrors.Refreshed refreshed;
+            try
+            {
+                refreshed = await global::MainForm.background(new global::MainForm.MirrorRefreshFunc { @this = this, Channel3 = ch, held = index });
+            }
+            finally
+            {
+                refreshing = false;
+                updateControls();
+            }
+            // The channel changed while this ran: its answer is stale, so check the new channel.
+            if (!ch.Equals(channel, LanguagePrimitives.GenericEqualityComparer))
+                return await refresh();
+            mirrors = refreshed.Mirrors;
+            silentMirrors = global::Dramelin.Launcher.Presentation.silentMirrors(refreshed.Answers);
+            mirrorNotes = global::Dramelin.Launcher.Presentation.mirrorNotes(refreshed.Answers);
+            checkedAt = FSharpOption<DateTime>.Some(DateTime.Now);
+            if (refreshed.Index.IsOk)
+            {
+                index = FSharpOption<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>>.Some(refreshed.Index.ResultValue);
+                listIndex = FSharpOption<global::Dramelin.Launcher.Index>.Some(refreshed.Index.ResultValue.Value);
+                fetchError = null;
+                offlineSince = null;
+            }
+            else
+            {
+                // Without a fresh index nothing can be downloaded; the list falls back to the
+                // saved index when the failure means the mirrors could not be reached or trusted.
+                index = null;
+                fetchError = FSharpOption<global::Dramelin.Launcher.UpdateError>.Some(refreshed.Index.ErrorValue);
+                FSharpOption<global::Dramelin.Launcher.Install.SavedIndex> saved = global::Dramelin.Launcher.Install.offlineIndex(layout, keys, ch, refreshed.Index.ErrorValue);
+                listIndex = saved != null ? FSharpOption<global::Dramelin.Launcher.Index>.Some(saved.Value.Document.Value) : null;
+                offlineSince = saved != null ? FSharpOption<DateTime>.Some(saved.Value.SavedAt) : null;
+            }
+            refreshView();
+            if (selectedVersion() == null)
+                selectInitial();
+            return await showSelectedNotes();
+        }
+
+        /// <summary>
+        /// Shows the notes of the selected row, from the cache, or read (or fetched) in the
+        /// background. A selection that moved on meanwhile is left to its own call.
+        /// </summary>
+        internal async Task<Unit> showSelectedNotes()
+        {
+            FSharpOption<global::Dramelin.Launcher.Builds.BuildRow> option = selectedRow();
+            if (option == null)
+            {
+                notesBox.Text = "";
+                return null;
+            }
+            global::Dramelin.Launcher.Builds.BuildRow row = option.Value;
+            (global::Dramelin.Launcher.Channel, global::Dramelin.Launcher.BuildVersion) key = (channel, row.Version);
+            FSharpMap<global::Dramelin.Launcher.Locale, string> texts;
+            if (!changelogs.TryGetValue(key, out texts))
+            {
+                texts = await global::MainForm.background(new global::MainForm.LocaleLoader { @this = this, row = row, channel4 = channel, online = index != null && row.Entry != null });
+                // Nothing found is not kept, so a later look can still find the texts.
+                if (!texts.IsEmpty)
+                    changelogs[key] = texts;
+            }
+            FSharpOption<global::Dramelin.Launcher.Builds.BuildRow> now = selectedRow();
+            if (now != null && now.Value.Version.Equals(row.Version, LanguagePrimitives.GenericEqualityComparer) && key.Item1.Equals(channel, LanguagePrimitives.GenericEqualityComparer))
+                showNotes(now.Value, texts);
+            return null;
+        }
+
+        /// <summary>
+        /// Downloads (repair false: Download or Resume) or recovers (repair true) one build of the
+        /// current channel from the fetched index.
+        /// </summary>
+        internal async Task<Unit> runDownload(global::Dramelin.Launcher.BuildVersion version, bool repair)
+        {
+            global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index> idx = index.Value;
+            FSharpOption<global::Dramelin.Launcher.IndexVersion> entry = ListModule.TryFind(new global::MainForm.VersionMatchPredicate(version), idx.Value.gun);
+            global::Dramelin.Launcher.Channel ch = channel;
+            FSharpList<global::Dramelin.Launcher.MirrorEntry> from = global::Dramelin.Launcher.Presentation.downloadMirrors(mirrors, chosenMirror());
+            global::System.Threading.CancellationTokenSource cancellation = new global::System.Threading.CancellationTokenSource();
+            FSharpList<global::Dramelin.Launcher.MirrorUrl> listed = ListModule.Map(global::MainForm.MirrorUrlSelector.Instance, global::Dramelin.Launcher.Mirrors.known(layout, keys, options.mirrors2));
+            download = FSharpOption<global::MainForm.ActiveDownload>.Some(new global::MainForm.ActiveDownload(ch, version, cancellation, entry != null ? entry.Value.TotalSize : null, repair, listed));
+            latestProgress = null;
+            speed.Reset();
+            clock.Restart();
+            showInfo("");
+            showProgress(true);
+            refreshView();
+            global::MainForm.JobOutcome outcome;
+            try
+            {
+                outcome = await global::MainForm.background(new global::MainForm.DownloadTask { @this = this, version = version, repair = repair, idx = idx, channel6 = ch, from = from, cancellation = cancellation, report = new global::MainForm.ProgressStateSetter { owner = this } });
+            }
+            finally
+            {
+                download = null;
+                latestProgress = null;
+                showProgress(false);
+            }
+            switch (outcome)
+            {
+                case global::MainForm.JobOutcome.Done done:
+                    showInfo(done.text);
+                    // A new build may carry a newer launcher: the root copy follows it.
+                    FSharpResult<global::Dramelin.Launcher.Launch.RootLauncher, global::Dramelin.Launcher.UpdateError> root = await global::MainForm.background(new global::MainForm.MaintainRootFunc { owner = this });
+                    if (root.IsError)
+                        showError(global::Dramelin.Launcher.UpdateErrorModule.message(root.ErrorValue));
+                    break;
+                case global::MainForm.JobOutcome.Failed failed:
+                    showError(global::Dramelin.Launcher.UpdateErrorModule.message(failed.Item));
+                    break;
+                default:
+                    showInfo("");
+                    break;
+            }
+            // Installing saved the build's notes beside it; what was cached may be stale.
+            changelogs.Remove((ch, version));
+            jobEnded();
+            return null;
+        }
+
+        /// <summary>
+        /// Checks an installed build's files against its manifest; the Verify path of the action
+        /// button (BuildSelectedMessage).
+        /// </summary>
+        internal async Task<Unit> verify(global::Dramelin.Launcher.Builds.BuildRow row)
+        {
+            global::Dramelin.Launcher.Channel ch = channel;
+            global::System.Threading.CancellationTokenSource cancellation = new global::System.Threading.CancellationTokenSource();
+            checking = FSharpOption<global::MainForm.ActiveCheck>.Some(new global::MainForm.ActiveCheck(ch, row.Version, cancellation));
+            latestProgress = null;
+            clock.Restart();
+            showInfo("");
+            showProgress(true);
+            refreshView();
+            FSharpOption<FSharpResult<global::Dramelin.Launcher.Verify.Report, global::Dramelin.Launcher.UpdateError>> result;
+            try
+            {
+                result = await global::MainForm.background(new global::MainForm.VerifyTask { @this = this, version = row.Version, channel5 = ch, cancellation = cancellation, report = new global::MainForm.ProgressReporter { @this = this } });
+            }
+            finally
+            {
+                checking = null;
+                latestProgress = null;
+                showProgress(false);
+            }
+            // None is a stopped check: nothing to report.
+            if (result != null)
+            {
+                if (result.Value.IsError)
+                    showError(global::Dramelin.Launcher.UpdateErrorModule.message(result.Value.ErrorValue));
+                else if (global::Dramelin.Launcher.Verify.ReportModule.isSound(result.Value.ResultValue))
+                    showInfo(global::Dramelin.Launcher.Presentation.verifiedText(row.Version, result.Value.ResultValue));
+                else
+                    showError(global::Dramelin.Launcher.Presentation.brokenText(row.Version, result.Value.ResultValue));
+            }
+            jobEnded();
+            return null;
+        }
+
+        internal async Task<Unit> uninstall(global::Dramelin.Launcher.BuildVersion version, global::Dramelin.Launcher.Builds.BuildState state)
+        {
+            if (!global::Dialog.ask(this, Text, global::Dramelin.Launcher.Presentation.uninstallQuestion(version, state), "Uninstall", "Keep"))
+                return null;
+            global::Dramelin.Launcher.Channel ch = channel;
+            removing = true;
+            latestProgress = null;
+            showInfo("");
+            showProgress(true);
+            updateControls();
+            FSharpResult<global::Dramelin.Launcher.Remove.Removed, global::Dramelin.Launcher.UpdateError> result;
+            try
+            {
+                result = await global::MainForm.background(new global::MainForm.RemoveTask { @this = this, version = version, channel7 = ch, report = new global::MainForm.VerifyProgressStateSetter { owner = this } });
+            }
+            finally
+            {
+                removing = false;
+                latestProgress = null;
+                showProgress(false);
+            }
+            if (result.IsOk)
+                showInfo(global::Dramelin.Launcher.Presentation.uninstalledText(version, result.ResultValue));
+            else
+                showError(global::Dramelin.Launcher.UpdateErrorModule.message(result.ErrorValue));
+            changelogs.Remove((ch, version));
+            jobEnded();
+            return null;
+        }
+
+        internal Task<Unit> play(global::Dramelin.Launcher.Channel channel, global::Dramelin.Launcher.BuildVersion version)
+        {
+            // No control gives extra arguments to the game.
+            FSharpResult<int, global::Dramelin.Launcher.UpdateError> started = global::Dramelin.Launcher.Launch.start(layout, channel, version, "");
+            if (started.IsError)
+            {
+                showError(global::Dramelin.Launcher.UpdateErrorModule.message(started.ErrorValue));
+                return Task.FromResult<Unit>(null);
+            }
+            showInfo("");
+            // The started build is the one selected on the next start.
+            global::Dramelin.Launcher.Settings.LauncherConfig current = settings;
+            settings = new global::Dramelin.Launcher.Settings.LauncherConfig(current.Channel, FSharpOption<Tuple<global::Dramelin.Launcher.Channel, global::Dramelin.Launcher.BuildVersion>>.Some(new Tuple<global::Dramelin.Launcher.Channel, global::Dramelin.Launcher.BuildVersion>(channel, version)), current.NotesLocale, current.Mirror);
+            return saveSettings();
+        }
+
+        internal void browseConfig()
+        {
+            using (OpenFileDialog dialog = new OpenFileDialog())
+            {
+                dialog.Title = "Import game config";
+                dialog.Filter = "Game config (*.cfg)|*.cfg|All files (*.*)|*.*";
+                dialog.FileName = global::Dramelin.Launcher.UserData.configName;
+                dialog.CheckFileExists = true;
+                if (dialog.ShowDialog(this) != DialogResult.OK)
+                    return;
+                FSharpResult<global::Dramelin.Launcher.UserData.Imported, string> imported = global::Dramelin.Launcher.UserData.importConfig(layout, dialog.FileName);
+                if (imported.IsOk)
+                    showInfo(global::Dramelin.Launcher.Presentation.configText(dialog.FileName, imported.ResultValue));
+                else
+                    showError(imported.ErrorValue);
+            }
+        }
     }
 }

@@ -329,6 +329,8 @@ public static partial class MainForm
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         public LauncherForm @this;
 
+        internal ChannelChangedEvent(LauncherForm @this) { this.@this = @this; }
+
         /// <summary>
         /// Reacts to a channel change by running the form's full refresh.
         /// </summary>

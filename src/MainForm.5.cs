@@ -618,4 +618,91 @@ public static partial class MainForm
       FSharpFunc<object, EventArgs>.InvokeFast<Unit>(this.callback, delegateArg0, delegateArg1);
     }
   }
+
+  /// <summary>
+  /// Builds the EventHandler for a channel choice item, through ObjectEventInvokerE.
+  /// </summary>
+  internal sealed class ChoiceEventSource : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler>
+  {
+    internal static readonly ChoiceEventSource Instance = new ChoiceEventSource();
+
+    internal ChoiceEventSource()
+    {
+    }
+
+    public override EventHandler Invoke(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback)
+    {
+      return new EventHandler(new ObjectEventInvokerE(callback).Invoke);
+    }
+  }
+
+  /// <summary>
+  /// Click handler of one channel choice item; it holds the channel that item stands for.
+  /// </summary>
+  internal sealed class ChannelSelectHandler : FSharpFunc<EventArgs, Unit>
+  {
+    public LauncherForm @this;
+
+    public Channel channel;
+
+    internal ChannelSelectHandler(LauncherForm @this, Channel channel)
+    {
+      this.@this = @this;
+      this.channel = channel;
+    }
+
+    public override Unit Invoke(EventArgs e)
+    {
+      this.@this.selectChannel(this.channel);
+      return null;
+    }
+  }
+
+  internal sealed class ListSelectionAdder : FSharpFunc<EventHandler, Unit>
+  {
+    public ListBox eventTarget;
+
+    internal ListSelectionAdder(ListBox eventTarget)
+    {
+      this.eventTarget = eventTarget;
+    }
+
+    public override Unit Invoke(EventHandler eventDelegate)
+    {
+      this.eventTarget.SelectedIndexChanged += eventDelegate;
+      return null;
+    }
+  }
+
+  internal sealed class ListSelectionRemover : FSharpFunc<EventHandler, Unit>
+  {
+    public ListBox eventTarget;
+
+    internal ListSelectionRemover(ListBox eventTarget)
+    {
+      this.eventTarget = eventTarget;
+    }
+
+    public override Unit Invoke(EventHandler eventDelegate)
+    {
+      this.eventTarget.SelectedIndexChanged -= eventDelegate;
+      return null;
+    }
+  }
+
+  /// <summary>
+  /// Runs when another build is selected, by mouse or keyboard: the buttons follow the new row,
+  /// and its notes are shown (the same job a change of language runs).
+  /// </summary>
+  internal sealed class SelectedBuildChangedAction : FSharpFunc<EventArgs, Unit>
+  {
+    public LauncherForm @this;
+
+    public override Unit Invoke(EventArgs e)
+    {
+      this.@this.updateControls();
+      this.@this.fire(new LocaleChangedMessage(this.@this));
+      return null;
+    }
+  }
 }

@@ -12,6 +12,13 @@ using static Dramelin.Launcher.Settings;
 
 public static partial class MainForm {
   internal sealed partial class CallbackHolder {
+    [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+    public FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback;
+
+    public CallbackHolder(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) {
+      this.callback = callback;
+    }
+
     /// <summary>
     /// Calls the two-argument F# callback in one step instead of applying it to the sender and the
     /// args one at a time.
@@ -43,6 +50,33 @@ public static partial class MainForm {
     /// </summary>
     public override Unit Invoke(EventArgs _arg13) {
       ApplyLocale(@this, Locale.Ru);
+
+      return null;
+    }
+  }
+
+  [Serializable]
+  internal sealed class SetEnglishLocaleAction : FSharpFunc<EventArgs, Unit> {
+    [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+    public LauncherForm @this;
+
+    public override Unit Invoke(EventArgs e) {
+      ApplyLocale(@this, Locale.En);
+
+      return null;
+    }
+  }
+
+  /// <summary>
+  /// The refresh button checks the mirrors again, the same job as on start.
+  /// </summary>
+  [Serializable]
+  internal sealed class RefreshClickAction : FSharpFunc<EventArgs, Unit> {
+    [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+    public LauncherForm @this;
+
+    public override Unit Invoke(EventArgs e) {
+      @this.fire(new AsyncRefreshFunc(@this));
 
       return null;
     }
@@ -135,19 +169,18 @@ public static partial class MainForm {
         var _ = row;
         var b = _.Value;
 
-        // A build with nothing installed starts a fresh download only when both the index and the
-        // row's entry exist; without them the click falls through to the plain build-selected
-        // path.
+        // A broken build is recovered only when both the index and the row's entry exist; without
+        // them the click falls through to the plain build-selected path, which verifies it again.
         switch (b.State.Tag) {
-        case InstallState.Tags.NotInstalled:
+        case BuildState.Tags.Broken:
           if (@this.index != null && b.Entry != null)
             @this.fire(new StartDownloadTask(@this, b));
           else RaiseBuildSelected(@this, b, null);
           break;
-        case InstallState.Tags.OldVersionInstalled:
-        // An old version and an incomplete install share one path: runDownload with false as its
-        // second argument, where a fresh install passes true.
-        case InstallState.Tags.Incomplete:
+        case BuildState.Tags.Available:
+        // An available build and an incomplete download share one path: runDownload with false
+        // as its second argument, where a recovery passes true.
+        case BuildState.Tags.Incomplete:
           @this.fire(new StartDownloadWithFlagTask(@this, b));
           break;
         default:
@@ -167,8 +200,13 @@ public static partial class MainForm {
 
     public BuildRow row;
 
+    internal StartDownloadTask(LauncherForm @this, BuildRow row) {
+      this.@this = @this;
+      this.row = row;
+    }
+
     public override Task<Unit> Invoke(Unit unitVar0) {
-      // Fresh install: runDownload gets true as its second argument.
+      // Recover: runDownload gets true as its second argument, so it repairs the build.
       return @this.runDownload(row.Version, true);
     }
   }
@@ -180,8 +218,13 @@ public static partial class MainForm {
 
     public BuildRow row;
 
+    internal StartDownloadWithFlagTask(LauncherForm @this, BuildRow row) {
+      this.@this = @this;
+      this.row = row;
+    }
+
     public override Task<Unit> Invoke(Unit unitVar0) {
-      // Update or repair of an existing install: runDownload gets false as its second argument.
+      // Download or resume: runDownload gets false as its second argument.
       return @this.runDownload(row.Version, false);
     }
   }
@@ -365,6 +408,11 @@ public static partial class MainForm {
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     public LauncherForm @this;
 
+    internal ChoiceClickHandler(FSharpOption<string> choice, LauncherForm @this) {
+      this.choice = choice;
+      this.@this = @this;
+    }
+
     public override Unit Invoke(EventArgs _arg15) {
       // The settings are replaced and saved only when the choice differs from the stored mirror,
       // so picking the current item again writes nothing; updateMirrors still runs either way.
@@ -491,6 +539,11 @@ public static partial class MainForm {
     public LauncherForm @this;
 
     public BuildRow row;
+
+    internal UninstallTask(LauncherForm @this, BuildRow row) {
+      this.@this = @this;
+      this.row = row;
+    }
 
     public override Task<Unit> Invoke(Unit unitVar0) {
       // The row's state goes along with its version, so uninstall gets the state the row had when

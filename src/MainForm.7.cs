@@ -47,6 +47,11 @@ public static partial class MainForm
 
         public Dramelin.Launcher.Builds.BuildRow row;
 
+        internal PlayBuildTask(MainForm.LauncherForm @this, Dramelin.Launcher.Builds.BuildRow row) {
+            this.@this = @this;
+            this.row = row;
+        }
+
         public override System.Threading.Tasks.Task<Microsoft.FSharp.Core.Unit> Invoke(Microsoft.FSharp.Core.Unit unit) {
             // The channel is read when the task runs, not when it was queued, while the version
             // comes from the row captured at click time.
@@ -555,11 +560,57 @@ public static partial class MainForm
     internal sealed class OwnerDrawAction : Microsoft.FSharp.Core.FSharpFunc<System.Windows.Forms.DrawItemEventArgs, Microsoft.FSharp.Core.Unit> {
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
         public MainForm.LauncherForm @this;
+
+        /// <summary>
+        /// Draws one row of the build list: the state badge from badgeLeft to badgeRight, then the
+        /// build's name from nameX, on the selection colour when the row is selected.
+        /// </summary>
+        public override Microsoft.FSharp.Core.Unit Invoke(System.Windows.Forms.DrawItemEventArgs e) {
+            MainForm.LauncherForm self = this.@this;
+            // The list also asks for rows it no longer has while its items change.
+            if (e.Index < 0 || e.Index >= self.buildList.Items.Count) {
+                return null;
+            }
+            Dramelin.Launcher.BuildVersion version = (Dramelin.Launcher.BuildVersion)self.buildList.Items[e.Index];
+            Microsoft.FSharp.Core.FSharpOption<Dramelin.Launcher.Builds.BuildRow> row = Microsoft.FSharp.Collections.ListModule.TryFind(new MainForm.BuildVersionMatcher(version), self.list.Rows);
+            System.Drawing.Color back = (e.State & System.Windows.Forms.DrawItemState.Selected) == 0 ? Theme.bg : self.buildList.Focused ? Theme.rowSelHot : Theme.rowSel;
+            using (System.Drawing.SolidBrush brush = new System.Drawing.SolidBrush(back)) {
+                e.Graphics.FillRectangle(brush, e.Bounds);
+            }
+            if (row != null) {
+                System.Drawing.Rectangle badge = new System.Drawing.Rectangle(e.Bounds.X + self.badgeLeft, e.Bounds.Y + e.Bounds.Height / 5, self.badgeRight - self.badgeLeft, e.Bounds.Height - 2 * (e.Bounds.Height / 5));
+                e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+                using (System.Drawing.Drawing2D.GraphicsPath path = Theme.roundedPath(badge, badge.Height / 2f))
+                using (System.Drawing.SolidBrush brush = new System.Drawing.SolidBrush(self.stateColor(row.Value))) {
+                    e.Graphics.FillPath(brush, path);
+                }
+                System.Windows.Forms.TextRenderer.DrawText(e.Graphics, self.stateText(row.Value), self.titleFont, badge, Theme.white, System.Windows.Forms.TextFormatFlags.NoPrefix | System.Windows.Forms.TextFormatFlags.SingleLine | System.Windows.Forms.TextFormatFlags.VerticalCenter | System.Windows.Forms.TextFormatFlags.HorizontalCenter | System.Windows.Forms.TextFormatFlags.EndEllipsis);
+            }
+            System.Drawing.Rectangle name = new System.Drawing.Rectangle(e.Bounds.X + self.nameX, e.Bounds.Y, e.Bounds.Width - self.nameX, e.Bounds.Height);
+            System.Windows.Forms.TextRenderer.DrawText(e.Graphics, "BUILD " + version.Text.Substring("dramelin-".Length), self.nameFont, name, Theme.text, System.Windows.Forms.TextFormatFlags.NoPrefix | System.Windows.Forms.TextFormatFlags.SingleLine | System.Windows.Forms.TextFormatFlags.VerticalCenter | System.Windows.Forms.TextFormatFlags.Left | System.Windows.Forms.TextFormatFlags.EndEllipsis);
+            return null;
+        }
     }
 
     [Serializable]
     internal sealed class AsyncRefreshFunc : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, System.Threading.Tasks.Task<Microsoft.FSharp.Core.Unit>> {
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
         public MainForm.LauncherForm @this;
+
+        internal AsyncRefreshFunc(MainForm.LauncherForm @this) {
+            this.@this = @this;
+        }
+
+        /// <summary>
+        /// Keeps the launcher in the root in step with the newest build, then checks the mirrors.
+        /// A failure of the first is shown and does not stop the check.
+        /// </summary>
+        public override async System.Threading.Tasks.Task<Microsoft.FSharp.Core.Unit> Invoke(Microsoft.FSharp.Core.Unit unit) {
+            Microsoft.FSharp.Core.FSharpResult<Dramelin.Launcher.Launch.RootLauncher, Dramelin.Launcher.UpdateError> root = await MainForm.background(new MainForm.MaintainRootFunc2 { @this = this.@this });
+            if (root.IsError) {
+                this.@this.showError(Dramelin.Launcher.UpdateErrorModule.message(root.ErrorValue));
+            }
+            return await this.@this.refresh();
+        }
     }
 }

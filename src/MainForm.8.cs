@@ -16,6 +16,37 @@ public static partial class MainForm
         public Dramelin.Launcher.Builds.BuildRow row;
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
         public MainForm.LauncherForm @this;
+
+        internal BuildSelectedMessage(Dramelin.Launcher.Builds.BuildRow row, MainForm.LauncherForm @this)
+        {
+            this.row = row;
+            this.@this = @this;
+        }
+
+        public override System.Threading.Tasks.Task<Unit> Invoke(Unit unitVar0)
+        {
+            return this.@this.verify(this.row);
+        }
+    }
+
+    /// <summary>
+    /// Shows the selected build's notes again, after the notes language or the selection changed.
+    /// </summary>
+    [Serializable]
+    internal sealed class LocaleChangedMessage : FSharpFunc<Unit, System.Threading.Tasks.Task<Unit>>
+    {
+        [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
+        public MainForm.LauncherForm @this;
+
+        internal LocaleChangedMessage(MainForm.LauncherForm @this)
+        {
+            this.@this = @this;
+        }
+
+        public override System.Threading.Tasks.Task<Unit> Invoke(Unit unitVar0)
+        {
+            return this.@this.showSelectedNotes();
+        }
     }
 
     [Serializable]
@@ -33,6 +64,16 @@ public static partial class MainForm
         public Dramelin.Launcher.Channel channel4;
 
         public bool online;
+
+        public override System.Threading.Tasks.Task<FSharpMap<Dramelin.Launcher.Locale, string>> Invoke(Unit unitVar0)
+        {
+            LauncherForm self = this.@this;
+            if (this.online)
+            {
+                return Dramelin.Launcher.Changelogs.fetch(self.client, self.layout, Dramelin.Launcher.Presentation.notesMirrors(self.mirrors, self.chosenMirror()), this.channel4, this.row.Entry.Value, CancellationToken.None);
+            }
+            return System.Threading.Tasks.Task.FromResult(Dramelin.Launcher.Changelogs.readLocal(self.layout, this.channel4, this.row.Version));
+        }
     }
 
     [Serializable]
@@ -44,6 +85,17 @@ public static partial class MainForm
         /// </summary>
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
         public MainForm.LauncherForm @this;
+
+        internal SaveSettingsWork(MainForm.LauncherForm @this)
+        {
+            this.@this = @this;
+        }
+
+        public override System.Threading.Tasks.Task<Unit> Invoke(Unit unitVar0)
+        {
+            Dramelin.Launcher.Settings.save(this.@this.layout, this.@this.settings);
+            return System.Threading.Tasks.Task.FromResult<Unit>(null);
+        }
     }
 
     [Serializable]
@@ -67,6 +119,23 @@ public static partial class MainForm
         public System.Threading.CancellationTokenSource cancellation;
 
         public FSharpFunc<Dramelin.Launcher.Verify.Progress, Unit> report;
+
+        /// <summary>
+        /// Verify.check runs to its end here, on the pool thread that background gives it; a
+        /// cancelled check gives None.
+        /// </summary>
+        public override System.Threading.Tasks.Task<FSharpOption<FSharpResult<Dramelin.Launcher.Verify.Report, Dramelin.Launcher.UpdateError>>> Invoke(Unit unitVar0)
+        {
+            LauncherForm self = this.@this;
+            try
+            {
+                return System.Threading.Tasks.Task.FromResult(FSharpOption<FSharpResult<Dramelin.Launcher.Verify.Report, Dramelin.Launcher.UpdateError>>.Some(Dramelin.Launcher.Verify.check(self.layout, self.keys, self.options.rules, this.channel5, this.version, this.report, this.cancellation.Token)));
+            }
+            catch (OperationCanceledException)
+            {
+                return System.Threading.Tasks.Task.FromResult<FSharpOption<FSharpResult<Dramelin.Launcher.Verify.Report, Dramelin.Launcher.UpdateError>>>(null);
+            }
+        }
     }
 
     [Serializable]
@@ -93,6 +162,26 @@ public static partial class MainForm
         public System.Threading.CancellationTokenSource cancellation;
 
         public FSharpFunc<Dramelin.Launcher.Download.Progress, Unit> report;
+
+        public override async System.Threading.Tasks.Task<MainForm.JobOutcome> Invoke(Unit unitVar0)
+        {
+            LauncherForm self = this.@this;
+            try
+            {
+                if (this.repair)
+                {
+                    FSharpResult<Dramelin.Launcher.Download.Repaired, Dramelin.Launcher.UpdateError> repaired = await Dramelin.Launcher.Download.repair(self.client, self.keys, self.layout, self.options.rules, this.channel6, this.idx, this.version, this.from, this.report, this.cancellation.Token);
+                    return repaired.IsOk ? MainForm.JobOutcome.NewDone(Dramelin.Launcher.Presentation.repairedText(this.version, repaired.ResultValue)) : MainForm.JobOutcome.NewFailed(repaired.ErrorValue);
+                }
+                FSharpResult<Dramelin.Launcher.Download.Outcome, Dramelin.Launcher.UpdateError> installed = await Dramelin.Launcher.Download.install(self.client, self.keys, self.layout, self.options.rules, this.channel6, this.idx, this.version, this.from, this.report, this.cancellation.Token);
+                return installed.IsOk ? MainForm.JobOutcome.NewDone(Dramelin.Launcher.Presentation.installedText(this.version, installed.ResultValue)) : MainForm.JobOutcome.NewFailed(installed.ErrorValue);
+            }
+            catch (OperationCanceledException)
+            {
+                // Stop was pressed, or the window is closing.
+                return MainForm.JobOutcome.Stopped;
+            }
+        }
     }
 
     [Serializable]
@@ -110,5 +199,11 @@ public static partial class MainForm
         public Dramelin.Launcher.Channel channel7;
 
         public FSharpFunc<Dramelin.Launcher.Verify.Progress, Unit> report;
+
+        public override System.Threading.Tasks.Task<FSharpResult<Dramelin.Launcher.Remove.Removed, Dramelin.Launcher.UpdateError>> Invoke(Unit unitVar0)
+        {
+            LauncherForm self = this.@this;
+            return System.Threading.Tasks.Task.FromResult(Dramelin.Launcher.Remove.build(self.layout, self.keys, this.channel7, this.version, this.report));
+        }
     }
 }

@@ -1,12 +1,14 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.FSharp.Collections;
+using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
 using Dramelin.Launcher;
 using static Dramelin.Launcher.Builds;
@@ -392,6 +394,276 @@ public static partial class MainForm
         internal Theme.FlatButton browseConfigButton;
         internal Timer timer;
         internal int initStage;
+
+        public LauncherForm(StartOptions options)
+        {
+            this.options = options;
+            // The self reference is filled first, so handlers that read the form through it
+            // never see null.
+            form = new FSharpRef<LauncherForm>(null);
+            form.contents = this;
+            layout = new Layout(options.Root);
+            keys = TrustedKeys.PublicKeys;
+            client = new MirrorClient(Mirror.defaultOptions);
+            settings = Settings.load(layout);
+            channel = settings.Channel;
+            index = null;
+            listIndex = null;
+            fetchError = null;
+            offlineSince = null;
+            checkedAt = null;
+            mirrors = Dramelin.Launcher.Mirrors.known(layout, keys, options.mirrors2);
+            silentMirrors = SetModule.Empty<string>();
+            mirrorNotes = MapModule.Empty<string, string>();
+            refreshing = false;
+            list = new BuildList(FSharpList<BuildRow>.Empty, null, null, false);
+            download = null;
+            checking = null;
+            removing = false;
+            closeWhenIdle = false;
+            latestProgress = null;
+            speed = new SpeedMeter();
+            clock = new Stopwatch();
+            changelogs = new Dictionary<(Channel, BuildVersion), FSharpMap<Locale, string>>();
+            notesLocale = settings.NotesLocale != null ? settings.NotesLocale.Value : Locale.En;
+
+            bodyFont = Theme.font(10f, FontStyle.Regular);
+            titleFont = Theme.font(8.25f, FontStyle.Bold);
+            buttonFont = Theme.font(9.5f, FontStyle.Bold);
+            nameFont = Theme.font(10f, FontStyle.Bold);
+            footFont = Theme.font(8.25f, FontStyle.Regular);
+
+            Text = "Dramelin Launcher";
+            if (Theme.icon.Value != null)
+                Icon = Theme.icon.Value.Value;
+            BackColor = Theme.bg;
+            ForeColor = Theme.text;
+            Font = bodyFont;
+            AutoScaleMode = AutoScaleMode.None;
+            ClientSize = new Size(960, 600);
+            MinimumSize = new Size(760, 480);
+
+            // Header: the art on the left, the channel picker (hidden until Ctrl+Alt+C) on the
+            // right.
+            var wordmark = new Theme.Picture(Theme.Mark.Wordmark);
+            wordmark.Size = new Size(200, 40);
+            var resp = new Theme.Picture(Theme.Mark.Resp);
+            resp.Size = new Size(40, 40);
+            channelTitle = title("Channel");
+            channelTitle.Visible = false;
+            channelButton = button(channel.Tag == 1 ? "Testing" : "Production", false);
+            channelButton.Drop = true;
+            channelButton.Visible = false;
+            channelButton.Anchor = AnchorStyles.Right;
+            channelMenu = new ContextMenuStrip();
+            channelMenu.Renderer = new Theme.FieldMenuRenderer();
+            channelMenu.BackColor = Theme.fill;
+            channelMenu.ShowImageMargin = false;
+            var header = new TableLayoutPanel();
+            header.Dock = DockStyle.Fill;
+            header.AutoSize = true;
+            header.ColumnCount = 5;
+            header.RowCount = 1;
+            header.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            header.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            header.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+            header.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            header.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            header.Controls.Add(wordmark, 0, 0);
+            header.Controls.Add(resp, 1, 0);
+            header.Controls.Add(channelTitle, 3, 0);
+            header.Controls.Add(channelButton, 4, 0);
+
+            // Toolbar: refresh, when the list was checked, and the offline notice.
+            refreshButton = button("", false);
+            refreshButton.Glyph = Theme.Glyph.RefreshGlyph;
+            refreshButton.MinimumSize = new Size(30, 30);
+            checkedLabel = new Label();
+            checkedLabel.AutoSize = true;
+            checkedLabel.Font = footFont;
+            checkedLabel.ForeColor = Theme.dim;
+            checkedLabel.Margin = new Padding(8, 9, 8, 0);
+            noticeLabel = new Label();
+            noticeLabel.AutoSize = true;
+            noticeLabel.Font = footFont;
+            noticeLabel.ForeColor = Theme.text;
+            noticeLabel.Margin = new Padding(8, 6, 0, 0);
+            noticeLabel.Padding = new Padding(6, 3, 6, 3);
+            var toolbar = new FlowLayoutPanel();
+            toolbar.Dock = DockStyle.Fill;
+            toolbar.AutoSize = true;
+            toolbar.WrapContents = false;
+            toolbar.Controls.Add(refreshButton);
+            toolbar.Controls.Add(checkedLabel);
+            toolbar.Controls.Add(noticeLabel);
+
+            // The build list with its column titles, and the notes with the language buttons.
+            var listTitles = new Panel();
+            listTitles.Dock = DockStyle.Fill;
+            listTitles.Margin = new Padding(0);
+            buildList = new ListBox();
+            buildList.DrawMode = DrawMode.OwnerDrawFixed;
+            buildList.BorderStyle = BorderStyle.None;
+            buildList.IntegralHeight = false;
+            buildList.BackColor = Theme.bg;
+            buildList.ForeColor = Theme.text;
+            buildList.Font = nameFont;
+            buildList.Dock = DockStyle.Fill;
+            Theme.darkScrollBars(buildList);
+            enButton = button("EN", notesLocale.Tag != 1);
+            ruButton = button("RU", notesLocale.Tag == 1);
+            enButton.MinimumSize = new Size(44, 26);
+            ruButton.MinimumSize = new Size(44, 26);
+            enButton.Margin = new Padding(0, 0, 4, 0);
+            ruButton.Margin = new Padding(0);
+            var locales = new FlowLayoutPanel();
+            locales.Dock = DockStyle.Fill;
+            locales.Margin = new Padding(12, 0, 0, 0);
+            locales.WrapContents = false;
+            locales.Controls.Add(enButton);
+            locales.Controls.Add(ruButton);
+            var copyItem = new ToolStripMenuItem("Copy");
+            copyItem.ForeColor = Theme.text;
+            copyItem.ShortcutKeyDisplayString = "Ctrl+C";
+            var selectAllItem = new ToolStripMenuItem("Select all");
+            selectAllItem.ForeColor = Theme.text;
+            selectAllItem.ShortcutKeyDisplayString = "Ctrl+A";
+            notesMenu = new ContextMenuStrip();
+            notesMenu.Renderer = new Theme.MenuRenderer();
+            notesMenu.ShowImageMargin = false;
+            notesMenu.Items.Add(copyItem);
+            notesMenu.Items.Add(selectAllItem);
+            notesBox = new Theme.TextView();
+            notesBox.Dock = DockStyle.Fill;
+            notesBox.Margin = new Padding(12, 0, 0, 0);
+            notesBox.BackColor = Theme.bg;
+            notesBox.ForeColor = Theme.text;
+            notesBox.Font = bodyFont;
+            notesBox.ContextMenuStrip = notesMenu;
+            Theme.darkScrollBars(notesBox);
+            // LayoutSizeAction sizes column 0 and row 0 on Load; both must stay Absolute.
+            var panels = new TableLayoutPanel();
+            panels.Dock = DockStyle.Fill;
+            panels.Margin = new Padding(0, 8, 0, 8);
+            panels.ColumnCount = 2;
+            panels.RowCount = 2;
+            panels.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 354f));
+            panels.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+            panels.RowStyles.Add(new RowStyle(SizeType.Absolute, 30f));
+            panels.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
+            panels.Controls.Add(listTitles, 0, 0);
+            panels.Controls.Add(locales, 1, 0);
+            panels.Controls.Add(buildList, 0, 1);
+            panels.Controls.Add(notesBox, 1, 1);
+
+            // Status: the plan line, and the bar with its figures while a job runs.
+            planLabel = new Theme.Line();
+            planLabel.Dock = DockStyle.Fill;
+            planLabel.Height = 24;
+            planLabel.ForeColor = Theme.text;
+            progressBar = new Theme.Bar();
+            progressBar.Anchor = AnchorStyles.Left | AnchorStyles.Right;
+            progressBar.Height = 6;
+            progressBar.Visible = false;
+            figures = new Theme.Figures();
+            figures.Font = footFont;
+            figures.ForeColor = Theme.dim;
+            figures.Margin = new Padding(12, 3, 0, 3);
+            figures.Templates = FSharpList<string>.Cons("0000 MiB / 0000 MiB", FSharpList<string>.Cons("0000 KiB/s", FSharpList<string>.Cons("0:00:00", FSharpList<string>.Empty)));
+            figures.Visible = false;
+            var status = new TableLayoutPanel();
+            status.Dock = DockStyle.Fill;
+            status.AutoSize = true;
+            status.ColumnCount = 2;
+            status.RowCount = 2;
+            status.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+            status.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            status.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            status.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            status.Controls.Add(planLabel, 0, 0);
+            status.SetColumnSpan(planLabel, 2);
+            status.Controls.Add(progressBar, 0, 1);
+            status.Controls.Add(figures, 1, 1);
+
+            // Actions: the mirror picker (shown only with several mirrors) and the four buttons.
+            mirrorTitle = title("Mirror");
+            mirrorButton = button("Auto", false);
+            mirrorButton.Drop = true;
+            mirrorMenu = new ContextMenuStrip();
+            mirrorMenu.Renderer = new Theme.FieldMenuRenderer();
+            mirrorMenu.BackColor = Theme.fill;
+            mirrorMenu.ShowImageMargin = false;
+            downloadButton = button("Download", true);
+            playButton = button("Play", true);
+            uninstallButton = button("Uninstall", false);
+            browseConfigButton = button("Import config", false);
+            var actions = new TableLayoutPanel();
+            actions.Dock = DockStyle.Fill;
+            actions.Margin = new Padding(0);
+            actions.ColumnCount = 7;
+            actions.RowCount = 1;
+            actions.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            actions.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            actions.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+            actions.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            actions.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            actions.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            actions.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            actions.Controls.Add(mirrorTitle, 0, 0);
+            actions.Controls.Add(mirrorButton, 1, 0);
+            actions.Controls.Add(browseConfigButton, 3, 0);
+            actions.Controls.Add(uninstallButton, 4, 0);
+            actions.Controls.Add(playButton, 5, 0);
+            actions.Controls.Add(downloadButton, 6, 0);
+
+            // LayoutSizeAction sets row 4 (the action row) on Load; it must stay Absolute.
+            var main = new TableLayoutPanel();
+            main.Dock = DockStyle.Fill;
+            main.Padding = new Padding(16);
+            main.ColumnCount = 1;
+            main.RowCount = 5;
+            main.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+            main.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            main.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            main.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
+            main.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            main.RowStyles.Add(new RowStyle(SizeType.Absolute, 34f));
+            main.Controls.Add(header, 0, 0);
+            main.Controls.Add(toolbar, 0, 1);
+            main.Controls.Add(panels, 0, 2);
+            main.Controls.Add(status, 0, 3);
+            main.Controls.Add(actions, 0, 4);
+            Controls.Add(main);
+
+            // The timer runs for the window's life; a tick with no progress to show does nothing.
+            timer = new Timer();
+            timer.Interval = 200;
+
+            CommonExtensions.AddToObservable<EventArgs>(Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new HandleCreatedSubscriber(this), new HandleCreatedUnsubscriber(this), EventHandlerFactory.Instance), new DarkTitleBarHandler { owner = this });
+            CommonExtensions.AddToObservable<PaintEventArgs>(Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<PaintEventHandler, PaintEventArgs>(new PaintSubscriber(listTitles), new PaintUnsubscriber(listTitles), PaintHandlerFactory.Instance), new TitleHeaderPainter { owner = this, listTitles = listTitles });
+            CommonExtensions.AddToObservable<EventArgs>(Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new ClickSubscriber(copyItem), new ClickUnsubscriber(copyItem), ClickHandlerFactory.Instance), new CopyNotesHandler { owner = this });
+            CommonExtensions.AddToObservable<EventArgs>(Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new SelectAllClickAdder(selectAllItem), new SelectAllClickRemover(selectAllItem), ObjectEventHandlerFactory.Instance), new NotesSelectAllHandler { @this = this });
+            CommonExtensions.AddToObservable<CancelEventArgs>(Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<CancelEventHandler, CancelEventArgs>(new ContextMenuOpeningAdder(notesMenu), new ContextMenuOpeningRemover(notesMenu), CancelEventHandlerFactory.Instance), new CopyEnabledUpdater { @this = this, copyItem = copyItem });
+            CommonExtensions.AddToObservable<DrawItemEventArgs>(Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<DrawItemEventHandler, DrawItemEventArgs>(new ListDrawItemAdder(buildList), new ListDrawItemRemover(buildList), DrawItemHandlerFactory.Instance), new OwnerDrawAction { @this = this });
+            CommonExtensions.AddToObservable<EventArgs>(Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new ListGotFocusAdder(buildList), new ListGotFocusRemover(buildList), ObjectEventHandlerFactoryB.Instance), new BuildListRefresher { @this = this });
+            CommonExtensions.AddToObservable<EventArgs>(Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new ListLostFocusAdder(buildList), new ListLostFocusRemover(buildList), ObjectEventHandlerFactoryC.Instance), new BuildListRepainter { @this = this });
+            CommonExtensions.AddToObservable<EventArgs>(Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new ListSelectionAdder(buildList), new ListSelectionRemover(buildList), ObjectEventHandlerFactory.Instance), new SelectedBuildChangedAction { @this = this });
+            CommonExtensions.AddToObservable<EventArgs>(Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new FlatButtonClickAdder(channelButton), new FlatButtonClickRemover(channelButton), ObjectEventHandlerFactoryD.Instance), new ChannelMenuBuilder { @this = this });
+            CommonExtensions.AddToObservable<EventArgs>(Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new FlatButtonClickAdder(refreshButton), new FlatButtonClickRemover(refreshButton), CallbackInvokerFactory.Instance), new RefreshClickAction { @this = this });
+            CommonExtensions.AddToObservable<EventArgs>(Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new FlatButtonClickAdder(enButton), new FlatButtonClickRemover(enButton), CallbackInvokerFactory.Instance), new SetEnglishLocaleAction { @this = this });
+            CommonExtensions.AddToObservable<EventArgs>(Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new FlatButtonClickAdder(ruButton), new FlatButtonClickRemover(ruButton), CallbackInvokerFactory.Instance), new SetRussianLocaleAction { @this = this });
+            CommonExtensions.AddToObservable<EventArgs>(Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new FlatButtonClickAdder2(downloadButton), new FlatButtonClickRemover2(downloadButton), CallbackForwarderFactory.Instance), new CancelOrRunSelectedAction { @this = this });
+            CommonExtensions.AddToObservable<EventArgs>(Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new FlatButtonClickAttacher(mirrorButton), new FlatButtonClickDetacher(mirrorButton), CallbackRelayFactory.Instance), new MirrorMenuRefresher { @this = this });
+            CommonExtensions.AddToObservable<EventArgs>(Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new FlatButtonClickLinker(uninstallButton), new FlatButtonClickUnlinker(uninstallButton), CallbackAdapterFactory.Instance), new UninstallRequestAction { @this = this });
+            CommonExtensions.AddToObservable<EventArgs>(Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new FlatButtonClickSubscriber(playButton), new FlatButtonClickUnsubscriber(playButton), CallbackHandlerFactory.Instance), new SelectedBuildPlayAction { @this = this });
+            CommonExtensions.AddToObservable<EventArgs>(Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new FlatButtonClickAdder3(browseConfigButton), new FlatButtonClickRemover3(browseConfigButton), ClosureHandlerFactory.Instance), new BrowseConfigAction { @this = this });
+            CommonExtensions.AddToObservable<EventArgs>(Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new TimerTickAdder(timer), new TimerTickRemover(timer), ClosureHandlerFactory2.Instance), new TickAction { @this = this });
+            CommonExtensions.AddToObservable<EventArgs>(Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new LoadEventAdder(this), new LoadEventRemover(this), ClosureHandlerFactory3.Instance), new LayoutSizeAction { @this = this, panels = panels, main = main });
+            CommonExtensions.AddToObservable<EventArgs>(Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new ShownEventAdder(this), new ShownEventRemover(this), ClosureHandlerFactory4.Instance), new ShownInitAction { @this = this });
+            CommonExtensions.AddToObservable<FormClosingEventArgs>(Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<FormClosingEventHandler, FormClosingEventArgs>(new FormClosingEventAdder(this), new FormClosingEventRemover(this), ClosureHandlerFactory5.Instance), new FormClosingAction { @this = this });
+            timer.Start();
+            initStage = 1;
+        }
 
         protected override void OnLoad(EventArgs e)
         {

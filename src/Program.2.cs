@@ -73,8 +73,10 @@ public static partial class MainForm
   {
     MainForm.LauncherForm self = @this;
     // The arithmetic is done in float and the cast truncates toward zero, so results are never
-    // rounded up.
-    return (int)((float)n * (float)((System.Windows.Forms.Control)self.form.contents).DeviceDpi / 96f);
+    // rounded up. The DPI is read from the form's Graphics, which Mono has too (it lacks
+    // Control.DeviceDpi).
+    using (System.Drawing.Graphics graphics = ((System.Windows.Forms.Control)self.form.contents).CreateGraphics())
+      return (int)((float)n * graphics.DpiX / 96f);
   }
 
   /// <summary>

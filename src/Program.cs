@@ -9,6 +9,25 @@ using static MainForm;
 [CompilationMapping(SourceConstructFlags.Module)]
 public static class Program
 {
+    [System.STAThread]
+    [EntryPoint]
+    public static int Main(string[] argv)
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        var parsed = parseArgs(ListModule.OfArray(argv));
+        // The program has no console, so a bad argument is told in a box, and the exit code says
+        // the window never opened.
+        if (parsed.IsError)
+        {
+            Dialog.tell(null, "Dramelin Launcher", parsed.ErrorValue);
+            return 2;
+        }
+        using (var form = new LauncherForm(parsed.ResultValue))
+            Application.Run(form);
+        return 0;
+    }
+
     public static FSharpResult<StartOptions, string> parseArgs(FSharpList<string> args)
     {
         // The defaults are based on the entry assembly's folder, so they do not depend on the
