@@ -4,6 +4,48 @@ using Microsoft.FSharp.Core;
 namespace Dramelin.Launcher
 {
     /// <summary>
+    /// A mirror base URL as MirrorUrlModule.parse accepts it. Equality, hashing and ordering are
+    /// those of the text, compared ordinally.
+    /// </summary>
+    [Serializable]
+    [CompilationMapping(SourceConstructFlags.SumType)]
+    public sealed class MirrorUrl : IEquatable<MirrorUrl>, System.Collections.IStructuralEquatable, IComparable<MirrorUrl>, IComparable, System.Collections.IStructuralComparable
+    {
+        internal readonly string item;
+
+        internal MirrorUrl(string item)
+        {
+            this.item = item;
+        }
+
+        [CompilationMapping(SourceConstructFlags.UnionCase, 0)]
+        public static MirrorUrl NewMirrorUrl(string item) => new MirrorUrl(item);
+
+        [CompilationMapping(SourceConstructFlags.Field, 0, 0)]
+        public string Item => item;
+
+        public int CompareTo(MirrorUrl obj) => obj == null ? 1 : string.CompareOrdinal(item, obj.item);
+
+        public int CompareTo(object obj) => CompareTo((MirrorUrl)obj);
+
+        public int CompareTo(object obj, System.Collections.IComparer comp) => CompareTo((MirrorUrl)obj);
+
+        public int GetHashCode(System.Collections.IEqualityComparer comp)
+        {
+            int num = 0;
+            return -1640531527 + ((item == null ? 0 : item.GetHashCode()) + ((num << 6) + (num >> 2)));
+        }
+
+        public override int GetHashCode() => GetHashCode(LanguagePrimitives.GenericEqualityComparer);
+
+        public bool Equals(object obj, System.Collections.IEqualityComparer comp) => obj is MirrorUrl other && Equals(other);
+
+        public bool Equals(MirrorUrl obj) => obj != null && string.Equals(item, obj.item);
+
+        public override bool Equals(object obj) => obj is MirrorUrl other && Equals(other);
+    }
+
+    /// <summary>
     /// A mirror base URL: must be https (http allowed only for loopback). Trailing slash
     /// normalised off.
     /// </summary>

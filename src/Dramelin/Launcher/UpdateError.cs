@@ -1,7 +1,181 @@
+using System;
+using System.Collections;
+using System.Diagnostics;
 using Microsoft.FSharp.Core;
 
 namespace Dramelin.Launcher
 {
+    /// <summary>
+    /// Why an update step failed. Tags: Network 0, Missing 1, Signature 2, Format 3, Disk 4; every
+    /// case carries a message. Equal when the case and the message (ordinal) match.
+    /// </summary>
+    [Serializable]
+    [CompilationMapping(SourceConstructFlags.SumType)]
+    public abstract class UpdateError : IEquatable<UpdateError>, IStructuralEquatable, IComparable<UpdateError>, IComparable, IStructuralComparable
+    {
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        internal readonly int _tag;
+
+        internal UpdateError(int _tag)
+        {
+            this._tag = _tag;
+        }
+
+        public int Tag => _tag;
+
+        [CompilationMapping(SourceConstructFlags.UnionCase, 0)]
+        public static UpdateError NewNetwork(string item) => new Network(item);
+
+        public bool IsNetwork => _tag == 0;
+
+        [CompilationMapping(SourceConstructFlags.UnionCase, 1)]
+        public static UpdateError NewMissing(string item) => new Missing(item);
+
+        public bool IsMissing => _tag == 1;
+
+        [CompilationMapping(SourceConstructFlags.UnionCase, 2)]
+        public static UpdateError NewSignature(string item) => new Signature(item);
+
+        public bool IsSignature => _tag == 2;
+
+        [CompilationMapping(SourceConstructFlags.UnionCase, 3)]
+        public static UpdateError NewFormat(string item) => new Format(item);
+
+        public bool IsFormat => _tag == 3;
+
+        [CompilationMapping(SourceConstructFlags.UnionCase, 4)]
+        public static UpdateError NewDisk(string item) => new Disk(item);
+
+        public bool IsDisk => _tag == 4;
+
+        /// <summary>
+        /// The message of any case; the cases keep it in their own item field.
+        /// </summary>
+        string Text
+        {
+            get
+            {
+                switch (_tag)
+                {
+                    case 1: return ((Missing)this).item;
+                    case 2: return ((Signature)this).item;
+                    case 3: return ((Format)this).item;
+                    case 4: return ((Disk)this).item;
+                    default: return ((Network)this).item;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Cases order by tag (the difference, not just its sign), then by message ordinally; any
+        /// error sorts after null.
+        /// </summary>
+        public int CompareTo(UpdateError obj)
+        {
+            if (obj == null) return 1;
+            if (_tag != obj._tag) return _tag - obj._tag;
+            return string.CompareOrdinal(Text, obj.Text);
+        }
+
+        public int CompareTo(object obj) => CompareTo((UpdateError)obj);
+
+        public int CompareTo(object obj, IComparer comp) => CompareTo((UpdateError)obj);
+
+        public int GetHashCode(IEqualityComparer comp) => Dramelin.Support.ErrorHashing.ComputeErrorHash(this, null);
+
+        public override int GetHashCode() => GetHashCode(LanguagePrimitives.GenericEqualityComparer);
+
+        public bool Equals(object obj, IEqualityComparer comp) => obj is UpdateError other && Equals(other);
+
+        public bool Equals(UpdateError obj) => obj != null && _tag == obj._tag && string.Equals(Text, obj.Text);
+
+        public override bool Equals(object obj) => obj is UpdateError other && Equals(other);
+
+        public static class Tags
+        {
+            public const int Network = 0;
+            public const int Missing = 1;
+            public const int Signature = 2;
+            public const int Format = 3;
+            public const int Disk = 4;
+        }
+
+        /// <summary>
+        /// The mirror could not be reached, or the transfer broke off.
+        /// </summary>
+        [Serializable]
+        public class Network : UpdateError
+        {
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            internal readonly string item;
+
+            internal Network(string item) : base(0)
+            {
+                this.item = item;
+            }
+        }
+
+        /// <summary>
+        /// The mirror answered that the document is absent (HTTP 404 or 410).
+        /// </summary>
+        [Serializable]
+        public class Missing : UpdateError
+        {
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            internal readonly string item;
+
+            internal Missing(string item) : base(1)
+            {
+                this.item = item;
+            }
+        }
+
+        /// <summary>
+        /// A document's signature did not check out against the trusted keys.
+        /// </summary>
+        [Serializable]
+        public class Signature : UpdateError
+        {
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            internal readonly string item;
+
+            internal Signature(string item) : base(2)
+            {
+                this.item = item;
+            }
+        }
+
+        /// <summary>
+        /// A document was signed but malformed.
+        /// </summary>
+        [Serializable]
+        public class Format : UpdateError
+        {
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            internal readonly string item;
+
+            internal Format(string item) : base(3)
+            {
+                this.item = item;
+            }
+        }
+
+        /// <summary>
+        /// Reading or writing the local install failed.
+        /// </summary>
+        [Serializable]
+        public class Disk : UpdateError
+        {
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            internal readonly string item;
+
+            internal Disk(string item) : base(4)
+            {
+                this.item = item;
+            }
+        }
+    }
+
     public static class UpdateErrorModule
     {
         /// <summary>
