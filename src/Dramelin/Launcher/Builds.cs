@@ -454,6 +454,35 @@ namespace Dramelin.Launcher
             internal static readonly BuildVersionDescendingComparer Instance = new BuildVersionDescendingComparer();
         }
         /// <summary>
+        /// The rows of the build list, newest first: every version the index lists or the disk
+        /// holds. Broken wins over Installed; an installed build the index does not list is
+        /// LocalOnly. The list lags when the index's latest build is newer than the newest
+        /// installed one, and that row is new.
+        /// </summary>
+        public static BuildList merge(FSharpOption<Index> index, FSharpSet<BuildVersion> installed, FSharpSet<BuildVersion> incomplete, FSharpSet<BuildVersion> broken)
+        {
+            FSharpList<Tuple<BuildVersion, IndexVersion>> pairs = index == null
+                ? FSharpList<Tuple<BuildVersion, IndexVersion>>.Empty
+                : ListModule.Map(IndexVersionPairer.Instance, index.Value.gun);
+            FSharpMap<BuildVersion, IndexVersion> entries = MapModule.OfList(pairs);
+            FSharpOption<BuildVersion> latest = index == null ? null : FSharpOption<BuildVersion>.Some(index.Value.gum);
+            FSharpOption<BuildVersion> newestInstalled = installed.IsEmpty ? null : FSharpOption<BuildVersion>.Some(installed.MaximumElement);
+            bool lagging = latest != null && newestInstalled != null && latest.Value.CompareTo(newestInstalled.Value) > 0;
+            FSharpSet<BuildVersion> versions = SetModule.Union(
+                SetModule.OfList(ListModule.Map(FSharpFunc<Tuple<BuildVersion, IndexVersion>, BuildVersion>.FromConverter(p => p.Item1), pairs)),
+                SetModule.Union(installed, incomplete));
+            FSharpList<BuildRow> rows = ListModule.Map(FSharpFunc<BuildVersion, BuildRow>.FromConverter(v =>
+            {
+                FSharpOption<IndexVersion> entry = MapModule.TryFind(v, entries);
+                BuildState state = broken.Contains(v) ? BuildState.Broken
+                    : installed.Contains(v) ? (entry != null ? BuildState.Installed : BuildState.LocalOnly)
+                    : incomplete.Contains(v) ? BuildState.Incomplete
+                    : BuildState.Available;
+                return new BuildRow(v, state, entry, lagging && v.CompareTo(latest.Value) == 0);
+            }), ListModule.SortWith(BuildVersionDescendingComparer.Instance, SetModule.ToList(versions)));
+            return new BuildList(rows, latest, newestInstalled, lagging);
+        }
+        /// <summary>
         /// Text shown for a row in the list.
         /// </summary>
         public static class BuildRowModule

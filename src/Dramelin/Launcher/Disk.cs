@@ -3,6 +3,8 @@ using System.ComponentModel;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
+using System.Threading;
+using Microsoft.FSharp.Core;
 using Microsoft.Win32.SafeHandles;
 
 namespace Dramelin.Launcher
@@ -137,6 +139,90 @@ namespace Dramelin.Launcher
             }
         }
 
+        /// <summary>
+        /// Removes this one name. Other hard links keep the data, a handle open elsewhere (with
+        /// delete sharing) keeps reading, a read-only file goes too, and a link goes without its
+        /// target. A missing name throws.
+        /// </summary>
+        public static void deleteName(string path)
+        {
+            using (var h = Native.CreateFileW(path, Native.DELETE, Native.FILE_SHARE_ALL, IntPtr.Zero,
+                Native.OPEN_EXISTING, Native.FILE_FLAG_OPEN_REPARSE_POINT, IntPtr.Zero))
+            {
+                if (h.IsInvalid)
+                {
+                    throw win32Error(string.Format("opening {0}", path));
+                }
+                uint flags = Native.FILE_DISPOSITION_FLAG_DELETE | Native.FILE_DISPOSITION_FLAG_POSIX_SEMANTICS
+                    | Native.FILE_DISPOSITION_FLAG_IGNORE_READONLY_ATTRIBUTE;
+                if (!Native.SetFileInformationByHandle(h, Native.FileDispositionInfoEx, ref flags, 4u))
+                {
+                    throw win32Error(string.Format("deleting {0}", path));
+                }
+            }
+        }
+
+        /// <summary>
+        /// Volume serial and file index: equal for two names of the same file.
+        /// </summary>
+        public static Tuple<uint, uint, uint> fileIdentity(string path)
+        {
+            using (var fs = openForInfo(path))
+            {
+                var i = info(fs);
+                return new Tuple<uint, uint, uint>(i.VolumeSerialNumber, i.FileIndexHigh, i.FileIndexLow);
+            }
+        }
+
+        public static int linkCount(string path)
+        {
+            using (var fs = openForInfo(path))
+            {
+                return (int)info(fs).NumberOfLinks;
+            }
+        }
+
+        /// <summary>
+        /// Lower-case hex SHA-256 of a file, read in hashChunk blocks; onRead gets each block's
+        /// byte count.
+        /// </summary>
+        public static string sha256File(string path, FSharpFunc<long, Unit> onRead, CancellationToken ct)
+        {
+            using (var sha = newSha256())
+            using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete))
+            {
+                var buffer = new byte[hashChunk];
+                int n;
+                while ((n = fs.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    ct.ThrowIfCancellationRequested();
+                    sha.TransformBlock(buffer, 0, n, null, 0);
+                    onRead.Invoke((long)n);
+                }
+                sha.TransformFinalBlock(buffer, 0, 0);
+                return toHex(sha.Hash);
+            }
+        }
+
+        /// <summary>
+        /// Writes a temporary file beside the target and moves it over the target, so a reader
+        /// sees the old content or the new, never a part.
+        /// </summary>
+        public static void writeAtomic(string path, byte[] bytes)
+        {
+            // The temporary name is unique, so two writers of one file never share it.
+            var tmp = string.Format("{0}.{1:N}.tmp", path, Guid.NewGuid());
+            using (var fs = new FileStream(tmp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            {
+                fs.Write(bytes, 0, bytes.Length);
+                fs.Flush(true);
+            }
+            if (!Native.MoveFileExW(tmp, path, Native.MOVEFILE_REPLACE_EXISTING | Native.MOVEFILE_WRITE_THROUGH))
+            {
+                throw win32Error(string.Format("replacing {0}", path));
+            }
+        }
+
         public static void deleteTree(string path)
         {
             if (Directory.Exists(path))
@@ -192,9 +278,53 @@ namespace Dramelin.Launcher
             return new SHA256Cng();
         }
 
+        /// <summary>
+        /// Held while builds are installed, repaired, removed or saved, one launcher at a time.
+        /// </summary>
         public partial class InstallLock : IDisposable
         {
             internal FileStream stream;
+
+            internal InstallLock(FileStream stream)
+            {
+                this.stream = stream;
+            }
+
+            public void Dispose()
+            {
+                stream.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Takes the install lock at path (builds/.lock), trying again until the timeout has
+        /// passed (Timeout.InfiniteTimeSpan waits for ever). None when another holder keeps it.
+        /// </summary>
+        public static FSharpOption<InstallLock> tryLock(string path, TimeSpan timeout, CancellationToken ct)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (true)
+            {
+                ct.ThrowIfCancellationRequested();
+                FileStream stream = null;
+                try
+                {
+                    stream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                    // FileShare.None keeps out other processes on Windows; Mono keeps only its own
+                    // process out, and the byte-range lock the others.
+                    stream.Lock(0L, 1L);
+                    return FSharpOption<InstallLock>.Some(new InstallLock(stream));
+                }
+                catch (IOException)
+                {
+                    if (stream != null)
+                        stream.Dispose();
+                    if (timeout != Timeout.InfiniteTimeSpan && clock.Elapsed >= timeout)
+                        return null;
+                    ct.WaitHandle.WaitOne(100);
+                }
+            }
         }
     }
 }

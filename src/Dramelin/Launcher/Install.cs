@@ -24,6 +24,11 @@ namespace Dramelin.Launcher
         {
             internal string root;
 
+            public Layout(string root)
+            {
+                this.root = root;
+            }
+
             public string Root => root;
             public string Builds => Path.Combine(root, "builds");
             public string Lock => Path.Combine(Builds, ".lock");
@@ -104,6 +109,15 @@ namespace Dramelin.Launcher
         public static FSharpSet<BuildVersion> incomplete(Layout layout, Channel channel) =>
             versionDirs(Path.Combine(layout.Channel(channel), ".staging"));
 
+        /// Bytes already in a download's staging folder, unfinished .part files included; 0 when
+        /// there is none.
+        public static long stagedBytes(Layout layout, Channel channel, BuildVersion version)
+        {
+            var dir = layout.StagingBuild(channel, version);
+            if (!Directory.Exists(dir)) return 0L;
+            return Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories).Sum(f => new FileInfo(f).Length);
+        }
+
         public static FSharpSet<BuildVersion> broken(Layout layout, Channel channel) =>
             SetModule.Filter<BuildVersion>(FuncConvert.FromFunc(new Func<BuildVersion, bool>(v => File.Exists(Path.Combine(layout.Channel(channel), v.Text + ".broken")))), installed(layout, channel));
 
@@ -178,6 +192,23 @@ namespace Dramelin.Launcher
             Disk.writeAtomic(path + ".minisig", doc.SignatureData);
             Disk.writeAtomic(path, doc.BytesData);
         }
+
+        /// Runs a save of a signed document under the install lock, so another instance cannot
+        /// write between its read and its write (ADR 0012). A cache only: when the lock stays
+        /// taken past the wait, or the disk fails, nothing is saved.
+        internal static Task<Unit> saveNewer(Layout layout, FSharpFunc<Unit, Unit> write, CancellationToken ct) =>
+            Task.Run(() =>
+            {
+                try
+                {
+                    var held = Disk.tryLock(layout.Lock, TimeSpan.FromSeconds(2.0), ct);
+                    if (held != null)
+                        using (held.Value)
+                            write.Invoke(null);
+                }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { }
+                return (Unit)null;
+            }, ct);
 
         public static void writeIndex(Layout layout, FSharpList<Minisign.PublicKey> keys, Channel channel, Mirror.SignedDocument<Index> doc) =>
             writeNewer<Index>(Path.Combine(layout.Channel(channel), "index.json"), keys,

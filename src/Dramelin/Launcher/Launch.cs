@@ -1,6 +1,11 @@
 using System;
 using System.Collections;
+using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
 
@@ -80,6 +85,107 @@ namespace Dramelin.Launcher
             // The outcome of gvp is returned as is. No result is wrapped or remapped here.
             FSharpResult<int, UpdateError> result0 = gvp(layout, extraArguments, installed, target, null);
             return result0;
+        }
+
+        /// <summary>
+        /// The game takes its paths from the install root, so a root longer than maxRootBytes
+        /// (UTF-8) is refused before anything is created under it.
+        /// </summary>
+        internal static FSharpResult<Unit, UpdateError> checkRoot(string root)
+        {
+            int bytes = Encoding.UTF8.GetByteCount(root);
+            if (bytes > maxRootBytes)
+            {
+                return FSharpResult<Unit, UpdateError>.NewError(UpdateError.NewDisk(string.Format(
+                    "{0} is {1} bytes long, the game needs an install folder of at most {2}; move the launcher to a shorter path",
+                    root, bytes, maxRootBytes)));
+            }
+            return FSharpResult<Unit, UpdateError>.NewOk(null);
+        }
+
+        /// <summary>
+        /// Starts target in the build's folder with the play arguments, then the extra ones.
+        /// Gives the new process's id.
+        /// </summary>
+        internal static FSharpResult<int, UpdateError> gvp(Install.Layout layout, string extraArguments, string installed, string target, Unit unitVar)
+        {
+            string args = arguments(layout, hasLocalQuake3(layout));
+            var info = new ProcessStartInfo(target, string.IsNullOrEmpty(extraArguments) ? args : args + " " + extraArguments)
+            {
+                WorkingDirectory = installed,
+                UseShellExecute = false
+            };
+            try
+            {
+                using (var game = Process.Start(info))
+                {
+                    return FSharpResult<int, UpdateError>.NewOk(game.Id);
+                }
+            }
+            catch (Exception e) when (e is Win32Exception || e is IOException)
+            {
+                return FSharpResult<int, UpdateError>.NewError(UpdateError.NewDisk(string.Format("starting {0}: {1}", target, e.Message)));
+            }
+        }
+
+        /// <summary>
+        /// Keeps the root copy of the launcher a hard link to the copy in the newest installed,
+        /// sound build, and empties the trash first. A root copy in the way (it may be the
+        /// running launcher) goes to the trash, and the next start deletes it.
+        /// </summary>
+        public static Task<FSharpResult<Launch.RootLauncher, UpdateError>> maintainRoot(Install.Layout layout, CancellationToken ct)
+        {
+            return Task.Run(() =>
+            {
+                try
+                {
+                    cleanTrash(layout);
+                    BuildVersion newest = null;
+                    string source = null;
+                    foreach (Channel channel in ChannelModule.all)
+                    {
+                        foreach (BuildVersion version in SetModule.Difference(Install.installed(layout, channel), Install.broken(layout, channel)))
+                        {
+                            string exe = Path.Combine(layout.Build(channel, version), launcherExe);
+                            if ((newest == null || version.CompareTo(newest) > 0) && File.Exists(exe))
+                            {
+                                newest = version;
+                                source = exe;
+                            }
+                        }
+                    }
+                    if (source == null)
+                    {
+                        return FSharpResult<Launch.RootLauncher, UpdateError>.NewOk(RootLauncher.NoneInstalled);
+                    }
+                    string target = Path.Combine(layout.root, launcherExe);
+                    if (IsSameFile(target, source))
+                    {
+                        return FSharpResult<Launch.RootLauncher, UpdateError>.NewOk(RootLauncher.Unchanged);
+                    }
+                    // The link is staged beside the target, on its volume, and moved over it.
+                    string staged = target + ".new";
+                    if (File.Exists(staged))
+                    {
+                        Disk.deleteName(staged);
+                    }
+                    Disk.hardLink(staged, source);
+                    if (File.Exists(target))
+                    {
+                        Directory.CreateDirectory(layout.Trash);
+                        File.Move(target, Remove.trashName(layout, launcherExe));
+                    }
+                    if (!Disk.Native.MoveFileExW(staged, target, Disk.Native.MOVEFILE_REPLACE_EXISTING | Disk.Native.MOVEFILE_WRITE_THROUGH))
+                    {
+                        throw Disk.win32Error(string.Format("moving {0} to {1}", staged, target));
+                    }
+                    return FSharpResult<Launch.RootLauncher, UpdateError>.NewOk(RootLauncher.NewReplaced(staged));
+                }
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+                {
+                    return FSharpResult<Launch.RootLauncher, UpdateError>.NewError(UpdateError.NewDisk(e.Message));
+                }
+            }, ct);
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Microsoft.FSharp.Core;
@@ -33,6 +34,9 @@ namespace Dramelin.Launcher
         /// </summary>
         public partial class SpeedMeter
         {
+            /// (seconds, running byte total), oldest first.
+            internal Queue<(double, long)> samples = new Queue<(double, long)>();
+
             public void Add(double seconds, long bytes)
             {
                 samples.Enqueue((seconds, bytes));
@@ -180,8 +184,8 @@ namespace Dramelin.Launcher
                     case BuildState.Tags.Incomplete: return "Resume";
                     // Without a download source a broken build can only be verified again.
                     case BuildState.Tags.Broken: return canDownload ? "Recover" : "Verify";
-                    case BuildState.Tags.Available: return "Verify";
-                    case BuildState.Tags.Ready: return "Verify";
+                    case BuildState.Tags.LocalOnly: return "Verify";
+                    case BuildState.Tags.Installed: return "Verify";
                 }
             // No state, or a tag not listed above, falls through to "Download".
             return "Download";
@@ -193,8 +197,8 @@ namespace Dramelin.Launcher
             {
                 case BuildState.Tags.Incomplete:
                 case BuildState.Tags.Broken:
-                case BuildState.Tags.Ready:
-                case BuildState.Tags.Available: return true;
+                case BuildState.Tags.Installed:
+                case BuildState.Tags.LocalOnly: return true;
                 default: return false;
             }
         }

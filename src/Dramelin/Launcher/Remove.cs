@@ -1234,5 +1234,64 @@ namespace Dramelin.Launcher
             }
             return new Tuple<bool, FSharpOption<Kept>>(item_pat, item_pat2);
         }
+
+        /// <summary>
+        /// Uninstalls a version under the install lock: an installed build through removeBuild,
+        /// then its manifest, signature and broken mark; an unfinished download through discard.
+        /// The manifest must load, since it tells the build's files from the user's.
+        /// </summary>
+        public static FSharpResult<Removed, UpdateError> uninstall(
+            Install.Layout layout,
+            FSharpList<Minisign.PublicKey> keys,
+            Channel channel,
+            BuildVersion version,
+            FSharpFunc<Verify.Progress, Unit> report)
+        {
+            try
+            {
+                FSharpOption<Disk.InstallLock> held = Disk.tryLock(layout.Lock, lockTimeout, CancellationToken.None);
+                if (held == null)
+                {
+                    return FSharpResult<Removed, UpdateError>.NewError(UpdateError.NewDisk(
+                        layout.Lock + " is held by another launcher, try again when it has finished"));
+                }
+                using (held.Value)
+                {
+                    bool installed = SetModule.Contains(version, Install.installed(layout, channel));
+                    bool leftInTrash = false;
+                    FSharpOption<Kept> kept = null;
+                    if (installed)
+                    {
+                        FSharpResult<Manifest, UpdateError> manifest = Verify.localManifest(layout, keys, rules, channel, version);
+                        if (manifest.IsError)
+                        {
+                            return FSharpResult<Removed, UpdateError>.NewError(manifest.ErrorValue);
+                        }
+                        Tuple<bool, FSharpOption<Kept>> removed = removeBuild(layout, channel, version, manifest.ResultValue, report);
+                        leftInTrash = removed.Item1;
+                        kept = removed.Item2;
+                        string path = layout.Manifest(channel, version);
+                        foreach (string sidecar in new[] { path, path + ".minisig", layout.BrokenMark(channel, version) })
+                        {
+                            if (File.Exists(sidecar))
+                            {
+                                Disk.deleteName(sidecar);
+                            }
+                        }
+                    }
+                    string staging = layout.StagingBuild(channel, version);
+                    bool incomplete = Directory.Exists(staging);
+                    if (incomplete)
+                    {
+                        leftInTrash = discard(layout, channel, version, staging) || leftInTrash;
+                    }
+                    return FSharpResult<Removed, UpdateError>.NewOk(new Removed(installed, incomplete, leftInTrash, kept));
+                }
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+                return FSharpResult<Removed, UpdateError>.NewError(UpdateError.NewDisk(e.Message));
+            }
+        }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Win32.SafeHandles;
@@ -267,6 +268,26 @@ namespace Dramelin.Launcher
             // sibling folder such as "builds2" from matching by prefix.
             string builds = Path.GetFullPath(Path.Combine(layout.root, "builds")).TrimEnd('\\') + "\\";
             return Microsoft.FSharp.Collections.SeqModule.Exists<string>(new BuildsPrefixMatcher(builds), images);
+        }
+
+        /// Whether a process runs an image from the builds folder: the game, or a launcher
+        /// started from a build. Processes that cannot be opened are left out.
+        internal static bool gameRunning(Layout layout)
+        {
+            var images = new List<string>();
+            foreach (var p in Process.GetProcesses())
+            {
+                using (p)
+                using (var h = Native.OpenProcess(Native.PROCESS_QUERY_LIMITED_INFORMATION, false, p.Id))
+                {
+                    if (h.IsInvalid) continue;
+                    uint size = 1024;
+                    var name = new StringBuilder((int)size);
+                    if (Native.QueryFullProcessImageNameW(h, 0, name, ref size))
+                        images.Add(name.ToString(0, (int)size));
+                }
+            }
+            return runsFromBuilds(layout, images);
         }
 
         [Serializable]
