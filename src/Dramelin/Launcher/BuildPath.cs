@@ -15,6 +15,12 @@ namespace Dramelin.Launcher
         /// </summary>
         public static int maxBytes => 200;
 
+        /// <summary>
+        /// The UTF-8 length. The strict encoding throws on an unpaired surrogate, which Json.parse
+        /// never lets through.
+        /// </summary>
+        internal static int byteLength(string s) => Common.strictUtf8.GetByteCount(s);
+
         internal static FSharpSet<char> forbidden => aa.af.Launcher.BuildPath.ReservedChars;
 
         internal static FSharpSet<string> reserved => aa.af.Launcher.BuildPath.ReservedNames;

@@ -4,7 +4,7 @@ using Microsoft.FSharp.Core;
 namespace Dramelin.Launcher
 {
     /// <summary>
-    /// <c>fail</c> and the strict UTF-8 encoding.
+    /// <c>fail</c>, <c>catchFormat</c> and the strict UTF-8 encoding.
     /// </summary>
     static class Common
     {
@@ -13,6 +13,22 @@ namespace Dramelin.Launcher
         /// characters.
         /// </summary>
         internal static System.Text.UTF8Encoding strictUtf8 => Dramelin.Support.ErrorHashing.StrictUtf8Encoding;
+
+        /// <summary>
+        /// Runs f and turns a FormatError into Error with its message. Any other exception passes
+        /// through.
+        /// </summary>
+        internal static FSharpResult<T, string> catchFormat<T>(FSharpFunc<Unit, T> f)
+        {
+            try
+            {
+                return FSharpResult<T, string>.NewOk(f.Invoke(null));
+            }
+            catch (FormatError e)
+            {
+                return FSharpResult<T, string>.NewError(e.Data0);
+            }
+        }
 
         /// <summary>
         /// Formats the message like sprintf and then throws FormatError with it, so the call never

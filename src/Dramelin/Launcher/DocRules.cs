@@ -63,7 +63,7 @@ namespace Dramelin.Launcher
         {
             get
             {
-                return ManifestComparers.Rfc3339Utc;
+                return ManifestComparers.FractionalTimestampPattern;
             }
         }
 
@@ -121,7 +121,7 @@ namespace Dramelin.Launcher
         {
             get
             {
-                return ManifestComparers.PublishedAtFormat;
+                return ManifestComparers.TimestampPattern;
             }
         }
 

@@ -100,6 +100,64 @@ namespace Dramelin.Launcher
         }
 
         /// <summary>
+        /// The manifest document: schema 1, the channel and version it was fetched for, an
+        /// optional released_at and at most maxFiles entries. Every path must pass
+        /// BuildPath.check, no path may be listed twice, and each required file must be listed
+        /// unless the rules allow its absence. The total is the checked sum of the sizes.
+        /// </summary>
+        [CompilationArgumentCounts(new int[]
+        {
+            1,
+            1,
+            1,
+            1
+        })]
+        internal static Manifest fromJson(ManifestRules rules, Channel channel, BuildVersion version, Json.JsonValue root)
+        {
+            FSharpList<Tuple<string, Json.JsonValue>> top = Json.Read.obj("manifest", root);
+            DocRules.schema("manifest", top);
+            string text = Json.Read.str("manifest channel", Json.Read.field("manifest", "channel", top));
+            if (!string.Equals(text, ChannelModule.name(channel)))
+            {
+                FSharpFunc<string, string>.InvokeFast<Unit>(new ManifestModule.CurriedStringSink(Common.fail<FSharpFunc<string, FSharpFunc<string, Unit>>, Unit>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, Unit>>, Unit, string, Unit, Tuple<string, string>>("manifest channel %A is not %A"))), text, ChannelModule.name(channel));
+            }
+            text = Json.Read.str("manifest version", Json.Read.field("manifest", "version", top));
+            if (!string.Equals(text, version.Text))
+            {
+                FSharpFunc<string, string>.InvokeFast<Unit>(new ManifestModule.CurriedStringLog(Common.fail<FSharpFunc<string, FSharpFunc<string, Unit>>, Unit>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, Unit>>, Unit, string, Unit, Tuple<string, string>>("manifest version %A is not %A"))), text, version.Text);
+            }
+            FSharpOption<DateTime> released = DocRules.releasedAt("manifest", top);
+            FSharpList<Json.JsonValue> items = Json.Read.array("manifest files", Json.Read.field("manifest", "files", top));
+            if (items.Length > ManifestModule.maxFiles)
+            {
+                Common.fail<FSharpFunc<int, Unit>, Unit>(new PrintfFormat<FSharpFunc<int, Unit>, Unit, string, Unit, int>("manifest lists more than %d files")).Invoke(ManifestModule.maxFiles);
+            }
+            FSharpList<ManifestFile> files = ListModule.Map<Json.JsonValue, ManifestFile>(ManifestModule.ManifestFileParser.Instance, items);
+            foreach (ManifestFile f in files)
+            {
+                BuildPath.check(f.Path);
+            }
+            foreach (Tuple<string, int> counted in ListModule.CountBy<ManifestFile, string>(ManifestModule.ManifestFilePathSelector.Instance, files))
+            {
+                if (counted.Item2 > 1)
+                {
+                    Common.fail<FSharpFunc<string, Unit>, Unit>(new PrintfFormat<FSharpFunc<string, Unit>, Unit, string, Unit, string>("manifest lists %A twice")).Invoke(counted.Item1);
+                }
+            }
+            if (!rules.AllowMissingRequired)
+            {
+                foreach (string required in ManifestModule.requiredFiles)
+                {
+                    if (!ListModule.Exists<ManifestFile>(new ManifestModule.RequiredFileMatcher(required), files))
+                    {
+                        Common.fail<FSharpFunc<string, Unit>, Unit>(new PrintfFormat<FSharpFunc<string, Unit>, Unit, string, Unit, string>("manifest has no %s")).Invoke(required);
+                    }
+                }
+            }
+            return new Manifest(version, released, ListModule.Fold<ManifestFile, long>(ManifestModule.FileSizeAccumulator.Instance, 0L, files), files);
+        }
+
+        /// <summary>
         /// The parsing is wrapped in a closure so that Common.catchFormat runs it and turns the
         /// outcome into a FSharpResult instead of the caller running it directly.
         /// </summary>

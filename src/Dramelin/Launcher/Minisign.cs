@@ -70,6 +70,36 @@ namespace Dramelin.Launcher
         public static string keyIdHex(byte[] id) =>
             string.Concat(id.Reverse().Select(b => b.ToString("X2")));
 
+        /// Decode a standard base64 line that must give exactly expectedLength bytes.
+        internal static byte[] decodeBase64(string what, string text, int expectedLength)
+        {
+            // Convert.FromBase64String skips whitespace, so the alphabet is checked first.
+            if (!text.All(isBase64Char))
+                Fail<Unit>(what + " is not base64");
+            byte[] bytes;
+            try
+            {
+                bytes = Convert.FromBase64String(text);
+            }
+            catch (FormatException)
+            {
+                bytes = Fail<byte[]>(what + " is not base64");
+            }
+            if (bytes.Length != expectedLength)
+                Fail<Unit>($"{what} is {bytes.Length} bytes, not {expectedLength}");
+            return bytes;
+        }
+
+        /// Parse a minisign public key (the second line of a .pub file): base64 of "Ed", the
+        /// 8-byte key id and the 32-byte ed25519 key.
+        public static PublicKey publicKey(string text)
+        {
+            byte[] bytes = decodeBase64("public key", text, 42);
+            if (!SameBytes(Slice(bytes, 0, 1), legacyAlgorithm))
+                Fail<Unit>("public key algorithm is not Ed");
+            return new PublicKey(Slice(bytes, 2, 9), new Ed25519PublicKeyParameters(bytes, 10));
+        }
+
         /// A parsed minisign signature file.
         internal sealed class SignatureFile : IEquatable<SignatureFile>, IComparable<SignatureFile>, IComparable
         {

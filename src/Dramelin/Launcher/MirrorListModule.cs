@@ -35,7 +35,7 @@ namespace Dramelin.Launcher
         {
             get
             {
-                return ManifestComparers.hby;
+                return ManifestComparers.LocalePattern;
             }
         }
 

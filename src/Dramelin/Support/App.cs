@@ -15,6 +15,15 @@ namespace Dramelin.Support {
         [global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
         internal static int Sequence;
 
+        [global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
+        internal static readonly global::System.Text.RegularExpressions.Regex FractionalTimestampPattern;
+
+        [global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
+        internal static readonly global::System.Text.RegularExpressions.Regex TimestampPattern;
+
+        [global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
+        internal static readonly global::System.Text.RegularExpressions.Regex LocalePattern;
+
         /// <summary>
         /// Pattern fields are set before the list and rules; each initializer is independent, so
         /// the order only matters if one of them starts reading another.

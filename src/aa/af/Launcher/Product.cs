@@ -7,12 +7,12 @@ namespace aa.af.Launcher {
     /// Only BuildCounter lacks readonly, so it is the only field here that can change after type
     /// initialization.
     /// </summary>
-    internal static readonly string ProductName;
-    internal static readonly Assembly LauncherAssembly;
-    internal static readonly Assembly EntryAssembly;
-    internal static readonly AssemblyInformationalVersionAttribute ProductVersionInfo;
-    internal static readonly string VersionString;
-    internal static readonly int MajorVersion;
+    internal static readonly string hdi = typeof(Product).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion;
+    internal static readonly Assembly hdj = typeof(Product).Assembly;
+    internal static readonly Assembly hdk = Assembly.GetEntryAssembly();
+    internal static readonly AssemblyInformationalVersionAttribute hdl = hdj.GetCustomAttribute<AssemblyInformationalVersionAttribute>();
+    internal static readonly string hdm = hdi.Split('+')[0];
+    internal static readonly int hdn = hdj.GetName().Version.Build;
     internal static int BuildCounter;
   }
 }
