@@ -284,17 +284,30 @@ namespace Dramelin.Launcher
         public partial class InstallLock : IDisposable
         {
             internal FileStream stream;
+            internal string path;
 
-            internal InstallLock(FileStream stream)
+            internal InstallLock(FileStream stream, string path)
             {
                 this.stream = stream;
+                this.path = path;
             }
 
             public void Dispose()
             {
-                stream.Dispose();
+                lock (heldLocks)
+                {
+                    stream.Dispose();
+                    heldLocks.Remove(path);
+                }
             }
         }
+
+        /// <summary>
+        /// The lock files this process holds. Under Mono, closing any descriptor of a file drops
+        /// the process's byte-range lock on it, a refused second open included, so a held lock
+        /// file is not opened again.
+        /// </summary>
+        internal static readonly System.Collections.Generic.HashSet<string> heldLocks = new System.Collections.Generic.HashSet<string>();
 
         /// <summary>
         /// Takes the install lock at path (builds/.lock), trying again until the timeout has
@@ -302,28 +315,36 @@ namespace Dramelin.Launcher
         /// </summary>
         public static FSharpOption<InstallLock> tryLock(string path, TimeSpan timeout, CancellationToken ct)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            var full = Path.GetFullPath(path);
+            Directory.CreateDirectory(Path.GetDirectoryName(full));
             var clock = System.Diagnostics.Stopwatch.StartNew();
             while (true)
             {
                 ct.ThrowIfCancellationRequested();
-                FileStream stream = null;
-                try
+                lock (heldLocks)
                 {
-                    stream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-                    // FileShare.None keeps out other processes on Windows; Mono keeps only its own
-                    // process out, and the byte-range lock the others.
-                    stream.Lock(0L, 1L);
-                    return FSharpOption<InstallLock>.Some(new InstallLock(stream));
+                    FileStream stream = null;
+                    try
+                    {
+                        if (!heldLocks.Contains(full))
+                        {
+                            stream = new FileStream(full, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                            // FileShare.None keeps out other processes on Windows; the byte-range
+                            // lock keeps them out under Mono.
+                            stream.Lock(0L, 1L);
+                            heldLocks.Add(full);
+                            return FSharpOption<InstallLock>.Some(new InstallLock(stream, full));
+                        }
+                    }
+                    catch (IOException)
+                    {
+                        if (stream != null)
+                            stream.Dispose();
+                    }
                 }
-                catch (IOException)
-                {
-                    if (stream != null)
-                        stream.Dispose();
-                    if (timeout != Timeout.InfiniteTimeSpan && clock.Elapsed >= timeout)
-                        return null;
-                    ct.WaitHandle.WaitOne(100);
-                }
+                if (timeout != Timeout.InfiniteTimeSpan && clock.Elapsed >= timeout)
+                    return null;
+                ct.WaitHandle.WaitOne(100);
             }
         }
     }
