@@ -50,6 +50,25 @@ public static class Changelogs
     public static FSharpMap<Locale, string> readLocal(Install.Layout layout, Channel channel, BuildVersion version) =>
         MapModule.OfList<Locale, string>(ListModule.Choose(new ChangelogReader(layout, channel, version), LocaleModule.all));
 
+    /// <summary>
+    /// Fetches the changelogs the index lists for a build, each from the first mirror that gives
+    /// it, keeps them beside the build (Layout.Changelog), and reads back what is kept. A changelog
+    /// no mirror gives keeps whatever copy is already there.
+    /// </summary>
+    public static async Task<FSharpMap<Locale, string>> fetch(Mirror.MirrorClient client, Install.Layout layout, Channel channel, IndexVersion entry, FSharpList<MirrorEntry> mirrors, CancellationToken ct)
+    {
+        foreach (KeyValuePair<Locale, string> log in entry.Changelogs)
+        {
+            FSharpResult<Tuple<byte[], string>, UpdateError> got = await Download.firstOk(new FetchChangelogFunc(client, channel, ct, log.Value), mirrors);
+            if (got.IsOk)
+            {
+                Directory.CreateDirectory(layout.Channel(channel));
+                Disk.writeAtomic(layout.Changelog(channel, entry.Version, log.Key), got.ResultValue.Item1);
+            }
+        }
+        return readLocal(layout, channel, entry.Version);
+    }
+
     [Serializable]
     public abstract class Shown : IEquatable<Shown>, IStructuralEquatable, IComparable<Shown>, IComparable, IStructuralComparable
     {

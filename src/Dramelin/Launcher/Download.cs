@@ -13,11 +13,8 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using Dramelin.Install.Native;
-using Dramelin.Install;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
-using Dramelin.Main;
 
 namespace Dramelin.Launcher
 {
@@ -244,6 +241,317 @@ namespace Dramelin.Launcher
             // Only tag 1 maps to "testing"; every other tag reads "production".
             string channelName = (channel.Tag == 1) ? "testing" : "production";
             return FSharpResult<T, UpdateError>.NewError(UpdateError.NewDisk(FSharpFunc<string, string>.InvokeFast<string>(curried, channelName, version.Text)));
+        }
+
+        /// <summary>
+        /// Downloads version into staging and makes it the build. The manifest comes from the first
+        /// mirror that has it. Each file is then planned (Staged, SameAs, LinkFrom, Resume, Fetch),
+        /// up to parallelDownloads files come over the pool of mirrors, each checked against its
+        /// size and SHA-256, and the rest are linked. The changelogs are kept beside the build, the
+        /// staging folder becomes the build, and its signature and manifest are written last, since
+        /// the manifest is what makes a build installed. Cancelling leaves the part files for a
+        /// later Resume.
+        /// </summary>
+        [CompilationArgumentCounts(new[] { 1, 1, 1, 1, 1, 1, 1, 1, 1, 1 })]
+        public static async Task<FSharpResult<Outcome, UpdateError>> install(Mirror.MirrorClient client, FSharpList<Minisign.PublicKey> keys, Install.Layout layout, ManifestRules rules, Mirror.SignedDocument<Index> index, Channel channel, BuildVersion version, FSharpList<MirrorEntry> mirrors, FSharpFunc<Progress, Unit> report, CancellationToken ct)
+        {
+            FSharpOption<IndexVersion> entry = ListModule.TryFind(new Download.BuildVersionFilter(version), index.Value.gun);
+            if (entry == null)
+            {
+                return FSharpResult<Outcome, UpdateError>.NewError(UpdateError.NewMissing($"{version.Text} is not in the index"));
+            }
+            if (SetModule.Contains(version, Install.installed(layout, channel)))
+            {
+                return FSharpResult<Outcome, UpdateError>.NewOk(Outcome.AlreadyInstalled);
+            }
+            report.Invoke(new Progress(Stage.FetchingManifest, 0L, 0L, 0L, FSharpList<MirrorEntry>.Empty));
+            FSharpResult<Mirror.SignedDocument<Manifest>, UpdateError> doc = await firstOk(new Download.ManifestFetcher(client, keys, rules, channel, entry.Value, ct), mirrors);
+            if (doc.IsError)
+            {
+                return FSharpResult<Outcome, UpdateError>.NewError(doc.ErrorValue);
+            }
+            Manifest manifest = doc.ResultValue.Value;
+            string staging = layout.StagingBuild(channel, version);
+            try
+            {
+                Directory.CreateDirectory(staging);
+                Dictionary<ValueTuple<string, long>, List<string>> sources = localSources(layout, keys, rules, channel, version);
+                // What the scan may hash: the files that have a staged copy or a copy in another build.
+                long toHash = manifest.Files.Where(f => File.Exists(Install.Layout.FilePath(staging, f.Path)) || sources.ContainsKey((f.Sha256, f.Size))).Sum(f => f.Size);
+                long[] hashed = new long[1];
+                Plan thePlan = plan(manifest.Files, new Download.StagedFileCheck(report, ct, staging, toHash, hashed), new Download.LocalSourceFinder(report, ct, sources, toHash, hashed), new Download.PartBytesLookup(staging));
+                MirrorPool pool = new MirrorPool(mirrors);
+                long[] received = new long[1];
+                Download.DownloadProgressReporter onBytes = new Download.DownloadProgressReporter(report, thePlan, received, thePlan.CarriedBytes + thePlan.DownloadBytes, pool);
+                onBytes.Invoke(0L);
+                FSharpResult<Unit, UpdateError> fetched = await fetchAll(client, pool, channel, version, staging, thePlan.Files.Where(p => p.Step.IsFetch || p.Step is FileStep.Resume).Select(p => p.File), onBytes, ct);
+                if (fetched.IsError)
+                {
+                    return FSharpResult<Outcome, UpdateError>.NewError(fetched.ErrorValue);
+                }
+                report.Invoke(new Progress(Stage.Finishing, 0L, 0L, 0L, FSharpList<MirrorEntry>.Empty));
+                // In list order, so the first file a SameAs names is in staging by the time it is linked.
+                foreach (PlannedFile p in thePlan.Files)
+                {
+                    string target = Install.Layout.FilePath(staging, p.File.Path);
+                    if (p.Step is FileStep.LinkFrom link)
+                    {
+                        ensureParent(target);
+                        Disk.hardLink(target, link.source);
+                    }
+                    else if (p.Step is FileStep.SameAs same)
+                    {
+                        ensureParent(target);
+                        Disk.hardLink(target, Install.Layout.FilePath(staging, same.path));
+                    }
+                }
+                // A changelog no mirror gives is left out.
+                foreach (KeyValuePair<Locale, string> log in entry.Value.Changelogs)
+                {
+                    FSharpResult<Tuple<byte[], string>, UpdateError> text = await firstOk(new Download.ChangelogFetcher(client, channel, ct, log.Value), mirrors);
+                    if (text.IsOk)
+                    {
+                        Disk.writeAtomic(layout.Changelog(channel, version, log.Key), text.ResultValue.Item1);
+                    }
+                }
+                string build = layout.Build(channel, version);
+                // A folder left by a run that stopped before its manifest was written is not a build.
+                Disk.deleteTree(build);
+                Directory.Move(staging, build);
+                foreach (ManifestFile f in manifest.Files)
+                {
+                    Disk.setReadOnly(Install.Layout.FilePath(build, f.Path));
+                }
+                string path = layout.Manifest(channel, version);
+                Disk.writeAtomic(path + ".minisig", doc.ResultValue.SignatureBytes);
+                Disk.writeAtomic(path, doc.ResultValue.Bytes);
+                Install.clearBroken(layout, channel, version);
+                return FSharpResult<Outcome, UpdateError>.NewOk(Outcome.NewInstalled(received[0]));
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+                return FSharpResult<Outcome, UpdateError>.NewError(UpdateError.NewDisk(e.Message));
+            }
+        }
+
+        /// <summary>
+        /// Verifies an installed build and fetches back only its faulty files, straight into the
+        /// build folder, each replacing the faulty one. A sound build gives 0 files.
+        /// </summary>
+        [CompilationArgumentCounts(new[] { 1, 1, 1, 1, 1, 1, 1, 1, 1, 1 })]
+        public static async Task<FSharpResult<Repaired, UpdateError>> repair(Mirror.MirrorClient client, FSharpList<Minisign.PublicKey> keys, Install.Layout layout, ManifestRules rules, Mirror.SignedDocument<Index> index, Channel channel, BuildVersion version, FSharpList<MirrorEntry> mirrors, FSharpFunc<Progress, Unit> report, CancellationToken ct)
+        {
+            if (!SetModule.Contains(version, Install.installed(layout, channel)))
+            {
+                return NotInstalledResult<Repaired>(channel, version, null);
+            }
+            FSharpResult<Verify.Report, UpdateError> check = Verify.build(layout, keys, rules, channel, version, new Download.VerifyProgressMapper(report), ct);
+            if (check.IsError)
+            {
+                return FSharpResult<Repaired, UpdateError>.NewError(check.ErrorValue);
+            }
+            FSharpList<Verify.Fault> faults = check.ResultValue.Faults;
+            long[] received = new long[1];
+            if (!faults.IsEmpty)
+            {
+                // The files come from the mirrors, so the build must still be on them.
+                if (ListModule.TryFind(new Download.BuildVersionFilterForRepair(version), index.Value.gun) == null)
+                {
+                    return FSharpResult<Repaired, UpdateError>.NewError(UpdateError.NewMissing($"{version.Text} is not in the index"));
+                }
+                MirrorPool pool = new MirrorPool(mirrors);
+                string build = layout.Build(channel, version);
+                try
+                {
+                    FSharpResult<Unit, UpdateError> fetched = await fetchAll(client, pool, channel, version, build, faults.Select(x => x.File), new Download.DownloadByteCounter(report, Verify.ReportModule.brokenBytes(check.ResultValue), received, pool), ct);
+                    if (fetched.IsError)
+                    {
+                        return FSharpResult<Repaired, UpdateError>.NewError(fetched.ErrorValue);
+                    }
+                    foreach (Verify.Fault fault in faults)
+                    {
+                        Disk.setReadOnly(Install.Layout.FilePath(build, fault.File.Path));
+                    }
+                }
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+                {
+                    return FSharpResult<Repaired, UpdateError>.NewError(UpdateError.NewDisk(e.Message));
+                }
+            }
+            Install.clearBroken(layout, channel, version);
+            return FSharpResult<Repaired, UpdateError>.NewOk(new Repaired(faults.Length, received[0]));
+        }
+
+        /// <summary>
+        /// Tries the mirrors in order and gives the first Ok; when none gives one, the last error.
+        /// </summary>
+        internal static async Task<FSharpResult<T, UpdateError>> firstOk<T>(FSharpFunc<MirrorEntry, Task<FSharpResult<T, UpdateError>>> fetch, FSharpList<MirrorEntry> mirrors)
+        {
+            FSharpResult<T, UpdateError> r = FSharpResult<T, UpdateError>.NewError(UpdateError.NewNetwork("no mirror to ask"));
+            foreach (MirrorEntry m in mirrors)
+            {
+                r = await fetch.Invoke(m);
+                if (r.IsOk)
+                {
+                    break;
+                }
+            }
+            return r;
+        }
+
+        /// <summary>
+        /// Every file of the other installed builds, on both channels, by (SHA-256, size), as their
+        /// signed manifests list them.
+        /// </summary>
+        internal static Dictionary<ValueTuple<string, long>, List<string>> localSources(Install.Layout layout, FSharpList<Minisign.PublicKey> keys, ManifestRules rules, Channel channel, BuildVersion version)
+        {
+            Dictionary<ValueTuple<string, long>, List<string>> sources = new Dictionary<ValueTuple<string, long>, List<string>>();
+            foreach (Channel ch in ChannelModule.all)
+            {
+                foreach (BuildVersion v in Install.installed(layout, ch))
+                {
+                    FSharpResult<Manifest, UpdateError> m = Verify.localManifest(layout, keys, rules, ch, v);
+                    if ((ch.Equals(channel) && v.Equals(version)) || m.IsError)
+                    {
+                        continue;
+                    }
+                    foreach (ManifestFile f in m.ResultValue.Files)
+                    {
+                        if (!sources.TryGetValue((f.Sha256, f.Size), out List<string> paths))
+                        {
+                            sources[(f.Sha256, f.Size)] = paths = new List<string>();
+                        }
+                        paths.Add(Install.Layout.FilePath(layout.Build(ch, v), f.Path));
+                    }
+                }
+            }
+            return sources;
+        }
+
+        /// <summary>
+        /// Brings the files into dir over the pool, up to parallelDownloads at once. After the first
+        /// error no further file is started, and that error is the result.
+        /// </summary>
+        internal static async Task<FSharpResult<Unit, UpdateError>> fetchAll(Mirror.MirrorClient client, MirrorPool pool, Channel channel, BuildVersion version, string dir, IEnumerable<ManifestFile> files, FSharpFunc<long, Unit> onBytes, CancellationToken ct)
+        {
+            ConcurrentQueue<ManifestFile> queue = new ConcurrentQueue<ManifestFile>(files);
+            UpdateError failed = null;
+            async Task worker()
+            {
+                while (failed == null && queue.TryDequeue(out ManifestFile f))
+                {
+                    FSharpResult<Unit, UpdateError> r = await transfer(client, pool, channel, version, Install.Layout.FilePath(dir, f.Path), f, onBytes, ct);
+                    if (r.IsError)
+                    {
+                        Interlocked.CompareExchange(ref failed, r.ErrorValue, null);
+                    }
+                }
+            }
+            await Task.WhenAll(Enumerable.Range(0, parallelDownloads).Select(_ => worker()));
+            return failed != null ? FSharpResult<Unit, UpdateError>.NewError(failed) : FSharpResult<Unit, UpdateError>.NewOk(null);
+        }
+
+        /// <summary>
+        /// Brings one file to target, taking turns on the pool's mirrors. A busy mirror is waited
+        /// for, at most BusyRetries times for this file; a failing one is dropped from the pool; when
+        /// none is left, the last error is the result.
+        /// </summary>
+        internal static async Task<FSharpResult<Unit, UpdateError>> transfer(Mirror.MirrorClient client, MirrorPool pool, Channel channel, BuildVersion version, string target, ManifestFile f, FSharpFunc<long, Unit> onBytes, CancellationToken ct)
+        {
+            ensureParent(target);
+            int busyTurns = 0;
+            while (true)
+            {
+                Turn turn = pool.Next(DateTime.UtcNow);
+                if (turn is Turn.NoneLeft none)
+                {
+                    return FSharpResult<Unit, UpdateError>.NewError(none.item);
+                }
+                if (turn is Turn.WaitFor wait)
+                {
+                    await Task.Delay(wait.item, ct);
+                    continue;
+                }
+                MirrorEntry m = ((Turn.Take)turn).item;
+                Attempt a = await attempt(client, m, channel, version, target, f, onBytes, ct);
+                if (a.IsFetched)
+                {
+                    return FSharpResult<Unit, UpdateError>.NewOk(null);
+                }
+                if (a is Attempt.Busy busy && ++busyTurns <= client.Options.BusyRetries)
+                {
+                    pool.Busy(m, busy._retryAfter, client.Options);
+                }
+                else
+                {
+                    pool.Drop(m, a is Attempt.Busy b ? b.item1 : ((Attempt.Failed)a).item);
+                }
+            }
+        }
+
+        /// <summary>
+        /// One try at f on mirror m, through target's part file. The part is continued where it
+        /// stops, the hash first reading what it holds; a whole part needs no request. The finished
+        /// part must have the manifest's size and SHA-256, and then replaces target. A part that
+        /// does not match is deleted and its bytes are taken back from the progress.
+        /// </summary>
+        internal static async Task<Attempt> attempt(Mirror.MirrorClient client, MirrorEntry m, Channel channel, BuildVersion version, string target, ManifestFile f, FSharpFunc<long, Unit> onBytes, CancellationToken ct)
+        {
+            string url = Mirror.buildFileUrl(m.Url, channel, version, f.Path);
+            string part = partOf(target);
+            FSharpRef<HashAlgorithm> hash = new FSharpRef<HashAlgorithm>(Disk.newSha256());
+            FSharpRef<long> written = new FSharpRef<long>(0L);
+            FSharpRef<FSharpOption<FSharpOption<TimeSpan>>> busy = new FSharpRef<FSharpOption<FSharpOption<TimeSpan>>>(null);
+            Download.ByteCounter counter = new Download.ByteCounter(onBytes, new FSharpRef<long>(0L));
+            FSharpResult<Unit, UpdateError> r;
+            try
+            {
+                // Not Append: a 200 after a resume truncates the part through SetLength.
+                using (FileStream stream = new FileStream(part, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read))
+                {
+                    byte[] buffer = new byte[Disk.hashChunk];
+                    int n;
+                    while ((n = stream.Read(buffer, 0, buffer.Length)) > 0)
+                    {
+                        hash.contents.TransformBlock(buffer, 0, n, null, 0);
+                    }
+                    written.contents = stream.Length;
+                    r = written.contents == f.Size
+                        ? FSharpResult<Unit, UpdateError>.NewOk(null)
+                        : await client.Get<Unit>(url, written.contents > 0L ? FSharpOption<long>.Some(written.contents) : null, new Download.ResponseHandler(url, counter, stream, hash, written, busy), new Download.ChunkWriter(url, f, counter, part, stream, hash, written), ct);
+                    if (r.IsOk)
+                    {
+                        hash.contents.TransformFinalBlock(new byte[0], 0, 0);
+                        if (written.contents != f.Size || Disk.toHex(hash.contents.Hash) != f.Sha256)
+                        {
+                            r = FSharpResult<Unit, UpdateError>.NewError(UpdateError.NewFormat($"{url} does not match the manifest"));
+                        }
+                    }
+                }
+            }
+            finally
+            {
+                hash.contents.Dispose();
+            }
+            if (r.IsOk)
+            {
+                if (File.Exists(target))
+                {
+                    Disk.deleteName(target);
+                }
+                File.Move(part, target);
+                return Attempt.Fetched;
+            }
+            if (busy.contents != null)
+            {
+                return Attempt.NewBusy(r.ErrorValue, busy.contents.Value);
+            }
+            if (r.ErrorValue.IsFormat)
+            {
+                File.Delete(part);
+                counter.Invoke(-written.contents);
+            }
+            return Attempt.NewFailed(r.ErrorValue);
         }
 
         /// <summary>
@@ -3669,6 +3977,77 @@ namespace Dramelin.Launcher
             internal int turn;
 
             internal UpdateError lastError;
+
+            internal MirrorPool(FSharpList<MirrorEntry> mirrors)
+            {
+                gate = new object();
+                alive = new List<MirrorEntry>(mirrors);
+                busyUntil = new Dictionary<MirrorUrl, DateTime>();
+                lastError = UpdateError.NewNetwork("no mirror to ask");
+            }
+
+            /// <summary>
+            /// The mirrors not dropped, in their order.
+            /// </summary>
+            internal FSharpList<MirrorEntry> Mirrors
+            {
+                get
+                {
+                    lock (gate)
+                    {
+                        return ListModule.OfSeq(alive);
+                    }
+                }
+            }
+
+            /// <summary>
+            /// Takes the first ready mirror after the one taken last, so the files spread over the
+            /// mirrors; otherwise waits for the first busy one to be free again; with every mirror
+            /// dropped, gives the last error.
+            /// </summary>
+            internal Turn Next(DateTime now)
+            {
+                lock (gate)
+                {
+                    if (alive.Count == 0)
+                    {
+                        return Turn.NewNoneLeft(lastError);
+                    }
+                    MirrorAvailabilityCheck ready = new MirrorAvailabilityCheck(this, now);
+                    for (int k = 0; k < alive.Count; k++)
+                    {
+                        int i = (turn + k) % alive.Count;
+                        if (ready.Invoke(i))
+                        {
+                            turn = i + 1;
+                            return Turn.NewTake(alive[i]);
+                        }
+                    }
+                    // None is ready, so every mirror has a deadline ahead.
+                    return Turn.NewWaitFor(alive.Select(new MirrorWaitTime(this, now).Invoke).Min());
+                }
+            }
+
+            /// <summary>
+            /// The mirror is left alone for retryAfter, or LongestBusyPause without a hint or past it.
+            /// </summary>
+            internal void Busy(MirrorEntry m, FSharpOption<TimeSpan> retryAfter, Mirror.MirrorOptions options)
+            {
+                TimeSpan pause = retryAfter != null && retryAfter.Value < options.LongestBusyPause ? retryAfter.Value : options.LongestBusyPause;
+                lock (gate)
+                {
+                    busyUntil[m.Url] = DateTime.UtcNow + (pause < TimeSpan.Zero ? TimeSpan.Zero : pause);
+                }
+            }
+
+            internal void Drop(MirrorEntry m, UpdateError e)
+            {
+                lock (gate)
+                {
+                    alive.Remove(m);
+                    lastError = e;
+                }
+            }
         }
     }
 }

@@ -7,6 +7,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
 using static Dramelin.Launcher.Minisign;
@@ -134,6 +135,68 @@ namespace Dramelin.Launcher
     public static int maxChangelogBytes {
       [DebuggerNonUserCode]
       get => 1_048_576;
+    }
+
+    /// <summary>
+    /// The document, then its ".minisig" (at most maxSignatureBytes), both read within their limits.
+    /// The signature is checked before the bytes are parsed. A signature that does not verify is
+    /// fetched once more after SignatureRetryDelay, since a mirror may be caught between writing
+    /// the two files.
+    /// </summary>
+    internal static async Task<FSharpResult<SignedDocument<T>, UpdateError>> fetchSignedCore<T>(MirrorClient client, FSharpList<PublicKey> keys, string url, int limit, FSharpFunc<byte[], FSharpResult<T, string>> parse, CancellationToken ct, bool retried) {
+      MemoryStream body = new MemoryStream();
+      FSharpResult<Unit, UpdateError> got = await client.Get<Unit>(url, null, new ContentLengthChecker(url, limit), new BoundedChunkWriter(url, limit, body), ct);
+      if (got.IsError) {
+        return FSharpResult<SignedDocument<T>, UpdateError>.NewError(got.ErrorValue);
+      }
+
+      string sigUrl = url + ".minisig";
+      MemoryStream sig = new MemoryStream();
+      got = await client.Get<Unit>(sigUrl, null, new ContentLengthChecker(sigUrl, maxSignatureBytes), new BoundedChunkWriter(sigUrl, maxSignatureBytes, sig), ct);
+      if (got.IsError) {
+        return FSharpResult<SignedDocument<T>, UpdateError>.NewError(got.ErrorValue);
+      }
+
+      byte[] bytes = body.ToArray();
+      byte[] signature = sig.ToArray();
+      FSharpResult<Unit, string> verified = Minisign.verify(keys, bytes, signature);
+      if (verified.IsError) {
+        if (!retried) {
+          await Task.Delay(client.Options.SignatureRetryDelay, ct);
+          return await fetchSignedCore<T>(client, keys, url, limit, parse, ct, true);
+        }
+
+        return FSharpResult<SignedDocument<T>, UpdateError>.NewError(UpdateError.NewSignature($"{url}: {verified.ErrorValue}"));
+      }
+
+      FSharpResult<T, string> parsed = parse.Invoke(bytes);
+      if (parsed.IsError) {
+        return FSharpResult<SignedDocument<T>, UpdateError>.NewError(UpdateError.NewFormat($"{url}: {parsed.ErrorValue}"));
+      }
+
+      return FSharpResult<SignedDocument<T>, UpdateError>.NewOk(new SignedDocument<T>(parsed.ResultValue, bytes, signature));
+    }
+
+    /// <summary>
+    /// A changelog is not signed: its bytes as served, up to maxChangelogBytes, and their text. Bytes
+    /// that are not UTF-8 are a Format error.
+    /// </summary>
+    [CompilationArgumentCounts(new int[] { 1, 1, 1, 1, 1 })]
+    public static async Task<FSharpResult<Tuple<byte[], string>, UpdateError>> fetchChangelog(MirrorClient client, MirrorUrl mirror, Channel channel, string fileName, CancellationToken ct) {
+      string url = documentUrl(mirror, channel, fileName);
+      MemoryStream body = new MemoryStream();
+      FSharpResult<Unit, UpdateError> got = await client.Get<Unit>(url, null, new ContentLengthChecker(url, maxChangelogBytes), new BoundedChunkWriter(url, maxChangelogBytes, body), ct);
+      if (got.IsError) {
+        return FSharpResult<Tuple<byte[], string>, UpdateError>.NewError(got.ErrorValue);
+      }
+
+      byte[] bytes = body.ToArray();
+      try {
+        return FSharpResult<Tuple<byte[], string>, UpdateError>.NewOk(new Tuple<byte[], string>(bytes, Common.strictUtf8.GetString(bytes)));
+      }
+      catch (System.Text.DecoderFallbackException e) {
+        return FSharpResult<Tuple<byte[], string>, UpdateError>.NewError(UpdateError.NewFormat($"{url}: {e.Message}"));
+      }
     }
 
     /// <summary>
@@ -492,6 +555,96 @@ namespace Dramelin.Launcher
       internal int keptWaits;
 
       public MirrorOptions Options => options;
+
+      /// <summary>
+      /// keptWaits is how many waits recordWait keeps per host.
+      /// </summary>
+      public MirrorClient(MirrorOptions options) {
+        this.options = options;
+        this.handler = new HttpClientHandler();
+        // No overall time limit: a large file may take long. IdleTimeout is applied per read in Get.
+        this.http = new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan };
+        this.waits = new ConcurrentDictionary<string, ConcurrentQueue<Tuple<long, TimeSpan>>>();
+        this.keptWaits = 8;
+      }
+
+      /// <summary>
+      /// One GET. from asks for the bytes from that offset on ("Range: bytes=N-"). onResponse sees
+      /// the status and headers first; an error there ends the request with the body unread.
+      /// Otherwise each chunk of the body goes to onChunk, and an error there ends it too. A
+      /// request that gets no headers or no bytes for IdleTimeout is given up. Transport failures
+      /// are Network errors; cancelling ct throws OperationCanceledException.
+      /// </summary>
+      internal async Task<FSharpResult<T, UpdateError>> Get<T>(string url, FSharpOption<long> from, FSharpFunc<HttpResponseMessage, FSharpResult<T, UpdateError>> onResponse, OptimizedClosures.FSharpFunc<byte[], int, FSharpResult<Unit, UpdateError>> onChunk, CancellationToken ct) {
+        long started = Stopwatch.GetTimestamp();
+        using (CancellationTokenSource idle = CancellationTokenSource.CreateLinkedTokenSource(ct))
+        using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, url)) {
+          if (from != null && from.Value > 0L) {
+            request.Headers.Range = new RangeHeaderValue(from.Value, null);
+          }
+
+          try {
+            idle.CancelAfter(options.IdleTimeout);
+            using (HttpResponseMessage response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, idle.Token)) {
+              recordWait(url, started);
+              FSharpResult<T, UpdateError> answer = onResponse.Invoke(response);
+              if (answer.IsError) {
+                return answer;
+              }
+
+              // A read that ignores the token is still ended by disposing the response.
+              using (idle.Token.Register(new ResponseDisposer(response).Invoke))
+              using (Stream body = await response.Content.ReadAsStreamAsync()) {
+                byte[] buffer = new byte[81920];
+                while (true) {
+                  idle.CancelAfter(options.IdleTimeout);
+                  int n = await body.ReadAsync(buffer, 0, buffer.Length, idle.Token);
+                  if (n == 0) {
+                    return answer;
+                  }
+
+                  FSharpResult<Unit, UpdateError> written = onChunk.Invoke(buffer, n);
+                  if (written.IsError) {
+                    return FSharpResult<T, UpdateError>.NewError(written.ErrorValue);
+                  }
+                }
+              }
+            }
+          }
+          catch (Exception e) when (e is OperationCanceledException || e is HttpRequestException || e is IOException || e is WebException || e is ObjectDisposedException) {
+            ct.ThrowIfCancellationRequested();
+            string why = idle.IsCancellationRequested ? $"no data for {options.IdleTimeout.TotalSeconds} s" : innermost(e);
+            return FSharpResult<T, UpdateError>.NewError(UpdateError.NewNetwork($"{url}: {why}"));
+          }
+        }
+      }
+
+      /// <summary>
+      /// Asks for url and reads the status only: 200 or 206 is Ok, 404 or 410 Missing, any other
+      /// status or a failed request a Network error.
+      /// </summary>
+      public async Task<FSharpResult<Unit, UpdateError>> Probe(string url, CancellationToken ct) {
+        FSharpRef<FSharpOption<FSharpResult<Unit, UpdateError>>> answer = new FSharpRef<FSharpOption<FSharpResult<Unit, UpdateError>>>(null);
+        FSharpResult<Unit, UpdateError> r = await Get<Unit>(url, null, CreateResponseHandler<Unit>(url, answer), NoOpChunkHandler.Instance, ct);
+        return answer.contents != null ? answer.contents.Value : r;
+      }
+
+      /// <summary>
+      /// The shortest wait for headers from url's host among the kept waits that began at or after
+      /// since (a Stopwatch stamp); None when there is none.
+      /// </summary>
+      internal FSharpOption<TimeSpan> roundTrip(string url, long since) {
+        FSharpOption<TimeSpan> best = null;
+        if (waits.TryGetValue(hostOf(url), out ConcurrentQueue<Tuple<long, TimeSpan>> bucket)) {
+          foreach (Tuple<long, TimeSpan> w in bucket) {
+            if (w.Item1 >= since && (best == null || w.Item2 < best.Value)) {
+              best = FSharpOption<TimeSpan>.Some(w.Item2);
+            }
+          }
+        }
+
+        return best;
+      }
 
       /// <summary>
       /// The HttpClient is disposed before the handler it sends through.

@@ -147,6 +147,115 @@ namespace Dramelin.Launcher
         }
 
         /// <summary>
+        /// Starts work on every item at once, all on one stop token linked to ct. Once a result
+        /// that answered accepts has come in, the rest get grace longer; then stop is cancelled.
+        /// Only the items that finished by then come back, in item order, each with its result.
+        /// </summary>
+        [global::Microsoft.FSharp.Core.CompilationArgumentCounts(new int[] { 1, 1, 1, 1, 1 })]
+        internal static async Task<FSharpList<Tuple<a, r>>> gather<a, r>(FSharpFunc<a, FSharpFunc<CancellationToken, Task<r>>> work, FSharpFunc<r, bool> answered, TimeSpan grace, FSharpList<a> items, CancellationToken ct)
+        {
+            using (CancellationTokenSource stop = CancellationTokenSource.CreateLinkedTokenSource(ct))
+            {
+                FSharpList<Tuple<a, Task<r>>> started = ListModule.Map<a, Tuple<a, Task<r>>>(new global::Dramelin.Launcher.Mirrors.StartWorkClosure<a, r>(work, stop), items);
+                List<Task<r>> pending = started.Select(s => s.Item2).ToList();
+                while (pending.Count > 0)
+                {
+                    Task<r> done = await Task.WhenAny(pending);
+                    pending.Remove(done);
+                    if (done.Status == TaskStatus.RanToCompletion && answered.Invoke(done.Result))
+                    {
+                        break;
+                    }
+                }
+                if (pending.Count > 0)
+                {
+                    await Task.WhenAny(Task.WhenAll(pending), Task.Delay(grace, ct));
+                    stop.Cancel();
+                }
+                ct.ThrowIfCancellationRequested();
+                return ListModule.OfSeq(started.Where(s => s.Item2.Status == TaskStatus.RanToCompletion).Select(s => new Tuple<a, r>(s.Item1, s.Item2.Result)));
+            }
+        }
+
+        /// <summary>
+        /// Asks every mirror in force for the channel's index, and for the mirror list when the
+        /// source is Listed. A newer mirror list is saved, and the mirrors it adds are asked for the
+        /// index as well. The newest index fetched is the answer, unless held is newer; a fetched
+        /// one that wins is saved. With no index fetched, the error is the first one that is not
+        /// transient, else the first Missing, else the first error.
+        /// </summary>
+        [global::Microsoft.FSharp.Core.CompilationArgumentCounts(new int[] { 1, 1, 1, 1, 1, 1, 1 })]
+        public static async Task<global::Dramelin.Launcher.Mirrors.Refreshed> refresh(global::Dramelin.Launcher.Mirror.MirrorClient client, FSharpList<Minisign.PublicKey> keys, global::Dramelin.Launcher.Install.Layout layout, global::Dramelin.Launcher.Mirrors.Source source, global::Dramelin.Launcher.Channel channel, FSharpOption<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>> held, CancellationToken ct)
+        {
+            long since = global::System.Diagnostics.Stopwatch.GetTimestamp();
+            FSharpList<global::Dramelin.Launcher.MirrorEntry> inForce = global::Dramelin.Launcher.Mirrors.known(layout, keys, source);
+            global::Dramelin.Launcher.Mirrors.RefreshWork work = new global::Dramelin.Launcher.Mirrors.RefreshWork(client, keys, channel);
+            // The second item says whether the mirror list is asked for rather than the index.
+            FSharpList<Tuple<global::Dramelin.Launcher.MirrorEntry, bool>> items = ListModule.OfSeq(inForce.Select(m => new Tuple<global::Dramelin.Launcher.MirrorEntry, bool>(m, false))
+                .Concat(source.IsListed ? inForce.Select(m => new Tuple<global::Dramelin.Launcher.MirrorEntry, bool>(m, true)) : Enumerable.Empty<Tuple<global::Dramelin.Launcher.MirrorEntry, bool>>()));
+            FSharpList<Tuple<Tuple<global::Dramelin.Launcher.MirrorEntry, bool>, Mirrors.Reply>> replies = await gather(work, global::Dramelin.Launcher.Mirrors.IndexAnswered.Instance, client.Options.Grace, items, ct);
+
+            FSharpList<global::Dramelin.Launcher.MirrorEntry> extras = FSharpList<global::Dramelin.Launcher.MirrorEntry>.Empty;
+            if (source.IsListed)
+            {
+                FSharpList<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.MirrorList>> lists = ListModule.OfSeq(replies
+                    .Select(x => x.Item2).OfType<Mirrors.Reply.ListReply>().Where(x => x.item.IsOk).Select(x => x.item.ResultValue));
+                FSharpOption<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.MirrorList>> list = global::Dramelin.Launcher.Mirrors.newest(global::Dramelin.Launcher.Mirrors.MirrorListVersionSelector.Instance, lists);
+                global::Dramelin.Launcher.MirrorList current = global::Dramelin.Launcher.Mirrors.accepted(layout, keys, ((global::Dramelin.Launcher.Mirrors.Source.Listed)source)._builtIn);
+                if (list != null && global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericGreaterThanIntrinsic<string>(list.Value.DocumentValue.guq, current.guq))
+                {
+                    await new global::Dramelin.Launcher.Mirrors.SaveMirrorsClosure(keys, layout, ct, list.Value).Invoke(null);
+                    extras = ListModule.Filter(new global::Dramelin.Launcher.Mirrors.NotInBeforeFilter(inForce), list.Value.DocumentValue.gur);
+                    replies = Operators.op_Append(replies, await gather(work, global::Dramelin.Launcher.Mirrors.IndexAnswered.Instance, client.Options.Grace,
+                        ListModule.OfSeq(extras.Select(m => new Tuple<global::Dramelin.Launcher.MirrorEntry, bool>(m, false))), ct));
+                }
+            }
+
+            FSharpList<Tuple<global::Dramelin.Launcher.MirrorEntry, FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError>>> results = global::Dramelin.Launcher.Mirrors.SelectIndexResults(replies);
+            FSharpOption<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>> fetched = global::Dramelin.Launcher.Mirrors.newest(global::Dramelin.Launcher.Mirrors.IndexNameSelector.Instance, ListModule.Choose(global::Dramelin.Launcher.Mirrors.SuccessfulIndexChooser.Instance, results));
+            FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> index;
+            if (fetched != null)
+            {
+                // On a tie the fetched document comes first and wins.
+                FSharpOption<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>> best = global::Dramelin.Launcher.Mirrors.newest(global::Dramelin.Launcher.Mirrors.IndexNameProjector.Instance, ListModule.Choose(global::Dramelin.Launcher.Mirrors.IdentityOption.Instance, ListModule.OfArray(new[] { fetched, held })));
+                if (best.Value == fetched.Value)
+                {
+                    await new global::Dramelin.Launcher.Mirrors.SaveIndexClosure(keys, layout, channel, ct, fetched.Value).Invoke(null);
+                }
+                index = FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError>.NewOk(best.Value);
+            }
+            else
+            {
+                FSharpList<global::Dramelin.Launcher.UpdateError> errors = ListModule.Choose(global::Dramelin.Launcher.Mirrors.ErrorChooser.Instance, results);
+                FSharpOption<global::Dramelin.Launcher.UpdateError> error = ListModule.TryFind(global::Dramelin.Launcher.Mirrors.NonTransientErrorFilter.Instance, errors)
+                    ?? ListModule.TryFind(global::Dramelin.Launcher.Mirrors.ErrorKindFilter.Instance, errors)
+                    ?? ListModule.TryHead(errors);
+                index = FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError>.NewError(error != null ? error.Value : global::Dramelin.Launcher.UpdateError.NewNetwork("no mirror answered"));
+            }
+
+            // One answer per mirror asked: its index version or error, or None when it did not answer in time.
+            FSharpList<global::Dramelin.Launcher.Mirrors.Answer> answers = ListModule.Map(FSharpFunc<global::Dramelin.Launcher.MirrorEntry, global::Dramelin.Launcher.Mirrors.Answer>.FromConverter(m =>
+            {
+                FSharpOption<Tuple<global::Dramelin.Launcher.MirrorEntry, FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError>>> r = ListModule.TryFind(new global::Dramelin.Launcher.Mirrors.TupleUrlMatcher(m), results);
+                return new global::Dramelin.Launcher.Mirrors.Answer(m, OptionModule.Map(global::Dramelin.Launcher.Mirrors.IndexVersionMapper.Instance, r), r != null ? client.roundTrip(m.gup.item, since) : null);
+            }), ListModule.DistinctBy(global::Dramelin.Launcher.Mirrors.EntryUrlSelector.Instance, Operators.op_Append(inForce, extras)));
+            return new global::Dramelin.Launcher.Mirrors.Refreshed(index, ListModule.Choose(new global::Dramelin.Launcher.Mirrors.NewMirrorChooser(extras, inForce), results), answers);
+        }
+
+        /// <summary>
+        /// Asks the mirrors at once whether they have the build (its manifest). Gives the mirrors
+        /// that do, and the errors of those that could not tell; a Missing is no such error.
+        /// </summary>
+        [global::Microsoft.FSharp.Core.CompilationArgumentCounts(new int[] { 1, 1, 1, 1, 1 })]
+        public static async Task<Tuple<FSharpList<global::Dramelin.Launcher.MirrorEntry>, FSharpList<global::Dramelin.Launcher.UpdateError>>> holding(global::Dramelin.Launcher.Mirror.MirrorClient client, global::Dramelin.Launcher.Channel channel, global::Dramelin.Launcher.IndexVersion entry, FSharpList<global::Dramelin.Launcher.MirrorEntry> mirrors, CancellationToken ct)
+        {
+            FSharpList<Tuple<global::Dramelin.Launcher.MirrorEntry, FSharpResult<Unit, global::Dramelin.Launcher.UpdateError>>> replies = await gather(new global::Dramelin.Launcher.Mirrors.ProbeClosure(client, channel, entry), global::Dramelin.Launcher.Mirrors.NotErrorFilter.Instance, client.Options.Grace, mirrors, ct);
+            return new Tuple<FSharpList<global::Dramelin.Launcher.MirrorEntry>, FSharpList<global::Dramelin.Launcher.UpdateError>>(
+                ListModule.Map(global::Dramelin.Launcher.Mirrors.EntryFromTuple.Instance, ListModule.Filter(global::Dramelin.Launcher.Mirrors.TupleNotErrorFilter.Instance, replies)),
+                ListModule.Choose(global::Dramelin.Launcher.Mirrors.ProbeErrorChooser.Instance, replies));
+        }
+
+        /// <summary>
         /// A two-case union: Listed (tag 0) carries a built-in MirrorList, and Fixed (tag 1)
         /// carries explicit entries. Equality, hashing and ordering are structural over the case
         /// and its payload.
@@ -2155,6 +2264,56 @@ namespace Dramelin.Launcher
             }
 
             internal static readonly global::Dramelin.Launcher.Mirrors.ProbeErrorChooser Instance = new global::Dramelin.Launcher.Mirrors.ProbeErrorChooser();
+        }
+
+        /// <summary>
+        /// The work of a refresh for one (mirror, list?) item: the mirror list when the flag is set,
+        /// otherwise the channel's index.
+        /// </summary>
+        [global::System.Serializable]
+        internal sealed class RefreshWork : OptimizedClosures.FSharpFunc<Tuple<global::Dramelin.Launcher.MirrorEntry, bool>, CancellationToken, Task<Mirrors.Reply>>
+        {
+            public global::Dramelin.Launcher.Mirror.MirrorClient client;
+
+            public FSharpList<Minisign.PublicKey> keys;
+
+            public global::Dramelin.Launcher.Channel channel;
+
+            [global::System.Diagnostics.DebuggerNonUserCode]
+            internal RefreshWork(global::Dramelin.Launcher.Mirror.MirrorClient client, FSharpList<Minisign.PublicKey> keys, global::Dramelin.Launcher.Channel channel)
+            {
+                this.client = client;
+                this.keys = keys;
+                this.channel = channel;
+            }
+
+            public override async Task<Mirrors.Reply> Invoke(Tuple<global::Dramelin.Launcher.MirrorEntry, bool> item, CancellationToken token)
+            {
+                if (item.Item2)
+                {
+                    return Mirrors.Reply.NewListReply(await global::Dramelin.Launcher.Mirror.fetchMirrorList(this.client, this.keys, item.Item1.gup, token));
+                }
+                return Mirrors.Reply.NewIndexReply(await global::Dramelin.Launcher.Mirror.fetchIndex(this.client, this.keys, item.Item1.gup, this.channel, token));
+            }
+        }
+
+        /// <summary>
+        /// An index reply that is Ok or Missing is an answer, as in ResultFilter. A list reply is not.
+        /// </summary>
+        [global::System.Serializable]
+        internal sealed class IndexAnswered : FSharpFunc<Mirrors.Reply, bool>
+        {
+            [global::System.Diagnostics.DebuggerNonUserCode]
+            internal IndexAnswered()
+            {
+            }
+
+            public override bool Invoke(Mirrors.Reply reply)
+            {
+                return reply is Mirrors.Reply.IndexReply r && (r.item.Tag == 0 || r.item.ErrorValue.Tag == 1);
+            }
+
+            internal static readonly global::Dramelin.Launcher.Mirrors.IndexAnswered Instance = new global::Dramelin.Launcher.Mirrors.IndexAnswered();
         }
     }
 }
