@@ -255,82 +255,90 @@ namespace Dramelin.Launcher
         [CompilationArgumentCounts(new[] { 1, 1, 1, 1, 1, 1, 1, 1, 1, 1 })]
         public static async Task<FSharpResult<Outcome, UpdateError>> install(Mirror.MirrorClient client, FSharpList<Minisign.PublicKey> keys, Install.Layout layout, ManifestRules rules, Mirror.SignedDocument<Index> index, Channel channel, BuildVersion version, FSharpList<MirrorEntry> mirrors, FSharpFunc<Progress, Unit> report, CancellationToken ct)
         {
-            FSharpOption<IndexVersion> entry = ListModule.TryFind(new Download.BuildVersionFilter(version), index.Value.gun);
-            if (entry == null)
+            FSharpOption<Disk.InstallLock> held = Disk.tryLock(layout.Lock, Remove.lockTimeout, ct);
+            if (held == null)
             {
-                return FSharpResult<Outcome, UpdateError>.NewError(UpdateError.NewMissing($"{version.Text} is not in the index"));
+                return FSharpResult<Outcome, UpdateError>.NewError(UpdateError.NewDisk(layout.Lock + " is held by another launcher, try again when it has finished"));
             }
-            if (SetModule.Contains(version, Install.installed(layout, channel)))
+            using (held.Value)
             {
-                return FSharpResult<Outcome, UpdateError>.NewOk(Outcome.AlreadyInstalled);
-            }
-            report.Invoke(new Progress(Stage.FetchingManifest, 0L, 0L, 0L, FSharpList<MirrorEntry>.Empty));
-            FSharpResult<Mirror.SignedDocument<Manifest>, UpdateError> doc = await firstOk(new Download.ManifestFetcher(client, keys, rules, channel, entry.Value, ct), mirrors);
-            if (doc.IsError)
-            {
-                return FSharpResult<Outcome, UpdateError>.NewError(doc.ErrorValue);
-            }
-            Manifest manifest = doc.ResultValue.Value;
-            string staging = layout.StagingBuild(channel, version);
-            try
-            {
-                Directory.CreateDirectory(staging);
-                Dictionary<ValueTuple<string, long>, List<string>> sources = localSources(layout, keys, rules, channel, version);
-                // What the scan may hash: the files that have a staged copy or a copy in another build.
-                long toHash = manifest.Files.Where(f => File.Exists(Install.Layout.FilePath(staging, f.Path)) || sources.ContainsKey((f.Sha256, f.Size))).Sum(f => f.Size);
-                long[] hashed = new long[1];
-                Plan thePlan = plan(manifest.Files, new Download.StagedFileCheck(report, ct, staging, toHash, hashed), new Download.LocalSourceFinder(report, ct, sources, toHash, hashed), new Download.PartBytesLookup(staging));
-                MirrorPool pool = new MirrorPool(mirrors);
-                long[] received = new long[1];
-                Download.DownloadProgressReporter onBytes = new Download.DownloadProgressReporter(report, thePlan, received, thePlan.CarriedBytes + thePlan.DownloadBytes, pool);
-                onBytes.Invoke(0L);
-                FSharpResult<Unit, UpdateError> fetched = await fetchAll(client, pool, channel, version, staging, thePlan.Files.Where(p => p.Step.IsFetch || p.Step is FileStep.Resume).Select(p => p.File), onBytes, ct);
-                if (fetched.IsError)
+                FSharpOption<IndexVersion> entry = ListModule.TryFind(new Download.BuildVersionFilter(version), index.Value.gun);
+                if (entry == null)
                 {
-                    return FSharpResult<Outcome, UpdateError>.NewError(fetched.ErrorValue);
+                    return FSharpResult<Outcome, UpdateError>.NewError(UpdateError.NewMissing($"{version.Text} is not in the index"));
                 }
-                report.Invoke(new Progress(Stage.Finishing, 0L, 0L, 0L, FSharpList<MirrorEntry>.Empty));
-                // In list order, so the first file a SameAs names is in staging by the time it is linked.
-                foreach (PlannedFile p in thePlan.Files)
+                if (SetModule.Contains(version, Install.installed(layout, channel)))
                 {
-                    string target = Install.Layout.FilePath(staging, p.File.Path);
-                    if (p.Step is FileStep.LinkFrom link)
+                    return FSharpResult<Outcome, UpdateError>.NewOk(Outcome.AlreadyInstalled);
+                }
+                report.Invoke(new Progress(Stage.FetchingManifest, 0L, 0L, 0L, FSharpList<MirrorEntry>.Empty));
+                FSharpResult<Mirror.SignedDocument<Manifest>, UpdateError> doc = await firstOk(new Download.ManifestFetcher(client, keys, rules, channel, entry.Value, ct), mirrors);
+                if (doc.IsError)
+                {
+                    return FSharpResult<Outcome, UpdateError>.NewError(doc.ErrorValue);
+                }
+                Manifest manifest = doc.ResultValue.Value;
+                string staging = layout.StagingBuild(channel, version);
+                try
+                {
+                    Directory.CreateDirectory(staging);
+                    Dictionary<ValueTuple<string, long>, List<string>> sources = localSources(layout, keys, rules, channel, version);
+                    // What the scan may hash: the files that have a staged copy or a copy in another build.
+                    long toHash = manifest.Files.Where(f => File.Exists(Install.Layout.FilePath(staging, f.Path)) || sources.ContainsKey((f.Sha256, f.Size))).Sum(f => f.Size);
+                    long[] hashed = new long[1];
+                    Plan thePlan = plan(manifest.Files, new Download.StagedFileCheck(report, ct, staging, toHash, hashed), new Download.LocalSourceFinder(report, ct, sources, toHash, hashed), new Download.PartBytesLookup(staging));
+                    MirrorPool pool = new MirrorPool(mirrors);
+                    long[] received = new long[1];
+                    Download.DownloadProgressReporter onBytes = new Download.DownloadProgressReporter(report, thePlan, received, thePlan.CarriedBytes + thePlan.DownloadBytes, pool);
+                    onBytes.Invoke(0L);
+                    FSharpResult<Unit, UpdateError> fetched = await fetchAll(client, pool, channel, version, staging, thePlan.Files.Where(p => p.Step.IsFetch || p.Step is FileStep.Resume).Select(p => p.File), onBytes, ct);
+                    if (fetched.IsError)
                     {
-                        ensureParent(target);
-                        Disk.hardLink(target, link.source);
+                        return FSharpResult<Outcome, UpdateError>.NewError(fetched.ErrorValue);
                     }
-                    else if (p.Step is FileStep.SameAs same)
+                    report.Invoke(new Progress(Stage.Finishing, 0L, 0L, 0L, FSharpList<MirrorEntry>.Empty));
+                    // In list order, so the first file a SameAs names is in staging by the time it is linked.
+                    foreach (PlannedFile p in thePlan.Files)
                     {
-                        ensureParent(target);
-                        Disk.hardLink(target, Install.Layout.FilePath(staging, same.path));
+                        string target = Install.Layout.FilePath(staging, p.File.Path);
+                        if (p.Step is FileStep.LinkFrom link)
+                        {
+                            ensureParent(target);
+                            Disk.hardLink(target, link.source);
+                        }
+                        else if (p.Step is FileStep.SameAs same)
+                        {
+                            ensureParent(target);
+                            Disk.hardLink(target, Install.Layout.FilePath(staging, same.path));
+                        }
                     }
-                }
-                // A changelog no mirror gives is left out.
-                foreach (KeyValuePair<Locale, string> log in entry.Value.Changelogs)
-                {
-                    FSharpResult<Tuple<byte[], string>, UpdateError> text = await firstOk(new Download.ChangelogFetcher(client, channel, ct, log.Value), mirrors);
-                    if (text.IsOk)
+                    // A changelog no mirror gives is left out.
+                    foreach (KeyValuePair<Locale, string> log in entry.Value.Changelogs)
                     {
-                        Disk.writeAtomic(layout.Changelog(channel, version, log.Key), text.ResultValue.Item1);
+                        FSharpResult<Tuple<byte[], string>, UpdateError> text = await firstOk(new Download.ChangelogFetcher(client, channel, ct, log.Value), mirrors);
+                        if (text.IsOk)
+                        {
+                            Disk.writeAtomic(layout.Changelog(channel, version, log.Key), text.ResultValue.Item1);
+                        }
                     }
+                    string build = layout.Build(channel, version);
+                    // A folder left by a run that stopped before its manifest was written is not a build.
+                    Disk.deleteTree(build);
+                    Directory.Move(staging, build);
+                    foreach (ManifestFile f in manifest.Files)
+                    {
+                        Disk.setReadOnly(Install.Layout.FilePath(build, f.Path));
+                    }
+                    string path = layout.Manifest(channel, version);
+                    Disk.writeAtomic(path + ".minisig", doc.ResultValue.SignatureBytes);
+                    Disk.writeAtomic(path, doc.ResultValue.Bytes);
+                    Install.clearBroken(layout, channel, version);
+                    return FSharpResult<Outcome, UpdateError>.NewOk(Outcome.NewInstalled(received[0]));
                 }
-                string build = layout.Build(channel, version);
-                // A folder left by a run that stopped before its manifest was written is not a build.
-                Disk.deleteTree(build);
-                Directory.Move(staging, build);
-                foreach (ManifestFile f in manifest.Files)
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
                 {
-                    Disk.setReadOnly(Install.Layout.FilePath(build, f.Path));
+                    return FSharpResult<Outcome, UpdateError>.NewError(UpdateError.NewDisk(e.Message));
                 }
-                string path = layout.Manifest(channel, version);
-                Disk.writeAtomic(path + ".minisig", doc.ResultValue.SignatureBytes);
-                Disk.writeAtomic(path, doc.ResultValue.Bytes);
-                Install.clearBroken(layout, channel, version);
-                return FSharpResult<Outcome, UpdateError>.NewOk(Outcome.NewInstalled(received[0]));
-            }
-            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
-            {
-                return FSharpResult<Outcome, UpdateError>.NewError(UpdateError.NewDisk(e.Message));
             }
         }
 
@@ -341,45 +349,53 @@ namespace Dramelin.Launcher
         [CompilationArgumentCounts(new[] { 1, 1, 1, 1, 1, 1, 1, 1, 1, 1 })]
         public static async Task<FSharpResult<Repaired, UpdateError>> repair(Mirror.MirrorClient client, FSharpList<Minisign.PublicKey> keys, Install.Layout layout, ManifestRules rules, Mirror.SignedDocument<Index> index, Channel channel, BuildVersion version, FSharpList<MirrorEntry> mirrors, FSharpFunc<Progress, Unit> report, CancellationToken ct)
         {
-            if (!SetModule.Contains(version, Install.installed(layout, channel)))
+            FSharpOption<Disk.InstallLock> held = Disk.tryLock(layout.Lock, Remove.lockTimeout, ct);
+            if (held == null)
             {
-                return NotInstalledResult<Repaired>(channel, version, null);
+                return FSharpResult<Repaired, UpdateError>.NewError(UpdateError.NewDisk(layout.Lock + " is held by another launcher, try again when it has finished"));
             }
-            FSharpResult<Verify.Report, UpdateError> check = Verify.build(layout, keys, rules, channel, version, new Download.VerifyProgressMapper(report), ct);
-            if (check.IsError)
+            using (held.Value)
             {
-                return FSharpResult<Repaired, UpdateError>.NewError(check.ErrorValue);
-            }
-            FSharpList<Verify.Fault> faults = check.ResultValue.Faults;
-            long[] received = new long[1];
-            if (!faults.IsEmpty)
-            {
-                // The files come from the mirrors, so the build must still be on them.
-                if (ListModule.TryFind(new Download.BuildVersionFilterForRepair(version), index.Value.gun) == null)
+                if (!SetModule.Contains(version, Install.installed(layout, channel)))
                 {
-                    return FSharpResult<Repaired, UpdateError>.NewError(UpdateError.NewMissing($"{version.Text} is not in the index"));
+                    return NotInstalledResult<Repaired>(channel, version, null);
                 }
-                MirrorPool pool = new MirrorPool(mirrors);
-                string build = layout.Build(channel, version);
-                try
+                FSharpResult<Verify.Report, UpdateError> check = Verify.build(layout, keys, rules, channel, version, new Download.VerifyProgressMapper(report), ct);
+                if (check.IsError)
                 {
-                    FSharpResult<Unit, UpdateError> fetched = await fetchAll(client, pool, channel, version, build, faults.Select(x => x.File), new Download.DownloadByteCounter(report, Verify.ReportModule.brokenBytes(check.ResultValue), received, pool), ct);
-                    if (fetched.IsError)
+                    return FSharpResult<Repaired, UpdateError>.NewError(check.ErrorValue);
+                }
+                FSharpList<Verify.Fault> faults = check.ResultValue.Faults;
+                long[] received = new long[1];
+                if (!faults.IsEmpty)
+                {
+                    // The files come from the mirrors, so the build must still be on them.
+                    if (ListModule.TryFind(new Download.BuildVersionFilterForRepair(version), index.Value.gun) == null)
                     {
-                        return FSharpResult<Repaired, UpdateError>.NewError(fetched.ErrorValue);
+                        return FSharpResult<Repaired, UpdateError>.NewError(UpdateError.NewMissing($"{version.Text} is not in the index"));
                     }
-                    foreach (Verify.Fault fault in faults)
+                    MirrorPool pool = new MirrorPool(mirrors);
+                    string build = layout.Build(channel, version);
+                    try
                     {
-                        Disk.setReadOnly(Install.Layout.FilePath(build, fault.File.Path));
+                        FSharpResult<Unit, UpdateError> fetched = await fetchAll(client, pool, channel, version, build, faults.Select(x => x.File), new Download.DownloadByteCounter(report, Verify.ReportModule.brokenBytes(check.ResultValue), received, pool), ct);
+                        if (fetched.IsError)
+                        {
+                            return FSharpResult<Repaired, UpdateError>.NewError(fetched.ErrorValue);
+                        }
+                        foreach (Verify.Fault fault in faults)
+                        {
+                            Disk.setReadOnly(Install.Layout.FilePath(build, fault.File.Path));
+                        }
+                    }
+                    catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+                    {
+                        return FSharpResult<Repaired, UpdateError>.NewError(UpdateError.NewDisk(e.Message));
                     }
                 }
-                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
-                {
-                    return FSharpResult<Repaired, UpdateError>.NewError(UpdateError.NewDisk(e.Message));
-                }
+                Install.clearBroken(layout, channel, version);
+                return FSharpResult<Repaired, UpdateError>.NewOk(new Repaired(faults.Length, received[0]));
             }
-            Install.clearBroken(layout, channel, version);
-            return FSharpResult<Repaired, UpdateError>.NewOk(new Repaired(faults.Length, received[0]));
         }
 
         /// <summary>
