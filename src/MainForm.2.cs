@@ -652,7 +652,26 @@ public static partial class MainForm
             global::MainForm.JobOutcome outcome;
             try
             {
-                outcome = await global::MainForm.background(new global::MainForm.DownloadTask { @this = this, version = version, repair = repair, idx = idx, channel6 = ch, from = from, cancellation = cancellation, report = new global::MainForm.ProgressStateSetter { owner = this } });
+                // A chosen mirror that answers it lacks the build is offered a switch to Auto, which
+                // downloads from the mirrors that have it; refusing stops here.
+                if (chosenMirror() != null && entry != null)
+                {
+                    Tuple<FSharpList<global::Dramelin.Launcher.MirrorEntry>, FSharpList<global::Dramelin.Launcher.UpdateError>> holding = await global::Dramelin.Launcher.Mirrors.holding(client, ch, entry.Value, from, global::System.Threading.CancellationToken.None);
+                    if (holding.Item1.IsEmpty && holding.Item2.IsEmpty)
+                    {
+                        if (global::Dialog.ask(this, Text, global::Dramelin.Launcher.Presentation.switchToAutoQuestion(from.Head, version), "Switch to Auto", "Cancel"))
+                        {
+                            global::Dramelin.Launcher.Settings.LauncherConfig current = settings;
+                            settings = new global::Dramelin.Launcher.Settings.LauncherConfig(current.Channel, current.LastLaunched, current.NotesLocale, null);
+                            saveSettings();
+                            updateMirrors();
+                            from = mirrors;
+                        }
+                        else
+                            cancellation.Cancel();
+                    }
+                }
+                outcome = cancellation.IsCancellationRequested ? global::MainForm.JobOutcome.Stopped : await global::MainForm.background(new global::MainForm.DownloadTask { @this = this, version = version, repair = repair, idx = idx, channel6 = ch, from = from, cancellation = cancellation, report = new global::MainForm.ProgressStateSetter { owner = this } });
             }
             finally
             {

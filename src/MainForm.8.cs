@@ -70,7 +70,7 @@ public static partial class MainForm
             LauncherForm self = this.@this;
             if (this.online)
             {
-                return Dramelin.Launcher.Changelogs.fetch(self.client, self.layout, Dramelin.Launcher.Presentation.notesMirrors(self.mirrors, self.chosenMirror()), this.channel4, this.row.Entry.Value, CancellationToken.None);
+                return Dramelin.Launcher.Changelogs.fetch(self.client, self.layout, this.channel4, this.row.Entry.Value, Dramelin.Launcher.Presentation.notesMirrors(self.mirrors, self.chosenMirror()), CancellationToken.None);
             }
             return System.Threading.Tasks.Task.FromResult(Dramelin.Launcher.Changelogs.readLocal(self.layout, this.channel4, this.row.Version));
         }
@@ -170,10 +170,10 @@ public static partial class MainForm
             {
                 if (this.repair)
                 {
-                    FSharpResult<Dramelin.Launcher.Download.Repaired, Dramelin.Launcher.UpdateError> repaired = await Dramelin.Launcher.Download.repair(self.client, self.keys, self.layout, self.options.rules, this.channel6, this.idx, this.version, this.from, this.report, this.cancellation.Token);
+                    FSharpResult<Dramelin.Launcher.Download.Repaired, Dramelin.Launcher.UpdateError> repaired = await Dramelin.Launcher.Download.repair(self.client, self.keys, self.layout, self.options.rules, this.idx, this.channel6, this.version, this.from, this.report, this.cancellation.Token);
                     return repaired.IsOk ? MainForm.JobOutcome.NewDone(Dramelin.Launcher.Presentation.repairedText(this.version, repaired.ResultValue)) : MainForm.JobOutcome.NewFailed(repaired.ErrorValue);
                 }
-                FSharpResult<Dramelin.Launcher.Download.Outcome, Dramelin.Launcher.UpdateError> installed = await Dramelin.Launcher.Download.install(self.client, self.keys, self.layout, self.options.rules, this.channel6, this.idx, this.version, this.from, this.report, this.cancellation.Token);
+                FSharpResult<Dramelin.Launcher.Download.Outcome, Dramelin.Launcher.UpdateError> installed = await Dramelin.Launcher.Download.install(self.client, self.keys, self.layout, self.options.rules, this.idx, this.channel6, this.version, this.from, this.report, this.cancellation.Token);
                 return installed.IsOk ? MainForm.JobOutcome.NewDone(Dramelin.Launcher.Presentation.installedText(this.version, installed.ResultValue)) : MainForm.JobOutcome.NewFailed(installed.ErrorValue);
             }
             catch (OperationCanceledException)
@@ -203,7 +203,7 @@ public static partial class MainForm
         public override System.Threading.Tasks.Task<FSharpResult<Dramelin.Launcher.Remove.Removed, Dramelin.Launcher.UpdateError>> Invoke(Unit unitVar0)
         {
             LauncherForm self = this.@this;
-            return System.Threading.Tasks.Task.FromResult(Dramelin.Launcher.Remove.build(self.layout, self.keys, this.channel7, this.version, this.report));
+            return System.Threading.Tasks.Task.FromResult(Dramelin.Launcher.Remove.uninstall(self.layout, self.keys, this.channel7, this.version, this.report));
         }
     }
 }

@@ -425,7 +425,9 @@ public static partial class MainForm
             speed = new SpeedMeter();
             clock = new Stopwatch();
             changelogs = new Dictionary<(Channel, BuildVersion), FSharpMap<Locale, string>>();
-            notesLocale = settings.NotesLocale != null ? settings.NotesLocale.Value : Locale.En;
+            // With no saved choice the notes follow the language of the UI, English for any other.
+            FSharpOption<Locale> uiLocale = LocaleModule.tryParse(System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName);
+            notesLocale = settings.NotesLocale != null ? settings.NotesLocale.Value : uiLocale != null ? uiLocale.Value : Locale.En;
 
             bodyFont = Theme.font(10f, FontStyle.Regular);
             titleFont = Theme.font(8.25f, FontStyle.Bold);
