@@ -575,7 +575,9 @@ public static partial class MainForm
             // The channel changed while this ran: its answer is stale, so check the new channel.
             if (!ch.Equals(channel, LanguagePrimitives.GenericEqualityComparer))
                 return await refresh();
-            mirrors = refreshed.Mirrors;
+            // Every mirror in force, silent ones too (the picker dims them and notes "no answer"),
+            // with those of a newer mirror list the refresh saved.
+            mirrors = global::Dramelin.Launcher.Mirrors.known(layout, keys, options.mirrors2);
             silentMirrors = global::Dramelin.Launcher.Presentation.silentMirrors(refreshed.Answers);
             mirrorNotes = global::Dramelin.Launcher.Presentation.mirrorNotes(refreshed.Answers);
             checkedAt = FSharpOption<DateTime>.Some(DateTime.Now);

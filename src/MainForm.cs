@@ -480,6 +480,7 @@ public static partial class MainForm
             refreshButton = button("", false);
             refreshButton.Glyph = Theme.Glyph.RefreshGlyph;
             refreshButton.MinimumSize = new Size(30, 30);
+            refreshButton.Size = refreshButton.MinimumSize;
             checkedLabel = new Label();
             checkedLabel.AutoSize = true;
             checkedLabel.Font = footFont;
@@ -516,6 +517,8 @@ public static partial class MainForm
             ruButton = button("RU", notesLocale.Tag == 1);
             enButton.MinimumSize = new Size(44, 26);
             ruButton.MinimumSize = new Size(44, 26);
+            enButton.Size = enButton.MinimumSize;
+            ruButton.Size = ruButton.MinimumSize;
             enButton.Margin = new Padding(0, 0, 4, 0);
             ruButton.Margin = new Padding(0);
             var locales = new FlowLayoutPanel();
