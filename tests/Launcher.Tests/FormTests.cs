@@ -91,10 +91,7 @@ namespace Launcher.Tests
         public void Dispose()
         {
             if (form != null && !form.IsDisposed)
-            {
-                form.closeWhenIdle = true;
                 form.Dispose();
-            }
             SynchronizationContext.SetSynchronizationContext(context);
             mirror.Dispose();
             foreach (var f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
