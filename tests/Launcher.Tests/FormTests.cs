@@ -22,16 +22,7 @@ namespace Launcher.Tests
         /// The stand-in, sending large files slowly so that a download can be caught running.
         sealed class SlowMirror : MirrorServer
         {
-            public SlowMirror(string root) : base(root, FreePort()) { }
-
-            static int FreePort()
-            {
-                var l = new TcpListener(IPAddress.Loopback, 0);
-                l.Start();
-                var port = ((IPEndPoint)l.LocalEndpoint).Port;
-                l.Stop();
-                return port;
-            }
+            public SlowMirror(string root) : base(root, Loopback.FreePort()) { }
 
             protected override void Serve(HttpListenerRequest request, HttpListenerResponse response)
             {

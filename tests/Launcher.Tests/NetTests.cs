@@ -26,16 +26,7 @@ namespace Launcher.Tests
             public readonly ConcurrentDictionary<string, bool> BusyOnce = new ConcurrentDictionary<string, bool>();
             public readonly ConcurrentQueue<string> Log = new ConcurrentQueue<string>();
 
-            public TestMirror(string root) : base(root, FreePort()) { }
-
-            static int FreePort()
-            {
-                var l = new TcpListener(IPAddress.Loopback, 0);
-                l.Start();
-                var port = ((IPEndPoint)l.LocalEndpoint).Port;
-                l.Stop();
-                return port;
-            }
+            public TestMirror(string root) : base(root, Loopback.FreePort()) { }
 
             protected override void Serve(HttpListenerRequest request, HttpListenerResponse response)
             {
