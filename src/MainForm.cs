@@ -445,17 +445,17 @@ public static partial class MainForm
             ClientSize = new Size(960, 600);
             MinimumSize = new Size(760, 480);
 
-            // Header: the art on the left, the channel picker (hidden until Ctrl+Alt+C) on the
-            // right.
+            // Header: the art on the left, the channel picker on the right: hidden until Ctrl+Alt+C,
+            // unless the saved channel is Testing (a hidden picker means Production).
             var wordmark = new Theme.Picture(Theme.Mark.Wordmark);
             wordmark.Size = new Size(200, 40);
             var resp = new Theme.Picture(Theme.Mark.Resp);
             resp.Size = new Size(40, 40);
             channelTitle = title("Channel");
-            channelTitle.Visible = false;
+            channelTitle.Visible = channel.IsTesting;
             channelButton = button(channel.Tag == 1 ? "Testing" : "Production", false);
             channelButton.Drop = true;
-            channelButton.Visible = false;
+            channelButton.Visible = channel.IsTesting;
             channelButton.Anchor = AnchorStyles.Right;
             channelMenu = new ContextMenuStrip();
             channelMenu.Renderer = new Theme.FieldMenuRenderer();

@@ -188,6 +188,9 @@ namespace Launcher.Tests
             Assert.Empty(form.buildList.Items);
             Assert.Equal("The testing channel has no builds on the mirrors", form.noticeLabel.Text);
             Assert.Contains("channel=testing", File.ReadAllLines(Settings.path(form.layout)));
+            // The next start is on Testing, so its picker shows.
+            form.Dispose();
+            Assert.True(Start().channelButton.Visible);
         }
 
         [Fact]
