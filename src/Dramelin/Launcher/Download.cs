@@ -255,7 +255,15 @@ namespace Dramelin.Launcher
         [CompilationArgumentCounts(new[] { 1, 1, 1, 1, 1, 1, 1, 1, 1, 1 })]
         public static async Task<FSharpResult<Outcome, UpdateError>> install(Mirror.MirrorClient client, FSharpList<Minisign.PublicKey> keys, Install.Layout layout, ManifestRules rules, Mirror.SignedDocument<Index> index, Channel channel, BuildVersion version, FSharpList<MirrorEntry> mirrors, FSharpFunc<Progress, Unit> report, CancellationToken ct)
         {
-            FSharpOption<Disk.InstallLock> held = Disk.tryLock(layout.Lock, Remove.lockTimeout, ct);
+            FSharpOption<Disk.InstallLock> held;
+            try
+            {
+                held = Disk.tryLock(layout.Lock, Remove.lockTimeout, ct);
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+                return FSharpResult<Outcome, UpdateError>.NewError(UpdateError.NewDisk(e.Message));
+            }
             if (held == null)
             {
                 return FSharpResult<Outcome, UpdateError>.NewError(UpdateError.NewDisk(layout.Lock + " is held by another launcher, try again when it has finished"));
@@ -349,7 +357,15 @@ namespace Dramelin.Launcher
         [CompilationArgumentCounts(new[] { 1, 1, 1, 1, 1, 1, 1, 1, 1, 1 })]
         public static async Task<FSharpResult<Repaired, UpdateError>> repair(Mirror.MirrorClient client, FSharpList<Minisign.PublicKey> keys, Install.Layout layout, ManifestRules rules, Mirror.SignedDocument<Index> index, Channel channel, BuildVersion version, FSharpList<MirrorEntry> mirrors, FSharpFunc<Progress, Unit> report, CancellationToken ct)
         {
-            FSharpOption<Disk.InstallLock> held = Disk.tryLock(layout.Lock, Remove.lockTimeout, ct);
+            FSharpOption<Disk.InstallLock> held;
+            try
+            {
+                held = Disk.tryLock(layout.Lock, Remove.lockTimeout, ct);
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+                return FSharpResult<Repaired, UpdateError>.NewError(UpdateError.NewDisk(e.Message));
+            }
             if (held == null)
             {
                 return FSharpResult<Repaired, UpdateError>.NewError(UpdateError.NewDisk(layout.Lock + " is held by another launcher, try again when it has finished"));
