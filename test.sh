@@ -7,7 +7,7 @@ dotnet build tests/Launcher.Tests/Launcher.Tests.csproj -c Release -nologo -v q 
 out=tests/Launcher.Tests/bin/Release/net48
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
 log=$(mktemp)
-xvfb-run -a -s "-screen 0 1280x1024x24" mono "$runner" "$out/Launcher.Tests.dll" -noshadow -noappdomain -parallel none "$@" 2>&1 | tee "$log"
+timeout 1800 xvfb-run -a -s "-screen 0 1280x1024x24" mono "$runner" "$out/Launcher.Tests.dll" -noshadow -noappdomain -parallel none "$@" 2>&1 | tee "$log"
 status=${PIPESTATUS[0]}
 total=$(grep -oE 'Total: [0-9]+' "$log" | tail -1 | grep -oE '[0-9]+')
 failed=$(grep -oE 'Failed: [0-9]+' "$log" | tail -1 | grep -oE '[0-9]+')

@@ -49,7 +49,6 @@ namespace Launcher.Tests
         readonly string dir = Path.Combine(Path.GetTempPath(), "form-" + Guid.NewGuid().ToString("N"));
         readonly TestKey key = new TestKey();
         readonly SlowMirror mirror;
-        readonly SynchronizationContext context = SynchronizationContext.Current;
         readonly byte[] pak = new byte[2_000_000];
         MainForm.LauncherForm form;
 
@@ -75,15 +74,12 @@ namespace Launcher.Tests
             key.WriteSigned(Site(Build + ".manifest.json"), "{\"schema\":1,\"channel\":\"production\",\"version\":\"" + Build + "\",\"files\":["
                 + Entry("dramelin.exe", game) + "," + Entry("base/a.pk3", pak) + "]}");
             mirror = new SlowMirror(Path.Combine(dir, "site"));
-            // Jobs come back to the UI thread through the window's context, as under Application.Run.
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         }
 
         public void Dispose()
         {
             if (form != null && !form.IsDisposed)
-                form.Dispose();
-            SynchronizationContext.SetSynchronizationContext(context);
+                Ui.Run(form.Dispose);
             mirror.Dispose();
             foreach (var f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
                 File.SetAttributes(f, FileAttributes.Normal);
@@ -135,7 +131,7 @@ namespace Launcher.Tests
         }
 
         [Fact]
-        public void StartListsTheBuildTheMirrorOffers()
+        public void StartListsTheBuildTheMirrorOffers() => Ui.Run(() =>
         {
             Start();
             Assert.Equal(new object[] { V }, form.buildList.Items.Cast<object>());
@@ -145,10 +141,10 @@ namespace Launcher.Tests
             Assert.True(form.downloadButton.Enabled);
             Assert.Equal("Download", form.downloadButton.Text);
             Assert.True(File.Exists(Path.Combine(Root, "builds", "production", "index.json")));
-        }
+        });
 
         [Fact]
-        public void ABadArgumentIsToldAndTheProgramEnds()
+        public void ABadArgumentIsToldAndTheProgramEnds() => Ui.Run(() =>
         {
             string told = null;
             WhenShown(f => f is Dialog.Box, box =>
@@ -158,10 +154,10 @@ namespace Launcher.Tests
             });
             Assert.Equal(2, Program.Main(new[] { "--bogus" }));
             Assert.Contains("unknown argument --bogus", told);
-        }
+        });
 
         [Fact]
-        public void RefreshWithTheMirrorGoneKeepsTheSavedListAndSaysOffline()
+        public void RefreshWithTheMirrorGoneKeepsTheSavedListAndSaysOffline() => Ui.Run(() =>
         {
             Start();
             mirror.Dispose();
@@ -171,10 +167,10 @@ namespace Launcher.Tests
             Assert.StartsWith("Offline, the list is as of ", form.noticeLabel.Text);
             Assert.Equal(Build + " Available", Row(0));
             Assert.False(form.downloadButton.Enabled);
-        }
+        });
 
         [Fact]
-        public void TheHiddenChannelPickerSwitchesToTestingAndSavesIt()
+        public void TheHiddenChannelPickerSwitchesToTestingAndSavesIt() => Ui.Run(() =>
         {
             Start();
             var message = new Message();
@@ -191,10 +187,10 @@ namespace Launcher.Tests
             // The next start is on Testing, so its picker shows.
             form.Dispose();
             Assert.True(Start().channelButton.Visible);
-        }
+        });
 
         [Fact]
-        public void AMirrorPickedFromTheMenuIsSaved()
+        public void AMirrorPickedFromTheMenuIsSaved() => Ui.Run(() =>
         {
             using (var second = new SlowMirror(mirror.Root))
             {
@@ -206,10 +202,10 @@ namespace Launcher.Tests
                 Assert.Equal(name, form.mirrorButton.Text);
                 Until(() => File.Exists(Settings.path(form.layout)) && File.ReadAllLines(Settings.path(form.layout)).Contains("mirror=" + name));
             }
-        }
+        });
 
         [Fact]
-        public void NotesShowInEnglishThenRussianAndCopy()
+        public void NotesShowInEnglishThenRussianAndCopy() => Ui.Run(() =>
         {
             Start();
             form.buildList.SelectedIndex = 0;
@@ -221,10 +217,10 @@ namespace Launcher.Tests
             form.notesMenu.Items[0].PerformClick();
             Assert.Equal("Быстрее загрузка.", Clipboard.GetText());
             Until(() => File.Exists(Settings.path(form.layout)) && File.ReadAllLines(Settings.path(form.layout)).Contains("notes=ru"));
-        }
+        });
 
         [Fact]
-        public void DownloadThenPlayStartsTheGameInItsFolder()
+        public void DownloadThenPlayStartsTheGameInItsFolder() => Ui.Run(() =>
         {
             Start();
             Download();
@@ -235,10 +231,10 @@ namespace Launcher.Tests
             Until(() => File.Exists(Installed("dramelin-started.txt")));
             Assert.Equal(Path.GetDirectoryName(Installed("dramelin.exe")), File.ReadAllLines(Installed("dramelin-started.txt"))[0]);
             Until(() => File.ReadAllLines(Settings.path(form.layout)).Contains("last=production " + Build));
-        }
+        });
 
         [Fact]
-        public void ADownloadStoppedMidwayResumes()
+        public void ADownloadStoppedMidwayResumes() => Ui.Run(() =>
         {
             Start();
             form.buildList.SelectedIndex = 0;
@@ -252,7 +248,7 @@ namespace Launcher.Tests
             form.downloadButton.PerformClick();
             Until(() => Idle && Row(0) == Build + " Installed");
             Assert.Equal(pak, File.ReadAllBytes(Installed("base/a.pk3")));
-        }
+        });
 
         /// Installs the build, then changes a byte of its pak on disk.
         void InstallAndChangeThePak()
@@ -266,7 +262,7 @@ namespace Launcher.Tests
         }
 
         [Fact]
-        public void VerifyFindsAChangedFileAndMarksTheBuildBroken()
+        public void VerifyFindsAChangedFileAndMarksTheBuildBroken() => Ui.Run(() =>
         {
             InstallAndChangeThePak();
             Assert.Equal("Verify", form.downloadButton.Text);
@@ -275,10 +271,10 @@ namespace Launcher.Tests
             Assert.StartsWith("Broken BUILD 2026-03-04: 1 of 2 files", form.planLabel.Text);
             Assert.True(File.Exists(Path.Combine(Root, "builds", "production", Build + ".broken")));
             Assert.Equal("Recover", form.downloadButton.Text);
-        }
+        });
 
         [Fact]
-        public void RecoverMendsTheChangedFile()
+        public void RecoverMendsTheChangedFile() => Ui.Run(() =>
         {
             InstallAndChangeThePak();
             Verify.check(form.layout, key.Keys, ManifestModule.strict, Channel.Production, V,
@@ -289,10 +285,10 @@ namespace Launcher.Tests
             Until(() => Idle && Row(0) == Build + " Installed");
             Assert.StartsWith("Recovered BUILD 2026-03-04: 1 file", form.planLabel.Text);
             Assert.Equal(pak, File.ReadAllBytes(Installed("base/a.pk3")));
-        }
+        });
 
         [Fact]
-        public void UninstallAsksThenRemovesTheBuild()
+        public void UninstallAsksThenRemovesTheBuild() => Ui.Run(() =>
         {
             Start();
             Download();
@@ -301,10 +297,10 @@ namespace Launcher.Tests
             Until(() => Idle && Row(0) == Build + " Available");
             Assert.StartsWith("Uninstalled BUILD 2026-03-04", form.planLabel.Text);
             Assert.False(Directory.Exists(Installed("")));
-        }
+        });
 
         [Fact]
-        public void ImportConfigCopiesThePickedFile()
+        public void ImportConfigCopiesThePickedFile() => Ui.Run(() =>
         {
             Start();
             var source = Path.Combine(dir, "mine.cfg");
@@ -318,13 +314,13 @@ namespace Launcher.Tests
             form.browseConfigButton.PerformClick();
             Assert.Equal("seta name player", File.ReadAllText(Path.Combine(Root, "userdata", "base", "q3config.cfg")));
             Assert.StartsWith("Copied mine.cfg to userdata/base/q3config.cfg", form.planLabel.Text);
-        }
+        });
 
         static System.Collections.Generic.IEnumerable<Control> All(Control c) =>
             c.Controls.Cast<Control>().SelectMany(All).Prepend(c);
 
         [Fact]
-        public void ClosingDuringADownloadAsksThenStopsAndCloses()
+        public void ClosingDuringADownloadAsksThenStopsAndCloses() => Ui.Run(() =>
         {
             Start();
             form.buildList.SelectedIndex = 0;
@@ -341,6 +337,6 @@ namespace Launcher.Tests
             Until(() => form.IsDisposed);
             Assert.Contains("A download is in progress. Stop it and close?", asked);
             Assert.True(Directory.Exists(Path.Combine(Root, "builds", "production", ".staging", Build)));
-        }
+        });
     }
 }

@@ -24,7 +24,7 @@ namespace Launcher.Tests
         }
 
         [Fact]
-        public void AskIsTrueOnAcceptAndFalseWhenClosed()
+        public void AskIsTrueOnAcceptAndFalseWhenClosed() => Ui.Run(() =>
         {
             using (var owner = new Form())
             {
@@ -32,7 +32,7 @@ namespace Launcher.Tests
                 Assert.True(Ask(owner, box => ((Button)box.AcceptButton).PerformClick()));
                 Assert.False(Ask(owner, box => box.Close()));
             }
-        }
+        });
 
         sealed class Notes : Theme.TextView
         {
@@ -47,7 +47,7 @@ namespace Launcher.Tests
         }
 
         [Fact]
-        public void NotesSelectWordOnDoubleClickAndCopyIt()
+        public void NotesSelectWordOnDoubleClickAndCopyIt() => Ui.Run(() =>
         {
             using (var form = new Form { ClientSize = new Size(400, 200) })
             {
@@ -59,6 +59,6 @@ namespace Launcher.Tests
                 notes.Copy();
                 Assert.Equal("launcher_update", Clipboard.GetText());
             }
-        }
+        });
     }
 }

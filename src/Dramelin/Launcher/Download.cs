@@ -2793,7 +2793,7 @@ namespace Dramelin.Launcher
             public override FSharpResult<Unit, UpdateError> Invoke(byte[] buffer, int n)
             {
                 // The size check runs before anything is written, so a body larger than the
-                // manifest never grows the part file past f.Size. With Bytes at 100 and 90
+                // manifest never grows the part file past f.Size. With Size at 100 and 90
                 // written, a chunk of 20 is refused whole, and the 90 bytes and the hash stay as
                 // they were.
                 if (written.contents + n > f.Size)
