@@ -255,20 +255,12 @@ namespace Dramelin.Launcher
         [CompilationArgumentCounts(new[] { 1, 1, 1, 1, 1, 1, 1, 1, 1, 1 })]
         public static async Task<FSharpResult<Outcome, UpdateError>> install(Mirror.MirrorClient client, FSharpList<Minisign.PublicKey> keys, Install.Layout layout, ManifestRules rules, Mirror.SignedDocument<Index> index, Channel channel, BuildVersion version, FSharpList<MirrorEntry> mirrors, FSharpFunc<Progress, Unit> report, CancellationToken ct)
         {
-            FSharpOption<Disk.InstallLock> held;
-            try
+            FSharpResult<Disk.InstallLock, UpdateError> held = Remove.takeLock(layout, ct);
+            if (held.IsError)
             {
-                held = Disk.tryLock(layout.Lock, Remove.lockTimeout, ct);
+                return FSharpResult<Outcome, UpdateError>.NewError(held.ErrorValue);
             }
-            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
-            {
-                return FSharpResult<Outcome, UpdateError>.NewError(UpdateError.NewDisk(e.Message));
-            }
-            if (held == null)
-            {
-                return FSharpResult<Outcome, UpdateError>.NewError(UpdateError.NewDisk(layout.Lock + " is held by another launcher, try again when it has finished"));
-            }
-            using (held.Value)
+            using (held.ResultValue)
             {
                 FSharpOption<IndexVersion> entry = ListModule.TryFind(new Download.BuildVersionFilter(version), index.Value.gun);
                 if (entry == null)
@@ -357,20 +349,12 @@ namespace Dramelin.Launcher
         [CompilationArgumentCounts(new[] { 1, 1, 1, 1, 1, 1, 1, 1, 1, 1 })]
         public static async Task<FSharpResult<Repaired, UpdateError>> repair(Mirror.MirrorClient client, FSharpList<Minisign.PublicKey> keys, Install.Layout layout, ManifestRules rules, Mirror.SignedDocument<Index> index, Channel channel, BuildVersion version, FSharpList<MirrorEntry> mirrors, FSharpFunc<Progress, Unit> report, CancellationToken ct)
         {
-            FSharpOption<Disk.InstallLock> held;
-            try
+            FSharpResult<Disk.InstallLock, UpdateError> held = Remove.takeLock(layout, ct);
+            if (held.IsError)
             {
-                held = Disk.tryLock(layout.Lock, Remove.lockTimeout, ct);
+                return FSharpResult<Repaired, UpdateError>.NewError(held.ErrorValue);
             }
-            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
-            {
-                return FSharpResult<Repaired, UpdateError>.NewError(UpdateError.NewDisk(e.Message));
-            }
-            if (held == null)
-            {
-                return FSharpResult<Repaired, UpdateError>.NewError(UpdateError.NewDisk(layout.Lock + " is held by another launcher, try again when it has finished"));
-            }
-            using (held.Value)
+            using (held.ResultValue)
             {
                 if (!SetModule.Contains(version, Install.installed(layout, channel)))
                 {

@@ -843,6 +843,26 @@ namespace Dramelin.Launcher
             }
         }
 
+        /// <summary>
+        /// The install lock, waited for up to lockTimeout. A lock held past that, or a lock file
+        /// that cannot be made, is a Disk error.
+        /// </summary>
+        internal static FSharpResult<Disk.InstallLock, UpdateError> takeLock(Install.Layout layout, CancellationToken ct)
+        {
+            FSharpOption<Disk.InstallLock> held;
+            try
+            {
+                held = Disk.tryLock(layout.Lock, lockTimeout, ct);
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+                return FSharpResult<Disk.InstallLock, UpdateError>.NewError(UpdateError.NewDisk(e.Message));
+            }
+            return held == null
+                ? FSharpResult<Disk.InstallLock, UpdateError>.NewError(UpdateError.NewDisk(layout.Lock + " is held by another launcher, try again when it has finished"))
+                : FSharpResult<Disk.InstallLock, UpdateError>.NewOk(held.Value);
+        }
+
         [CompilationMapping(SourceConstructFlags.Value)]
         internal static ManifestRules rules
         {
@@ -1249,13 +1269,12 @@ namespace Dramelin.Launcher
         {
             try
             {
-                FSharpOption<Disk.InstallLock> held = Disk.tryLock(layout.Lock, lockTimeout, CancellationToken.None);
-                if (held == null)
+                FSharpResult<Disk.InstallLock, UpdateError> held = takeLock(layout, CancellationToken.None);
+                if (held.IsError)
                 {
-                    return FSharpResult<Removed, UpdateError>.NewError(UpdateError.NewDisk(
-                        layout.Lock + " is held by another launcher, try again when it has finished"));
+                    return FSharpResult<Removed, UpdateError>.NewError(held.ErrorValue);
                 }
-                using (held.Value)
+                using (held.ResultValue)
                 {
                     bool installed = SetModule.Contains(version, Install.installed(layout, channel));
                     bool leftInTrash = false;
