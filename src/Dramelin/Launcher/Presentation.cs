@@ -126,7 +126,7 @@ namespace Dramelin.Launcher
                 return $"Downloading {build}{fromMirrors(mirrors)}: {sizeText(downloadBytes)}, "
                      + $"{sizeText(totalBytes.Value - downloadBytes)} on disk";
             }
-            return $"Downloading {build}{fromMirrors(mirrors)}";
+            return $"Downloading {build}{fromMirrors(mirrors)}: {sizeText(downloadBytes)}";
         }
 
         static public string recoveringText(BuildVersion version, Microsoft.FSharp.Collections.FSharpList<MirrorEntry> mirrors, long downloadBytes)
