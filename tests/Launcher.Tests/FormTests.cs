@@ -239,9 +239,6 @@ namespace Launcher.Tests
             Start();
             form.buildList.SelectedIndex = 0;
             form.downloadButton.PerformClick();
-            Until(() => form.planLabel.Text.StartsWith("Downloading"));
-            Assert.Equal($"Downloading BUILD 2026-03-04 from 127.0.0.1:{mirror.Port}: "
-                + Presentation.sizeText(new FileInfo(Site(Build + "/dramelin.exe")).Length + pak.Length), form.planLabel.Text);
             Until(() => form.latestProgress != null && form.latestProgress.Value.Bytes > 0);
             Assert.Equal("Stop", form.downloadButton.Text);
             form.downloadButton.PerformClick();

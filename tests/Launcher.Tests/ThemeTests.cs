@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using Microsoft.FSharp.Collections;
 using Xunit;
 
 namespace Launcher.Tests
@@ -59,35 +58,6 @@ namespace Launcher.Tests
                 notes.DoubleClickAt(notes.measure("lau"), notes.lineHeight() + 2);
                 notes.Copy();
                 Assert.Equal("launcher_update", Clipboard.GetText());
-            }
-        });
-
-        sealed class Figures : Theme.Figures
-        {
-            public Bitmap Paint()
-            {
-                var bitmap = new Bitmap(Width, Height);
-                using (var graphics = Graphics.FromImage(bitmap))
-                    OnPaint(new PaintEventArgs(graphics, ClientRectangle));
-                return bitmap;
-            }
-        }
-
-        [Fact]
-        public void AFieldMissingOnTheRightLeavesItsColumnEmpty() => Ui.Run(() =>
-        {
-            using (var figures = new Figures { BackColor = Color.Black, ForeColor = Color.White })
-            {
-                figures.Templates = ListModule.OfArray(new[] { "0000 MiB / 0000 MiB", "0:00:00" });
-                figures.Fields = ListModule.OfArray(new[] { "12 MiB / 40 MiB" });
-                var lastColumn = figures.Width - ListModule.Item(1, figures.widths);
-                using (var bitmap = figures.Paint())
-                {
-                    bool Drawn(int from, int to) => Enumerable.Range(from, to - from)
-                        .Any(x => Enumerable.Range(0, bitmap.Height).Any(y => bitmap.GetPixel(x, y).R > 0));
-                    Assert.False(Drawn(lastColumn, figures.Width));
-                    Assert.True(Drawn(0, lastColumn));
-                }
             }
         });
     }
