@@ -639,7 +639,7 @@ public static partial class MainForm
         internal async Task<Unit> runDownload(global::Dramelin.Launcher.BuildVersion version, bool repair)
         {
             global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index> idx = index.Value;
-            FSharpOption<global::Dramelin.Launcher.IndexVersion> entry = ListModule.TryFind(new global::MainForm.VersionMatchPredicate(version), idx.Value.gun);
+            FSharpOption<global::Dramelin.Launcher.IndexVersion> entry = ListModule.TryFind(new global::MainForm.VersionMatchPredicate(version), idx.Value.versions);
             global::Dramelin.Launcher.Channel ch = channel;
             FSharpList<global::Dramelin.Launcher.MirrorEntry> from = global::Dramelin.Launcher.Presentation.downloadMirrors(mirrors, chosenMirror());
             global::System.Threading.CancellationTokenSource cancellation = new global::System.Threading.CancellationTokenSource();

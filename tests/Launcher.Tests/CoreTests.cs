@@ -37,7 +37,7 @@ namespace Launcher.Tests
         {
             var index = IndexModule.parse(Channel.Testing, Doc(IndexJson));
             Assert.Null(index.ErrorValue);
-            Assert.Equal(new[] { "dramelin-2026-01-02", "dramelin-2026-01-01" }, index.ResultValue.gun.Select(v => v.Version.Text));
+            Assert.Equal(new[] { "dramelin-2026-01-02", "dramelin-2026-01-01" }, index.ResultValue.versions.Select(v => v.Version.Text));
         }
 
         [Fact]
@@ -53,7 +53,7 @@ namespace Launcher.Tests
             var manifest = ManifestModule.parse(ManifestModule.strict, Channel.Testing, V, Doc(ManifestJson(Files)));
             Assert.Null(manifest.ErrorValue);
             Assert.Equal(7L, manifest.ResultValue.TotalBytes);
-            Assert.Equal(5000000L, manifest.ResultValue.gub.Value.Ticks % 10000000L);
+            Assert.Equal(5000000L, manifest.ResultValue.releasedAt.Value.Ticks % 10000000L);
         }
 
         [Fact]
@@ -78,7 +78,7 @@ namespace Launcher.Tests
         {
             var list = MirrorListModule.parse(Doc(MirrorsJson));
             Assert.Null(list.ErrorValue);
-            Assert.Equal("https://one.invalid", list.ResultValue.gur.Head.Url.Item);
+            Assert.Equal("https://one.invalid", list.ResultValue.mirrors.Head.Url.Item);
         }
 
         [Fact]
@@ -110,7 +110,7 @@ namespace Launcher.Tests
         public void BuiltInKeysAndMirrorListLoad()
         {
             Assert.Equal(new[] { "E4A5ADB3533B98E0", "C7739CB715BDC63B" }, TrustedKeys.PublicKeys.Select(k => k.IdHex));
-            Assert.Equal("placeholder", Mirrors.builtIn.gur.Single().Name);
+            Assert.Equal("placeholder", Mirrors.builtIn.mirrors.Single().Name);
         }
     }
 }

@@ -182,7 +182,7 @@ namespace Launcher.Tests
         [Fact]
         public async Task ChangelogsAreFetchedAndKeptBesideTheBuild()
         {
-            var entry = (await Refresh(key.Keys)).Index.ResultValue.Value.gun.Head;
+            var entry = (await Refresh(key.Keys)).Index.ResultValue.Value.versions.Head;
             var texts = await Changelogs.fetch(client, layout, Ch, entry, mirrors, CancellationToken.None);
             Assert.Equal("Faster downloads.", texts[Locale.En]);
             Assert.Equal(texts, Changelogs.readLocal(layout, Ch, V));

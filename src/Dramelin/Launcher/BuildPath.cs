@@ -21,9 +21,9 @@ namespace Dramelin.Launcher
         /// </summary>
         internal static int byteLength(string s) => Common.strictUtf8.GetByteCount(s);
 
-        internal static FSharpSet<char> forbidden => aa.af.Launcher.BuildPath.ReservedChars;
+        internal static FSharpSet<char> forbidden => Startup.BuildPath.ReservedChars;
 
-        internal static FSharpSet<string> reserved => aa.af.Launcher.BuildPath.ReservedNames;
+        internal static FSharpSet<string> reserved => Startup.BuildPath.ReservedNames;
 
         public static void checkComponent(string whole, string c)
         {

@@ -14,20 +14,20 @@ namespace Dramelin.Launcher
     public sealed class BuildVersion : IEquatable<BuildVersion>, IStructuralEquatable, IComparable<BuildVersion>, IComparable, IStructuralComparable
     {
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal readonly ValueTuple<int, int, int, int> gtu;
+        internal readonly ValueTuple<int, int, int, int> key;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal readonly string gtv;
+        internal readonly string name;
 
         public BuildVersion(ValueTuple<int, int, int, int> key, string name)
         {
-            this.gtu = key;
-            this.gtv = name;
+            this.key = key;
+            this.name = name;
         }
 
         [CompilationMapping(SourceConstructFlags.Field, 1)]
         public string Text
         {
-            get => gtv;
+            get => name;
         }
 
         public int CompareTo(BuildVersion obj)
@@ -48,17 +48,17 @@ namespace Dramelin.Launcher
         {
             var other = (BuildVersion)obj;
             if (other == null) return 1;
-            int c = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic(comp, gtu, other.gtu);
+            int c = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic(comp, key, other.key);
             if (c != 0) return c;
-            return string.CompareOrdinal(gtv, other.gtv);
+            return string.CompareOrdinal(name, other.name);
         }
 
         public int GetHashCode(IEqualityComparer comp)
         {
             // Fields are folded in reverse order, as for any record.
             int num = 0;
-            num = -1640531527 + ((gtv == null ? 0 : gtv.GetHashCode()) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, gtu) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + ((name == null ? 0 : name.GetHashCode()) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, key) + ((num << 6) + (num >> 2)));
             return num;
         }
 
@@ -70,13 +70,13 @@ namespace Dramelin.Launcher
         public bool Equals(object obj, IEqualityComparer comp)
         {
             return obj is BuildVersion other
-                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, gtu, other.gtu)
-                && string.Equals(gtv, other.gtv);
+                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, key, other.key)
+                && string.Equals(name, other.name);
         }
 
         public bool Equals(BuildVersion obj)
         {
-            return obj != null && gtu.Equals(obj.gtu) && string.Equals(gtv, obj.gtv);
+            return obj != null && key.Equals(obj.key) && string.Equals(name, obj.name);
         }
 
         public override bool Equals(object obj)

@@ -463,9 +463,9 @@ namespace Dramelin.Launcher
         {
             FSharpList<Tuple<BuildVersion, IndexVersion>> pairs = index == null
                 ? FSharpList<Tuple<BuildVersion, IndexVersion>>.Empty
-                : ListModule.Map(IndexVersionPairer.Instance, index.Value.gun);
+                : ListModule.Map(IndexVersionPairer.Instance, index.Value.versions);
             FSharpMap<BuildVersion, IndexVersion> entries = MapModule.OfList(pairs);
-            FSharpOption<BuildVersion> latest = index == null ? null : FSharpOption<BuildVersion>.Some(index.Value.gum);
+            FSharpOption<BuildVersion> latest = index == null ? null : FSharpOption<BuildVersion>.Some(index.Value.latest);
             FSharpOption<BuildVersion> newestInstalled = installed.IsEmpty ? null : FSharpOption<BuildVersion>.Some(installed.MaximumElement);
             bool lagging = latest != null && newestInstalled != null && latest.Value.CompareTo(newestInstalled.Value) > 0;
             FSharpSet<BuildVersion> versions = SetModule.Union(

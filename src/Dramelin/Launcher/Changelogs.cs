@@ -311,9 +311,9 @@ public static class Changelogs
 
         /// <summary>
         /// Each mirror entry gets the same channel, file name and cancellation token; only the
-        /// entry's gup differs between calls.
+        /// entry's url differs between calls.
         /// </summary>
         public override Task<FSharpResult<Tuple<byte[], string>, UpdateError>> Invoke(MirrorEntry m) =>
-            Mirror.fetchChangelog(client, m.gup, channel, fileName, ct);
+            Mirror.fetchChangelog(client, m.url, channel, fileName, ct);
     }
 }

@@ -262,7 +262,7 @@ namespace Dramelin.Launcher
             }
             using (held.ResultValue)
             {
-                FSharpOption<IndexVersion> entry = ListModule.TryFind(new Download.BuildVersionFilter(version), index.Value.gun);
+                FSharpOption<IndexVersion> entry = ListModule.TryFind(new Download.BuildVersionFilter(version), index.Value.versions);
                 if (entry == null)
                 {
                     return FSharpResult<Outcome, UpdateError>.NewError(UpdateError.NewMissing($"{version.Text} is not in the index"));
@@ -370,7 +370,7 @@ namespace Dramelin.Launcher
                 if (!faults.IsEmpty)
                 {
                     // The files come from the mirrors, so the build must still be on them.
-                    if (ListModule.TryFind(new Download.BuildVersionFilterForRepair(version), index.Value.gun) == null)
+                    if (ListModule.TryFind(new Download.BuildVersionFilterForRepair(version), index.Value.versions) == null)
                     {
                         return FSharpResult<Repaired, UpdateError>.NewError(UpdateError.NewMissing($"{version.Text} is not in the index"));
                     }

@@ -15,24 +15,24 @@ namespace Dramelin.Launcher
     public sealed class Index : IEquatable<Index>, IStructuralEquatable, IComparable<Index>, IComparable, IStructuralComparable
     {
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal readonly Channel guk;
+        internal readonly Channel channel;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal readonly string gul;
+        internal readonly string publishedAt;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal readonly BuildVersion gum;
+        internal readonly BuildVersion latest;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal readonly FSharpList<IndexVersion> gun;
+        internal readonly FSharpList<IndexVersion> versions;
 
         public Index(Channel channel, string publishedAt, BuildVersion latest, FSharpList<IndexVersion> versions)
         {
-            this.guk = channel;
-            this.gul = publishedAt;
-            this.gum = latest;
-            this.gun = versions;
+            this.channel = channel;
+            this.publishedAt = publishedAt;
+            this.latest = latest;
+            this.versions = versions;
         }
 
         [CompilationMapping(SourceConstructFlags.Field, 1)]
-        public string PublishedAt => gul;
+        public string PublishedAt => publishedAt;
 
         public int CompareTo(Index obj) => CompareTo((object)obj, LanguagePrimitives.GenericComparer);
 
@@ -52,10 +52,10 @@ namespace Dramelin.Launcher
         {
             // Fields are folded in reverse order, as for any record.
             int num = 0;
-            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, gun) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, gum) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + ((gul == null ? 0 : gul.GetHashCode()) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, guk) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, versions) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, latest) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + ((publishedAt == null ? 0 : publishedAt.GetHashCode()) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, channel) + ((num << 6) + (num >> 2)));
             return num;
         }
 
@@ -63,17 +63,17 @@ namespace Dramelin.Launcher
 
         public bool Equals(object obj, IEqualityComparer comp) =>
             obj is Index other
-                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, guk, other.guk)
-                && string.Equals(gul, other.gul)
-                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, gum, other.gum)
-                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, gun, other.gun);
+                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, channel, other.channel)
+                && string.Equals(publishedAt, other.publishedAt)
+                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, latest, other.latest)
+                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, versions, other.versions);
 
         public bool Equals(Index obj) =>
             obj is Index other
-                && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic(guk, other.guk)
-                && string.Equals(gul, other.gul)
-                && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic(gum, other.gum)
-                && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic(gun, other.gun);
+                && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic(channel, other.channel)
+                && string.Equals(publishedAt, other.publishedAt)
+                && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic(latest, other.latest)
+                && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic(versions, other.versions);
 
         public override bool Equals(object obj) => obj is Index other && Equals(other);
     }

@@ -76,14 +76,14 @@ public static class IndexModule
 	internal static IndexVersion entry(Json.JsonValue item)
 	{
 		FSharpList<Tuple<string, Json.JsonValue>> @object = Json.Read.obj("index version", item);
-		string gtv = Json.Read.str("index version name", Json.Read.field("index version", "name", @object));
-		BuildVersion version = BuildVersionModule.parse(gtv);
-		string asOf = $"index version {gtv}";
+		string name = Json.Read.str("index version name", Json.Read.field("index version", "name", @object));
+		BuildVersion version = BuildVersionModule.parse(name);
+		string asOf = $"index version {name}";
 		FSharpOption<Json.JsonValue> json = Json.Read.tryField("manifest", @object);
 		string manifest;
 		if (json == null)
 		{
-			manifest = $"{version.gtv}.manifest.json";
+			manifest = $"{version.name}.manifest.json";
 		}
 		else
 		{
@@ -108,12 +108,12 @@ public static class IndexModule
 	{
 		FSharpList<Tuple<string, Json.JsonValue>> top = Json.Read.obj("index", root);
 		DocRules.schema("index", top);
-		string gtv = Json.Read.str("index channel", Json.Read.field("index", "channel", top));
+		string channelText = Json.Read.str("index channel", Json.Read.field("index", "channel", top));
 		// The comparison is ordinal and case-sensitive, so "Testing" does not match the testing
 		// channel.
-		if (!string.Equals(gtv, channel.Tag == Channel.Tags.Testing ? "testing" : "production"))
+		if (!string.Equals(channelText, channel.Tag == Channel.Tags.Testing ? "testing" : "production"))
 		{
-			_ = Common.fail<FSharpFunc<string, FSharpFunc<string, Unit>>, Unit>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, Unit>>, Unit, string, Unit, Tuple<string, string>>("index channel %A is not %A")).Invoke(gtv).Invoke(channel.Tag == Channel.Tags.Testing ? "testing" : "production");
+			_ = Common.fail<FSharpFunc<string, FSharpFunc<string, Unit>>, Unit>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, Unit>>, Unit, string, Unit, Tuple<string, string>>("index channel %A is not %A")).Invoke(channelText).Invoke(channel.Tag == Channel.Tags.Testing ? "testing" : "production");
 		}
 
 		string passed_at = DocRules.publishedAt("index", top);
@@ -130,22 +130,22 @@ public static class IndexModule
 		FSharpList<IndexVersion> entries = ListModule.Map(FuncConvert.FromFunc<Json.JsonValue, IndexVersion>(item => entry(item)), items);
 		// CountBy keeps the order in which versions first appear, so the version reported is the
 		// earliest one listed more than once.
-		FSharpOption<Tuple<BuildVersion, int>> duplicated = ListModule.TryFind(FuncConvert.FromFunc<Tuple<BuildVersion, int>, bool>(tupledArg => tupledArg.Item2 > 1), ListModule.CountBy(FuncConvert.FromFunc<IndexVersion, BuildVersion>(v => v.guf), entries));
+		FSharpOption<Tuple<BuildVersion, int>> duplicated = ListModule.TryFind(FuncConvert.FromFunc<Tuple<BuildVersion, int>, bool>(tupledArg => tupledArg.Item2 > 1), ListModule.CountBy(FuncConvert.FromFunc<IndexVersion, BuildVersion>(v => v.version), entries));
 		if (duplicated != null)
 		{
 			BuildVersion version = duplicated.Value.Item1;
-			_ = Common.fail<FSharpFunc<string, Unit>, Unit>(new PrintfFormat<FSharpFunc<string, Unit>, Unit, string, Unit, string>("index lists %s twice")).Invoke(version.gtv);
+			_ = Common.fail<FSharpFunc<string, Unit>, Unit>(new PrintfFormat<FSharpFunc<string, Unit>, Unit, string, Unit, string>("index lists %s twice")).Invoke(version.name);
 		}
 
 		BuildVersion latest = BuildVersionModule.parse(Json.Read.str("index latest", Json.Read.field("index", "latest", top)));
 		// The latest version must equal one of the listed entries under generic structural
 		// equality.
-		if (!ListModule.Exists(FuncConvert.FromFunc<IndexVersion, bool>(v => v.guf.Equals(latest, LanguagePrimitives.GenericEqualityComparer)), entries))
+		if (!ListModule.Exists(FuncConvert.FromFunc<IndexVersion, bool>(v => v.version.Equals(latest, LanguagePrimitives.GenericEqualityComparer)), entries))
 		{
-			_ = Common.fail<FSharpFunc<string, Unit>, Unit>(new PrintfFormat<FSharpFunc<string, Unit>, Unit, string, Unit, string>("index latest %s is not in versions")).Invoke(latest.gtv);
+			_ = Common.fail<FSharpFunc<string, Unit>, Unit>(new PrintfFormat<FSharpFunc<string, Unit>, Unit, string, Unit, string>("index latest %s is not in versions")).Invoke(latest.name);
 		}
 
 		// Comparing b to a rather than a to b sorts the entries newest first.
-		return new Index(channel, passed_at, latest, ListModule.SortWith(FuncConvert.FromFunc<IndexVersion, IndexVersion, int>((a, b) => b.guf.CompareTo(a.guf)), entries));
+		return new Index(channel, passed_at, latest, ListModule.SortWith(FuncConvert.FromFunc<IndexVersion, IndexVersion, int>((a, b) => b.version.CompareTo(a.version)), entries));
 	}
 }

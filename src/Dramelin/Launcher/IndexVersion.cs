@@ -15,36 +15,36 @@ namespace Dramelin.Launcher
     public sealed class IndexVersion : IEquatable<IndexVersion>, IStructuralEquatable, IComparable<IndexVersion>, IComparable, IStructuralComparable
     {
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal readonly BuildVersion guf;
+        internal readonly BuildVersion version;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal readonly FSharpOption<DateTime> gug;
+        internal readonly FSharpOption<DateTime> releasedAt;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal readonly string guh;
+        internal readonly string manifestPath;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal readonly FSharpMap<Locale, string> gui;
+        internal readonly FSharpMap<Locale, string> changelogs;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal readonly FSharpOption<long> guj;
+        internal readonly FSharpOption<long> totalSize;
 
         public IndexVersion(BuildVersion version, FSharpOption<DateTime> releasedAt, string manifestPath, FSharpMap<Locale, string> changelogs, FSharpOption<long> totalSize)
         {
-            this.guf = version;
-            this.gug = releasedAt;
-            this.guh = manifestPath;
-            this.gui = changelogs;
-            this.guj = totalSize;
+            this.version = version;
+            this.releasedAt = releasedAt;
+            this.manifestPath = manifestPath;
+            this.changelogs = changelogs;
+            this.totalSize = totalSize;
         }
 
         [CompilationMapping(SourceConstructFlags.Field, 0)]
-        public BuildVersion Version => guf;
+        public BuildVersion Version => version;
 
         [CompilationMapping(SourceConstructFlags.Field, 2)]
-        public string ManifestPath => guh;
+        public string ManifestPath => manifestPath;
 
         [CompilationMapping(SourceConstructFlags.Field, 3)]
-        public FSharpMap<Locale, string> Changelogs => gui;
+        public FSharpMap<Locale, string> Changelogs => changelogs;
 
         [CompilationMapping(SourceConstructFlags.Field, 4)]
-        public FSharpOption<long> TotalSize => guj;
+        public FSharpOption<long> TotalSize => totalSize;
 
         public int CompareTo(IndexVersion obj) => CompareTo((object)obj, LanguagePrimitives.GenericComparer);
 
@@ -64,11 +64,11 @@ namespace Dramelin.Launcher
         {
             // Fields are folded in reverse order, as for any record.
             int num = 0;
-            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, guj) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, gui) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + ((guh == null ? 0 : guh.GetHashCode()) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, gug) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, guf) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, totalSize) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, changelogs) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + ((manifestPath == null ? 0 : manifestPath.GetHashCode()) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, releasedAt) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, version) + ((num << 6) + (num >> 2)));
             return num;
         }
 
@@ -76,19 +76,19 @@ namespace Dramelin.Launcher
 
         public bool Equals(object obj, IEqualityComparer comp) =>
             obj is IndexVersion other
-                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, guf, other.guf)
-                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, gug, other.gug)
-                && string.Equals(guh, other.guh)
-                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, gui, other.gui)
-                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, guj, other.guj);
+                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, version, other.version)
+                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, releasedAt, other.releasedAt)
+                && string.Equals(manifestPath, other.manifestPath)
+                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, changelogs, other.changelogs)
+                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, totalSize, other.totalSize);
 
         public bool Equals(IndexVersion obj) =>
             obj is IndexVersion other
-                && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic(guf, other.guf)
-                && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic(gug, other.gug)
-                && string.Equals(guh, other.guh)
-                && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic(gui, other.gui)
-                && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic(guj, other.guj);
+                && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic(version, other.version)
+                && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic(releasedAt, other.releasedAt)
+                && string.Equals(manifestPath, other.manifestPath)
+                && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic(changelogs, other.changelogs)
+                && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic(totalSize, other.totalSize);
 
         public override bool Equals(object obj) => obj is IndexVersion other && Equals(other);
     }

@@ -56,16 +56,16 @@ namespace Dramelin.Launcher
         /// </summary>
         public static FSharpResult<int, UpdateError> start(Install.Layout layout, Channel channel, BuildVersion version, string extraArguments)
         {
-            string installed = Path.Combine(layout.Channel(channel), version.gtv), target = Path.Combine(installed, Launch.gameExe);
+            string installed = Path.Combine(layout.Channel(channel), version.name), target = Path.Combine(installed, Launch.gameExe);
             // The install set is checked before the file. A build that is not installed reports
             // that, even when a stray folder with an executable happens to exist.
             if(!SetModule.Contains(version, Install.installed(layout, channel)))
             {
                 // The message names the channel as testing or production, followed by the build's
-                // gtv.
+                // name.
                 var reason = (channel.IsTesting ? "testing" : "production");
                 return FSharpResult<int, UpdateError>.NewError(UpdateError.NewDisk(
-                    string.Format("{0}/{1} is not installed", reason, version.gtv)));
+                    string.Format("{0}/{1} is not installed", reason, version.name)));
             }
             if(!File.Exists(target))
             {

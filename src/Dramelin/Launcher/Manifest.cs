@@ -15,27 +15,27 @@ namespace Dramelin.Launcher
     public sealed class Manifest : IEquatable<Manifest>, IStructuralEquatable, IComparable<Manifest>, IComparable, IStructuralComparable
     {
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal readonly BuildVersion gua;
+        internal readonly BuildVersion version;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal readonly FSharpOption<DateTime> gub;
+        internal readonly FSharpOption<DateTime> releasedAt;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal readonly long guc;
+        internal readonly long totalBytes;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal readonly FSharpList<ManifestFile> gud;
+        internal readonly FSharpList<ManifestFile> files;
 
         public Manifest(BuildVersion version, FSharpOption<DateTime> releasedAt, long totalBytes, FSharpList<ManifestFile> files)
         {
-            this.gua = version;
-            this.gub = releasedAt;
-            this.guc = totalBytes;
-            this.gud = files;
+            this.version = version;
+            this.releasedAt = releasedAt;
+            this.totalBytes = totalBytes;
+            this.files = files;
         }
 
         [CompilationMapping(SourceConstructFlags.Field, 2)]
-        public long TotalBytes => guc;
+        public long TotalBytes => totalBytes;
 
         [CompilationMapping(SourceConstructFlags.Field, 3)]
-        public FSharpList<ManifestFile> Files => gud;
+        public FSharpList<ManifestFile> Files => files;
 
         public int CompareTo(Manifest obj) => CompareTo((object)obj, LanguagePrimitives.GenericComparer);
 
@@ -55,10 +55,10 @@ namespace Dramelin.Launcher
         {
             // Fields are folded in reverse order, as for any record.
             int num = 0;
-            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, gud) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (guc.GetHashCode() + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, gub) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, gua) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, files) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (totalBytes.GetHashCode() + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, releasedAt) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, version) + ((num << 6) + (num >> 2)));
             return num;
         }
 
@@ -66,17 +66,17 @@ namespace Dramelin.Launcher
 
         public bool Equals(object obj, IEqualityComparer comp) =>
             obj is Manifest other
-                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, gua, other.gua)
-                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, gub, other.gub)
-                && guc == other.guc
-                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, gud, other.gud);
+                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, version, other.version)
+                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, releasedAt, other.releasedAt)
+                && totalBytes == other.totalBytes
+                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, files, other.files);
 
         public bool Equals(Manifest obj) =>
             obj is Manifest other
-                && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic(gua, other.gua)
-                && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic(gub, other.gub)
-                && guc == other.guc
-                && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic(gud, other.gud);
+                && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic(version, other.version)
+                && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic(releasedAt, other.releasedAt)
+                && totalBytes == other.totalBytes
+                && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic(files, other.files);
 
         public override bool Equals(object obj) => obj is Manifest other && Equals(other);
     }

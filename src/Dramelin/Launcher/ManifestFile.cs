@@ -14,27 +14,27 @@ namespace Dramelin.Launcher
     public sealed class ManifestFile : IEquatable<ManifestFile>, IStructuralEquatable, IComparable<ManifestFile>, IComparable, IStructuralComparable
     {
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal readonly string gtw;
+        internal readonly string path;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal readonly long gtx;
+        internal readonly long size;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal readonly string gty;
+        internal readonly string sha256;
 
         public ManifestFile(string path, long size, string sha256)
         {
-            this.gtw = path;
-            this.gtx = size;
-            this.gty = sha256;
+            this.path = path;
+            this.size = size;
+            this.sha256 = sha256;
         }
 
         [CompilationMapping(SourceConstructFlags.Field, 0)]
-        public string Path => gtw;
+        public string Path => path;
 
         [CompilationMapping(SourceConstructFlags.Field, 1)]
-        public long Size => gtx;
+        public long Size => size;
 
         [CompilationMapping(SourceConstructFlags.Field, 2)]
-        public string Sha256 => gty;
+        public string Sha256 => sha256;
 
         public int CompareTo(ManifestFile obj) => CompareTo((object)obj, LanguagePrimitives.GenericComparer);
 
@@ -48,20 +48,20 @@ namespace Dramelin.Launcher
             var other = (ManifestFile)obj;
             if (other == null) return 1;
             int c;
-            c = string.CompareOrdinal(gtw, other.gtw);
+            c = string.CompareOrdinal(path, other.path);
             if (c != 0) return c;
-            c = gtx < other.gtx ? -1 : (gtx > other.gtx ? 1 : 0);
+            c = size < other.size ? -1 : (size > other.size ? 1 : 0);
             if (c != 0) return c;
-            return string.CompareOrdinal(gty, other.gty);
+            return string.CompareOrdinal(sha256, other.sha256);
         }
 
         public int GetHashCode(IEqualityComparer comp)
         {
             // Fields are folded in reverse order, as for any record.
             int num = 0;
-            num = -1640531527 + ((gty == null ? 0 : gty.GetHashCode()) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (gtx.GetHashCode() + ((num << 6) + (num >> 2)));
-            num = -1640531527 + ((gtw == null ? 0 : gtw.GetHashCode()) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + ((sha256 == null ? 0 : sha256.GetHashCode()) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (size.GetHashCode() + ((num << 6) + (num >> 2)));
+            num = -1640531527 + ((path == null ? 0 : path.GetHashCode()) + ((num << 6) + (num >> 2)));
             return num;
         }
 
@@ -69,15 +69,15 @@ namespace Dramelin.Launcher
 
         public bool Equals(object obj, IEqualityComparer comp) =>
             obj is ManifestFile other
-                && string.Equals(gtw, other.gtw)
-                && gtx == other.gtx
-                && string.Equals(gty, other.gty);
+                && string.Equals(path, other.path)
+                && size == other.size
+                && string.Equals(sha256, other.sha256);
 
         public bool Equals(ManifestFile obj) =>
             obj is ManifestFile other
-                && string.Equals(gtw, other.gtw)
-                && gtx == other.gtx
-                && string.Equals(gty, other.gty);
+                && string.Equals(path, other.path)
+                && size == other.size
+                && string.Equals(sha256, other.sha256);
 
         public override bool Equals(object obj) => obj is ManifestFile other && Equals(other);
     }

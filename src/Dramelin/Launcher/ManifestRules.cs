@@ -15,15 +15,15 @@ namespace Dramelin.Launcher
     public sealed class ManifestRules : IEquatable<ManifestRules>, IStructuralEquatable, IComparable<ManifestRules>, IComparable, IStructuralComparable
     {
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal readonly bool gtz;
+        internal readonly bool allowMissingRequired;
 
         public ManifestRules(bool allowMissingRequired)
         {
-            this.gtz = allowMissingRequired;
+            this.allowMissingRequired = allowMissingRequired;
         }
 
         [CompilationMapping(SourceConstructFlags.Field, 0)]
-        public bool AllowMissingRequired => gtz;
+        public bool AllowMissingRequired => allowMissingRequired;
 
         public int CompareTo(ManifestRules obj) => CompareTo((object)obj, LanguagePrimitives.GenericComparer);
 
@@ -33,14 +33,14 @@ namespace Dramelin.Launcher
         {
             var other = (ManifestRules)obj;
             if (other == null) return 1;
-            return (gtz ? 1 : 0) - (other.gtz ? 1 : 0);
+            return (allowMissingRequired ? 1 : 0) - (other.allowMissingRequired ? 1 : 0);
         }
 
         public int GetHashCode(IEqualityComparer comp)
         {
             // Fields are folded in reverse order, as for any record.
             int num = 0;
-            num = -1640531527 + ((gtz ? 1 : 0) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + ((allowMissingRequired ? 1 : 0) + ((num << 6) + (num >> 2)));
             return num;
         }
 
@@ -48,11 +48,11 @@ namespace Dramelin.Launcher
 
         public bool Equals(object obj, IEqualityComparer comp) =>
             obj is ManifestRules other
-                && gtz == other.gtz;
+                && allowMissingRequired == other.allowMissingRequired;
 
         public bool Equals(ManifestRules obj) =>
             obj is ManifestRules other
-                && gtz == other.gtz;
+                && allowMissingRequired == other.allowMissingRequired;
 
         public override bool Equals(object obj) => obj is ManifestRules other && Equals(other);
     }

@@ -74,7 +74,7 @@ namespace Dramelin.Launcher
 
     [CompilationMapping(SourceConstructFlags.Value)]
     public static MirrorOptions defaultOptions {
-      get => global::aa.af.Launcher.Mirror.Options;
+      get => global::Dramelin.Launcher.Startup.Mirror.Options;
     }
 
     /// <summary>

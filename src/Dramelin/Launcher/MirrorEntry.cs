@@ -14,21 +14,21 @@ namespace Dramelin.Launcher
     public sealed class MirrorEntry : IEquatable<MirrorEntry>, IStructuralEquatable, IComparable<MirrorEntry>, IComparable, IStructuralComparable
     {
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal readonly string guo;
+        internal readonly string name;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal readonly MirrorUrl gup;
+        internal readonly MirrorUrl url;
 
         public MirrorEntry(string name, MirrorUrl url)
         {
-            this.guo = name;
-            this.gup = url;
+            this.name = name;
+            this.url = url;
         }
 
         [CompilationMapping(SourceConstructFlags.Field, 0)]
-        public string Name => guo;
+        public string Name => name;
 
         [CompilationMapping(SourceConstructFlags.Field, 1)]
-        public MirrorUrl Url => gup;
+        public MirrorUrl Url => url;
 
         public int CompareTo(MirrorEntry obj) => CompareTo((object)obj, LanguagePrimitives.GenericComparer);
 
@@ -42,17 +42,17 @@ namespace Dramelin.Launcher
             var other = (MirrorEntry)obj;
             if (other == null) return 1;
             int c;
-            c = string.CompareOrdinal(guo, other.guo);
+            c = string.CompareOrdinal(name, other.name);
             if (c != 0) return c;
-            return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic(comp, gup, other.gup);
+            return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic(comp, url, other.url);
         }
 
         public int GetHashCode(IEqualityComparer comp)
         {
             // Fields are folded in reverse order, as for any record.
             int num = 0;
-            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, gup) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + ((guo == null ? 0 : guo.GetHashCode()) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, url) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + ((name == null ? 0 : name.GetHashCode()) + ((num << 6) + (num >> 2)));
             return num;
         }
 
@@ -60,13 +60,13 @@ namespace Dramelin.Launcher
 
         public bool Equals(object obj, IEqualityComparer comp) =>
             obj is MirrorEntry other
-                && string.Equals(guo, other.guo)
-                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, gup, other.gup);
+                && string.Equals(name, other.name)
+                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, url, other.url);
 
         public bool Equals(MirrorEntry obj) =>
             obj is MirrorEntry other
-                && string.Equals(guo, other.guo)
-                && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic(gup, other.gup);
+                && string.Equals(name, other.name)
+                && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic(url, other.url);
 
         public override bool Equals(object obj) => obj is MirrorEntry other && Equals(other);
     }

@@ -14,18 +14,18 @@ namespace Dramelin.Launcher
     public sealed class MirrorList : IEquatable<MirrorList>, IStructuralEquatable, IComparable<MirrorList>, IComparable, IStructuralComparable
     {
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal readonly string guq;
+        internal readonly string publishedAt;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal readonly FSharpList<MirrorEntry> gur;
+        internal readonly FSharpList<MirrorEntry> mirrors;
 
         public MirrorList(string publishedAt, FSharpList<MirrorEntry> mirrors)
         {
-            this.guq = publishedAt;
-            this.gur = mirrors;
+            this.publishedAt = publishedAt;
+            this.mirrors = mirrors;
         }
 
         [CompilationMapping(SourceConstructFlags.Field, 0)]
-        public string PublishedAt => guq;
+        public string PublishedAt => publishedAt;
 
         public int CompareTo(MirrorList obj) => CompareTo((object)obj, LanguagePrimitives.GenericComparer);
 
@@ -39,17 +39,17 @@ namespace Dramelin.Launcher
             var other = (MirrorList)obj;
             if (other == null) return 1;
             int c;
-            c = string.CompareOrdinal(guq, other.guq);
+            c = string.CompareOrdinal(publishedAt, other.publishedAt);
             if (c != 0) return c;
-            return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic(comp, gur, other.gur);
+            return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic(comp, mirrors, other.mirrors);
         }
 
         public int GetHashCode(IEqualityComparer comp)
         {
             // Fields are folded in reverse order, as for any record.
             int num = 0;
-            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, gur) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + ((guq == null ? 0 : guq.GetHashCode()) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, mirrors) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + ((publishedAt == null ? 0 : publishedAt.GetHashCode()) + ((num << 6) + (num >> 2)));
             return num;
         }
 
@@ -57,13 +57,13 @@ namespace Dramelin.Launcher
 
         public bool Equals(object obj, IEqualityComparer comp) =>
             obj is MirrorList other
-                && string.Equals(guq, other.guq)
-                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, gur, other.gur);
+                && string.Equals(publishedAt, other.publishedAt)
+                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, mirrors, other.mirrors);
 
         public bool Equals(MirrorList obj) =>
             obj is MirrorList other
-                && string.Equals(guq, other.guq)
-                && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic(gur, other.gur);
+                && string.Equals(publishedAt, other.publishedAt)
+                && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic(mirrors, other.mirrors);
 
         public override bool Equals(object obj) => obj is MirrorList other && Equals(other);
     }

@@ -213,7 +213,7 @@ namespace Dramelin.Launcher
 
             public override string Invoke(MirrorEntry e)
             {
-                return e.guo;
+                return e.name;
             }
 
             internal static readonly NameSelector Instance = new NameSelector();
@@ -249,7 +249,7 @@ namespace Dramelin.Launcher
             {
                 // URL duplicates are judged on the string the MirrorUrl holds, not on the raw JSON
                 // text.
-                MirrorUrl mirrorUrl = e.gup;
+                MirrorUrl mirrorUrl = e.url;
                 return mirrorUrl.item;
             }
 

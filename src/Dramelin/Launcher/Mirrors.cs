@@ -13,25 +13,25 @@ namespace Dramelin.Launcher
 
     /// <summary>
     /// Module for mirror selection. The built-in mirror list is the fallback, and a saved list
-    /// replaces it only when it ranks strictly higher by guq.
+    /// replaces it only when it ranks strictly higher by publishedAt.
     /// </summary>
     [global::Microsoft.FSharp.Core.CompilationMapping(global::Microsoft.FSharp.Core.SourceConstructFlags.Module)]
     public static class Mirrors
     {
         /// <summary>
-        /// This property reads aa.af.Launcher.Mirrors.All on every access. Nothing is cached here.
+        /// This property reads Startup.Mirrors.All on every access. Nothing is cached here.
         /// </summary>
         [global::Microsoft.FSharp.Core.CompilationMapping(global::Microsoft.FSharp.Core.SourceConstructFlags.Value)]
         public static global::Dramelin.Launcher.MirrorList builtIn
         {
             get
             {
-                return global::aa.af.Launcher.Mirrors.All;
+                return global::Dramelin.Launcher.Startup.Mirrors.All;
             }
         }
 
         /// <summary>
-        /// This property returns aa.af.Launcher.Mirrors.Resource on every access. The getter itself
+        /// This property returns Startup.Mirrors.Resource on every access. The getter itself
         /// neither opens, copies nor rewinds a stream.
         /// </summary>
         [global::Microsoft.FSharp.Core.CompilationMapping(global::Microsoft.FSharp.Core.SourceConstructFlags.Value)]
@@ -39,12 +39,12 @@ namespace Dramelin.Launcher
         {
             get
             {
-                return global::aa.af.Launcher.Mirrors.Resource;
+                return global::Dramelin.Launcher.Startup.Mirrors.Resource;
             }
         }
 
         /// <summary>
-        /// Returns the saved mirror list when one is loaded and its guq is strictly greater than
+        /// Returns the saved mirror list when one is loaded and its publishedAt is strictly greater than
         /// builtIn's; otherwise returns builtIn. F# callers see three curried arguments, while C#
         /// sees three parameters.
         /// </summary>
@@ -60,11 +60,11 @@ namespace Dramelin.Launcher
             {
                 FSharpOption<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.MirrorList>> fSharpOption1 = fSharpOption;
                 global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.MirrorList> value = fSharpOption1.Value;
-                // The saved list replaces the built-in one only when its guq is strictly greater.
+                // The saved list replaces the built-in one only when its publishedAt is strictly greater.
                 // F# string comparison is ordinal, going character by character, so "9" ranks
                 // above "10" and "b" ranks above "B". When the two values are equal, the built-in
                 // list is kept.
-                if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericGreaterThanIntrinsic<string>(value.DocumentValue.guq, builtIn.guq))
+                if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericGreaterThanIntrinsic<string>(value.DocumentValue.publishedAt, builtIn.publishedAt))
                 {
                     value = fSharpOption1.Value;
                     return value.DocumentValue;
@@ -93,9 +93,9 @@ namespace Dramelin.Launcher
 
             global::Dramelin.Launcher.Mirrors.Source.Listed listed1 = (global::Dramelin.Launcher.Mirrors.Source.Listed)listed;
             global::Dramelin.Launcher.MirrorList _builtIn = listed1._builtIn;
-            // A Listed source goes through accepted, so a saved list with a greater guq replaces
-            // the entries of the built-in list. Only the gur field of the chosen list is returned.
-            return global::Dramelin.Launcher.Mirrors.accepted(layout, keys, _builtIn).gur;
+            // A Listed source goes through accepted, so a saved list with a greater publishedAt replaces
+            // the entries of the built-in list. Only the mirrors field of the chosen list is returned.
+            return global::Dramelin.Launcher.Mirrors.accepted(layout, keys, _builtIn).mirrors;
         }
 
         /// <summary>
@@ -121,7 +121,7 @@ namespace Dramelin.Launcher
 
         /// <summary>
         /// A mirror counts as in force when an entry with the same URL appears in inForce or in
-        /// extras. Only gup is compared, so other fields of the entry do not matter.
+        /// extras. Only url is compared, so other fields of the entry do not matter.
         /// </summary>
         internal static bool IsMirrorInForce(FSharpList<global::Dramelin.Launcher.MirrorEntry> extras, FSharpList<global::Dramelin.Launcher.MirrorEntry> inForce, global::Dramelin.Launcher.MirrorEntry m)
         {
@@ -132,7 +132,7 @@ namespace Dramelin.Launcher
         }
 
         /// <summary>
-        /// Maps a signed index result to its gul value. An error passes through unchanged as the
+        /// Maps a signed index result to its publishedAt value. An error passes through unchanged as the
         /// same UpdateError.
         /// </summary>
         internal static FSharpResult<string, global::Dramelin.Launcher.UpdateError> ExtractIndexVersion(FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> result)
@@ -143,7 +143,7 @@ namespace Dramelin.Launcher
                 return FSharpResult<string, global::Dramelin.Launcher.UpdateError>.NewError(result.ErrorValue);
             }
             global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index> resultValue = result.ResultValue;
-            return FSharpResult<string, global::Dramelin.Launcher.UpdateError>.NewOk(resultValue.DocumentValue.gul);
+            return FSharpResult<string, global::Dramelin.Launcher.UpdateError>.NewOk(resultValue.DocumentValue.publishedAt);
         }
 
         /// <summary>
@@ -202,10 +202,10 @@ namespace Dramelin.Launcher
                     .Select(x => x.Item2).OfType<Mirrors.Reply.ListReply>().Where(x => x.item.IsOk).Select(x => x.item.ResultValue));
                 FSharpOption<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.MirrorList>> list = global::Dramelin.Launcher.Mirrors.newest(global::Dramelin.Launcher.Mirrors.MirrorListVersionSelector.Instance, lists);
                 global::Dramelin.Launcher.MirrorList current = global::Dramelin.Launcher.Mirrors.accepted(layout, keys, ((global::Dramelin.Launcher.Mirrors.Source.Listed)source)._builtIn);
-                if (list != null && global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericGreaterThanIntrinsic<string>(list.Value.DocumentValue.guq, current.guq))
+                if (list != null && global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericGreaterThanIntrinsic<string>(list.Value.DocumentValue.publishedAt, current.publishedAt))
                 {
                     await new global::Dramelin.Launcher.Mirrors.SaveMirrorsClosure(keys, layout, ct, list.Value).Invoke(null);
-                    extras = ListModule.Filter(new global::Dramelin.Launcher.Mirrors.NotInBeforeFilter(inForce), list.Value.DocumentValue.gur);
+                    extras = ListModule.Filter(new global::Dramelin.Launcher.Mirrors.NotInBeforeFilter(inForce), list.Value.DocumentValue.mirrors);
                     replies = Operators.op_Append(replies, await gather(work, global::Dramelin.Launcher.Mirrors.IndexAnswered.Instance, client.Options.Grace,
                         ListModule.OfSeq(extras.Select(m => new Tuple<global::Dramelin.Launcher.MirrorEntry, bool>(m, false))), ct));
                 }
@@ -237,7 +237,7 @@ namespace Dramelin.Launcher
             FSharpList<global::Dramelin.Launcher.Mirrors.Answer> answers = ListModule.Map(FSharpFunc<global::Dramelin.Launcher.MirrorEntry, global::Dramelin.Launcher.Mirrors.Answer>.FromConverter(m =>
             {
                 FSharpOption<Tuple<global::Dramelin.Launcher.MirrorEntry, FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError>>> r = ListModule.TryFind(new global::Dramelin.Launcher.Mirrors.TupleUrlMatcher(m), results);
-                return new global::Dramelin.Launcher.Mirrors.Answer(m, OptionModule.Map(global::Dramelin.Launcher.Mirrors.IndexVersionMapper.Instance, r), r != null ? client.roundTrip(m.gup.item, since) : null);
+                return new global::Dramelin.Launcher.Mirrors.Answer(m, OptionModule.Map(global::Dramelin.Launcher.Mirrors.IndexVersionMapper.Instance, r), r != null ? client.roundTrip(m.url.item, since) : null);
             }), ListModule.DistinctBy(global::Dramelin.Launcher.Mirrors.EntryUrlSelector.Instance, Operators.op_Append(inForce, extras)));
             return new global::Dramelin.Launcher.Mirrors.Refreshed(index, ListModule.Choose(new global::Dramelin.Launcher.Mirrors.NewMirrorChooser(extras, inForce), results), answers);
         }
@@ -1707,7 +1707,7 @@ namespace Dramelin.Launcher
         }
 
         /// <summary>
-        /// URL-only match: two entries with equal gup count as the same mirror, whatever their
+        /// URL-only match: two entries with equal url count as the same mirror, whatever their
         /// other fields hold.
         /// </summary>
         [global::System.Serializable]
@@ -1723,14 +1723,14 @@ namespace Dramelin.Launcher
 
             public override bool Invoke(global::Dramelin.Launcher.MirrorEntry k)
             {
-                global::Dramelin.Launcher.MirrorUrl key = k.gup;
-                global::Dramelin.Launcher.MirrorUrl mirrorUrl = this.m.gup;
+                global::Dramelin.Launcher.MirrorUrl key = k.url;
+                global::Dramelin.Launcher.MirrorUrl mirrorUrl = this.m.url;
                 return key.Equals(mirrorUrl, (System.Collections.IEqualityComparer)global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
             }
         }
 
         /// <summary>
-        /// Returns the same guq field that accepted compares, so newest and accepted rank mirror
+        /// Returns the same publishedAt field that accepted compares, so newest and accepted rank mirror
         /// lists by one key.
         /// </summary>
         [global::System.Serializable]
@@ -1743,7 +1743,7 @@ namespace Dramelin.Launcher
 
             public override string Invoke(global::Dramelin.Launcher.MirrorList l)
             {
-                return l.guq;
+                return l.publishedAt;
             }
 
             internal static readonly global::Dramelin.Launcher.Mirrors.MirrorListVersionSelector Instance = new global::Dramelin.Launcher.Mirrors.MirrorListVersionSelector();
@@ -1806,7 +1806,7 @@ namespace Dramelin.Launcher
         }
 
         /// <summary>
-        /// Returns gul, the same field ExtractIndexVersion puts in Ok.
+        /// Returns publishedAt, the same field ExtractIndexVersion puts in Ok.
         /// </summary>
         [global::System.Serializable]
         internal sealed class IndexNameSelector : FSharpFunc<global::Dramelin.Launcher.Index, string>
@@ -1818,7 +1818,7 @@ namespace Dramelin.Launcher
 
             public override string Invoke(global::Dramelin.Launcher.Index ix)
             {
-                return ix.gul;
+                return ix.publishedAt;
             }
 
             internal static readonly global::Dramelin.Launcher.Mirrors.IndexNameSelector Instance = new global::Dramelin.Launcher.Mirrors.IndexNameSelector();
@@ -1844,7 +1844,7 @@ namespace Dramelin.Launcher
         }
 
         /// <summary>
-        /// Same projection as IndexNameSelector: it returns gul.
+        /// Same projection as IndexNameSelector: it returns publishedAt.
         /// </summary>
         [global::System.Serializable]
         internal sealed class IndexNameProjector : FSharpFunc<global::Dramelin.Launcher.Index, string>
@@ -1856,7 +1856,7 @@ namespace Dramelin.Launcher
 
             public override string Invoke(global::Dramelin.Launcher.Index ix)
             {
-                return ix.gul;
+                return ix.publishedAt;
             }
 
             internal static readonly global::Dramelin.Launcher.Mirrors.IndexNameProjector Instance = new global::Dramelin.Launcher.Mirrors.IndexNameProjector();
@@ -1998,8 +1998,8 @@ namespace Dramelin.Launcher
 
             public override bool Invoke(global::Dramelin.Launcher.MirrorEntry k)
             {
-                global::Dramelin.Launcher.MirrorUrl key = k.gup;
-                global::Dramelin.Launcher.MirrorUrl mirrorUrl = this.m.gup;
+                global::Dramelin.Launcher.MirrorUrl key = k.url;
+                global::Dramelin.Launcher.MirrorUrl mirrorUrl = this.m.url;
                 return key.Equals(mirrorUrl, (System.Collections.IEqualityComparer)global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
             }
         }
@@ -2048,7 +2048,7 @@ namespace Dramelin.Launcher
 
             public override global::Dramelin.Launcher.MirrorUrl Invoke(global::Dramelin.Launcher.MirrorEntry m)
             {
-                return m.gup;
+                return m.url;
             }
 
             internal static readonly global::Dramelin.Launcher.Mirrors.EntryUrlSelector Instance = new global::Dramelin.Launcher.Mirrors.EntryUrlSelector();
@@ -2091,8 +2091,8 @@ namespace Dramelin.Launcher
 
             public override bool Invoke(global::Dramelin.Launcher.MirrorEntry g)
             {
-                global::Dramelin.Launcher.MirrorUrl key = g.gup;
-                global::Dramelin.Launcher.MirrorUrl mirrorUrl = this.m.gup;
+                global::Dramelin.Launcher.MirrorUrl key = g.url;
+                global::Dramelin.Launcher.MirrorUrl mirrorUrl = this.m.url;
                 return key.Equals(mirrorUrl, (System.Collections.IEqualityComparer)global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
             }
         }
@@ -2115,8 +2115,8 @@ namespace Dramelin.Launcher
             {
                 global::Dramelin.Launcher.MirrorEntry item1 = tupledArg.Item1;
                 FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> item2 = tupledArg.Item2;
-                global::Dramelin.Launcher.MirrorUrl key = item1.gup;
-                global::Dramelin.Launcher.MirrorUrl mirrorUrl = this.m.gup;
+                global::Dramelin.Launcher.MirrorUrl key = item1.url;
+                global::Dramelin.Launcher.MirrorUrl mirrorUrl = this.m.url;
                 return key.Equals(mirrorUrl, (System.Collections.IEqualityComparer)global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
             }
         }
@@ -2163,10 +2163,10 @@ namespace Dramelin.Launcher
 
             public override Task<FSharpResult<Unit, global::Dramelin.Launcher.UpdateError>> Invoke(global::Dramelin.Launcher.MirrorEntry m, CancellationToken token)
             {
-                global::Dramelin.Launcher.MirrorUrl mirrorUrl = m.gup;
+                global::Dramelin.Launcher.MirrorUrl mirrorUrl = m.url;
                 // The token comes from the caller on each call and is not stored. The document URL
-                // is built from the mirror's gup, the captured channel and entry.guh.
-                return this.client.Probe(global::Dramelin.Launcher.Mirror.documentUrl(mirrorUrl, this.channel, this.entry.guh), token);
+                // is built from the mirror's url, the captured channel and entry.manifestPath.
+                return this.client.Probe(global::Dramelin.Launcher.Mirror.documentUrl(mirrorUrl, this.channel, this.entry.manifestPath), token);
             }
         }
 
@@ -2291,9 +2291,9 @@ namespace Dramelin.Launcher
             {
                 if (item.Item2)
                 {
-                    return Mirrors.Reply.NewListReply(await global::Dramelin.Launcher.Mirror.fetchMirrorList(this.client, this.keys, item.Item1.gup, token));
+                    return Mirrors.Reply.NewListReply(await global::Dramelin.Launcher.Mirror.fetchMirrorList(this.client, this.keys, item.Item1.url, token));
                 }
-                return Mirrors.Reply.NewIndexReply(await global::Dramelin.Launcher.Mirror.fetchIndex(this.client, this.keys, item.Item1.gup, this.channel, token));
+                return Mirrors.Reply.NewIndexReply(await global::Dramelin.Launcher.Mirror.fetchIndex(this.client, this.keys, item.Item1.url, this.channel, token));
             }
         }
 

@@ -10,11 +10,11 @@ namespace Dramelin.Launcher
     /// </summary>
     public static class Product
     {
-        public static string version => aa.af.Launcher.Product.hdi;
+        public static string version => Startup.Product.Version;
 
-        internal static Assembly MainAssembly => aa.af.Launcher.Product.hdj;
-        internal static Assembly SupportAssembly => aa.af.Launcher.Product.hdk;
-        internal static AssemblyInformationalVersionAttribute InformationalVersion => aa.af.Launcher.Product.hdl;
+        internal static Assembly MainAssembly => Startup.Product.MainAssembly;
+        internal static Assembly SupportAssembly => Startup.Product.SupportAssembly;
+        internal static AssemblyInformationalVersionAttribute InformationalVersion => Startup.Product.InformationalVersion;
 
         public static string license => "GPL-2.0-or-later";
         /// <summary>
@@ -22,8 +22,8 @@ namespace Dramelin.Launcher
         /// </summary>
         public static string copyright => "Copyright (C) 2026 MILEREL (Sample Gaming Group)";
 
-        public static string shortVersion => aa.af.Launcher.Product.hdm;
-        internal static int BuildNumber => aa.af.Launcher.Product.hdn;
+        public static string shortVersion => Startup.Product.ShortVersion;
+        internal static int BuildNumber => Startup.Product.BuildNumber;
 
         public static string versionText(string program)
         {

@@ -816,12 +816,12 @@ namespace Dramelin.Launcher
         }
 
         /// <summary>
-        /// Picks the first free name among "&lt;gtv&gt;.leftovers", "&lt;gtv&gt;.leftovers.2",
-        /// "&lt;gtv&gt;.leftovers.3" and so on. The search has no upper bound.
+        /// Picks the first free name among "&lt;name&gt;.leftovers", "&lt;name&gt;.leftovers.2",
+        /// "&lt;name&gt;.leftovers.3" and so on. The search has no upper bound.
         /// </summary>
         public static string leftoversName(Install.Layout layout, Channel channel, BuildVersion version)
         {
-            string first = version.gtv + ".leftovers";
+            string first = version.name + ".leftovers";
             return SeqModule.Find(
                 new NameAvailability(
                     layout,
@@ -839,7 +839,7 @@ namespace Dramelin.Launcher
         {
             get
             {
-                return aa.af.Launcher.Remove.RetryDelay;
+                return Startup.Remove.RetryDelay;
             }
         }
 
@@ -868,7 +868,7 @@ namespace Dramelin.Launcher
         {
             get
             {
-                return aa.af.Launcher.Remove.Rules;
+                return Startup.Remove.Rules;
             }
         }
 
@@ -899,8 +899,8 @@ namespace Dramelin.Launcher
         }
 
         /// <summary>
-        /// Moves a whole folder into the trash under "production.&lt;gtv&gt;" or
-        /// "testing.&lt;gtv&gt;", then deletes it there. Returns true when the delete stopped on an
+        /// Moves a whole folder into the trash under "production.&lt;name&gt;" or
+        /// "testing.&lt;name&gt;", then deletes it there. Returns true when the delete stopped on an
         /// I/O or access error, leaving the rest in the trash.
         /// </summary>
         internal static bool discard(Install.Layout layout, Channel channel, BuildVersion version, string dir)
@@ -915,7 +915,7 @@ namespace Dramelin.Launcher
             string name = ((FSharpFunc<string, FSharpFunc<string, string>>)new StringPairCurry(
                 PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<string, string>>>(
                     new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s.%s"))))
-                .Invoke(channel.IsProduction ? "production" : "testing").Invoke(version.gtv);
+                .Invoke(channel.IsProduction ? "production" : "testing").Invoke(version.name);
             string text = trashName(layout2, name);
             // The move is outside the try block, so a failed move propagates and nothing is
             // deleted.
@@ -951,21 +951,21 @@ namespace Dramelin.Launcher
             Manifest manifest,
             FSharpFunc<Verify.Progress, Unit> report)
         {
-            long guc = manifest.guc;
+            long totalBytes = manifest.totalBytes;
             FSharpRef<long> finished = new FSharpRef<long>(0L);
             bool leftovers = false;
-            // An initial report of 0 out of guc is sent before the first file is hashed, so
+            // An initial report of 0 out of totalBytes is sent before the first file is hashed, so
             // progress starts at zero even for an empty manifest.
-            report.Invoke(new Verify.Progress(0L, guc));
-            FSharpList<ManifestFile> gud = manifest.gud;
-            FSharpList<ManifestFile> tailOrNull = gud.TailOrNull;
+            report.Invoke(new Verify.Progress(0L, totalBytes));
+            FSharpList<ManifestFile> files = manifest.files;
+            FSharpList<ManifestFile> tailOrNull = files.TailOrNull;
             // Walks the F# list by its tail. An empty manifest runs no iterations, and the only
             // report is the initial one.
             while (tailOrNull != null)
             {
-                ManifestFile headOrDefault = gud.HeadOrDefault;
+                ManifestFile headOrDefault = files.HeadOrDefault;
                 string text;
-                string item_pat2 = headOrDefault.gtw;
+                string item_pat2 = headOrDefault.path;
                 // The manifest path uses '/' separators, which are converted to the platform
                 // separator before being combined with the folder.
                 text = Path.Combine(dir, item_pat2.Replace('/', Path.DirectorySeparatorChar));
@@ -975,17 +975,17 @@ namespace Dramelin.Launcher
                 FSharpRef<long> read = new FSharpRef<long>(0L);
                 // The reporter is shared by the hash and receives byte counts as they are read,
                 // for progress within a large file.
-                FSharpFunc<long, Unit> onRead = new ProgressReporter(report, guc, finished, read);
+                FSharpFunc<long, Unit> onRead = new ProgressReporter(report, totalBytes, finished, read);
                 bool flag;
                 bool result;
-                // The length is checked first, so a file whose size already differs from gtx is
+                // The length is checked first, so a file whose size already differs from size is
                 // never hashed. A missing file counts as not matching.
-                if (((FileSystemInfo)fileInfo).Exists && fileInfo.Length == headOrDefault.gtx)
+                if (((FileSystemInfo)fileInfo).Exists && fileInfo.Length == headOrDefault.size)
                 {
                     try
                     {
-                        string item_pat = headOrDefault.gty;
-                        // The comparison is ordinal and case-sensitive, so gty must use the same
+                        string item_pat = headOrDefault.sha256;
+                        // The comparison is ordinal and case-sensitive, so sha256 must use the same
                         // letter case as the string sha256File returns.
                         result = string.Equals(Disk.sha256File(text, onRead, CancellationToken.None), item_pat);
                     }
@@ -1058,15 +1058,15 @@ namespace Dramelin.Launcher
                     }
                 }
 
-                // Progress advances by gtx whether or not the file was read, and replaces any
-                // partial in-file count. The final report equals guc when the gtx values add up to
-                // guc.
-                finished.contents = finished.contents + headOrDefault.gtx;
+                // Progress advances by size whether or not the file was read, and replaces any
+                // partial in-file count. The final report equals totalBytes when the size values add up to
+                // totalBytes.
+                finished.contents = finished.contents + headOrDefault.size;
                 report.Invoke(new Verify.Progress(
                         finished.contents,
-                        guc));
-                gud = tailOrNull;
-                tailOrNull = gud.TailOrNull;
+                        totalBytes));
+                files = tailOrNull;
+                tailOrNull = files.TailOrNull;
             }
             return leftovers;
         }
@@ -1159,7 +1159,7 @@ namespace Dramelin.Launcher
                 name);
             string sourceDirName = Path.Combine(
                 layout.Channel(channel),
-                version.gtv);
+                version.name);
             // The whole build folder is renamed before any file is touched. If the rename fails,
             // nothing has been deleted yet, and the caller gets an error rather than a
             // half-removed build.

@@ -9,7 +9,7 @@ namespace Dramelin.Launcher {
       get {
         // Hands back the same list instance rather than a copy, so both names always see identical
         // keys.
-        return global::aa.af.Launcher.TrustedKeys.Keys;
+        return global::Dramelin.Launcher.Startup.TrustedKeys.Keys;
       }
     }
   }

@@ -56,8 +56,8 @@ namespace Dramelin.Support {
             { return n; }
             int a;
             var b = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            global::Dramelin.Launcher.BuildVersion c = @this.gua;
-            global::Dramelin.Launcher.BuildVersion d = obj.gua;
+            global::Dramelin.Launcher.BuildVersion c = @this.version;
+            global::Dramelin.Launcher.BuildVersion d = obj.version;
             a = c.CompareTo(d, b);
             if (a < 0)
             { return a; }
@@ -65,15 +65,15 @@ namespace Dramelin.Support {
             { return a; }
             // Comparison of an option: an absent value sorts before any present one, so manifests
             // without a timestamp come first when build versions tie.
-            int e = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.DateTime>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.gub, obj.gub);
+            int e = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.DateTime>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.releasedAt, obj.releasedAt);
             if (e < 0)
             { return e; }
             if (e > 0)
             { return e; }
             b = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
             int f;
-            long g = @this.guc;
-            long h = obj.guc;
+            long g = @this.totalBytes;
+            long h = obj.totalBytes;
             // Sign is computed from two tests, not g - h, so two longs far apart cannot overflow
             // and flip the result; the value is always -1, 0 or 1.
             f = (g > h ? 1 : 0) - (g < h ? 1 : 0);
@@ -82,8 +82,8 @@ namespace Dramelin.Support {
             if (f > 0)
             { return f; }
             b = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            global::Microsoft.FSharp.Collections.FSharpList<global::Dramelin.Launcher.ManifestFile> i = @this.gud;
-            global::Microsoft.FSharp.Collections.FSharpList<global::Dramelin.Launcher.ManifestFile> j = obj.gud;
+            global::Microsoft.FSharp.Collections.FSharpList<global::Dramelin.Launcher.ManifestFile> i = @this.files;
+            global::Microsoft.FSharp.Collections.FSharpList<global::Dramelin.Launcher.ManifestFile> j = obj.files;
             // The file list is compared element by element; when one list is a prefix of the
             // other, the shorter sorts first.
             return i.CompareTo(j, b);
@@ -98,8 +98,8 @@ namespace Dramelin.Support {
             if (n > 0)
             { return n; }
             int a;
-            global::Dramelin.Launcher.BuildVersion b = @this.gua;
-            global::Dramelin.Launcher.BuildVersion c = objTemp.gua;
+            global::Dramelin.Launcher.BuildVersion b = @this.version;
+            global::Dramelin.Launcher.BuildVersion c = objTemp.version;
             a = b.CompareTo(c, comp);
             if (a < 0)
             {
@@ -111,7 +111,7 @@ namespace Dramelin.Support {
                 return a;
             }
 
-            int d = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.DateTime>>(comp, @this.gub, objTemp.gub);
+            int d = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.DateTime>>(comp, @this.releasedAt, objTemp.releasedAt);
             if (d < 0)
             {
                 return d;
@@ -123,8 +123,8 @@ namespace Dramelin.Support {
             }
 
             int e;
-            long f = @this.guc;
-            long g = objTemp.guc;
+            long f = @this.totalBytes;
+            long g = objTemp.totalBytes;
             // Same overflow-free sign as the parameterless overload: with f = long.MaxValue and g
             // = -1, f - g would wrap negative, while this yields 1.
             e = (f > g ? 1 : 0) - (f < g ? 1 : 0);
@@ -138,8 +138,8 @@ namespace Dramelin.Support {
                 return e;
             }
 
-            global::Microsoft.FSharp.Collections.FSharpList<global::Dramelin.Launcher.ManifestFile> h = @this.gud;
-            global::Microsoft.FSharp.Collections.FSharpList<global::Dramelin.Launcher.ManifestFile> i = objTemp.gud;
+            global::Microsoft.FSharp.Collections.FSharpList<global::Dramelin.Launcher.ManifestFile> h = @this.files;
+            global::Microsoft.FSharp.Collections.FSharpList<global::Dramelin.Launcher.ManifestFile> i = objTemp.files;
             return h.CompareTo(i, comp);
         }
 
@@ -151,14 +151,14 @@ namespace Dramelin.Support {
         internal static int CompareIndexVersions(global::Dramelin.Launcher.IndexVersion @this, global::Dramelin.Launcher.IndexVersion obj, global::Microsoft.FSharp.Core.Unit unitVar) {
             int a;
             var b = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            global::Dramelin.Launcher.BuildVersion c = @this.guf;
-            global::Dramelin.Launcher.BuildVersion d = obj.guf;
+            global::Dramelin.Launcher.BuildVersion c = @this.version;
+            global::Dramelin.Launcher.BuildVersion d = obj.version;
             a = c.CompareTo(d, b);
             if (a < 0)
             { return a; }
             if (a > 0)
             { return a; }
-            int e = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.DateTime>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.gug, obj.gug);
+            int e = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.DateTime>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.releasedAt, obj.releasedAt);
             if (e < 0)
             { return e; }
             if (e > 0)
@@ -166,19 +166,19 @@ namespace Dramelin.Support {
             b = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
             // Ordinal comparison keeps the result independent of the current culture; a null
             // string sorts before any non-null one.
-            int f = global::System.String.CompareOrdinal(@this.guh, obj.guh);
+            int f = global::System.String.CompareOrdinal(@this.manifestPath, obj.manifestPath);
             if (f < 0)
             { return f; }
             if (f > 0)
             { return f; }
             // Maps compare by their key-ordered entries, so two maps with the same pairs always
             // compare equal whatever order they were built in.
-            int g = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpMap<global::Dramelin.Launcher.Locale, string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.gui, obj.gui);
+            int g = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpMap<global::Dramelin.Launcher.Locale, string>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.changelogs, obj.changelogs);
             if (g < 0)
             { return g; }
             if (g > 0)
             { return g; }
-            return global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<long>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.guj, obj.guj);
+            return global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<long>>(global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer, @this.totalSize, obj.totalSize);
         }
 
         /// <summary>
@@ -187,14 +187,14 @@ namespace Dramelin.Support {
         /// </summary>
         internal static int CompareIndexVersionsWithComparer(global::System.Collections.IComparer comp, global::Dramelin.Launcher.IndexVersion @this, global::Dramelin.Launcher.IndexVersion objTemp, global::Microsoft.FSharp.Core.Unit unitVar) {
             int a;
-            global::Dramelin.Launcher.BuildVersion b = @this.guf;
-            global::Dramelin.Launcher.BuildVersion c = objTemp.guf;
+            global::Dramelin.Launcher.BuildVersion b = @this.version;
+            global::Dramelin.Launcher.BuildVersion c = objTemp.version;
             a = b.CompareTo(c, comp);
             if (a < 0)
             { return a; }
             if (a > 0)
             { return a; }
-            int d = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.DateTime>>(comp, @this.gug, objTemp.gug);
+            int d = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.DateTime>>(comp, @this.releasedAt, objTemp.releasedAt);
             if (d < 0)
             {
                 return d;
@@ -205,7 +205,7 @@ namespace Dramelin.Support {
                 return d;
             }
 
-            int e = global::System.String.CompareOrdinal(@this.guh, objTemp.guh);
+            int e = global::System.String.CompareOrdinal(@this.manifestPath, objTemp.manifestPath);
             if (e < 0)
             {
                 return e;
@@ -216,7 +216,7 @@ namespace Dramelin.Support {
                 return e;
             }
 
-            int f = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpMap<global::Dramelin.Launcher.Locale, string>>(comp, @this.gui, objTemp.gui);
+            int f = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpMap<global::Dramelin.Launcher.Locale, string>>(comp, @this.changelogs, objTemp.changelogs);
             if (f < 0)
             {
                 return f;
@@ -227,7 +227,7 @@ namespace Dramelin.Support {
                 return f;
             }
 
-            return global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<long>>(comp, @this.guj, objTemp.guj);
+            return global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<long>>(comp, @this.totalSize, objTemp.totalSize);
         }
 
         /// <summary>
@@ -239,31 +239,31 @@ namespace Dramelin.Support {
             if (obj != null) {
                 int a;
                 var b = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-                global::Dramelin.Launcher.Channel c = @this.guk;
-                global::Dramelin.Launcher.Channel d = obj.guk;
+                global::Dramelin.Launcher.Channel c = @this.channel;
+                global::Dramelin.Launcher.Channel d = obj.channel;
                 a = c.CompareTo(d, b);
                 if (a < 0)
                 { return a; }
                 if (a > 0)
                 { return a; }
                 b = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-                int e = global::System.String.CompareOrdinal(@this.gul, obj.gul);
+                int e = global::System.String.CompareOrdinal(@this.publishedAt, obj.publishedAt);
                 if (e < 0)
                 { return e; }
                 if (e > 0)
                 { return e; }
                 b = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
                 int f;
-                global::Dramelin.Launcher.BuildVersion g = @this.gum;
-                global::Dramelin.Launcher.BuildVersion h = obj.gum;
+                global::Dramelin.Launcher.BuildVersion g = @this.latest;
+                global::Dramelin.Launcher.BuildVersion h = obj.latest;
                 f = g.CompareTo(h, b);
                 if (f < 0)
                 { return f; }
                 if (f > 0)
                 { return f; }
                 b = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-                global::Microsoft.FSharp.Collections.FSharpList<global::Dramelin.Launcher.IndexVersion> i = @this.gun;
-                global::Microsoft.FSharp.Collections.FSharpList<global::Dramelin.Launcher.IndexVersion> j = obj.gun;
+                global::Microsoft.FSharp.Collections.FSharpList<global::Dramelin.Launcher.IndexVersion> i = @this.versions;
+                global::Microsoft.FSharp.Collections.FSharpList<global::Dramelin.Launcher.IndexVersion> j = obj.versions;
                 return i.CompareTo(j, b);
             }
             // Reached only when obj is null.
@@ -274,7 +274,7 @@ namespace Dramelin.Support {
 
 // Relative install-path safety: characters and device names that a path
 // component may not use.
-namespace aa.af.Launcher {
+namespace Dramelin.Launcher.Startup {
     internal static class BuildPath {
         [global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
         internal static readonly global::Microsoft.FSharp.Collections.FSharpSet<char> ReservedChars;

@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics;
 
-namespace aa.af.Launcher
+namespace Dramelin.Launcher.Startup
 {
     /// <summary>
     /// Shared static state; LaunchAttempts is a plain field with no locking, so increments from

@@ -2,7 +2,7 @@ using System.IO;
 using Dramelin.Launcher;
 using Microsoft.FSharp.Core;
 
-namespace aa.af.Launcher
+namespace Dramelin.Launcher.Startup
 {
     static class Mirrors
     {

@@ -1,7 +1,7 @@
 using Microsoft.FSharp.Collections;
 using Dramelin.Launcher;
 
-namespace aa.af.Launcher
+namespace Dramelin.Launcher.Startup
 {
     /// <summary>
     /// Built-in keys that signed downloads are checked against.

@@ -1,7 +1,7 @@
 using System;
 using System.Net;
 
-namespace aa.af.Launcher
+namespace Dramelin.Launcher.Startup
 {
     internal static class Mirror
     {

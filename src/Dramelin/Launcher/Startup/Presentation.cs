@@ -5,7 +5,7 @@ using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Windows.Forms;
 
-namespace aa.af.Launcher
+namespace Dramelin.Launcher.Startup
 {
     internal static class Presentation
     {

@@ -1,4 +1,4 @@
-namespace aa.af.Launcher
+namespace Dramelin.Launcher.Startup
 {
     internal static class Minisign
     {

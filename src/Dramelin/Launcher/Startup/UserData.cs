@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 
-namespace aa.af.Launcher
+namespace Dramelin.Launcher.Startup
 {
 	internal static class UserData
 	{
