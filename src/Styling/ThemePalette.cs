@@ -50,7 +50,7 @@ namespace Styling
     [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
     internal static readonly global::System.Drawing.Text.PrivateFontCollection FontCollection;
     [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-    internal static readonly global::System.Lazy<global::Microsoft.FSharp.Core.FSharpOption<global::System.Drawing.FontFamily>> LazyFontFamily;
+    internal static readonly global::System.Lazy<global::Microsoft.FSharp.Core.FSharpOption<FontFamily>> LazyFontFamily;
     [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
     internal static readonly global::System.Lazy<global::Microsoft.FSharp.Core.FSharpOption<Icon>> LazyIcon;
     [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
@@ -71,30 +71,30 @@ namespace Styling
     {
       // FromHtml reads "#rrggbb" with alpha 255, so "#0a0c0f" gives R=10, G=12, B=15. A malformed
       // string would throw inside the static constructor.
-      Background = global::System.Drawing.ColorTranslator.FromHtml("#0a0c0f");
-      TextMuted = global::System.Drawing.ColorTranslator.FromHtml("#c7ccd6");
-      TextDim = global::System.Drawing.ColorTranslator.FromHtml("#6b7280");
-      TextPrimary = global::System.Drawing.ColorTranslator.FromHtml("#f4f6fa");
-      Accent = global::System.Drawing.ColorTranslator.FromHtml("#e01e2b");
-      AccentDark = global::System.Drawing.ColorTranslator.FromHtml("#7f161f");
-      AccentShadow = global::System.Drawing.ColorTranslator.FromHtml("#2d0e14");
-      AccentDeep = global::System.Drawing.ColorTranslator.FromHtml("#431116");
-      Surface = global::System.Drawing.ColorTranslator.FromHtml("#141619");
-      SurfaceRaised = global::System.Drawing.ColorTranslator.FromHtml("#202124");
-      SurfaceAlt = global::System.Drawing.ColorTranslator.FromHtml("#222527");
-      InfoBlue = global::System.Drawing.ColorTranslator.FromHtml("#1f5fa8");
-      SuccessGreen = global::System.Drawing.ColorTranslator.FromHtml("#1f7a34");
-      DangerRed = global::System.Drawing.ColorTranslator.FromHtml("#b3141f");
-      WarningOrange = global::System.Drawing.ColorTranslator.FromHtml("#a55716");
-      Border = global::System.Drawing.ColorTranslator.FromHtml("#4b5563");
-      BorderStrong = global::System.Drawing.ColorTranslator.FromHtml("#3a3f47");
-      Divider = global::System.Drawing.ColorTranslator.FromHtml("#1e1f22");
+      Background = ColorTranslator.FromHtml("#0a0c0f");
+      TextMuted = ColorTranslator.FromHtml("#c7ccd6");
+      TextDim = ColorTranslator.FromHtml("#6b7280");
+      TextPrimary = ColorTranslator.FromHtml("#f4f6fa");
+      Accent = ColorTranslator.FromHtml("#e01e2b");
+      AccentDark = ColorTranslator.FromHtml("#7f161f");
+      AccentShadow = ColorTranslator.FromHtml("#2d0e14");
+      AccentDeep = ColorTranslator.FromHtml("#431116");
+      Surface = ColorTranslator.FromHtml("#141619");
+      SurfaceRaised = ColorTranslator.FromHtml("#202124");
+      SurfaceAlt = ColorTranslator.FromHtml("#222527");
+      InfoBlue = ColorTranslator.FromHtml("#1f5fa8");
+      SuccessGreen = ColorTranslator.FromHtml("#1f7a34");
+      DangerRed = ColorTranslator.FromHtml("#b3141f");
+      WarningOrange = ColorTranslator.FromHtml("#a55716");
+      Border = ColorTranslator.FromHtml("#4b5563");
+      BorderStrong = ColorTranslator.FromHtml("#3a3f47");
+      Divider = ColorTranslator.FromHtml("#1e1f22");
       // The collection is created eagerly, but nothing is added to it here.
       FontCollection = new global::System.Drawing.Text.PrivateFontCollection();
       // The FSharp.Core lazy runs the provider at most once, on the first Value, with thread-safe
       // publication. An FSharpOption result is null in C# when it is None, so callers must check
       // before using the font family.
-      LazyFontFamily = global::Microsoft.FSharp.Control.LazyExtensions.Create<global::Microsoft.FSharp.Core.FSharpOption<global::System.Drawing.FontFamily>>(global::Theme.AktFamilyProvider.Instance);
+      LazyFontFamily = global::Microsoft.FSharp.Control.LazyExtensions.Create<global::Microsoft.FSharp.Core.FSharpOption<FontFamily>>(global::Theme.AktFamilyProvider.Instance);
       LazyIcon = global::Microsoft.FSharp.Control.LazyExtensions.Create<global::Microsoft.FSharp.Core.FSharpOption<Icon>>(global::Theme.IconLoader.Instance);
       // The value's type defers the image to the first Value. The file name is passed to art
       // exactly as written.
