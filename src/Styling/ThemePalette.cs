@@ -56,7 +56,7 @@ namespace Styling
     [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
     internal static readonly global::System.Lazy<global::Microsoft.FSharp.Core.FSharpOption<Image>> LogoImage;
     [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-    internal static readonly global::System.Lazy<global::Microsoft.FSharp.Core.FSharpOption<Image>> ResponsiveImage;
+    internal static readonly global::System.Lazy<global::Microsoft.FSharp.Core.FSharpOption<Image>> RespImage;
     /// <summary>
     /// This is the only mutable field, and it has no locking here. Writers on several threads need
     /// Interlocked to keep increments from being lost.
@@ -99,7 +99,7 @@ namespace Styling
       // The value's type defers the image to the first Value. The file name is passed to art
       // exactly as written.
       LogoImage = global::Theme.art("dramelin-logo-3d.png");
-      ResponsiveImage = global::Theme.art("resp.png");
+      RespImage = global::Theme.art("resp.png");
     }
   }
 }
