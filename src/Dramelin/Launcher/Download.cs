@@ -144,7 +144,7 @@ namespace Dramelin.Launcher
             {
                 return num5;
             }
-            return @this.mirrors3.CompareTo(obj.mirrors3, LanguagePrimitives.GenericComparer);
+            return @this.mirrors.CompareTo(obj.mirrors, LanguagePrimitives.GenericComparer);
         }
 
         /// <summary>
@@ -186,7 +186,7 @@ namespace Dramelin.Launcher
             {
                 return num5;
             }
-            return @this.mirrors3.CompareTo(objTemp.mirrors3, comp);
+            return @this.mirrors.CompareTo(objTemp.mirrors, comp);
         }
 
         /// <summary>
@@ -849,7 +849,7 @@ namespace Dramelin.Launcher
             internal long carried;
 
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            internal FSharpList<MirrorEntry> mirrors3;
+            internal FSharpList<MirrorEntry> mirrors;
 
             /// <summary>
             /// Which stage the install is at.
@@ -867,7 +867,7 @@ namespace Dramelin.Launcher
             public long Carried { [DebuggerNonUserCode()] get { return carried; } }
 
             [CompilationMapping(SourceConstructFlags.Field, 4)]
-            public FSharpList<MirrorEntry> Mirrors { [DebuggerNonUserCode()] get { return mirrors3; } }
+            public FSharpList<MirrorEntry> Mirrors { [DebuggerNonUserCode()] get { return mirrors; } }
 
             public Progress(Stage stage, long bytes, long totalBytes, long carried, FSharpList<MirrorEntry> mirrors)
             {
@@ -875,7 +875,7 @@ namespace Dramelin.Launcher
                 this.bytes = bytes;
                 this.totalBytes = totalBytes;
                 this.carried = carried;
-                mirrors3 = mirrors;
+                this.mirrors = mirrors;
             }
 
             public override string ToString()
@@ -954,7 +954,7 @@ namespace Dramelin.Launcher
                 if (this != null)
                 {
                     int num = 0;
-                    num = -1640531527 + (mirrors3.GetHashCode(comp) + ((num << 6) + (num >> 2)));
+                    num = -1640531527 + (mirrors.GetHashCode(comp) + ((num << 6) + (num >> 2)));
                     int num2 = -1640531527;
                     long num3 = carried;
                     // A long is folded to an int by XOR of its two halves, so 0x1_0000_0002 gives
@@ -996,8 +996,8 @@ namespace Dramelin.Launcher
                                 {
                                     if (carried == obj.carried)
                                     {
-                                        FSharpList<MirrorEntry> fSharpList = mirrors3;
-                                        FSharpList<MirrorEntry> obj2 = obj.mirrors3;
+                                        FSharpList<MirrorEntry> fSharpList = mirrors;
+                                        FSharpList<MirrorEntry> obj2 = obj.mirrors;
                                         return fSharpList.Equals(obj2, comp);
                                     }
                                     return false;
@@ -1022,7 +1022,7 @@ namespace Dramelin.Launcher
             {
                 if (this != null)
                 {
-                    return obj != null && stage.Equals(obj.stage) && bytes == obj.bytes && totalBytes == obj.totalBytes && carried == obj.carried && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic(mirrors3, obj.mirrors3);
+                    return obj != null && stage.Equals(obj.stage) && bytes == obj.bytes && totalBytes == obj.totalBytes && carried == obj.carried && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic(mirrors, obj.mirrors);
                 }
                 return !(obj != null);
             }
@@ -3716,18 +3716,18 @@ namespace Dramelin.Launcher
             internal int files;
 
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            internal long downloadedBytes2;
+            internal long downloadedBytes;
 
             [CompilationMapping(SourceConstructFlags.Field, 0)]
             public int Files { [DebuggerNonUserCode()] get { return files; } }
 
             [CompilationMapping(SourceConstructFlags.Field, 1)]
-            public long DownloadedBytes { [DebuggerNonUserCode()] get { return downloadedBytes2; } }
+            public long DownloadedBytes { [DebuggerNonUserCode()] get { return downloadedBytes; } }
 
             public Repaired(int files, long downloadedBytes)
             {
                 this.files = files;
-                downloadedBytes2 = downloadedBytes;
+                this.downloadedBytes = downloadedBytes;
             }
 
             public override string ToString()
@@ -3752,8 +3752,8 @@ namespace Dramelin.Launcher
                         {
                             return num5;
                         }
-                        long num3 = downloadedBytes2;
-                        long num4 = obj.downloadedBytes2;
+                        long num3 = downloadedBytes;
+                        long num4 = obj.downloadedBytes;
                         return (num3 > num4) ? 1 : ((num3 < num4) ? (-1) : 0);
                     }
                     return 1;
@@ -3788,8 +3788,8 @@ namespace Dramelin.Launcher
                         {
                             return num5;
                         }
-                        long num2 = downloadedBytes2;
-                        long num3 = repaired.downloadedBytes2;
+                        long num2 = downloadedBytes;
+                        long num3 = repaired.downloadedBytes;
                         return (num2 > num3) ? 1 : ((num2 < num3) ? (-1) : 0);
                     }
                     return 1;
@@ -3807,7 +3807,7 @@ namespace Dramelin.Launcher
                 {
                     int num = 0;
                     int num2 = -1640531527;
-                    long num3 = downloadedBytes2;
+                    long num3 = downloadedBytes;
                     int num4 = (int)num3 ^ (int)(num3 >> 32);
                     num = num2 + (num4 + ((num << 6) + (num >> 2)));
                     num = -1640531527 + (files + ((num << 6) + (num >> 2)));
@@ -3825,7 +3825,7 @@ namespace Dramelin.Launcher
             {
                 if (this != null)
                 {
-                    return obj != null && files == obj.files && downloadedBytes2 == obj.downloadedBytes2;
+                    return obj != null && files == obj.files && downloadedBytes == obj.downloadedBytes;
                 }
                 return !(obj != null);
             }
@@ -3839,7 +3839,7 @@ namespace Dramelin.Launcher
             {
                 if (this != null)
                 {
-                    return obj != null && files == obj.files && downloadedBytes2 == obj.downloadedBytes2;
+                    return obj != null && files == obj.files && downloadedBytes == obj.downloadedBytes;
                 }
                 return !(obj != null);
             }

@@ -169,8 +169,8 @@ namespace Dramelin.Launcher
             {
                 // Zero repaired files means nothing was broken, so this reads as a verification.
                 case 0: return $"Verified {build}: nothing to recover";
-                case 1: return $"Recovered {build}: 1 file, {sizeText(repaired.downloadedBytes2)}";
-                default: return $"Recovered {build}: {repaired.files} files, {sizeText(repaired.downloadedBytes2)}";
+                case 1: return $"Recovered {build}: 1 file, {sizeText(repaired.downloadedBytes)}";
+                default: return $"Recovered {build}: {repaired.files} files, {sizeText(repaired.downloadedBytes)}";
             }
         }
 
