@@ -3208,38 +3208,38 @@ namespace Dramelin.Launcher
         [Serializable]
         internal sealed class MirrorAvailabilityCheck : FSharpFunc<int, bool>
         {
-            public MirrorPool pool2;
+            public MirrorPool pool;
 
             public DateTime now;
 
             [DebuggerNonUserCode()]
-            internal MirrorAvailabilityCheck(MirrorPool pool2, DateTime now)
+            internal MirrorAvailabilityCheck(MirrorPool pool, DateTime now)
             {
-                this.pool2 = pool2;
+                this.pool = pool;
                 this.now = now;
             }
 
             /// <summary>
-            /// Checks the mirror at index i of pool2.alive against one fixed now, so every mirror
+            /// Checks the mirror at index i of pool.alive against one fixed now, so every mirror
             /// in a single scan is judged at the same instant. An index outside alive throws.
             /// </summary>
             public override bool Invoke(int i)
             {
-                return Download.IsMirrorReady(pool2, now, pool2.alive[i]);
+                return Download.IsMirrorReady(pool, now, pool.alive[i]);
             }
         }
 
         [Serializable]
         internal sealed class MirrorWaitTime : FSharpFunc<MirrorEntry, TimeSpan>
         {
-            public MirrorPool pool3;
+            public MirrorPool pool;
 
             public DateTime now;
 
             [DebuggerNonUserCode()]
-            internal MirrorWaitTime(MirrorPool pool3, DateTime now)
+            internal MirrorWaitTime(MirrorPool pool, DateTime now)
             {
-                this.pool3 = pool3;
+                this.pool = pool;
                 this.now = now;
             }
 
@@ -3250,7 +3250,7 @@ namespace Dramelin.Launcher
             /// </summary>
             public override TimeSpan Invoke(MirrorEntry m)
             {
-                return pool3.busyUntil[m.Url] - now;
+                return pool.busyUntil[m.Url] - now;
             }
         }
 
