@@ -29,10 +29,10 @@ namespace Dramelin.Launcher
         [CompilationArgumentCounts(new[] { 1, 1, 1, 1 })]
         public static Plan plan(FSharpList<ManifestFile> files, FSharpFunc<ManifestFile, bool> isStaged, FSharpFunc<ManifestFile, FSharpOption<string>> localSource, FSharpFunc<ManifestFile, FSharpOption<long>> partBytes)
         {
-            Dictionary<ValueTuple<string, long>, string> dictionary = new Dictionary<ValueTuple<string, long>, string>();
+            Dictionary<ValueTuple<string, long>, string> firstOfContent = new Dictionary<ValueTuple<string, long>, string>();
             // ListModule.Map visits files in list order. That order decides which duplicate is the
             // "first" one SameAs points to.
-            FSharpList<PlannedFile> plannedFiles = ListModule.Map(new Download.FilePlanner(isStaged, localSource, partBytes, dictionary), files);
+            FSharpList<PlannedFile> plannedFiles = ListModule.Map(new Download.FilePlanner(isStaged, localSource, partBytes, firstOfContent), files);
             // Bytes still to download: the missing tail of each Resume plus the whole size of each
             // Fetch. LinkFrom and SameAs add nothing to either total. Example: A Fetch 100, B
             // SameAs A, C Staged 50, and D Resume holding 30 of 80 give 100 + 50 = 150 here and 50
@@ -1904,7 +1904,7 @@ namespace Dramelin.Launcher
                 // Content identity is the pair of SHA-256 text and size. The string part compares
                 // ordinally, so two hashes that differ only in letter case count as different
                 // content.
-                ValueTuple<string, long> arg = new ValueTuple<string, long>(f.Sha256, f.Size);
+                ValueTuple<string, long> content = new ValueTuple<string, long>(f.Sha256, f.Size);
                 FileStep fileStep;
                 // The staged test comes first, so a file already in staging stays Staged even when
                 // an earlier file has the same content.
@@ -1912,30 +1912,30 @@ namespace Dramelin.Launcher
                 {
                     fileStep = FileStep.Staged;
                 }
-                else if (firstOfContent.TryGetValue(arg, out string value))
+                else if (firstOfContent.TryGetValue(content, out string firstPath))
                 {
                     // SameAs holds the manifest path of the first file with this content, not a
                     // disk path. That first file may itself be Staged, LinkFrom, Resume or Fetch.
-                    fileStep = FileStep.NewSameAs(value);
+                    fileStep = FileStep.NewSameAs(firstPath);
                 }
                 else
                 {
                     // Local candidates for a content are looked up only for the first file that
                     // has it. Later duplicates become SameAs without any extra hashing.
-                    FSharpOption<string> fSharpOption = localSource.Invoke(f);
-                    if (fSharpOption != null)
+                    FSharpOption<string> local = localSource.Invoke(f);
+                    if (local != null)
                     {
-                        fileStep = FileStep.NewLinkFrom(fSharpOption.Value);
+                        fileStep = FileStep.NewLinkFrom(local.Value);
                     }
                     else
                     {
                         // partBytes is asked only when no local copy was found. A part file beside
                         // a file that gets LinkFrom is therefore neither inspected nor cleaned up
                         // here.
-                        FSharpOption<long> fSharpOption3 = partBytes.Invoke(f);
-                        if (fSharpOption3 != null)
+                        FSharpOption<long> part = partBytes.Invoke(f);
+                        if (part != null)
                         {
-                            fileStep = FileStep.NewResume(fSharpOption3.Value);
+                            fileStep = FileStep.NewResume(part.Value);
                         }
                         else
                         {
@@ -1945,15 +1945,14 @@ namespace Dramelin.Launcher
                         }
                     }
                 }
-                FileStep step = fileStep;
                 // The first path for a content is recorded whatever step that file got, and later
                 // files never overwrite it. This is what makes SameAs point at the earliest file
                 // in list order.
-                if (!firstOfContent.ContainsKey(arg))
+                if (!firstOfContent.ContainsKey(content))
                 {
-                    firstOfContent[arg] = f.Path;
+                    firstOfContent[content] = f.Path;
                 }
-                return new PlannedFile(f, step);
+                return new PlannedFile(f, fileStep);
             }
         }
 
