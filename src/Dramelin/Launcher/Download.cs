@@ -315,10 +315,10 @@ namespace Dramelin.Launcher
                     // A changelog no mirror gives is left out.
                     foreach (KeyValuePair<Locale, string> log in entry.Value.Changelogs)
                     {
-                        FSharpResult<Tuple<byte[], string>, UpdateError> text = await firstOk(new Download.ChangelogFetcher(client, channel, ct, log.Value), mirrors);
-                        if (text.IsOk)
+                        FSharpResult<Tuple<byte[], string>, UpdateError> changelog = await firstOk(new Download.ChangelogFetcher(client, channel, ct, log.Value), mirrors);
+                        if (changelog.IsOk)
                         {
-                            Disk.writeAtomic(layout.Changelog(channel, version, log.Key), text.ResultValue.Item1);
+                            Disk.writeAtomic(layout.Changelog(channel, version, log.Key), changelog.ResultValue.Item1);
                         }
                     }
                     string build = layout.Build(channel, version);
@@ -2021,23 +2021,23 @@ namespace Dramelin.Launcher
             /// </summary>
             public override bool Invoke(ManifestFile f)
             {
-                string text;
+                string staged;
                 string path = f.Path;
                 // Manifest paths use '/'. They are mapped to the platform separator before being
                 // joined under staging.
-                text = Path.Combine(staging, path.Replace('/', Path.DirectorySeparatorChar));
+                staged = Path.Combine(staging, path.Replace('/', Path.DirectorySeparatorChar));
                 // A missing file is not hashed and adds nothing to the hashed total.
-                if (!File.Exists(text))
+                if (!File.Exists(staged))
                 {
                     return false;
                 }
-                if (Download.HashMatches(report, ct, toHash, hashed, text, f))
+                if (Download.HashMatches(report, ct, toHash, hashed, staged, f))
                 {
                     return true;
                 }
                 // Uses Disk.deleteName, which removes only this name, the same call
                 // PartBytesLookup uses for a part file with several links.
-                Disk.deleteName(text);
+                Disk.deleteName(staged);
                 return false;
             }
         }
@@ -2075,12 +2075,12 @@ namespace Dramelin.Launcher
             /// </summary>
             public override FSharpOption<string> Invoke(ManifestFile f)
             {
-                if (sources.TryGetValue(new ValueTuple<string, long>(f.Sha256, f.Size), out List<string> value))
+                if (sources.TryGetValue(new ValueTuple<string, long>(f.Sha256, f.Size), out List<string> candidates))
                 {
                     // SeqModule.TryFind stops at the first match, so later candidates are not
                     // hashed once one passes. Every candidate tried adds its bytes to the shared
                     // hashed total, including ones that fail.
-                    return SeqModule.TryFind(new Download.LocalSourceVerifier(report, ct, toHash, hashed, f), value);
+                    return SeqModule.TryFind(new Download.LocalSourceVerifier(report, ct, toHash, hashed, f), candidates);
                 }
                 return null;
             }
@@ -2112,10 +2112,10 @@ namespace Dramelin.Launcher
                 this.f = f;
             }
 
-            public override bool Invoke(string c)
+            public override bool Invoke(string candidate)
             {
                 // File.Exists runs first, so a missing candidate is skipped without being opened.
-                return File.Exists(c) && Download.HashMatches(report, ct, toHash, hashed, c, f);
+                return File.Exists(candidate) && Download.HashMatches(report, ct, toHash, hashed, candidate, f);
             }
         }
 
@@ -2139,29 +2139,29 @@ namespace Dramelin.Launcher
             /// </summary>
             public override FSharpOption<long> Invoke(ManifestFile f)
             {
-                string text;
+                string part;
                 string path = f.Path;
                 // Uses the same ".part" suffix as partOf. If the two differ, planned resumes look
                 // at a different file than the one that gets written.
-                text = Path.Combine(staging, path.Replace('/', Path.DirectorySeparatorChar)) + ".part";
-                if (!File.Exists(text))
+                part = Path.Combine(staging, path.Replace('/', Path.DirectorySeparatorChar)) + ".part";
+                if (!File.Exists(part))
                 {
                     return null;
                 }
                 // A part file that Disk.linkCount reports with more than one link is not resumed.
                 // Only this name is removed, so the other names keep their data, and the file is
                 // then planned from scratch.
-                if (Disk.linkCount(text) > 1)
+                if (Disk.linkCount(part) > 1)
                 {
-                    Disk.deleteName(text);
+                    Disk.deleteName(part);
                     return null;
                 }
-                long length = new FileInfo(text).Length;
+                long length = new FileInfo(part).Length;
                 // A part longer than the manifest size cannot be a prefix of the file, so it is
                 // deleted outright.
                 if (length > f.Size)
                 {
-                    File.Delete(text);
+                    File.Delete(part);
                     return null;
                 }
                 // An empty part is left in place but not resumed, so the file is planned as a full
@@ -3907,9 +3907,9 @@ namespace Dramelin.Launcher
                 this.report = report;
             }
 
-            public override Unit Invoke(Verify.Progress x)
+            public override Unit Invoke(Verify.Progress p)
             {
-                return report.Invoke(Download.ProgressModule.ofVerify(x));
+                return report.Invoke(Download.ProgressModule.ofVerify(p));
             }
         }
 
