@@ -2692,17 +2692,17 @@ namespace Dramelin.Launcher
                             // used as given, and a date becomes the time left from now in UTC.
                             // With no header, or with neither form present, the hint is None.
                             RetryConditionHeaderValue retryAfter = response.Headers.RetryAfter;
-                            FSharpOption<TimeSpan> fSharpOption;
+                            FSharpOption<TimeSpan> hint;
                             if (retryAfter == null)
                             {
-                                fSharpOption = null;
+                                hint = null;
                             }
                             else
                             {
                                 TimeSpan? delta = retryAfter.Delta;
                                 if (delta.HasValue)
                                 {
-                                    fSharpOption = FSharpOption<TimeSpan>.Some(delta.Value);
+                                    hint = FSharpOption<TimeSpan>.Some(delta.Value);
                                 }
                                 else
                                 {
@@ -2712,11 +2712,11 @@ namespace Dramelin.Launcher
                                         // Example: a date 30 seconds ahead gives 00:00:30, and a
                                         // date 5 seconds past gives -00:00:05. A negative span is
                                         // stored as it is.
-                                        fSharpOption = FSharpOption<TimeSpan>.Some(date.Value - DateTimeOffset.UtcNow);
+                                        hint = FSharpOption<TimeSpan>.Some(date.Value - DateTimeOffset.UtcNow);
                                     }
                                     else
                                     {
-                                        fSharpOption = null;
+                                        hint = null;
                                     }
                                 }
                             }
@@ -2724,7 +2724,7 @@ namespace Dramelin.Launcher
                             // signal busy, Some None means busy with no hint, and Some (Some t)
                             // means busy with a wait of t. Flattening it would make "not busy" and
                             // "busy, no hint" look the same.
-                            busy.contents = FSharpOption<FSharpOption<TimeSpan>>.Some(fSharpOption);
+                            busy.contents = FSharpOption<FSharpOption<TimeSpan>>.Some(hint);
                             // Leaving the switch here, instead of returning, makes a busy reply
                             // also produce the network error for its status code.
                             break;
@@ -2732,10 +2732,9 @@ namespace Dramelin.Launcher
                 }
                 // Every status not returned above ends here, including a 206 that does not line
                 // up. The message reads like "url: HTTP 503", with the numeric code.
-                FSharpFunc<string, FSharpFunc<int, string>> fSharpFunc = ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<int, string>>, Unit, string, string, Tuple<string, int>>("%s: HTTP %d"));
-                string text = url;
-                FSharpFunc<int, string> fSharpFunc2 = fSharpFunc.Invoke(text);
-                return FSharpResult<Unit, UpdateError>.NewError(UpdateError.NewNetwork(fSharpFunc2.Invoke((int)statusCode)));
+                FSharpFunc<string, FSharpFunc<int, string>> format = ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<int, string>>, Unit, string, string, Tuple<string, int>>("%s: HTTP %d"));
+                FSharpFunc<int, string> withUrl = format.Invoke(url);
+                return FSharpResult<Unit, UpdateError>.NewError(UpdateError.NewNetwork(withUrl.Invoke((int)statusCode)));
             }
         }
 
@@ -2783,27 +2782,27 @@ namespace Dramelin.Launcher
                 {
                     return FSharpResult<Unit, UpdateError>.NewError(UpdateError.NewFormat(ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("%s is larger than the manifest says")).Invoke(url)));
                 }
-                FSharpResult<Unit, UpdateError> result_;
+                FSharpResult<Unit, UpdateError> result;
                 try
                 {
                     // The order is write, hash, count, report. If Write throws, none of the hash,
                     // written or the progress total has been updated for this chunk.
                     stream.Write(buffer, 0, n);
                     hash.contents.TransformBlock(buffer, 0, n, null, 0);
-                    written.contents = written.contents + (long)n;
-                    onBytes.Invoke((long)n);
-                    result_ = FSharpResult<Unit, UpdateError>.NewOk(null);
+                    written.contents = written.contents + n;
+                    onBytes.Invoke(n);
+                    result = FSharpResult<Unit, UpdateError>.NewOk(null);
                 }
-                catch (Exception val) when (val is IOException || val is UnauthorizedAccessException)
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                 {
                     // Disk errors name the part file path, not the URL, as "<part path>:
                     // <exception message>". Only IOException and UnauthorizedAccessException
                     // become an error; any other exception propagates.
                     FSharpFunc<string, string> withPart = ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s")).Invoke(part);
-                    string message = val.Message;
-                    result_ = FSharpResult<Unit, UpdateError>.NewError(UpdateError.NewDisk(withPart.Invoke(message)));
+                    string message = ex.Message;
+                    result = FSharpResult<Unit, UpdateError>.NewError(UpdateError.NewDisk(withPart.Invoke(message)));
                 }
-                return result_;
+                return result;
             }
         }
 
