@@ -3645,11 +3645,11 @@ namespace Dramelin.Launcher
             /// </summary>
             public override Unit Invoke(long n)
             {
-                long num = Interlocked.Add(ref received[0], n);
+                long total = Interlocked.Add(ref received[0], n);
                 // Bytes starts from what the plan already had. With CarriedBytes at 80 and 150
                 // received, the report shows 230 against wanted. A negative n from a rewound 200
                 // lowers the figure again.
-                return report.Invoke(new Progress(Stage.Downloading, thePlan.CarriedBytes + num, wanted, thePlan.CarriedBytes, pool.Mirrors));
+                return report.Invoke(new Progress(Stage.Downloading, thePlan.CarriedBytes + total, wanted, thePlan.CarriedBytes, pool.Mirrors));
             }
         }
 
@@ -3941,8 +3941,8 @@ namespace Dramelin.Launcher
             /// </summary>
             public override Unit Invoke(long n)
             {
-                long num = Interlocked.Add(ref received[0], n);
-                return report.Invoke(new Progress(Stage.Downloading, num, wanted, 0L, pool.Mirrors));
+                long total = Interlocked.Add(ref received[0], n);
+                return report.Invoke(new Progress(Stage.Downloading, total, wanted, 0L, pool.Mirrors));
             }
         }
 
