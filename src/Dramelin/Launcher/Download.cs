@@ -81,7 +81,7 @@ namespace Dramelin.Launcher
         /// </summary>
         internal static void ensureParent(string path)
         {
-            DirectoryInfo dirInfo = Directory.CreateDirectory(Path.GetDirectoryName(path));
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
         }
 
         /// <summary>
@@ -238,8 +238,8 @@ namespace Dramelin.Launcher
         {
             FSharpFunc<string, FSharpFunc<string, string>> format = PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s/%s is not installed"));
             Download.CurriedStringFactory curried = new Download.CurriedStringFactory(format);
-            // Only tag 1 maps to "testing"; every other tag reads "production".
-            string channelName = (channel.Tag == 1) ? "testing" : "production";
+            // Only the Testing tag maps to "testing"; every other tag reads "production".
+            string channelName = (channel.Tag == Channel.Tags.Testing) ? "testing" : "production";
             return FSharpResult<T, UpdateError>.NewError(UpdateError.NewDisk(FSharpFunc<string, string>.InvokeFast<string>(curried, channelName, version.Text)));
         }
 
