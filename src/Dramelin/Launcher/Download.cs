@@ -500,7 +500,7 @@ namespace Dramelin.Launcher
                 }
                 else
                 {
-                    pool.Drop(m, a is Attempt.Busy b ? b.item1 : ((Attempt.Failed)a).item);
+                    pool.Drop(m, a is Attempt.Busy b ? b._error : ((Attempt.Failed)a).item);
                 }
             }
         }
@@ -2224,22 +2224,22 @@ namespace Dramelin.Launcher
             internal class Busy : Attempt
             {
                 [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-                internal readonly UpdateError item1;
+                internal readonly UpdateError _error;
 
                 [DebuggerBrowsable(DebuggerBrowsableState.Never)]
                 internal readonly FSharpOption<TimeSpan> _retryAfter;
 
                 [DebuggerNonUserCode()]
-                internal Busy(UpdateError item1, FSharpOption<TimeSpan> _retryAfter)
+                internal Busy(UpdateError _error, FSharpOption<TimeSpan> _retryAfter)
                     : base()
                 {
-                    this.item1 = item1;
+                    this._error = _error;
                     this._retryAfter = _retryAfter;
                 }
 
                 [CompilationMapping(SourceConstructFlags.Field, 1, 0)]
                 [DebuggerNonUserCode()]
-                internal UpdateError Item1 { [DebuggerNonUserCode()] get { return item1; } }
+                internal UpdateError error { [DebuggerNonUserCode()] get { return _error; } }
 
                 [CompilationMapping(SourceConstructFlags.Field, 1, 1)]
                 [DebuggerNonUserCode()]
@@ -2297,7 +2297,7 @@ namespace Dramelin.Launcher
 
                 [CompilationMapping(SourceConstructFlags.Field, 1, 0)]
                 [DebuggerNonUserCode()]
-                public UpdateError Item1 { [DebuggerNonUserCode()] get { return _obj.item1; } }
+                public UpdateError error { [DebuggerNonUserCode()] get { return _obj._error; } }
 
                 [CompilationMapping(SourceConstructFlags.Field, 1, 1)]
                 [DebuggerNonUserCode()]
@@ -2351,9 +2351,9 @@ namespace Dramelin.Launcher
             /// </summary>
             [CompilationMapping(SourceConstructFlags.UnionCase, 1)]
             [DebuggerNonUserCode()]
-            internal static Attempt NewBusy(UpdateError item1, FSharpOption<TimeSpan> _retryAfter)
+            internal static Attempt NewBusy(UpdateError _error, FSharpOption<TimeSpan> _retryAfter)
             {
-                return new Attempt.Busy(item1, _retryAfter);
+                return new Attempt.Busy(_error, _retryAfter);
             }
 
             /// <summary>
@@ -2413,7 +2413,7 @@ namespace Dramelin.Launcher
                             if (this is Busy busy)
                             {
                                 Busy busy2 = (Busy)obj;
-                                int num3 = busy.item1.CompareTo(busy2.item1);
+                                int num3 = busy._error.CompareTo(busy2._error);
                                 if (num3 < 0)
                                 {
                                     return num3;
@@ -2461,7 +2461,7 @@ namespace Dramelin.Launcher
                             if (this is Busy busy)
                             {
                                 Busy busy2 = (Busy)attempt;
-                                int num3 = busy.item1.CompareTo(busy2.item1, comp);
+                                int num3 = busy._error.CompareTo(busy2._error, comp);
                                 if (num3 < 0)
                                 {
                                     return num3;
@@ -2500,7 +2500,7 @@ namespace Dramelin.Launcher
                     {
                         num = 1;
                         num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, busy2._retryAfter) + ((num << 6) + (num >> 2)));
-                        num = -1640531527 + (busy2.item1.GetHashCode(comp) + ((num << 6) + (num >> 2)));
+                        num = -1640531527 + (busy2._error.GetHashCode(comp) + ((num << 6) + (num >> 2)));
                         return num;
                     }
                     if (attempt is Failed failed2)
@@ -2542,8 +2542,8 @@ namespace Dramelin.Launcher
                                 return updateError.Equals(obj3, comp);
                             }
                             Busy busy2 = (Busy)obj;
-                            UpdateError updateError2 = busy.item1;
-                            UpdateError obj2 = busy2.item1;
+                            UpdateError updateError2 = busy._error;
+                            UpdateError obj2 = busy2._error;
                             if (updateError2.Equals(obj2, comp))
                             {
                                 return LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, busy._retryAfter, busy2._retryAfter);
@@ -2583,7 +2583,7 @@ namespace Dramelin.Launcher
                                 return true;
                             }
                             Busy busy2 = (Busy)obj;
-                            if (busy.item1.Equals(busy2.item1))
+                            if (busy._error.Equals(busy2._error))
                             {
                                 return LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic(busy._retryAfter, busy2._retryAfter);
                             }
