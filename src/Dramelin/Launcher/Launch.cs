@@ -63,15 +63,14 @@ namespace Dramelin.Launcher
             {
                 // The message names the channel as testing or production, followed by the build's
                 // name.
-                var reason = (channel.IsTesting ? "testing" : "production");
+                var channelName = (channel.IsTesting ? "testing" : "production");
                 return FSharpResult<int, UpdateError>.NewError(UpdateError.NewDisk(
-                    string.Format("{0}/{1} is not installed", reason, version.name)));
+                    string.Format("{0}/{1} is not installed", channelName, version.name)));
             }
             if(!File.Exists(target))
             {
-                var what = Launch.gameExe;
                 return FSharpResult<int, UpdateError>.NewError(UpdateError.NewDisk(
-                    string.Format("{0} has no {1}", installed, what)));
+                    string.Format("{0} has no {1}", installed, Launch.gameExe)));
             }
             // checkRoot runs first, and UserData.ensure runs only when it succeeds, so the
             // userdata folder is never created under a root that failed the check. Either error is
@@ -82,9 +81,8 @@ namespace Dramelin.Launcher
                 return FSharpResult<int, UpdateError>.NewError(result.ErrorValue);
             }
 
-            // The outcome of gvp is returned as is. No result is wrapped or remapped here.
-            FSharpResult<int, UpdateError> result0 = gvp(layout, extraArguments, installed, target, null);
-            return result0;
+            // The outcome of startGame is returned as is. No result is wrapped or remapped here.
+            return startGame(layout, extraArguments, installed, target, null);
         }
 
         /// <summary>
@@ -107,7 +105,7 @@ namespace Dramelin.Launcher
         /// Starts target in the build's folder with the play arguments, then the extra ones.
         /// Gives the new process's id.
         /// </summary>
-        internal static FSharpResult<int, UpdateError> gvp(Install.Layout layout, string extraArguments, string installed, string target, Unit unitVar)
+        internal static FSharpResult<int, UpdateError> startGame(Install.Layout layout, string extraArguments, string installed, string target, Unit unitVar)
         {
             string args = arguments(layout, hasLocalQuake3(layout));
             var info = new ProcessStartInfo(target, string.IsNullOrEmpty(extraArguments) ? args : args + " " + extraArguments)
@@ -223,10 +221,9 @@ namespace Dramelin.Launcher
             // rest, and any other exception propagates.
             foreach(string f in Directory.GetFiles(trash))
             {
-                var p = f;
                 try
                 {
-                    Disk.deleteName(p);
+                    Disk.deleteName(f);
                 }
                 catch(Exception ex)
                 {
@@ -239,14 +236,13 @@ namespace Dramelin.Launcher
             }
             foreach(string d in Directory.GetDirectories(trash))
             {
-                var p1 = d;
                 try
                 {
-                    Disk.deleteTree(p1);
+                    Disk.deleteTree(d);
                 }
-                catch(Exception ex0)
+                catch(Exception ex)
                 {
-                    if(ex0 is IOException || ex0 is UnauthorizedAccessException)
+                    if(ex is IOException || ex is UnauthorizedAccessException)
                     {
                         continue;
                     }
@@ -417,7 +413,7 @@ namespace Dramelin.Launcher
 
             public sealed override int GetHashCode()
             {
-                return GetHashCode((IEqualityComparer)LanguagePrimitives.GenericEqualityComparer);
+                return GetHashCode(LanguagePrimitives.GenericEqualityComparer);
             }
 
             public bool Equals(Launch.RootLauncher obj, IEqualityComparer comp)
