@@ -148,7 +148,7 @@ namespace Dramelin.Launcher
         static public string verifiedText(BuildVersion version, Verify.Report report)
         {
             var build = "BUILD " + version.Text.Substring("dramelin-".Length);
-            return $"Verified {build}: {report.files2} files, {sizeText(report.totalBytes)}";
+            return $"Verified {build}: {report.files} files, {sizeText(report.totalBytes)}";
         }
 
         static public string brokenText(BuildVersion version, Report report)
@@ -157,8 +157,8 @@ namespace Dramelin.Launcher
             var broken = sizeText(Verify.ReportModule.brokenBytes(report));
             switch (report.faults.Length)
             {
-                case 1: return $"Broken {build}: 1 of {report.files2} files, {broken}; Recover fixes it";
-                default: return $"Broken {build}: {report.faults.Length} of {report.files2} files, {broken}; Recover fixes them";
+                case 1: return $"Broken {build}: 1 of {report.files} files, {broken}; Recover fixes it";
+                default: return $"Broken {build}: {report.faults.Length} of {report.files} files, {broken}; Recover fixes them";
             }
         }
 

@@ -484,7 +484,7 @@ namespace Dramelin.Launcher
         {
             internal Channel channel;
             internal BuildVersion version;
-            internal int files2;
+            internal int files;
             internal long totalBytes;
             internal FSharpList<Fault> faults;
 
@@ -492,7 +492,7 @@ namespace Dramelin.Launcher
 
             public BuildVersion Version => version;
 
-            public int Files => files2;
+            public int Files => files;
 
             public long TotalBytes => totalBytes;
 
@@ -502,7 +502,7 @@ namespace Dramelin.Launcher
             {
                 this.channel = channel;
                 this.version = version;
-                this.files2 = files;
+                this.files = files;
                 this.totalBytes = totalBytes;
                 this.faults = faults;
             }
@@ -528,7 +528,7 @@ namespace Dramelin.Launcher
                 result = version.CompareTo(other.version, comp);
                 if (result != 0)
                     return result;
-                result = files2.CompareTo(other.files2);
+                result = files.CompareTo(other.files);
                 if (result != 0)
                     return result;
                 result = totalBytes.CompareTo(other.totalBytes);
@@ -542,7 +542,7 @@ namespace Dramelin.Launcher
                 int hash = 0;
                 hash = Mix(hash, faults.GetHashCode(comp));
                 hash = Mix(hash, HashLong(totalBytes));
-                hash = Mix(hash, files2);
+                hash = Mix(hash, files);
                 hash = Mix(hash, version.GetHashCode(comp));
                 hash = Mix(hash, channel.GetHashCode(comp));
                 return hash;
@@ -558,7 +558,7 @@ namespace Dramelin.Launcher
                 return obj != null
                     && channel.Equals(obj.channel, comp)
                     && version.Equals(obj.version, comp)
-                    && files2 == obj.files2
+                    && files == obj.files
                     && totalBytes == obj.totalBytes
                     && faults.Equals(obj.faults, comp);
             }
@@ -573,7 +573,7 @@ namespace Dramelin.Launcher
                 return obj != null
                     && channel.Equals(obj.channel)
                     && version.Equals(obj.version)
-                    && files2 == obj.files2
+                    && files == obj.files
                     && totalBytes == obj.totalBytes
                     && faults.Equals(obj.faults);
             }
