@@ -1154,7 +1154,7 @@ namespace Dramelin.Launcher
                 layout,
                 channel,
                 version);
-            string text = Path.Combine(
+            string leftoversDir = Path.Combine(
                 layout.Channel(channel),
                 name);
             string sourceDirName = Path.Combine(
@@ -1165,13 +1165,13 @@ namespace Dramelin.Launcher
             // half-removed build.
             try
             {
-                Directory.Move(sourceDirName, text);
+                Directory.Move(sourceDirName, leftoversDir);
             }
-            catch (Exception item)
+            catch (Exception e)
             {
                 // Only I/O and access errors are reported as the build being in use. Any other
                 // exception propagates unchanged.
-                if (item is IOException || item is UnauthorizedAccessException)
+                if (e is IOException || e is UnauthorizedAccessException)
                 {
                     FSharpFunc<string, FSharpFunc<string, string>> format = PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<string, string>>>(
                         new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>(
@@ -1183,8 +1183,8 @@ namespace Dramelin.Launcher
                             FSharpFunc<string, string>.InvokeFast<string>(
                                 new StringPairWrapper(format),
                                 sourceDirName,
-                                item.Message),
-                            item);
+                                e.Message),
+                            e);
                 }
                 else
                 {
@@ -1194,65 +1194,57 @@ namespace Dramelin.Launcher
             // From here on the work happens inside the renamed leftovers folder, never under the
             // build's own version name. A new install of the same version can then use that name
             // right away.
-            bool num = sweep(
+            bool leftInTrash = sweep(
                 layout,
-                text,
+                leftoversDir,
                 manifest,
                 report);
             // Pruning must come before counting, so that emptied folders are not mistaken for kept
             // user content.
-            Remove.pruneEmpty(text);
-            int kept;
+            Remove.pruneEmpty(leftoversDir);
+            int keptFiles;
             // Pruning can delete the leftovers folder itself once everything inside matched the
             // manifest, so its existence is checked before counting.
-            if (Directory.Exists(text))
+            if (Directory.Exists(leftoversDir))
             {
-                kept = Remove.countKept(text);
+                keptFiles = Remove.countKept(leftoversDir);
             }
             else
             {
-                kept = 0;
+                keptFiles = 0;
             }
 
-            bool item2 = num;
-            bool item4 = item2;
-            bool item_pat;
-            FSharpOption<Kept> item_pat2;
+            FSharpOption<Kept> kept;
             // A Kept value is produced only when at least one entry survived. Otherwise the option
             // is None (null), and the result carries only the trash flag from sweep.
-            if (kept > 0)
+            if (keptFiles > 0)
             {
-                bool item5 = item4;
-                item_pat = item5;
-                string text2 = "builds";
-                string text3;
+                string channelDir;
                 if (channel.IsProduction)
                 {
-                    text3 = "production";
+                    channelDir = "production";
                 }
                 else
                 {
-                    text3 = "testing";
+                    channelDir = "testing";
                 }
 
                 // The reported path is relative and is built from the literal "builds" and the
                 // channel label, not from layout.Channel. For a production build whose leftovers
                 // folder is "X.leftovers" it is builds/production/X.leftovers.
-                item_pat2 = FSharpOption<Kept>.Some(
+                kept = FSharpOption<Kept>.Some(
                     new Kept(
                         Path.Combine(
-                            text2,
-                            text3,
+                            "builds",
+                            channelDir,
                             name),
-                        kept));
+                        keptFiles));
             }
             else
             {
-                bool item3 = item4;
-                item_pat = item3;
-                item_pat2 = null;
+                kept = null;
             }
-            return new Tuple<bool, FSharpOption<Kept>>(item_pat, item_pat2);
+            return new Tuple<bool, FSharpOption<Kept>>(leftInTrash, kept);
         }
 
         /// <summary>
