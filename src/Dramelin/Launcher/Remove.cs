@@ -963,31 +963,28 @@ namespace Dramelin.Launcher
             // report is the initial one.
             while (tailOrNull != null)
             {
-                ManifestFile headOrDefault = files.HeadOrDefault;
-                string text;
-                string item_pat2 = headOrDefault.path;
+                ManifestFile file = files.HeadOrDefault;
+                string path;
                 // The manifest path uses '/' separators, which are converted to the platform
                 // separator before being combined with the folder.
-                text = Path.Combine(dir, item_pat2.Replace('/', Path.DirectorySeparatorChar));
-                FileInfo fileInfo = new FileInfo(text);
+                path = Path.Combine(dir, file.path.Replace('/', Path.DirectorySeparatorChar));
+                FileInfo fileInfo = new FileInfo(path);
                 // The read counter is fresh for every file, so in-file progress never carries over
                 // from the previous file.
                 FSharpRef<long> read = new FSharpRef<long>(0L);
                 // The reporter is shared by the hash and receives byte counts as they are read,
                 // for progress within a large file.
                 FSharpFunc<long, Unit> onRead = new ProgressReporter(report, totalBytes, finished, read);
-                bool flag;
-                bool result;
+                bool matches;
                 // The length is checked first, so a file whose size already differs from size is
                 // never hashed. A missing file counts as not matching.
-                if (((FileSystemInfo)fileInfo).Exists && fileInfo.Length == headOrDefault.size)
+                if (fileInfo.Exists && fileInfo.Length == file.size)
                 {
                     try
                     {
-                        string item_pat = headOrDefault.sha256;
                         // The comparison is ordinal and case-sensitive, so sha256 must use the same
                         // letter case as the string sha256File returns.
-                        result = string.Equals(Disk.sha256File(text, onRead, CancellationToken.None), item_pat);
+                        matches = string.Equals(Disk.sha256File(path, onRead, CancellationToken.None), file.sha256);
                     }
                     catch (Exception e)
                     {
@@ -995,7 +992,7 @@ namespace Dramelin.Launcher
                         // instead of aborting the sweep.
                         if (e is IOException || e is UnauthorizedAccessException)
                         {
-                            result = false;
+                            matches = false;
                         }
                         else
                         {
@@ -1005,15 +1002,14 @@ namespace Dramelin.Launcher
                 }
                 else
                 {
-                    result = false;
+                    matches = false;
                 }
 
-                flag = result;
-                if (flag)
+                if (matches)
                 {
                     try
                     {
-                        Disk.deleteName(text);
+                        Disk.deleteName(path);
                     }
                     catch (Exception e)
                     {
@@ -1034,7 +1030,7 @@ namespace Dramelin.Launcher
                                 // The trash name comes from the bare file name. The process id and
                                 // counter keep same-named files apart: two "data.pak" files go to
                                 // data.pak.<pid>.0 and data.pak.<pid>.1.
-                                File.Move(text, Remove.trashName(layout, Path.GetFileName(text)));
+                                File.Move(path, Remove.trashName(layout, Path.GetFileName(path)));
                                 leftovers = true;
                             }
                             catch (Exception e2)
@@ -1061,7 +1057,7 @@ namespace Dramelin.Launcher
                 // Progress advances by size whether or not the file was read, and replaces any
                 // partial in-file count. The final report equals totalBytes when the size values add up to
                 // totalBytes.
-                finished.contents = finished.contents + headOrDefault.size;
+                finished.contents = finished.contents + file.size;
                 report.Invoke(new Verify.Progress(
                         finished.contents,
                         totalBytes));
