@@ -619,16 +619,16 @@ namespace Dramelin.Launcher
 
             public override string Invoke(int n)
             {
-                string path = Path.Combine(
+                string builds = Path.Combine(
                         this.layout.root,
                         "builds");
-                string result = Path.Combine(
-                        path,
+                string trash = Path.Combine(
+                        builds,
                         ".trash");
                 FSharpFunc<string, FSharpFunc<int, FSharpFunc<int, string>>> format = PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<int, FSharpFunc<int, string>>>>(
                         new PrintfFormat<FSharpFunc<string, FSharpFunc<int, FSharpFunc<int, string>>>, Unit, string, string, Tuple<string, int, int>>("%s.%d.%d"));
                 return Path.Combine(
-                        result,
+                        trash,
                         FSharpFunc<string, int>.InvokeFast<int, string>(
                             new PidCurry(format),
                             this.name,
@@ -911,18 +911,17 @@ namespace Dramelin.Launcher
                         layout.root,
                         "builds"),
                     ".trash"));
-            Install.Layout layout2 = layout;
-            string name = ((FSharpFunc<string, FSharpFunc<string, string>>)new StringPairCurry(
+            string name = new StringPairCurry(
                 PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<string, string>>>(
-                    new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s.%s"))))
+                    new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s.%s")))
                 .Invoke(channel.IsProduction ? "production" : "testing").Invoke(version.name);
-            string text = trashName(layout2, name);
+            string trashed = trashName(layout, name);
             // The move is outside the try block, so a failed move propagates and nothing is
             // deleted.
-            Directory.Move(dir, text);
+            Directory.Move(dir, trashed);
             try
             {
-                Disk.deleteTree(text);
+                Disk.deleteTree(trashed);
                 return false;
             }
             catch (Exception e)
@@ -1073,17 +1072,17 @@ namespace Dramelin.Launcher
         /// </summary>
         internal static void pruneEmpty(string dir)
         {
-            foreach (string text in Directory.GetDirectories(dir))
+            foreach (string sub in Directory.GetDirectories(dir))
             {
                 // Linked folders are never entered, so empty folders inside a link target are not
                 // deleted. The link itself counts as an entry, which keeps its parent from being
                 // pruned.
-                if (File.GetAttributes(text).HasFlag(FileAttributes.ReparsePoint))
+                if (File.GetAttributes(sub).HasFlag(FileAttributes.ReparsePoint))
                 {
                 }
                 else
                 {
-                    Remove.pruneEmpty(text);
+                    Remove.pruneEmpty(sub);
                 }
             }
             if (SeqModule.IsEmpty<string>(Directory.EnumerateFileSystemEntries(dir)))
@@ -1118,25 +1117,25 @@ namespace Dramelin.Launcher
             {
                 throw new ArgumentNullException("array");
             }
-            int num = 0;
+            int inFolders = 0;
             for (int i = 0; i < directories.Length; i++)
             {
-                string text = directories[i];
-                int num3;
-                if (File.GetAttributes(text).HasFlag(FileAttributes.ReparsePoint))
+                string sub = directories[i];
+                int inSub;
+                if (File.GetAttributes(sub).HasFlag(FileAttributes.ReparsePoint))
                 {
-                    num3 = 1;
+                    inSub = 1;
                 }
                 else
                 {
-                    num3 = Remove.countKept(text);
+                    inSub = Remove.countKept(sub);
                 }
 
                 // Overflow in the subfolder total throws OverflowException instead of wrapping
                 // around.
-                num = checked(num + num3);
+                inFolders = checked(inFolders + inSub);
             }
-            return length + num;
+            return length + inFolders;
         }
 
         internal static Tuple<bool, FSharpOption<Kept>> removeBuild(
