@@ -111,7 +111,7 @@ namespace Dramelin.Launcher
                 Kept kept = (Kept)obj;
                 if (this != null)
                 {
-                    if ((Kept)obj != null)
+                    if (kept != null)
                     {
                         int num = string.CompareOrdinal(
                                 this.path,
@@ -151,8 +151,8 @@ namespace Dramelin.Launcher
                     // hash alike. The path hash is taken only when the path is not null.
                     num = -1640531527 + (this.files + ((num << 6) + (num >> 2)));
                     num = -1640531527 + (
-                            (((object)this.path) != null ?
-                            ((object)this.path).GetHashCode() :
+                            (this.path != null ?
+                            this.path.GetHashCode() :
                             0)
                         + ((num << 6) + (num >> 2)));
                     return num;
@@ -367,7 +367,7 @@ namespace Dramelin.Launcher
                 Removed other = (Removed)obj;
                 if (this != null)
                 {
-                    if ((Removed)obj != null)
+                    if (other != null)
                     {
                         int num;
                         bool left = this.installed;
@@ -438,12 +438,12 @@ namespace Dramelin.Launcher
                     num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(
                             comp,
                             this.kept) + ((num << 6) + (num >> 2)));
-                    bool item_pat2 = this.leftInTrash;
-                    num = -1640531527 + ((item_pat2 ? 1 : 0) + ((num << 6) + (num >> 2)));
-                    item_pat2 = this.incomplete;
-                    num = -1640531527 + ((item_pat2 ? 1 : 0) + ((num << 6) + (num >> 2)));
-                    item_pat2 = this.installed;
-                    num = -1640531527 + ((item_pat2 ? 1 : 0) + ((num << 6) + (num >> 2)));
+                    bool flag = this.leftInTrash;
+                    num = -1640531527 + ((flag ? 1 : 0) + ((num << 6) + (num >> 2)));
+                    flag = this.incomplete;
+                    num = -1640531527 + ((flag ? 1 : 0) + ((num << 6) + (num >> 2)));
+                    flag = this.installed;
+                    num = -1640531527 + ((flag ? 1 : 0) + ((num << 6) + (num >> 2)));
                     return num;
                 }
                 else
