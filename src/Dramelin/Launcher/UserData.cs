@@ -169,7 +169,7 @@ namespace Dramelin.Launcher
 
         /// Create the external userdata tree. A target that is not a directory is
         /// reported with the refused path and the I/O reason.
-        public static FSharpResult<Microsoft.FSharp.Core.Unit, UpdateError> ensure(Layout layout)
+        public static FSharpResult<Unit, UpdateError> ensure(Layout layout)
         {
             string target = dir(layout);
             try
@@ -177,10 +177,10 @@ namespace Dramelin.Launcher
                 // This does nothing when the folder already exists. It throws IOException when a
                 // file occupies the path, and that is reported as a Disk error.
                 Directory.CreateDirectory(target);
-                return FSharpResult<Microsoft.FSharp.Core.Unit, UpdateError>.NewOk(null);
+                return FSharpResult<Unit, UpdateError>.NewOk(null);
             }
-            catch (IOException e) { return FSharpResult<Microsoft.FSharp.Core.Unit, UpdateError>.NewError(UpdateError.NewDisk(PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Microsoft.FSharp.Core.Unit, string, string, Tuple<string, string>>("creating %s: %s")).Invoke(target).Invoke(e.Message))); }
-            catch (UnauthorizedAccessException e) { return FSharpResult<Microsoft.FSharp.Core.Unit, UpdateError>.NewError(UpdateError.NewDisk(PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Microsoft.FSharp.Core.Unit, string, string, Tuple<string, string>>("creating %s: %s")).Invoke(target).Invoke(e.Message))); }
+            catch (IOException e) { return FSharpResult<Unit, UpdateError>.NewError(UpdateError.NewDisk(PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("creating %s: %s")).Invoke(target).Invoke(e.Message))); }
+            catch (UnauthorizedAccessException e) { return FSharpResult<Unit, UpdateError>.NewError(UpdateError.NewDisk(PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("creating %s: %s")).Invoke(target).Invoke(e.Message))); }
         }
 
         /// <summary>
@@ -203,7 +203,7 @@ namespace Dramelin.Launcher
                 // The length is checked before reading, so an oversized file is never loaded into
                 // memory.
                 long length = new FileInfo(full).Length;
-                if (length > (long)maxConfigBytes) return ConfigTooLarge<Imported>(name, length);
+                if (length > maxConfigBytes) return ConfigTooLarge<Imported>(name, length);
                 byte[] bytes = File.ReadAllBytes(full);
                 FSharpOption<byte[]> previous = File.Exists(target) ? FSharpOption<byte[]>.Some(File.ReadAllBytes(target)) : null;
                 // The file is checked again after reading, because it can grow between the length
@@ -216,7 +216,7 @@ namespace Dramelin.Launcher
                 // Only path, access and I/O failures become user messages. Any other exception
                 // propagates.
                 if (e is IOException || e is UnauthorizedAccessException || e is ArgumentException || e is NotSupportedException)
-                    return FSharpResult<Imported, string>.NewError(PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Microsoft.FSharp.Core.Unit, string, string, Tuple<string, string>>("Copying %s: %s")).Invoke(name).Invoke(e.Message));
+                    return FSharpResult<Imported, string>.NewError(PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("Copying %s: %s")).Invoke(name).Invoke(e.Message));
                 throw;
             }
         }
@@ -226,17 +226,17 @@ namespace Dramelin.Launcher
             // The size is rounded up. For example, 31745 bytes gives (31745 + 1023) / 1024 = 32,
             // so the message says 32 KiB against the 31 KiB limit instead of showing two equal
             // numbers.
-            return FSharpResult<T, string>.NewError(PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<long, FSharpFunc<int, string>>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<long, FSharpFunc<int, string>>>, Microsoft.FSharp.Core.Unit, string, string, Tuple<string, long, int>>("%s is %d KiB; the game ignores a config larger than %d KiB")).Invoke(name).Invoke((length + 1023L) / 1024L).Invoke(maxConfigBytes / 1024));
+            return FSharpResult<T, string>.NewError(PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<long, FSharpFunc<int, string>>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<long, FSharpFunc<int, string>>>, Unit, string, string, Tuple<string, long, int>>("%s is %d KiB; the game ignores a config larger than %d KiB")).Invoke(name).Invoke((length + 1023L) / 1024L).Invoke(maxConfigBytes / 1024));
         }
 
-        internal static FSharpResult<Imported, string> ImportBytes(Layout layout, string target, string name, byte[] bytes, FSharpOption<byte[]> previous, Microsoft.FSharp.Core.Unit unitVar)
+        internal static FSharpResult<Imported, string> ImportBytes(Layout layout, string target, string name, byte[] bytes, FSharpOption<byte[]> previous, Unit unitVar)
         {
             if (bytes == null) throw new ArgumentNullException("array");
-            bool flag = false;
+            bool binary = false;
             int index = 0;
             // A zero byte anywhere marks the file as binary. An empty file passes this check.
-            while (!flag && index < bytes.Length) { flag = 0 == bytes[index]; index += 1; }
-            if (flag) return FSharpResult<Imported, string>.NewError(PrintfModule.PrintFormatToStringThen<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Microsoft.FSharp.Core.Unit, string, string, string>("%s is not a text file")).Invoke(name));
+            while (!binary && index < bytes.Length) { binary = 0 == bytes[index]; index += 1; }
+            if (binary) return FSharpResult<Imported, string>.NewError(PrintfModule.PrintFormatToStringThen<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("%s is not a text file")).Invoke(name));
             // The option of arrays is compared structurally, byte by byte. Identical content
             // returns Unchanged before the running-game check, so an import that changes nothing
             // never asks the user to close the game.
@@ -249,13 +249,13 @@ namespace Dramelin.Launcher
             // ensure creates only the userdata folder, so the base subfolder may still be missing
             // here.
             Directory.CreateDirectory(Path.GetDirectoryName(target));
-            FSharpFunc<byte[], Microsoft.FSharp.Core.Unit> preserve;
+            FSharpFunc<byte[], Unit> preserve;
             string path = backupPath(layout);
             preserve = new ConfigBackupWriter(path);
             // The old copy is saved before the target is replaced, so a failed write of the new
             // file still leaves the backup. When there was no previous file, no backup is written
             // and Copied reports false.
-            if (previous != null) { FSharpOption<byte[]> p0 = previous; preserve.Invoke(p0.Value); }
+            if (previous != null) { preserve.Invoke(previous.Value); }
             Disk.writeAtomic(target, bytes);
             return FSharpResult<Imported, string>.NewOk(Imported.NewCopied(previous != null));
         }
@@ -309,7 +309,7 @@ namespace Dramelin.Launcher
         }
 
         [Serializable]
-        internal sealed class ConfigBackupWriter : FSharpFunc<byte[], Microsoft.FSharp.Core.Unit>
+        internal sealed class ConfigBackupWriter : FSharpFunc<byte[], Unit>
         {
             public string path;
 
@@ -318,7 +318,7 @@ namespace Dramelin.Launcher
                 this.path = path;
             }
 
-            public override Microsoft.FSharp.Core.Unit Invoke(byte[] bytes)
+            public override Unit Invoke(byte[] bytes)
             {
                 Disk.writeAtomic(path, bytes);
                 return null;
