@@ -14,12 +14,12 @@ using static Microsoft.FSharp.Core.ExtraTopLevelOperators;
 namespace Dramelin.Launcher
 {
     /// The directories a version channel lives on.
-    [Microsoft.FSharp.Core.CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.Module)]
+    [CompilationMapping(SourceConstructFlags.Module)]
     public static partial class Install
     {
         /// The on-disk layout of the launcher home (ADR 0011).
-        [System.Serializable]
-        [Microsoft.FSharp.Core.CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.ObjectType)]
+        [Serializable]
+        [CompilationMapping(SourceConstructFlags.ObjectType)]
         public class Layout
         {
             internal string root;
@@ -127,7 +127,7 @@ namespace Dramelin.Launcher
         {
             try
             {
-                var ch = Directory.CreateDirectory(layout.Channel(channel));
+                Directory.CreateDirectory(layout.Channel(channel));
                 // Each line ends in CRLF, including the last: ["a"; "b"] is written as
                 // "a\r\nb\r\n". An empty list writes a single "\r\n".
                 var content = string.Join("\r\n", lines) + "\r\n";
@@ -185,7 +185,7 @@ namespace Dramelin.Launcher
                 publishedAt.Invoke(saved.Value.DocumentValue),
                 publishedAt.Invoke(doc.DocumentValue)))
                 return;
-            var ch = Directory.CreateDirectory(Path.GetDirectoryName(path));
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
             // The signature goes first. If the run stops between the two writes, the new signature
             // sits beside the old bytes, verification fails, and loadSigned returns nothing rather
             // than an unverified document.
@@ -231,17 +231,17 @@ namespace Dramelin.Launcher
                 return null;
             })), ct);
 
-        [System.Serializable]
-        [Microsoft.FSharp.Core.CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.RecordType)]
+        [Serializable]
+        [CompilationMapping(SourceConstructFlags.RecordType)]
         public sealed class SavedIndex : IEquatable<SavedIndex>, IStructuralEquatable, IComparable<SavedIndex>, IComparable, IStructuralComparable
         {
             internal readonly Mirror.SignedDocument<Index> document;
             internal readonly DateTime savedAt;
 
-            [Microsoft.FSharp.Core.CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.Field, 0)]
+            [CompilationMapping(SourceConstructFlags.Field, 0)]
             public Mirror.SignedDocument<Index> Document => document;
 
-            [Microsoft.FSharp.Core.CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.Field, 1)]
+            [CompilationMapping(SourceConstructFlags.Field, 1)]
             public DateTime SavedAt => savedAt;
 
             public SavedIndex(Mirror.SignedDocument<Index> document, DateTime savedAt)
