@@ -197,7 +197,7 @@ namespace Dramelin.Launcher
                 {
                     ct.ThrowIfCancellationRequested();
                     sha.TransformBlock(buffer, 0, n, null, 0);
-                    onRead.Invoke((long)n);
+                    onRead.Invoke(n);
                 }
                 sha.TransformFinalBlock(buffer, 0, 0);
                 return toHex(sha.Hash);
@@ -230,14 +230,14 @@ namespace Dramelin.Launcher
                 // Files go before subdirectories, and each subdirectory is emptied recursively,
                 // because Directory.Delete without the recursive flag fails on a non-empty folder.
                 // A missing path is a no-op.
-                foreach (var x in Directory.GetFiles(path))
+                foreach (var file in Directory.GetFiles(path))
                 {
-                    deleteName(x);
+                    deleteName(file);
                 }
 
-                foreach (var x in Directory.GetDirectories(path))
+                foreach (var sub in Directory.GetDirectories(path))
                 {
-                    deleteTree(x);
+                    deleteTree(sub);
                 }
 
                 Directory.Delete(path);
