@@ -29,7 +29,7 @@ namespace Dramelin.Launcher
 
             public bool IsInstalled
             {
-                get => _tag == 0;
+                get => _tag == Tags.Installed;
             }
 
             public static BuildState Broken
@@ -39,7 +39,7 @@ namespace Dramelin.Launcher
 
             public bool IsBroken
             {
-                get => _tag == 1;
+                get => _tag == Tags.Broken;
             }
 
             public static BuildState Incomplete
@@ -49,7 +49,7 @@ namespace Dramelin.Launcher
 
             public bool IsIncomplete
             {
-                get => _tag == 2;
+                get => _tag == Tags.Incomplete;
             }
 
             public static BuildState Available
@@ -59,7 +59,7 @@ namespace Dramelin.Launcher
 
             public bool IsAvailable
             {
-                get => _tag == 3;
+                get => _tag == Tags.Available;
             }
 
             public static BuildState LocalOnly
@@ -69,7 +69,7 @@ namespace Dramelin.Launcher
 
             public bool IsLocalOnly
             {
-                get => _tag == 4;
+                get => _tag == Tags.LocalOnly;
             }
 
             internal BuildState(int _tag)
@@ -86,15 +86,15 @@ namespace Dramelin.Launcher
             /// One shared instance per state. Equality compares tags, so code does not need
             /// reference identity.
             /// </summary>
-            internal readonly static BuildState _unique_Installed = new BuildState(0);
+            internal readonly static BuildState _unique_Installed = new BuildState(Tags.Installed);
 
-            internal readonly static BuildState _unique_Broken = new BuildState(1);
+            internal readonly static BuildState _unique_Broken = new BuildState(Tags.Broken);
 
-            internal readonly static BuildState _unique_Incomplete = new BuildState(2);
+            internal readonly static BuildState _unique_Incomplete = new BuildState(Tags.Incomplete);
 
-            internal readonly static BuildState _unique_Available = new BuildState(3);
+            internal readonly static BuildState _unique_Available = new BuildState(Tags.Available);
 
-            internal readonly static BuildState _unique_LocalOnly = new BuildState(4);
+            internal readonly static BuildState _unique_LocalOnly = new BuildState(Tags.LocalOnly);
 
             internal object __DebugDisplay()
             {
@@ -178,10 +178,10 @@ namespace Dramelin.Launcher
                 // Any tag outside 0 to 3 falls to "Local only", including tags beyond 4.
                 return state.Tag switch
                 {
-                    0 => "Installed",
-                    1 => "Broken",
-                    2 => "Incomplete",
-                    3 => "Available",
+                    BuildState.Tags.Installed => "Installed",
+                    BuildState.Tags.Broken => "Broken",
+                    BuildState.Tags.Incomplete => "Incomplete",
+                    BuildState.Tags.Available => "Available",
                     _ => "Local only"
                 };
             }
