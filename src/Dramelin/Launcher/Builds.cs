@@ -224,10 +224,10 @@ namespace Dramelin.Launcher
             {
                 if (obj == null) return 1;
 
-                int result = buildVersion.CompareTo((object)obj.buildVersion, comp);
+                int result = buildVersion.CompareTo(obj.buildVersion, comp);
                 if (result != 0) return result;
 
-                result = buildState.CompareTo((object)obj.buildState, comp);
+                result = buildState.CompareTo(obj.buildState, comp);
                 if (result != 0) return result;
 
                 result = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic(comp, indexEntry, obj.indexEntry);

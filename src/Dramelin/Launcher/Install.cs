@@ -267,7 +267,7 @@ namespace Dramelin.Launcher
             private int CompareTo(SavedIndex other, IComparer comp)
             {
                 if (other == null) return 1;
-                var byDocument = document.CompareTo((object)other.document, comp);
+                var byDocument = document.CompareTo(other.document, comp);
                 if (byDocument != 0) return byDocument;
                 return DateTime.Compare(savedAt, other.savedAt);
             }

@@ -346,7 +346,7 @@ namespace Dramelin.Launcher
 
             public int CompareTo(Fault obj)
             {
-                return CompareTo((object)obj, LanguagePrimitives.GenericComparer);
+                return CompareTo(obj, LanguagePrimitives.GenericComparer);
             }
 
             public int CompareTo(object obj)
@@ -509,7 +509,7 @@ namespace Dramelin.Launcher
 
             public int CompareTo(Report obj)
             {
-                return CompareTo((object)obj, LanguagePrimitives.GenericComparer);
+                return CompareTo(obj, LanguagePrimitives.GenericComparer);
             }
 
             public int CompareTo(object obj)
