@@ -75,7 +75,7 @@ namespace Dramelin.Launcher
             // checkRoot runs first, and UserData.ensure runs only when it succeeds, so the
             // userdata folder is never created under a root that failed the check. Either error is
             // returned unchanged.
-            FSharpResult<Unit, UpdateError> result = checkRoot(layout.root) is FSharpResult<Unit, UpdateError> _res && _res.IsError ? FSharpResult<Unit, UpdateError>.NewError(_res.ErrorValue) : UserData.ensure(layout);
+            FSharpResult<Unit, UpdateError> result = checkRoot(layout.root) is FSharpResult<Unit, UpdateError> rootCheck && rootCheck.IsError ? FSharpResult<Unit, UpdateError>.NewError(rootCheck.ErrorValue) : UserData.ensure(layout);
             if(result.IsError)
             {
                 return FSharpResult<int, UpdateError>.NewError(result.ErrorValue);
