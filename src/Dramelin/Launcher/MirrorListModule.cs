@@ -56,15 +56,15 @@ namespace Dramelin.Launcher
 
             // Both the field label and the value label carry the mirror name. A missing or
             // non-string url then names the mirror it belongs to.
-            string text = Json.Read.str(PrintfModule.PrintFormatToStringThen<FSharpFunc<string, string>>((Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.FSharpFunc<string, string>, Microsoft.FSharp.Core.Unit, string, string>)new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.FSharpFunc<string, string>, Microsoft.FSharp.Core.Unit, string, string, string>("mirror %s url")).Invoke(name), Json.Read.field(PrintfModule.PrintFormatToStringThen<FSharpFunc<string, string>>((Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.FSharpFunc<string, string>, Microsoft.FSharp.Core.Unit, string, string>)new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.FSharpFunc<string, string>, Microsoft.FSharp.Core.Unit, string, string, string>("mirror %s")).Invoke(name), "url", members));
-            FSharpResult<MirrorUrl, string> fSharpResult = MirrorUrlModule.parse(text);
-            if (fSharpResult.IsOk)
+            string url = Json.Read.str(PrintfModule.PrintFormatToStringThen<FSharpFunc<string, string>>(new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.FSharpFunc<string, string>, Microsoft.FSharp.Core.Unit, string, string, string>("mirror %s url")).Invoke(name), Json.Read.field(PrintfModule.PrintFormatToStringThen<FSharpFunc<string, string>>(new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.FSharpFunc<string, string>, Microsoft.FSharp.Core.Unit, string, string, string>("mirror %s")).Invoke(name), "url", members));
+            FSharpResult<MirrorUrl, string> parsed = MirrorUrlModule.parse(url);
+            if (parsed.IsOk)
             {
-                return new MirrorEntry(name, fSharpResult.ResultValue);
+                return new MirrorEntry(name, parsed.ResultValue);
             }
             // Only reached when MirrorUrlModule.parse returned Error. Its text is appended after
             // the mirror name as "mirror <name> url: <error>".
-            string errorValue = fSharpResult.ErrorValue;
+            string errorValue = parsed.ErrorValue;
             FSharpFunc<string, FSharpFunc<string, MirrorEntry>> fail = Common.fail<Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.FSharpFunc<string, MirrorEntry>>, MirrorEntry>(new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.FSharpFunc<string, MirrorEntry>>, Microsoft.FSharp.Core.Unit, string, MirrorEntry, Tuple<string, string>>("mirror %s url: %s"));
             // The two-argument format is applied as name first, then the url error, through
             // EntryFactory and EntryFunc.
@@ -77,34 +77,34 @@ namespace Dramelin.Launcher
             DocRules.schema("mirrors.json", members);
             // The published_at text returned here is kept in the resulting MirrorList along with
             // the parsed entries.
-            string text = DocRules.publishedAt("mirrors.json", members);
-            FSharpList<Json.JsonValue> fSharpList = Json.Read.array("mirrors.json mirrors", Json.Read.field("mirrors.json", "mirrors", members));
+            string publishedAt = DocRules.publishedAt("mirrors.json", members);
+            FSharpList<Json.JsonValue> items = Json.Read.array("mirrors.json mirrors", Json.Read.field("mirrors.json", "mirrors", members));
             // An empty F# list is the only one whose TailOrNull is null, so this rejects a
             // "mirrors" array with no items before any entry is parsed.
-            if (fSharpList.TailOrNull == null)
+            if (items.TailOrNull == null)
             {
                 Common.fail<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>(new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit, string, Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>("mirrors.json mirrors is empty"));
             }
 
             // Entries are parsed in document order, and the resulting list keeps that order.
-            FSharpList<MirrorEntry> fSharpList2 = ListModule.Map<Json.JsonValue, MirrorEntry>(EntryParser.Instance, fSharpList);
+            FSharpList<MirrorEntry> mirrors = ListModule.Map<Json.JsonValue, MirrorEntry>(EntryParser.Instance, items);
             // Duplicate names are checked before duplicate URLs. A list that has both kinds of
             // duplicate therefore meets the name check first.
-            FSharpOption<string> fSharpOption = FirstDuplicateKey(fSharpList2, NameSelector.Instance);
+            FSharpOption<string> duplicate = FirstDuplicateKey(mirrors, NameSelector.Instance);
             FSharpFunc<string, Microsoft.FSharp.Core.Unit> check = new DuplicateNameCheck(Common.fail<Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>(new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit, string, Microsoft.FSharp.Core.Unit, string>("mirror %s is listed twice")));
-            if (fSharpOption != null)
+            if (duplicate != null)
             {
-                check.Invoke(fSharpOption.Value);
+                check.Invoke(duplicate.Value);
             }
 
-            fSharpOption = FirstDuplicateKey(fSharpList2, UrlSelector.Instance);
+            duplicate = FirstDuplicateKey(mirrors, UrlSelector.Instance);
             check = new DuplicateUrlCheck(Common.fail<Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>(new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit, string, Microsoft.FSharp.Core.Unit, string>("mirror url %s is listed twice")));
-            if (fSharpOption != null)
+            if (duplicate != null)
             {
-                check.Invoke(fSharpOption.Value);
+                check.Invoke(duplicate.Value);
             }
 
-            return new MirrorList(text, fSharpList2);
+            return new MirrorList(publishedAt, mirrors);
         }
 
         /// the first name or url string that occurs more than once, if any
@@ -120,8 +120,7 @@ namespace Dramelin.Launcher
                 return null;
             }
 
-            Tuple<string, int> tuple = found.Value;
-            return FSharpOption<string>.Some(tuple.Item1);
+            return FSharpOption<string>.Some(found.Value.Item1);
         }
 
         [Serializable]
@@ -136,9 +135,9 @@ namespace Dramelin.Launcher
                 this.Inner = inner;
             }
 
-            public override MirrorEntry Invoke(string arg20)
+            public override MirrorEntry Invoke(string error)
             {
-                return Inner.Invoke(arg20);
+                return Inner.Invoke(error);
             }
         }
 
@@ -158,9 +157,9 @@ namespace Dramelin.Launcher
                 this.Step = step;
             }
 
-            public override FSharpFunc<string, MirrorEntry> Invoke(string arg10)
+            public override FSharpFunc<string, MirrorEntry> Invoke(string name)
             {
-                FSharpFunc<string, MirrorEntry> inner = this.Step.Invoke(arg10);
+                FSharpFunc<string, MirrorEntry> inner = this.Step.Invoke(name);
                 return new EntryFunc(inner);
             }
         }
@@ -194,10 +193,7 @@ namespace Dramelin.Launcher
             /// </summary>
             public override bool Invoke(Tuple<string, int> tupledArg)
             {
-                Tuple<string, int> tuple = tupledArg;
-                string item = tuple.Item1;
-                int item2 = tuple.Item2;
-                return item2 > 1;
+                return tupledArg.Item2 > 1;
             }
 
             internal static readonly DuplicateFilter Instance = new DuplicateFilter();
@@ -231,9 +227,9 @@ namespace Dramelin.Launcher
                 this.Check = check;
             }
 
-            public override Microsoft.FSharp.Core.Unit Invoke(string arg10)
+            public override Microsoft.FSharp.Core.Unit Invoke(string name)
             {
-                return Check.Invoke(arg10);
+                return Check.Invoke(name);
             }
         }
 
@@ -249,8 +245,7 @@ namespace Dramelin.Launcher
             {
                 // URL duplicates are judged on the string the MirrorUrl holds, not on the raw JSON
                 // text.
-                MirrorUrl mirrorUrl = e.url;
-                return mirrorUrl.item;
+                return e.url.item;
             }
 
             internal static readonly UrlSelector Instance = new UrlSelector();
@@ -268,9 +263,9 @@ namespace Dramelin.Launcher
                 this.Check = check;
             }
 
-            public override Microsoft.FSharp.Core.Unit Invoke(string arg10)
+            public override Microsoft.FSharp.Core.Unit Invoke(string url)
             {
-                return Check.Invoke(arg10);
+                return Check.Invoke(url);
             }
         }
 
