@@ -770,7 +770,7 @@ namespace Dramelin.Launcher
             internal readonly global::Dramelin.Launcher.MirrorEntry mirror;
 
             [global::System.Diagnostics.DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.Never)]
-            internal readonly FSharpOption<FSharpResult<string, global::Dramelin.Launcher.UpdateError>> index2;
+            internal readonly FSharpOption<FSharpResult<string, global::Dramelin.Launcher.UpdateError>> index;
 
             [global::System.Diagnostics.DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.Never)]
             internal readonly FSharpOption<TimeSpan> roundTrip;
@@ -791,7 +791,7 @@ namespace Dramelin.Launcher
                 [global::System.Diagnostics.DebuggerNonUserCode]
                 get
                 {
-                    return this.index2;
+                    return this.index;
                 }
             }
 
@@ -806,13 +806,13 @@ namespace Dramelin.Launcher
             }
 
             /// <summary>
-            /// The parameter index is stored in the field index2, and Index reads that field back.
+            /// The parameter index is stored in the field index, and Index reads that field back.
             /// </summary>
             [global::System.Diagnostics.CodeAnalysis.DynamicDependency(global::System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.PublicFields | global::System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.NonPublicFields | global::System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.PublicProperties | global::System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.NonPublicProperties, typeof(global::Dramelin.Launcher.Mirrors.Answer))]
             public Answer(global::Dramelin.Launcher.MirrorEntry mirror, FSharpOption<FSharpResult<string, global::Dramelin.Launcher.UpdateError>> index, FSharpOption<TimeSpan> roundTrip)
             {
                 this.mirror = mirror;
-                this.index2 = index;
+                this.index = index;
                 this.roundTrip = roundTrip;
             }
 
@@ -839,8 +839,8 @@ namespace Dramelin.Launcher
                         {
                             return num;
                         }
-                        FSharpOption<FSharpResult<string, global::Dramelin.Launcher.UpdateError>> _index = this.index2;
-                        FSharpOption<FSharpResult<string, global::Dramelin.Launcher.UpdateError>> _indexs = obj.index2;
+                        FSharpOption<FSharpResult<string, global::Dramelin.Launcher.UpdateError>> _index = this.index;
+                        FSharpOption<FSharpResult<string, global::Dramelin.Launcher.UpdateError>> _indexs = obj.index;
                         // Option comparison puts None before Some. An Answer with no index
                         // therefore sorts ahead of one with an index when the mirrors compare
                         // equal.
@@ -883,8 +883,8 @@ namespace Dramelin.Launcher
                         {
                             return num;
                         }
-                        FSharpOption<FSharpResult<string, global::Dramelin.Launcher.UpdateError>> _index = this.index2;
-                        FSharpOption<FSharpResult<string, global::Dramelin.Launcher.UpdateError>> _indexs = answer.index2;
+                        FSharpOption<FSharpResult<string, global::Dramelin.Launcher.UpdateError>> _index = this.index;
+                        FSharpOption<FSharpResult<string, global::Dramelin.Launcher.UpdateError>> _indexs = answer.index;
                         int num1 = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpOption<FSharpResult<string, global::Dramelin.Launcher.UpdateError>>>(comp, _index, _indexs);
                         if (num1 != 0)
                         {
@@ -914,7 +914,7 @@ namespace Dramelin.Launcher
                     // Each later step adds (num << 6) + (num >> 2) of the running value, so field
                     // order matters to the result.
                     num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpOption<TimeSpan>>(comp, _roundTrip) + ((num << 6) + (num >> 2)));
-                    FSharpOption<FSharpResult<string, global::Dramelin.Launcher.UpdateError>> _index = this.index2;
+                    FSharpOption<FSharpResult<string, global::Dramelin.Launcher.UpdateError>> _index = this.index;
                     num = -1640531527 + (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpOption<FSharpResult<string, global::Dramelin.Launcher.UpdateError>>>(comp, _index) + ((num << 6) + (num >> 2)));
                     global::Dramelin.Launcher.MirrorEntry mirror = this.mirror;
                     return -1640531527 + (mirror.GetHashCode(comp) + ((num << 6) + (num >> 2)));
@@ -937,7 +937,7 @@ namespace Dramelin.Launcher
                         global::Dramelin.Launcher.MirrorEntry answer = obj.mirror;
                         // && stops at the first differing field, so the option fields are only
                         // compared for equal mirrors.
-                        return mirror.Equals(answer, comp) && global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpOption<FSharpResult<string, global::Dramelin.Launcher.UpdateError>>>(comp, this.index2, obj.index2) && global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpOption<TimeSpan>>(comp, this.roundTrip, obj.roundTrip);
+                        return mirror.Equals(answer, comp) && global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpOption<FSharpResult<string, global::Dramelin.Launcher.UpdateError>>>(comp, this.index, obj.index) && global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpOption<TimeSpan>>(comp, this.roundTrip, obj.roundTrip);
                     }
                     return false;
                 }
@@ -967,7 +967,7 @@ namespace Dramelin.Launcher
                     {
                         global::Dramelin.Launcher.MirrorEntry mirror = this.mirror;
                         global::Dramelin.Launcher.MirrorEntry answer = obj.mirror;
-                        return mirror.Equals(answer) && global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpOption<FSharpResult<string, global::Dramelin.Launcher.UpdateError>>>(this.index2, obj.index2) && global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpOption<TimeSpan>>(this.roundTrip, obj.roundTrip);
+                        return mirror.Equals(answer) && global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpOption<FSharpResult<string, global::Dramelin.Launcher.UpdateError>>>(this.index, obj.index) && global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpOption<TimeSpan>>(this.roundTrip, obj.roundTrip);
                     }
                     return false;
                 }
@@ -998,10 +998,10 @@ namespace Dramelin.Launcher
         public sealed class Refreshed : global::System.IEquatable<global::Dramelin.Launcher.Mirrors.Refreshed>, global::System.Collections.IStructuralEquatable, global::System.IComparable<global::Dramelin.Launcher.Mirrors.Refreshed>, global::System.IComparable, global::System.Collections.IStructuralComparable
         {
             [global::System.Diagnostics.DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.Never)]
-            internal readonly FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> index3;
+            internal readonly FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> index;
 
             [global::System.Diagnostics.DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.Never)]
-            internal readonly FSharpList<global::Dramelin.Launcher.MirrorEntry> mirrors4;
+            internal readonly FSharpList<global::Dramelin.Launcher.MirrorEntry> mirrors;
 
             [global::System.Diagnostics.DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.Never)]
             internal readonly FSharpList<global::Dramelin.Launcher.Mirrors.Answer> answers;
@@ -1012,7 +1012,7 @@ namespace Dramelin.Launcher
                 [global::System.Diagnostics.DebuggerNonUserCode]
                 get
                 {
-                    return this.index3;
+                    return this.index;
                 }
             }
 
@@ -1022,7 +1022,7 @@ namespace Dramelin.Launcher
                 [global::System.Diagnostics.DebuggerNonUserCode]
                 get
                 {
-                    return this.mirrors4;
+                    return this.mirrors;
                 }
             }
 
@@ -1043,8 +1043,8 @@ namespace Dramelin.Launcher
             [global::System.Diagnostics.CodeAnalysis.DynamicDependency(global::System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.PublicFields | global::System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.NonPublicFields | global::System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.PublicProperties | global::System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.NonPublicProperties, typeof(global::Dramelin.Launcher.Mirrors.Refreshed))]
             public Refreshed(FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> index, FSharpList<global::Dramelin.Launcher.MirrorEntry> mirrors, FSharpList<global::Dramelin.Launcher.Mirrors.Answer> answers)
             {
-                this.index3 = index;
-                this.mirrors4 = mirrors;
+                this.index = index;
+                this.mirrors = mirrors;
                 this.answers = answers;
             }
 
@@ -1060,8 +1060,8 @@ namespace Dramelin.Launcher
                     if (obj != null)
                     {
                         System.Collections.IComparer gencomp = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-                        FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> index = this.index3;
-                        FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> fSharpResult = obj.index3;
+                        FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> index = this.index;
+                        FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> fSharpResult = obj.index;
                         // Results compare by case first, so an Ok result sorts before an Error.
                         // Mirrors and answers decide the order only when the index results are
                         // equal.
@@ -1071,8 +1071,8 @@ namespace Dramelin.Launcher
                             return num;
                         }
                         gencomp = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-                        FSharpList<global::Dramelin.Launcher.MirrorEntry> mirrors = this.mirrors4;
-                        FSharpList<global::Dramelin.Launcher.MirrorEntry> mirrorEntrys = obj.mirrors4;
+                        FSharpList<global::Dramelin.Launcher.MirrorEntry> mirrors = this.mirrors;
+                        FSharpList<global::Dramelin.Launcher.MirrorEntry> mirrorEntrys = obj.mirrors;
                         int num1 = mirrors.CompareTo(mirrorEntrys, gencomp);
                         if (num1 != 0)
                         {
@@ -1104,15 +1104,15 @@ namespace Dramelin.Launcher
                 {
                     if ((global::Dramelin.Launcher.Mirrors.Refreshed)obj != null)
                     {
-                        FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> index = this.index3;
-                        FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> fSharpResult = refreshed.index3;
+                        FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> index = this.index;
+                        FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> fSharpResult = refreshed.index;
                         int num = index.CompareTo(fSharpResult, comp);
                         if (num != 0)
                         {
                             return num;
                         }
-                        FSharpList<global::Dramelin.Launcher.MirrorEntry> mirrors = this.mirrors4;
-                        FSharpList<global::Dramelin.Launcher.MirrorEntry> mirrorEntrys = refreshed.mirrors4;
+                        FSharpList<global::Dramelin.Launcher.MirrorEntry> mirrors = this.mirrors;
+                        FSharpList<global::Dramelin.Launcher.MirrorEntry> mirrorEntrys = refreshed.mirrors;
                         int num1 = mirrors.CompareTo(mirrorEntrys, comp);
                         if (num1 != 0)
                         {
@@ -1141,10 +1141,10 @@ namespace Dramelin.Launcher
                     // comparison order. Equal records still hash alike, because every field goes
                     // through the same comparer.
                     num = -1640531527 + (answers.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-                    FSharpList<global::Dramelin.Launcher.MirrorEntry> mirrors = this.mirrors4;
+                    FSharpList<global::Dramelin.Launcher.MirrorEntry> mirrors = this.mirrors;
                     num = -1640531527 + (mirrors.GetHashCode(comp) + ((num << 6) + (num >> 2)));
                     int num1 = -1640531527;
-                    FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> index = this.index3;
+                    FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> index = this.index;
                     return num1 + (index.GetHashCode(comp) + ((num << 6) + (num >> 2)));
                 }
                 return 0;
@@ -1161,12 +1161,12 @@ namespace Dramelin.Launcher
                 {
                     if (obj != null)
                     {
-                        FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> index = this.index3;
-                        FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> fSharpResult = obj.index3;
+                        FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> index = this.index;
+                        FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> fSharpResult = obj.index;
                         if (index.Equals(fSharpResult, comp))
                         {
-                            FSharpList<global::Dramelin.Launcher.MirrorEntry> mirrors = this.mirrors4;
-                            FSharpList<global::Dramelin.Launcher.MirrorEntry> mirrorEntrys = obj.mirrors4;
+                            FSharpList<global::Dramelin.Launcher.MirrorEntry> mirrors = this.mirrors;
+                            FSharpList<global::Dramelin.Launcher.MirrorEntry> mirrorEntrys = obj.mirrors;
                             if (mirrors.Equals(mirrorEntrys, comp))
                             {
                                 FSharpList<global::Dramelin.Launcher.Mirrors.Answer> answers = this.answers;
@@ -1203,7 +1203,7 @@ namespace Dramelin.Launcher
                 {
                     if (obj != null)
                     {
-                        return global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError>>(this.index3, obj.index3) && global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpList<global::Dramelin.Launcher.MirrorEntry>>(this.mirrors4, obj.mirrors4) && global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpList<global::Dramelin.Launcher.Mirrors.Answer>>(this.answers, obj.answers);
+                        return global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError>>(this.index, obj.index) && global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpList<global::Dramelin.Launcher.MirrorEntry>>(this.mirrors, obj.mirrors) && global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpList<global::Dramelin.Launcher.Mirrors.Answer>>(this.answers, obj.answers);
                     }
                     return false;
                 }

@@ -303,8 +303,8 @@ namespace Dramelin.Launcher
             // A mirror is silent when it gave no index answer, or an error other than Empty. An
             // Empty error still counts as an answer.
             FSharpOption<string> choose(AR a)
-                => a.index2 != null
-                && (!a.index2.Value.IsError || a.index2.Value.ErrorValue.IsMissing)
+                => a.index != null
+                && (!a.index.Value.IsError || a.index.Value.ErrorValue.IsMissing)
                  ? null
                  : FSharpOption<string>.Some(a.mirror.Name);
             return new Microsoft.FSharp.Collections.FSharpSet<string>(ML.Choose(FSharpFunc<AR, FSharpOption<string>>.FromConverter(choose), answers));
