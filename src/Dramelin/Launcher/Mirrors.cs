@@ -54,19 +54,17 @@ namespace Dramelin.Launcher
             // A null option is None, meaning no saved document came back; the built-in list is
             // then returned unchanged. The layout and keys are passed straight through to
             // loadSavedMirrors.
-            FSharpOption<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.MirrorList>> fSharpOption = global::Dramelin.Launcher.Install.loadSavedMirrors(layout, keys);
+            FSharpOption<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.MirrorList>> saved = global::Dramelin.Launcher.Install.loadSavedMirrors(layout, keys);
 
-            if (fSharpOption != null)
+            if (saved != null)
             {
-                FSharpOption<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.MirrorList>> fSharpOption1 = fSharpOption;
-                global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.MirrorList> value = fSharpOption1.Value;
+                global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.MirrorList> value = saved.Value;
                 // The saved list replaces the built-in one only when its publishedAt is strictly greater.
                 // F# string comparison is ordinal, going character by character, so "9" ranks
                 // above "10" and "b" ranks above "B". When the two values are equal, the built-in
                 // list is kept.
                 if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericGreaterThanIntrinsic<string>(value.DocumentValue.publishedAt, builtIn.publishedAt))
                 {
-                    value = fSharpOption1.Value;
                     return value.DocumentValue;
                 }
             }
@@ -80,22 +78,20 @@ namespace Dramelin.Launcher
         [global::Microsoft.FSharp.Core.CompilationArgumentCounts(new int[] { 1, 1, 1 })]
         public static FSharpList<global::Dramelin.Launcher.MirrorEntry> known(global::Dramelin.Launcher.Install.Layout layout, FSharpList<Minisign.PublicKey> keys, global::Dramelin.Launcher.Mirrors.Source source)
         {
-            Mirrors.Source listed = source;
             // This test treats every case that is not Listed as Fixed, while Tag treats every case
             // that is not Fixed as Listed. Both views hold only while Listed and Fixed are the
             // sole cases of Source. A third case would be cast to Fixed here and fail.
-            if (!(listed is global::Dramelin.Launcher.Mirrors.Source.Listed))
+            if (!(source is global::Dramelin.Launcher.Mirrors.Source.Listed))
             {
                 // A Fixed source never looks at saved documents or keys. Its list comes back
                 // exactly as given, including when it is empty.
-                return ((global::Dramelin.Launcher.Mirrors.Source.Fixed)listed).Item;
+                return ((global::Dramelin.Launcher.Mirrors.Source.Fixed)source).Item;
             }
 
-            global::Dramelin.Launcher.Mirrors.Source.Listed listed1 = (global::Dramelin.Launcher.Mirrors.Source.Listed)listed;
-            global::Dramelin.Launcher.MirrorList _builtIn = listed1._builtIn;
+            global::Dramelin.Launcher.Mirrors.Source.Listed listed = (global::Dramelin.Launcher.Mirrors.Source.Listed)source;
             // A Listed source goes through accepted, so a saved list with a greater publishedAt replaces
             // the entries of the built-in list. Only the mirrors field of the chosen list is returned.
-            return global::Dramelin.Launcher.Mirrors.accepted(layout, keys, _builtIn).mirrors;
+            return global::Dramelin.Launcher.Mirrors.accepted(layout, keys, listed._builtIn).mirrors;
         }
 
         /// <summary>
@@ -142,8 +138,7 @@ namespace Dramelin.Launcher
             {
                 return FSharpResult<string, global::Dramelin.Launcher.UpdateError>.NewError(result.ErrorValue);
             }
-            global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index> resultValue = result.ResultValue;
-            return FSharpResult<string, global::Dramelin.Launcher.UpdateError>.NewOk(resultValue.DocumentValue.publishedAt);
+            return FSharpResult<string, global::Dramelin.Launcher.UpdateError>.NewOk(result.ResultValue.DocumentValue.publishedAt);
         }
 
         /// <summary>
@@ -742,15 +737,13 @@ namespace Dramelin.Launcher
                 // A null best is None, so the first document is taken without comparison.
                 if (best != null)
                 {
-                    FSharpOption<global::Dramelin.Launcher.Mirror.SignedDocument<T>> fSharpOption = best;
-                    global::Dramelin.Launcher.Mirror.SignedDocument<T> value = fSharpOption.Value;
+                    global::Dramelin.Launcher.Mirror.SignedDocument<T> value = best.Value;
                     // With >=, the current best is kept on a tie, so among documents with equal
                     // keys the earliest one wins. For keys "a", "c", "c" the result is the second
                     // document, not the third. publishedAt runs twice per step and should give the
                     // same answer for the same document each time.
                     if (global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericGreaterOrEqualIntrinsic<string>(this.publishedAt.Invoke(value.DocumentValue), this.publishedAt.Invoke(doc.DocumentValue)))
                     {
-                        value = fSharpOption.Value;
                         return best;
                     }
                 }
