@@ -1626,15 +1626,15 @@ namespace Dramelin.Launcher
 
             public override FSharpOption<Tuple<global::Dramelin.Launcher.MirrorEntry, FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError>>> Invoke(Tuple<Tuple<global::Dramelin.Launcher.MirrorEntry, a>, global::Dramelin.Launcher.Mirrors.Reply> tupledArg)
             {
-                Tuple<global::Dramelin.Launcher.MirrorEntry, a> item1 = tupledArg.Item1;
-                global::Dramelin.Launcher.Mirrors.Reply item2 = tupledArg.Item2;
-                global::Dramelin.Launcher.MirrorEntry key = item1.Item1;
+                Tuple<global::Dramelin.Launcher.MirrorEntry, a> item = tupledArg.Item1;
+                global::Dramelin.Launcher.Mirrors.Reply reply = tupledArg.Item2;
+                global::Dramelin.Launcher.MirrorEntry mirror = item.Item1;
                 // Any reply that is not a ListReply is cast to IndexReply. This matches Reply.Tag,
                 // which also only checks for ListReply, so adding a third case would break both
                 // places.
-                if (!(item2 is global::Dramelin.Launcher.Mirrors.Reply.ListReply))
+                if (!(reply is global::Dramelin.Launcher.Mirrors.Reply.ListReply))
                 {
-                    return FSharpOption<Tuple<global::Dramelin.Launcher.MirrorEntry, FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError>>>.Some(new Tuple<global::Dramelin.Launcher.MirrorEntry, FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError>>(key, ((global::Dramelin.Launcher.Mirrors.Reply.IndexReply)item2).item));
+                    return FSharpOption<Tuple<global::Dramelin.Launcher.MirrorEntry, FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError>>>.Some(new Tuple<global::Dramelin.Launcher.MirrorEntry, FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError>>(mirror, ((global::Dramelin.Launcher.Mirrors.Reply.IndexReply)reply).item));
                 }
                 return null;
             }
@@ -1659,15 +1659,13 @@ namespace Dramelin.Launcher
 
             public override bool Invoke(Tuple<global::Dramelin.Launcher.MirrorEntry, FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError>> tupledArg)
             {
-                global::Dramelin.Launcher.MirrorEntry item1 = tupledArg.Item1;
-                FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> item2 = tupledArg.Item2;
+                FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> result = tupledArg.Item2;
                 // Ok results are kept. Error results are kept only when the UpdateError tag is 1,
                 // and every other error tag drops the pair. For example, with results Ok,
                 // Error(tag 1) and Error(tag 3), the first two survive.
-                if (item2.Tag == 1)
+                if (result.Tag == 1)
                 {
-                    global::Dramelin.Launcher.UpdateError errorValue = item2.ErrorValue;
-                    if (errorValue.Tag != 1)
+                    if (result.ErrorValue.Tag != global::Dramelin.Launcher.UpdateError.Tags.Missing)
                     {
                         return false;
                     }
@@ -1716,9 +1714,7 @@ namespace Dramelin.Launcher
 
             public override bool Invoke(global::Dramelin.Launcher.MirrorEntry k)
             {
-                global::Dramelin.Launcher.MirrorUrl key = k.url;
-                global::Dramelin.Launcher.MirrorUrl mirrorUrl = this.m.url;
-                return key.Equals(mirrorUrl, (System.Collections.IEqualityComparer)global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
+                return k.url.Equals(this.m.url, global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
             }
         }
 
@@ -1786,11 +1782,10 @@ namespace Dramelin.Launcher
 
             public override FSharpOption<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>> Invoke(Tuple<global::Dramelin.Launcher.MirrorEntry, FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError>> tupledArg)
             {
-                global::Dramelin.Launcher.MirrorEntry item1 = tupledArg.Item1;
-                FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> item2 = tupledArg.Item2;
-                if (item2.Tag != 1)
+                FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> result = tupledArg.Item2;
+                if (result.Tag != 1)
                 {
-                    return FSharpOption<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>>.Some(item2.ResultValue);
+                    return FSharpOption<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>>.Some(result.ResultValue);
                 }
                 return null;
             }
@@ -1871,8 +1866,7 @@ namespace Dramelin.Launcher
             {
                 if (tupledArg.Item2.Tag != 0)
                 {
-                    global::Dramelin.Launcher.UpdateError errorValue = tupledArg.Item2.ErrorValue;
-                    return FSharpOption<global::Dramelin.Launcher.UpdateError>.Some(errorValue);
+                    return FSharpOption<global::Dramelin.Launcher.UpdateError>.Some(tupledArg.Item2.ErrorValue);
                 }
                 return null;
             }
@@ -1891,13 +1885,12 @@ namespace Dramelin.Launcher
             {
             }
 
-            public override bool Invoke(global::Dramelin.Launcher.UpdateError _arg7)
+            public override bool Invoke(global::Dramelin.Launcher.UpdateError error)
             {
                 bool flag;
-                global::Dramelin.Launcher.UpdateError updateError = _arg7;
                 // The result is true only for tags 2 and up. Tags 0 and 1 both give false.
                 // Example: tag 3 gives true, tag 1 gives false.
-                if (updateError.Tag > 1)
+                if (error.Tag > global::Dramelin.Launcher.UpdateError.Tags.Missing)
                 {
                     flag = true;
                 }
@@ -1922,13 +1915,13 @@ namespace Dramelin.Launcher
             {
             }
 
-            public override bool Invoke(global::Dramelin.Launcher.UpdateError _arg8)
+            public override bool Invoke(global::Dramelin.Launcher.UpdateError error)
             {
                 bool flag;
                 // The result is true for tag 1 only. Together with NonTransientErrorFilter this
                 // splits every tag above 0: tag 1 goes here, tags 2 and up go there, and tag 0
                 // matches neither.
-                if (_arg8.Tag != 1)
+                if (error.Tag != global::Dramelin.Launcher.UpdateError.Tags.Missing)
                 {
                     flag = false;
                 }
@@ -1991,9 +1984,7 @@ namespace Dramelin.Launcher
 
             public override bool Invoke(global::Dramelin.Launcher.MirrorEntry k)
             {
-                global::Dramelin.Launcher.MirrorUrl key = k.url;
-                global::Dramelin.Launcher.MirrorUrl mirrorUrl = this.m.url;
-                return key.Equals(mirrorUrl, (System.Collections.IEqualityComparer)global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
+                return k.url.Equals(this.m.url, global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
             }
         }
 
@@ -2017,12 +2008,12 @@ namespace Dramelin.Launcher
 
             public override FSharpOption<global::Dramelin.Launcher.MirrorEntry> Invoke(Tuple<global::Dramelin.Launcher.MirrorEntry, FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError>> tupledArg)
             {
-                global::Dramelin.Launcher.MirrorEntry item1 = tupledArg.Item1;
+                global::Dramelin.Launcher.MirrorEntry mirror = tupledArg.Item1;
                 // The Error check runs first, so IsMirrorInForce is only called for Ok results. An
                 // entry with an Error result is never chosen, even if its URL is in force.
-                if (tupledArg.Item2.Tag != 1 && global::Dramelin.Launcher.Mirrors.IsMirrorInForce(this.extras, this.inForce, item1))
+                if (tupledArg.Item2.Tag != 1 && global::Dramelin.Launcher.Mirrors.IsMirrorInForce(this.extras, this.inForce, mirror))
                 {
-                    return FSharpOption<global::Dramelin.Launcher.MirrorEntry>.Some(item1);
+                    return FSharpOption<global::Dramelin.Launcher.MirrorEntry>.Some(mirror);
                 }
                 return null;
             }
@@ -2084,9 +2075,7 @@ namespace Dramelin.Launcher
 
             public override bool Invoke(global::Dramelin.Launcher.MirrorEntry g)
             {
-                global::Dramelin.Launcher.MirrorUrl key = g.url;
-                global::Dramelin.Launcher.MirrorUrl mirrorUrl = this.m.url;
-                return key.Equals(mirrorUrl, (System.Collections.IEqualityComparer)global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
+                return g.url.Equals(this.m.url, global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
             }
         }
 
@@ -2106,11 +2095,7 @@ namespace Dramelin.Launcher
 
             public override bool Invoke(Tuple<global::Dramelin.Launcher.MirrorEntry, FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError>> tupledArg)
             {
-                global::Dramelin.Launcher.MirrorEntry item1 = tupledArg.Item1;
-                FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> item2 = tupledArg.Item2;
-                global::Dramelin.Launcher.MirrorUrl key = item1.url;
-                global::Dramelin.Launcher.MirrorUrl mirrorUrl = this.m.url;
-                return key.Equals(mirrorUrl, (System.Collections.IEqualityComparer)global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
+                return tupledArg.Item1.url.Equals(this.m.url, global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
             }
         }
 
@@ -2156,10 +2141,9 @@ namespace Dramelin.Launcher
 
             public override Task<FSharpResult<Unit, global::Dramelin.Launcher.UpdateError>> Invoke(global::Dramelin.Launcher.MirrorEntry m, CancellationToken token)
             {
-                global::Dramelin.Launcher.MirrorUrl mirrorUrl = m.url;
                 // The token comes from the caller on each call and is not stored. The document URL
                 // is built from the mirror's url, the captured channel and entry.manifestPath.
-                return this.client.Probe(global::Dramelin.Launcher.Mirror.documentUrl(mirrorUrl, this.channel, this.entry.manifestPath), token);
+                return this.client.Probe(global::Dramelin.Launcher.Mirror.documentUrl(m.url, this.channel, this.entry.manifestPath), token);
             }
         }
 
@@ -2241,16 +2225,15 @@ namespace Dramelin.Launcher
 
             public override FSharpOption<global::Dramelin.Launcher.UpdateError> Invoke(Tuple<global::Dramelin.Launcher.MirrorEntry, FSharpResult<Unit, global::Dramelin.Launcher.UpdateError>> tupledArg)
             {
-                global::Dramelin.Launcher.MirrorEntry item1 = tupledArg.Item1;
-                FSharpResult<Unit, global::Dramelin.Launcher.UpdateError> item2 = tupledArg.Item2;
-                if (item2.Tag != 0)
+                FSharpResult<Unit, global::Dramelin.Launcher.UpdateError> result = tupledArg.Item2;
+                if (result.Tag != 0)
                 {
                     // An Error with UpdateError tag 1 is treated like success here and yields
                     // None. Any other error tag is reported. This is the opposite choice to
                     // ResultFilter, which keeps tag 1 errors and drops the others.
-                    if (item2.ErrorValue.Tag != 1)
+                    if (result.ErrorValue.Tag != global::Dramelin.Launcher.UpdateError.Tags.Missing)
                     {
-                        return FSharpOption<global::Dramelin.Launcher.UpdateError>.Some(item2.ErrorValue);
+                        return FSharpOption<global::Dramelin.Launcher.UpdateError>.Some(result.ErrorValue);
                     }
                 }
                 return null;
@@ -2303,7 +2286,7 @@ namespace Dramelin.Launcher
 
             public override bool Invoke(Mirrors.Reply reply)
             {
-                return reply is Mirrors.Reply.IndexReply r && (r.item.Tag == 0 || r.item.ErrorValue.Tag == 1);
+                return reply is Mirrors.Reply.IndexReply r && (r.item.Tag == 0 || r.item.ErrorValue.Tag == global::Dramelin.Launcher.UpdateError.Tags.Missing);
             }
 
             internal static readonly global::Dramelin.Launcher.Mirrors.IndexAnswered Instance = new global::Dramelin.Launcher.Mirrors.IndexAnswered();
