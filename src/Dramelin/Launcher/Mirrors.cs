@@ -207,12 +207,12 @@ namespace Dramelin.Launcher
             }
 
             FSharpList<Tuple<global::Dramelin.Launcher.MirrorEntry, FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError>>> results = global::Dramelin.Launcher.Mirrors.SelectIndexResults(replies);
-            FSharpOption<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>> fetched = global::Dramelin.Launcher.Mirrors.newest(global::Dramelin.Launcher.Mirrors.IndexNameSelector.Instance, ListModule.Choose(global::Dramelin.Launcher.Mirrors.SuccessfulIndexChooser.Instance, results));
+            FSharpOption<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>> fetched = global::Dramelin.Launcher.Mirrors.newest(global::Dramelin.Launcher.Mirrors.IndexPublishedAtSelector.Instance, ListModule.Choose(global::Dramelin.Launcher.Mirrors.SuccessfulIndexChooser.Instance, results));
             FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> index;
             if (fetched != null)
             {
                 // On a tie the fetched document comes first and wins.
-                FSharpOption<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>> best = global::Dramelin.Launcher.Mirrors.newest(global::Dramelin.Launcher.Mirrors.IndexNameProjector.Instance, ListModule.Choose(global::Dramelin.Launcher.Mirrors.IdentityOption.Instance, ListModule.OfArray(new[] { fetched, held })));
+                FSharpOption<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>> best = global::Dramelin.Launcher.Mirrors.newest(global::Dramelin.Launcher.Mirrors.IndexPublishedAtProjector.Instance, ListModule.Choose(global::Dramelin.Launcher.Mirrors.IdentityOption.Instance, ListModule.OfArray(new[] { fetched, held })));
                 if (best.Value == fetched.Value)
                 {
                     await new global::Dramelin.Launcher.Mirrors.SaveIndexClosure(keys, layout, channel, ct, fetched.Value).Invoke(null);
@@ -223,7 +223,7 @@ namespace Dramelin.Launcher
             {
                 FSharpList<global::Dramelin.Launcher.UpdateError> errors = ListModule.Choose(global::Dramelin.Launcher.Mirrors.ErrorChooser.Instance, results);
                 FSharpOption<global::Dramelin.Launcher.UpdateError> error = ListModule.TryFind(global::Dramelin.Launcher.Mirrors.NonTransientErrorFilter.Instance, errors)
-                    ?? ListModule.TryFind(global::Dramelin.Launcher.Mirrors.ErrorKindFilter.Instance, errors)
+                    ?? ListModule.TryFind(global::Dramelin.Launcher.Mirrors.MissingErrorFilter.Instance, errors)
                     ?? ListModule.TryHead(errors);
                 index = FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError>.NewError(error != null ? error.Value : global::Dramelin.Launcher.UpdateError.NewNetwork("no mirror answered"));
             }
@@ -1797,10 +1797,10 @@ namespace Dramelin.Launcher
         /// Returns publishedAt, the same field ExtractIndexVersion puts in Ok.
         /// </summary>
         [global::System.Serializable]
-        internal sealed class IndexNameSelector : FSharpFunc<global::Dramelin.Launcher.Index, string>
+        internal sealed class IndexPublishedAtSelector : FSharpFunc<global::Dramelin.Launcher.Index, string>
         {
             [global::System.Diagnostics.DebuggerNonUserCode]
-            internal IndexNameSelector()
+            internal IndexPublishedAtSelector()
             {
             }
 
@@ -1809,7 +1809,7 @@ namespace Dramelin.Launcher
                 return ix.publishedAt;
             }
 
-            internal static readonly global::Dramelin.Launcher.Mirrors.IndexNameSelector Instance = new global::Dramelin.Launcher.Mirrors.IndexNameSelector();
+            internal static readonly global::Dramelin.Launcher.Mirrors.IndexPublishedAtSelector Instance = new global::Dramelin.Launcher.Mirrors.IndexPublishedAtSelector();
         }
 
         /// <summary>
@@ -1832,13 +1832,13 @@ namespace Dramelin.Launcher
         }
 
         /// <summary>
-        /// Same projection as IndexNameSelector: it returns publishedAt.
+        /// Same projection as IndexPublishedAtSelector: it returns publishedAt.
         /// </summary>
         [global::System.Serializable]
-        internal sealed class IndexNameProjector : FSharpFunc<global::Dramelin.Launcher.Index, string>
+        internal sealed class IndexPublishedAtProjector : FSharpFunc<global::Dramelin.Launcher.Index, string>
         {
             [global::System.Diagnostics.DebuggerNonUserCode]
-            internal IndexNameProjector()
+            internal IndexPublishedAtProjector()
             {
             }
 
@@ -1847,7 +1847,7 @@ namespace Dramelin.Launcher
                 return ix.publishedAt;
             }
 
-            internal static readonly global::Dramelin.Launcher.Mirrors.IndexNameProjector Instance = new global::Dramelin.Launcher.Mirrors.IndexNameProjector();
+            internal static readonly global::Dramelin.Launcher.Mirrors.IndexPublishedAtProjector Instance = new global::Dramelin.Launcher.Mirrors.IndexPublishedAtProjector();
         }
 
         /// <summary>
@@ -1908,10 +1908,10 @@ namespace Dramelin.Launcher
         /// Predicate on UpdateError that is true for tag 1 only.
         /// </summary>
         [global::System.Serializable]
-        internal sealed class ErrorKindFilter : FSharpFunc<global::Dramelin.Launcher.UpdateError, bool>
+        internal sealed class MissingErrorFilter : FSharpFunc<global::Dramelin.Launcher.UpdateError, bool>
         {
             [global::System.Diagnostics.DebuggerNonUserCode]
-            internal ErrorKindFilter()
+            internal MissingErrorFilter()
             {
             }
 
@@ -1932,7 +1932,7 @@ namespace Dramelin.Launcher
                 return flag;
             }
 
-            internal static readonly global::Dramelin.Launcher.Mirrors.ErrorKindFilter Instance = new global::Dramelin.Launcher.Mirrors.ErrorKindFilter();
+            internal static readonly global::Dramelin.Launcher.Mirrors.MissingErrorFilter Instance = new global::Dramelin.Launcher.Mirrors.MissingErrorFilter();
         }
 
         /// <summary>
