@@ -36,7 +36,7 @@ namespace Dramelin.Launcher
       FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> format = PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>, Unit, string, string, Tuple<string, string, string>>("%s/%s/%s"));
       FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> curried = new DocumentUrlCurry(format);
 
-      string item = mirror.item;
+      string baseUrl = mirror.item;
       string channelName;
       // Only the testing case maps to "testing"; every other channel is fetched from the
       // "production" folder.
@@ -47,7 +47,7 @@ namespace Dramelin.Launcher
         channelName = "production";
       }
 
-      return FSharpFunc<string, string>.InvokeFast(curried, item, channelName, Uri.EscapeDataString(fileName));
+      return FSharpFunc<string, string>.InvokeFast(curried, baseUrl, channelName, Uri.EscapeDataString(fileName));
     }
 
     /// <summary>
@@ -60,7 +60,7 @@ namespace Dramelin.Launcher
       FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>> format = PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>>, Unit, string, string, Tuple<string, string, string, string>>("%s/%s/%s/%s"));
       FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>> curried = new BuildFileUrlCurry(format);
 
-      string item = mirror.item;
+      string baseUrl = mirror.item;
       string channelName;
       if (channel.IsTesting) {
         channelName = "testing";
@@ -69,7 +69,7 @@ namespace Dramelin.Launcher
         channelName = "production";
       }
 
-      return FSharpFunc<string, string>.InvokeFast(curried, item, channelName, Uri.EscapeDataString(version.Text), escapeSegments(path));
+      return FSharpFunc<string, string>.InvokeFast(curried, baseUrl, channelName, Uri.EscapeDataString(version.Text), escapeSegments(path));
     }
 
     [CompilationMapping(SourceConstructFlags.Value)]
@@ -244,8 +244,8 @@ namespace Dramelin.Launcher
     /// Same order as CompareOptions, but the caller's comparer is used for the TimeSpan fields.
     /// Busy retries always use int.CompareTo.
     /// </summary>
-    internal static int CompareOptionsWithComparer(IComparer comp, MirrorOptions @this, MirrorOptions objTemp, Unit unitVar) {
-      int idle = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic(comp, @this.IdleTimeoutValue, objTemp.IdleTimeoutValue);
+    internal static int CompareOptionsWithComparer(IComparer comp, MirrorOptions @this, MirrorOptions obj, Unit unitVar) {
+      int idle = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic(comp, @this.IdleTimeoutValue, obj.IdleTimeoutValue);
       if (idle < 0) {
         return idle;
       }
@@ -253,7 +253,7 @@ namespace Dramelin.Launcher
         return idle;
       }
 
-      int retryDelay = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic(comp, @this.SignatureRetryDelayValue, objTemp.SignatureRetryDelayValue);
+      int retryDelay = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic(comp, @this.SignatureRetryDelayValue, obj.SignatureRetryDelayValue);
       if (retryDelay < 0) {
         return retryDelay;
       }
@@ -261,7 +261,7 @@ namespace Dramelin.Launcher
         return retryDelay;
       }
 
-      int grace = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic(comp, @this.GraceValue, objTemp.GraceValue);
+      int grace = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic(comp, @this.GraceValue, obj.GraceValue);
       if (grace < 0) {
         return grace;
       }
@@ -269,7 +269,7 @@ namespace Dramelin.Launcher
         return grace;
       }
 
-      int retries = @this.BusyRetriesValue.CompareTo(objTemp.BusyRetriesValue);
+      int retries = @this.BusyRetriesValue.CompareTo(obj.BusyRetriesValue);
       if (retries < 0) {
         return retries;
       }
@@ -277,7 +277,7 @@ namespace Dramelin.Launcher
         return retries;
       }
 
-      return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic(comp, @this.LongestBusyPauseValue, objTemp.LongestBusyPauseValue);
+      return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic(comp, @this.LongestBusyPauseValue, obj.LongestBusyPauseValue);
     }
 
     internal static FSharpResult<T, UpdateError> TooLargeResult<T>(string url, int limit, Unit unitVar0) {
@@ -476,10 +476,10 @@ namespace Dramelin.Launcher
       public int CompareTo(object obj) => this.CompareTo((MirrorOptions) obj);
 
       public int CompareTo(object obj, IComparer comp) {
-        MirrorOptions objTemp = (MirrorOptions) obj;
+        MirrorOptions other = (MirrorOptions) obj;
         if (this != obj) {
-          if ((MirrorOptions) obj != null) {
-            return CompareOptionsWithComparer(comp, this, objTemp, null);
+          if (other != null) {
+            return CompareOptionsWithComparer(comp, this, other, null);
           }
 
           return 1;
@@ -731,7 +731,7 @@ namespace Dramelin.Launcher
 
         // When the Content-Length header is absent this check passes. Only a declared length above
         // the limit fails here, and a length equal to the limit passes.
-        if (contentLength.HasValue && contentLength.Value > (long) limit) {
+        if (contentLength.HasValue && contentLength.Value > limit) {
           return TooLargeResult<Unit>(url, limit, null);
         }
 
@@ -756,7 +756,7 @@ namespace Dramelin.Launcher
         // The check runs before writing, so body never grows past limit and a rejected chunk is
         // not written at all. A body of exactly limit bytes is accepted. With limit 65_536, 65_000
         // bytes held and n = 600, the total of 65_600 exceeds the limit and fails.
-        if (body.Length + (long) n > (long) limit) {
+        if (body.Length + n > limit) {
           return TooLargeResult<Unit>(url, limit, null);
         }
 
@@ -905,10 +905,10 @@ namespace Dramelin.Launcher
       public int CompareTo(object obj) => this.CompareTo((SignedDocument<T>) obj);
 
       public int CompareTo(object obj, IComparer comp) {
-        SignedDocument<T> objTemp = (SignedDocument<T>) obj;
+        SignedDocument<T> other = (SignedDocument<T>) obj;
         if (this != null) {
-          if ((SignedDocument<T>) obj != null) {
-            int valueOrder = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic(comp, DocumentValue, objTemp.DocumentValue);
+          if (other != null) {
+            int valueOrder = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic(comp, DocumentValue, other.DocumentValue);
             if (valueOrder < 0) {
               return valueOrder;
             }
@@ -916,7 +916,7 @@ namespace Dramelin.Launcher
               return valueOrder;
             }
 
-            int bytesOrder = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic(comp, BytesData, objTemp.BytesData);
+            int bytesOrder = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic(comp, BytesData, other.BytesData);
             if (bytesOrder < 0) {
               return bytesOrder;
             }
@@ -924,13 +924,13 @@ namespace Dramelin.Launcher
               return bytesOrder;
             }
 
-            return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic(comp, SignatureData, objTemp.SignatureData);
+            return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic(comp, SignatureData, other.SignatureData);
           }
 
           return 1;
         }
 
-        if ((SignedDocument<T>) obj != null) {
+        if (other != null) {
           return -1;
         }
 
