@@ -30,7 +30,7 @@ namespace Dramelin.Launcher
         [CompilationMapping(SourceConstructFlags.Field, 1)]
         public MirrorUrl Url => url;
 
-        public int CompareTo(MirrorEntry obj) => CompareTo((object)obj, LanguagePrimitives.GenericComparer);
+        public int CompareTo(MirrorEntry obj) => CompareTo(obj, LanguagePrimitives.GenericComparer);
 
         public int CompareTo(object obj) => CompareTo((MirrorEntry)obj);
 

@@ -27,7 +27,7 @@ namespace Dramelin.Launcher
         [CompilationMapping(SourceConstructFlags.Field, 0)]
         public string PublishedAt => publishedAt;
 
-        public int CompareTo(MirrorList obj) => CompareTo((object)obj, LanguagePrimitives.GenericComparer);
+        public int CompareTo(MirrorList obj) => CompareTo(obj, LanguagePrimitives.GenericComparer);
 
         public int CompareTo(object obj) => CompareTo((MirrorList)obj);
 

@@ -387,7 +387,7 @@ namespace Dramelin.Launcher
                 global::Dramelin.Launcher.Mirrors.Source source = (global::Dramelin.Launcher.Mirrors.Source)obj;
                 if (this != null)
                 {
-                    if ((global::Dramelin.Launcher.Mirrors.Source)obj != null)
+                    if (source != null)
                     {
                         global::Dramelin.Launcher.Mirrors.Source fixed1 = this;
                         int typeFlag = !(fixed1 is global::Dramelin.Launcher.Mirrors.Source.Fixed) ? 0 : 1;
@@ -415,7 +415,7 @@ namespace Dramelin.Launcher
                     }
                     return 1;
                 }
-                if ((global::Dramelin.Launcher.Mirrors.Source)obj != null)
+                if (source != null)
                 {
                     return -1;
                 }
@@ -867,7 +867,7 @@ namespace Dramelin.Launcher
                 global::Dramelin.Launcher.Mirrors.Answer answer = (global::Dramelin.Launcher.Mirrors.Answer)obj;
                 if (this != null)
                 {
-                    if ((global::Dramelin.Launcher.Mirrors.Answer)obj != null)
+                    if (answer != null)
                     {
                         global::Dramelin.Launcher.MirrorEntry mirror = this.mirror;
                         global::Dramelin.Launcher.MirrorEntry item = answer.mirror;
@@ -889,7 +889,7 @@ namespace Dramelin.Launcher
                     }
                     return 1;
                 }
-                if ((global::Dramelin.Launcher.Mirrors.Answer)obj != null)
+                if (answer != null)
                 {
                     return -1;
                 }
@@ -1095,7 +1095,7 @@ namespace Dramelin.Launcher
                 global::Dramelin.Launcher.Mirrors.Refreshed refreshed = (global::Dramelin.Launcher.Mirrors.Refreshed)obj;
                 if (this != null)
                 {
-                    if ((global::Dramelin.Launcher.Mirrors.Refreshed)obj != null)
+                    if (refreshed != null)
                     {
                         FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> index = this.index;
                         FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> fSharpResult = refreshed.index;
@@ -1117,7 +1117,7 @@ namespace Dramelin.Launcher
                     }
                     return 1;
                 }
-                if ((global::Dramelin.Launcher.Mirrors.Refreshed)obj != null)
+                if (refreshed != null)
                 {
                     return -1;
                 }
@@ -1345,7 +1345,7 @@ namespace Dramelin.Launcher
                 global::Dramelin.Launcher.Mirrors.Reply reply = (global::Dramelin.Launcher.Mirrors.Reply)obj;
                 if (this != null)
                 {
-                    if ((global::Dramelin.Launcher.Mirrors.Reply)obj != null)
+                    if (reply != null)
                     {
                         global::Dramelin.Launcher.Mirrors.Reply reply1 = this;
                         int typeFlag = reply1 is global::Dramelin.Launcher.Mirrors.Reply.ListReply ? 1 : 0;
@@ -1370,7 +1370,7 @@ namespace Dramelin.Launcher
                     }
                     return 1;
                 }
-                if ((global::Dramelin.Launcher.Mirrors.Reply)obj != null)
+                if (reply != null)
                 {
                     return -1;
                 }
