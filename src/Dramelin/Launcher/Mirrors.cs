@@ -338,10 +338,8 @@ namespace Dramelin.Launcher
                 {
                     if (obj != null)
                     {
-                        global::Dramelin.Launcher.Mirrors.Source fixed1 = this;
-                        int typeFlag = !(fixed1 is global::Dramelin.Launcher.Mirrors.Source.Fixed) ? 0 : 1;
-                        global::Dramelin.Launcher.Mirrors.Source fixed2 = obj;
-                        int tag = !(fixed2 is global::Dramelin.Launcher.Mirrors.Source.Fixed) ? 0 : 1;
+                        int typeFlag = !(this is global::Dramelin.Launcher.Mirrors.Source.Fixed) ? 0 : 1;
+                        int tag = !(obj is global::Dramelin.Launcher.Mirrors.Source.Fixed) ? 0 : 1;
                         if (typeFlag == tag)
                         {
                             if (this is global::Dramelin.Launcher.Mirrors.Source.Listed listed)
@@ -389,10 +387,8 @@ namespace Dramelin.Launcher
                 {
                     if (source != null)
                     {
-                        global::Dramelin.Launcher.Mirrors.Source fixed1 = this;
-                        int typeFlag = !(fixed1 is global::Dramelin.Launcher.Mirrors.Source.Fixed) ? 0 : 1;
-                        global::Dramelin.Launcher.Mirrors.Source fixed2 = source;
-                        int tag = !(fixed2 is global::Dramelin.Launcher.Mirrors.Source.Fixed) ? 0 : 1;
+                        int typeFlag = !(this is global::Dramelin.Launcher.Mirrors.Source.Fixed) ? 0 : 1;
+                        int tag = !(source is global::Dramelin.Launcher.Mirrors.Source.Fixed) ? 0 : 1;
                         if (typeFlag == tag)
                         {
                             if (this is global::Dramelin.Launcher.Mirrors.Source.Listed listed)
@@ -461,10 +457,8 @@ namespace Dramelin.Launcher
                 {
                     if (obj != null)
                     {
-                        global::Dramelin.Launcher.Mirrors.Source fixed1 = this;
-                        int typeFlag = !(fixed1 is global::Dramelin.Launcher.Mirrors.Source.Fixed) ? 0 : 1;
-                        global::Dramelin.Launcher.Mirrors.Source fixed2 = obj;
-                        int tag = !(fixed2 is global::Dramelin.Launcher.Mirrors.Source.Fixed) ? 0 : 1;
+                        int typeFlag = !(this is global::Dramelin.Launcher.Mirrors.Source.Fixed) ? 0 : 1;
+                        int tag = !(obj is global::Dramelin.Launcher.Mirrors.Source.Fixed) ? 0 : 1;
                         if (typeFlag == tag)
                         {
                             if (this is global::Dramelin.Launcher.Mirrors.Source.Listed listed)
@@ -500,9 +494,7 @@ namespace Dramelin.Launcher
                 {
                     return false;
                 }
-                global::Dramelin.Launcher.Mirrors.Source source1 = this;
-                global::Dramelin.Launcher.Mirrors.Source source2 = source;
-                return source1.Equals(source2, comp);
+                return this.Equals(source, comp);
             }
 
             public bool Equals(global::Dramelin.Launcher.Mirrors.Source obj)
@@ -511,10 +503,8 @@ namespace Dramelin.Launcher
                 {
                     if (obj != null)
                     {
-                        global::Dramelin.Launcher.Mirrors.Source fixed1 = this;
-                        int typeFlag = !(fixed1 is global::Dramelin.Launcher.Mirrors.Source.Fixed) ? 0 : 1;
-                        global::Dramelin.Launcher.Mirrors.Source fixed2 = obj;
-                        int tag = !(fixed2 is global::Dramelin.Launcher.Mirrors.Source.Fixed) ? 0 : 1;
+                        int typeFlag = !(this is global::Dramelin.Launcher.Mirrors.Source.Fixed) ? 0 : 1;
+                        int tag = !(obj is global::Dramelin.Launcher.Mirrors.Source.Fixed) ? 0 : 1;
                         if (typeFlag == tag)
                         {
                             if (this is global::Dramelin.Launcher.Mirrors.Source.Listed listed)
@@ -556,8 +546,7 @@ namespace Dramelin.Launcher
                 {
                     return false;
                 }
-                global::Dramelin.Launcher.Mirrors.Source source1 = source;
-                return this.Equals(source1);
+                return this.Equals(source);
             }
 
             /// <summary>
@@ -947,9 +936,7 @@ namespace Dramelin.Launcher
                 {
                     return false;
                 }
-                global::Dramelin.Launcher.Mirrors.Answer answer1 = this;
-                global::Dramelin.Launcher.Mirrors.Answer answer2 = answer;
-                return answer1.Equals(answer2, comp);
+                return this.Equals(answer, comp);
             }
 
             public bool Equals(global::Dramelin.Launcher.Mirrors.Answer obj)
@@ -977,8 +964,7 @@ namespace Dramelin.Launcher
                 {
                     return false;
                 }
-                global::Dramelin.Launcher.Mirrors.Answer answer1 = answer;
-                return this.Equals(answer1);
+                return this.Equals(answer);
             }
         }
 
@@ -1185,9 +1171,7 @@ namespace Dramelin.Launcher
                 {
                     return false;
                 }
-                global::Dramelin.Launcher.Mirrors.Refreshed refreshed1 = this;
-                global::Dramelin.Launcher.Mirrors.Refreshed refreshed2 = refreshed;
-                return refreshed1.Equals(refreshed2, comp);
+                return this.Equals(refreshed, comp);
             }
 
             public bool Equals(global::Dramelin.Launcher.Mirrors.Refreshed obj)
@@ -1213,8 +1197,7 @@ namespace Dramelin.Launcher
                 {
                     return false;
                 }
-                global::Dramelin.Launcher.Mirrors.Refreshed refreshed1 = refreshed;
-                return this.Equals(refreshed1);
+                return this.Equals(refreshed);
             }
         }
 
@@ -1301,11 +1284,9 @@ namespace Dramelin.Launcher
                 {
                     if (obj != null)
                     {
-                        global::Dramelin.Launcher.Mirrors.Reply reply = this;
-                        int typeFlag = reply is global::Dramelin.Launcher.Mirrors.Reply.ListReply ? 1 : 0;
-                        global::Dramelin.Launcher.Mirrors.Reply reply1 = obj;
-                        int num = reply1 is global::Dramelin.Launcher.Mirrors.Reply.ListReply ? 1 : 0;
-                        if (typeFlag == num)
+                        int typeFlag = this is global::Dramelin.Launcher.Mirrors.Reply.ListReply ? 1 : 0;
+                        int tag = obj is global::Dramelin.Launcher.Mirrors.Reply.ListReply ? 1 : 0;
+                        if (typeFlag == tag)
                         {
                             if (this is global::Dramelin.Launcher.Mirrors.Reply.IndexReply indexReply)
                             {
@@ -1324,7 +1305,7 @@ namespace Dramelin.Launcher
                         }
                         // An IndexReply (0) sorts before a ListReply (1). The payloads are
                         // compared only within the same case.
-                        return typeFlag - num;
+                        return typeFlag - tag;
                     }
                     return 1;
                 }
@@ -1347,11 +1328,9 @@ namespace Dramelin.Launcher
                 {
                     if (reply != null)
                     {
-                        global::Dramelin.Launcher.Mirrors.Reply reply1 = this;
-                        int typeFlag = reply1 is global::Dramelin.Launcher.Mirrors.Reply.ListReply ? 1 : 0;
-                        global::Dramelin.Launcher.Mirrors.Reply reply2 = reply;
-                        int num = reply2 is global::Dramelin.Launcher.Mirrors.Reply.ListReply ? 1 : 0;
-                        if (typeFlag == num)
+                        int typeFlag = this is global::Dramelin.Launcher.Mirrors.Reply.ListReply ? 1 : 0;
+                        int tag = reply is global::Dramelin.Launcher.Mirrors.Reply.ListReply ? 1 : 0;
+                        if (typeFlag == tag)
                         {
                             if (this is global::Dramelin.Launcher.Mirrors.Reply.IndexReply indexReply)
                             {
@@ -1366,7 +1345,7 @@ namespace Dramelin.Launcher
                             FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.MirrorList>, global::Dramelin.Launcher.UpdateError> fSharpResult1 = listReply1.item;
                             return item1.CompareTo(fSharpResult1, comp);
                         }
-                        return typeFlag - num;
+                        return typeFlag - tag;
                     }
                     return 1;
                 }
@@ -1413,11 +1392,9 @@ namespace Dramelin.Launcher
                 {
                     if (obj != null)
                     {
-                        global::Dramelin.Launcher.Mirrors.Reply reply = this;
-                        int typeFlag = reply is global::Dramelin.Launcher.Mirrors.Reply.ListReply ? 1 : 0;
-                        global::Dramelin.Launcher.Mirrors.Reply reply1 = obj;
-                        int num = reply1 is global::Dramelin.Launcher.Mirrors.Reply.ListReply ? 1 : 0;
-                        if (typeFlag == num)
+                        int typeFlag = this is global::Dramelin.Launcher.Mirrors.Reply.ListReply ? 1 : 0;
+                        int tag = obj is global::Dramelin.Launcher.Mirrors.Reply.ListReply ? 1 : 0;
+                        if (typeFlag == tag)
                         {
                             if (this is global::Dramelin.Launcher.Mirrors.Reply.IndexReply indexReply)
                             {
@@ -1449,9 +1426,7 @@ namespace Dramelin.Launcher
                 {
                     return false;
                 }
-                global::Dramelin.Launcher.Mirrors.Reply reply1 = this;
-                global::Dramelin.Launcher.Mirrors.Reply reply2 = reply;
-                return reply1.Equals(reply2, comp);
+                return this.Equals(reply, comp);
             }
 
             public bool Equals(global::Dramelin.Launcher.Mirrors.Reply obj)
@@ -1460,11 +1435,9 @@ namespace Dramelin.Launcher
                 {
                     if (obj != null)
                     {
-                        global::Dramelin.Launcher.Mirrors.Reply reply = this;
-                        int typeFlag = reply is global::Dramelin.Launcher.Mirrors.Reply.ListReply ? 1 : 0;
-                        global::Dramelin.Launcher.Mirrors.Reply reply1 = obj;
-                        int num = reply1 is global::Dramelin.Launcher.Mirrors.Reply.ListReply ? 1 : 0;
-                        if (typeFlag == num)
+                        int typeFlag = this is global::Dramelin.Launcher.Mirrors.Reply.ListReply ? 1 : 0;
+                        int tag = obj is global::Dramelin.Launcher.Mirrors.Reply.ListReply ? 1 : 0;
+                        if (typeFlag == tag)
                         {
                             if (this is global::Dramelin.Launcher.Mirrors.Reply.IndexReply indexReply)
                             {
@@ -1492,8 +1465,7 @@ namespace Dramelin.Launcher
                 {
                     return false;
                 }
-                global::Dramelin.Launcher.Mirrors.Reply reply1 = reply;
-                return this.Equals(reply1);
+                return this.Equals(reply);
             }
 
             [global::System.Serializable]
