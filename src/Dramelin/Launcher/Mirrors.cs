@@ -344,18 +344,18 @@ namespace Dramelin.Launcher
                         {
                             if (this is global::Dramelin.Launcher.Mirrors.Source.Listed listed)
                             {
-                                global::Dramelin.Launcher.Mirrors.Source.Listed fSharp1 = (global::Dramelin.Launcher.Mirrors.Source.Listed)obj;
+                                global::Dramelin.Launcher.Mirrors.Source.Listed otherListed = (global::Dramelin.Launcher.Mirrors.Source.Listed)obj;
                                 System.Collections.IComparer gencomp = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
                                 global::Dramelin.Launcher.MirrorList _builtIn = listed._builtIn;
-                                global::Dramelin.Launcher.MirrorList mirrorList = fSharp1._builtIn;
-                                return _builtIn.CompareTo(mirrorList, gencomp);
+                                global::Dramelin.Launcher.MirrorList otherBuiltIn = otherListed._builtIn;
+                                return _builtIn.CompareTo(otherBuiltIn, gencomp);
                             }
                             global::Dramelin.Launcher.Mirrors.Source.Fixed fixedCase = (global::Dramelin.Launcher.Mirrors.Source.Fixed)this;
-                            global::Dramelin.Launcher.Mirrors.Source.Fixed fSharp2 = (global::Dramelin.Launcher.Mirrors.Source.Fixed)obj;
+                            global::Dramelin.Launcher.Mirrors.Source.Fixed otherFixed = (global::Dramelin.Launcher.Mirrors.Source.Fixed)obj;
                             System.Collections.IComparer gencomp1 = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
                             FSharpList<global::Dramelin.Launcher.MirrorEntry> item = fixedCase.item;
-                            FSharpList<global::Dramelin.Launcher.MirrorEntry> mirrorEntrys = fSharp2.item;
-                            return item.CompareTo(mirrorEntrys, gencomp1);
+                            FSharpList<global::Dramelin.Launcher.MirrorEntry> otherEntries = otherFixed.item;
+                            return item.CompareTo(otherEntries, gencomp1);
                         }
                         // When the cases differ, a Listed value sorts before a Fixed one. typeFlag
                         // - tag here can only be -1 or 1.
@@ -393,19 +393,19 @@ namespace Dramelin.Launcher
                         {
                             if (this is global::Dramelin.Launcher.Mirrors.Source.Listed listed)
                             {
-                                global::Dramelin.Launcher.Mirrors.Source.Listed fSharp1 = (global::Dramelin.Launcher.Mirrors.Source.Listed)source;
+                                global::Dramelin.Launcher.Mirrors.Source.Listed otherListed = (global::Dramelin.Launcher.Mirrors.Source.Listed)source;
                                 global::Dramelin.Launcher.MirrorList _builtIn = listed._builtIn;
-                                global::Dramelin.Launcher.MirrorList mirrorList = fSharp1._builtIn;
+                                global::Dramelin.Launcher.MirrorList otherBuiltIn = otherListed._builtIn;
                                 // This is the same ordering as CompareTo(Source), except the
                                 // caller's comparer reaches the payloads instead of
                                 // GenericComparer.
-                                return _builtIn.CompareTo(mirrorList, comp);
+                                return _builtIn.CompareTo(otherBuiltIn, comp);
                             }
                             global::Dramelin.Launcher.Mirrors.Source.Fixed fixedCase = (global::Dramelin.Launcher.Mirrors.Source.Fixed)this;
-                            global::Dramelin.Launcher.Mirrors.Source.Fixed fSharp2 = (global::Dramelin.Launcher.Mirrors.Source.Fixed)source;
+                            global::Dramelin.Launcher.Mirrors.Source.Fixed otherFixed = (global::Dramelin.Launcher.Mirrors.Source.Fixed)source;
                             FSharpList<global::Dramelin.Launcher.MirrorEntry> item = fixedCase.item;
-                            FSharpList<global::Dramelin.Launcher.MirrorEntry> mirrorEntrys = fSharp2.item;
-                            return item.CompareTo(mirrorEntrys, comp);
+                            FSharpList<global::Dramelin.Launcher.MirrorEntry> otherEntries = otherFixed.item;
+                            return item.CompareTo(otherEntries, comp);
                         }
                         return typeFlag - tag;
                     }
@@ -463,16 +463,16 @@ namespace Dramelin.Launcher
                         {
                             if (this is global::Dramelin.Launcher.Mirrors.Source.Listed listed)
                             {
-                                global::Dramelin.Launcher.Mirrors.Source.Listed fSharp1 = (global::Dramelin.Launcher.Mirrors.Source.Listed)obj;
+                                global::Dramelin.Launcher.Mirrors.Source.Listed otherListed = (global::Dramelin.Launcher.Mirrors.Source.Listed)obj;
                                 global::Dramelin.Launcher.MirrorList _builtIn = listed._builtIn;
-                                global::Dramelin.Launcher.MirrorList mirrorList = fSharp1._builtIn;
-                                return _builtIn.Equals(mirrorList, comp);
+                                global::Dramelin.Launcher.MirrorList otherBuiltIn = otherListed._builtIn;
+                                return _builtIn.Equals(otherBuiltIn, comp);
                             }
                             global::Dramelin.Launcher.Mirrors.Source.Fixed fixedCase = (global::Dramelin.Launcher.Mirrors.Source.Fixed)this;
-                            global::Dramelin.Launcher.Mirrors.Source.Fixed fSharp2 = (global::Dramelin.Launcher.Mirrors.Source.Fixed)obj;
+                            global::Dramelin.Launcher.Mirrors.Source.Fixed otherFixed = (global::Dramelin.Launcher.Mirrors.Source.Fixed)obj;
                             FSharpList<global::Dramelin.Launcher.MirrorEntry> item = fixedCase.item;
-                            FSharpList<global::Dramelin.Launcher.MirrorEntry> mirrorEntrys = fSharp2.item;
-                            return item.Equals(mirrorEntrys, comp);
+                            FSharpList<global::Dramelin.Launcher.MirrorEntry> otherEntries = otherFixed.item;
+                            return item.Equals(otherEntries, comp);
                         }
                         return false;
                     }
@@ -509,21 +509,21 @@ namespace Dramelin.Launcher
                         {
                             if (this is global::Dramelin.Launcher.Mirrors.Source.Listed listed)
                             {
-                                global::Dramelin.Launcher.Mirrors.Source.Listed fSharp1 = (global::Dramelin.Launcher.Mirrors.Source.Listed)obj;
+                                global::Dramelin.Launcher.Mirrors.Source.Listed otherListed = (global::Dramelin.Launcher.Mirrors.Source.Listed)obj;
                                 global::Dramelin.Launcher.MirrorList _builtIn = listed._builtIn;
-                                global::Dramelin.Launcher.MirrorList mirrorList = fSharp1._builtIn;
+                                global::Dramelin.Launcher.MirrorList otherBuiltIn = otherListed._builtIn;
                                 // The Listed case defers to MirrorList's own Equals, whereas the
                                 // comparer overload passes comp down to it.
-                                return _builtIn.Equals(mirrorList);
+                                return _builtIn.Equals(otherBuiltIn);
                             }
                             global::Dramelin.Launcher.Mirrors.Source.Fixed fixedCase = (global::Dramelin.Launcher.Mirrors.Source.Fixed)this;
-                            global::Dramelin.Launcher.Mirrors.Source.Fixed fSharp2 = (global::Dramelin.Launcher.Mirrors.Source.Fixed)obj;
+                            global::Dramelin.Launcher.Mirrors.Source.Fixed otherFixed = (global::Dramelin.Launcher.Mirrors.Source.Fixed)obj;
                             FSharpList<global::Dramelin.Launcher.MirrorEntry> item = fixedCase.item;
-                            FSharpList<global::Dramelin.Launcher.MirrorEntry> mirrorEntrys = fSharp2.item;
+                            FSharpList<global::Dramelin.Launcher.MirrorEntry> otherEntries = otherFixed.item;
                             // The Fixed payloads are compared element by element in list order.
                             // The same entries in a different order are unequal, and so are lists
                             // of different length.
-                            return global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpList<global::Dramelin.Launcher.MirrorEntry>>(item, mirrorEntrys);
+                            return global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpList<global::Dramelin.Launcher.MirrorEntry>>(item, otherEntries);
                         }
                         return false;
                     }
@@ -815,8 +815,8 @@ namespace Dramelin.Launcher
                     {
                         System.Collections.IComparer gencomp = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
                         global::Dramelin.Launcher.MirrorEntry mirror = this.mirror;
-                        global::Dramelin.Launcher.MirrorEntry item = obj.mirror;
-                        int num = mirror.CompareTo(item, gencomp);
+                        global::Dramelin.Launcher.MirrorEntry otherMirror = obj.mirror;
+                        int num = mirror.CompareTo(otherMirror, gencomp);
                         if (num != 0)
                         {
                             return num;
@@ -859,8 +859,8 @@ namespace Dramelin.Launcher
                     if (answer != null)
                     {
                         global::Dramelin.Launcher.MirrorEntry mirror = this.mirror;
-                        global::Dramelin.Launcher.MirrorEntry item = answer.mirror;
-                        int num = mirror.CompareTo(item, comp);
+                        global::Dramelin.Launcher.MirrorEntry otherMirror = answer.mirror;
+                        int num = mirror.CompareTo(otherMirror, comp);
                         if (num != 0)
                         {
                             return num;
@@ -916,10 +916,10 @@ namespace Dramelin.Launcher
                     if (obj != null)
                     {
                         global::Dramelin.Launcher.MirrorEntry mirror = this.mirror;
-                        global::Dramelin.Launcher.MirrorEntry answer = obj.mirror;
+                        global::Dramelin.Launcher.MirrorEntry otherMirror = obj.mirror;
                         // && stops at the first differing field, so the option fields are only
                         // compared for equal mirrors.
-                        return mirror.Equals(answer, comp) && global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpOption<FSharpResult<string, global::Dramelin.Launcher.UpdateError>>>(comp, this.index, obj.index) && global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpOption<TimeSpan>>(comp, this.roundTrip, obj.roundTrip);
+                        return mirror.Equals(otherMirror, comp) && global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpOption<FSharpResult<string, global::Dramelin.Launcher.UpdateError>>>(comp, this.index, obj.index) && global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpOption<TimeSpan>>(comp, this.roundTrip, obj.roundTrip);
                     }
                     return false;
                 }
@@ -946,8 +946,8 @@ namespace Dramelin.Launcher
                     if (obj != null)
                     {
                         global::Dramelin.Launcher.MirrorEntry mirror = this.mirror;
-                        global::Dramelin.Launcher.MirrorEntry answer = obj.mirror;
-                        return mirror.Equals(answer) && global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpOption<FSharpResult<string, global::Dramelin.Launcher.UpdateError>>>(this.index, obj.index) && global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpOption<TimeSpan>>(this.roundTrip, obj.roundTrip);
+                        global::Dramelin.Launcher.MirrorEntry otherMirror = obj.mirror;
+                        return mirror.Equals(otherMirror) && global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpOption<FSharpResult<string, global::Dramelin.Launcher.UpdateError>>>(this.index, obj.index) && global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpOption<TimeSpan>>(this.roundTrip, obj.roundTrip);
                     }
                     return false;
                 }
@@ -1040,27 +1040,27 @@ namespace Dramelin.Launcher
                     {
                         System.Collections.IComparer gencomp = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
                         FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> index = this.index;
-                        FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> fSharpResult = obj.index;
+                        FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> otherIndex = obj.index;
                         // Results compare by case first, so an Ok result sorts before an Error.
                         // Mirrors and answers decide the order only when the index results are
                         // equal.
-                        int num = index.CompareTo(fSharpResult, gencomp);
+                        int num = index.CompareTo(otherIndex, gencomp);
                         if (num != 0)
                         {
                             return num;
                         }
                         gencomp = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
                         FSharpList<global::Dramelin.Launcher.MirrorEntry> mirrors = this.mirrors;
-                        FSharpList<global::Dramelin.Launcher.MirrorEntry> mirrorEntrys = obj.mirrors;
-                        int num1 = mirrors.CompareTo(mirrorEntrys, gencomp);
+                        FSharpList<global::Dramelin.Launcher.MirrorEntry> otherMirrors = obj.mirrors;
+                        int num1 = mirrors.CompareTo(otherMirrors, gencomp);
                         if (num1 != 0)
                         {
                             return num1;
                         }
                         gencomp = global::Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
                         FSharpList<global::Dramelin.Launcher.Mirrors.Answer> answers = this.answers;
-                        FSharpList<global::Dramelin.Launcher.Mirrors.Answer> answers1 = obj.answers;
-                        return answers.CompareTo(answers1, gencomp);
+                        FSharpList<global::Dramelin.Launcher.Mirrors.Answer> otherAnswers = obj.answers;
+                        return answers.CompareTo(otherAnswers, gencomp);
                     }
                     return 1;
                 }
@@ -1084,22 +1084,22 @@ namespace Dramelin.Launcher
                     if (refreshed != null)
                     {
                         FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> index = this.index;
-                        FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> fSharpResult = refreshed.index;
-                        int num = index.CompareTo(fSharpResult, comp);
+                        FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> otherIndex = refreshed.index;
+                        int num = index.CompareTo(otherIndex, comp);
                         if (num != 0)
                         {
                             return num;
                         }
                         FSharpList<global::Dramelin.Launcher.MirrorEntry> mirrors = this.mirrors;
-                        FSharpList<global::Dramelin.Launcher.MirrorEntry> mirrorEntrys = refreshed.mirrors;
-                        int num1 = mirrors.CompareTo(mirrorEntrys, comp);
+                        FSharpList<global::Dramelin.Launcher.MirrorEntry> otherMirrors = refreshed.mirrors;
+                        int num1 = mirrors.CompareTo(otherMirrors, comp);
                         if (num1 != 0)
                         {
                             return num1;
                         }
                         FSharpList<global::Dramelin.Launcher.Mirrors.Answer> answers = this.answers;
-                        FSharpList<global::Dramelin.Launcher.Mirrors.Answer> answers1 = refreshed.answers;
-                        return answers.CompareTo(answers1, comp);
+                        FSharpList<global::Dramelin.Launcher.Mirrors.Answer> otherAnswers = refreshed.answers;
+                        return answers.CompareTo(otherAnswers, comp);
                     }
                     return 1;
                 }
@@ -1141,16 +1141,16 @@ namespace Dramelin.Launcher
                     if (obj != null)
                     {
                         FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> index = this.index;
-                        FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> fSharpResult = obj.index;
-                        if (index.Equals(fSharpResult, comp))
+                        FSharpResult<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>, global::Dramelin.Launcher.UpdateError> otherIndex = obj.index;
+                        if (index.Equals(otherIndex, comp))
                         {
                             FSharpList<global::Dramelin.Launcher.MirrorEntry> mirrors = this.mirrors;
-                            FSharpList<global::Dramelin.Launcher.MirrorEntry> mirrorEntrys = obj.mirrors;
-                            if (mirrors.Equals(mirrorEntrys, comp))
+                            FSharpList<global::Dramelin.Launcher.MirrorEntry> otherMirrors = obj.mirrors;
+                            if (mirrors.Equals(otherMirrors, comp))
                             {
                                 FSharpList<global::Dramelin.Launcher.Mirrors.Answer> answers = this.answers;
-                                FSharpList<global::Dramelin.Launcher.Mirrors.Answer> answers1 = obj.answers;
-                                return answers.Equals(answers1, comp);
+                                FSharpList<global::Dramelin.Launcher.Mirrors.Answer> otherAnswers = obj.answers;
+                                return answers.Equals(otherAnswers, comp);
                             }
                             return false;
                         }
