@@ -11,11 +11,11 @@ using static Dramelin.Launcher.Builds;
 using static Dramelin.Launcher.Settings;
 
 public static partial class MainForm {
-  internal sealed partial class CallbackHolder {
+  internal sealed partial class CallbackInvoker {
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     public FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback;
 
-    public CallbackHolder(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) {
+    public CallbackInvoker(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) {
       this.callback = callback;
     }
 
@@ -34,7 +34,7 @@ public static partial class MainForm {
     internal CallbackInvokerFactory() { }
 
     public override EventHandler Invoke(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) {
-      return new EventHandler(new CallbackHolder(callback).Invoke);
+      return new EventHandler(new CallbackInvoker(callback).Invoke);
     }
 
     internal static readonly CallbackInvokerFactory Instance = new CallbackInvokerFactory();
@@ -83,12 +83,12 @@ public static partial class MainForm {
   }
 
   [Serializable]
-  internal sealed class FlatButtonClickAdder2 : FSharpFunc<EventHandler, Unit> {
+  internal sealed class DownloadClickAdder : FSharpFunc<EventHandler, Unit> {
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     public Theme.FlatButton eventTarget;
 
     [DebuggerNonUserCode]
-    internal FlatButtonClickAdder2(Theme.FlatButton eventTarget) {
+    internal DownloadClickAdder(Theme.FlatButton eventTarget) {
       this.eventTarget = eventTarget;
     }
 
@@ -100,12 +100,12 @@ public static partial class MainForm {
   }
 
   [Serializable]
-  internal sealed class FlatButtonClickRemover2 : FSharpFunc<EventHandler, Unit> {
+  internal sealed class DownloadClickRemover : FSharpFunc<EventHandler, Unit> {
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     public Theme.FlatButton eventTarget;
 
     [DebuggerNonUserCode]
-    internal FlatButtonClickRemover2(Theme.FlatButton eventTarget) {
+    internal DownloadClickRemover(Theme.FlatButton eventTarget) {
       this.eventTarget = eventTarget;
     }
 
@@ -119,11 +119,11 @@ public static partial class MainForm {
   [Serializable]
   [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
   [CompilerGenerated]
-  internal sealed class CallbackForwarder {
+  internal sealed class DownloadClickInvoker {
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     public FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback;
 
-    public CallbackForwarder(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) {
+    public DownloadClickInvoker(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) {
       this.callback = callback;
     }
 
@@ -133,15 +133,15 @@ public static partial class MainForm {
   }
 
   [Serializable]
-  internal sealed class CallbackForwarderFactory : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler> {
+  internal sealed class DownloadClickHandlerFactory : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler> {
     [DebuggerNonUserCode]
-    internal CallbackForwarderFactory() { }
+    internal DownloadClickHandlerFactory() { }
 
     public override EventHandler Invoke(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) {
-      return new EventHandler(new CallbackForwarder(callback).Invoke);
+      return new EventHandler(new DownloadClickInvoker(callback).Invoke);
     }
 
-    internal static readonly CallbackForwarderFactory Instance = new CallbackForwarderFactory();
+    internal static readonly DownloadClickHandlerFactory Instance = new DownloadClickHandlerFactory();
   }
 
   [Serializable]
@@ -230,12 +230,12 @@ public static partial class MainForm {
   }
 
   [Serializable]
-  internal sealed class FlatButtonClickAttacher : FSharpFunc<EventHandler, Unit> {
+  internal sealed class MirrorClickAdder : FSharpFunc<EventHandler, Unit> {
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     public Theme.FlatButton eventTarget;
 
     [DebuggerNonUserCode]
-    internal FlatButtonClickAttacher(Theme.FlatButton eventTarget) {
+    internal MirrorClickAdder(Theme.FlatButton eventTarget) {
       this.eventTarget = eventTarget;
     }
 
@@ -247,12 +247,12 @@ public static partial class MainForm {
   }
 
   [Serializable]
-  internal sealed class FlatButtonClickDetacher : FSharpFunc<EventHandler, Unit> {
+  internal sealed class MirrorClickRemover : FSharpFunc<EventHandler, Unit> {
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     public Theme.FlatButton eventTarget;
 
     [DebuggerNonUserCode]
-    internal FlatButtonClickDetacher(Theme.FlatButton eventTarget) {
+    internal MirrorClickRemover(Theme.FlatButton eventTarget) {
       this.eventTarget = eventTarget;
     }
 
@@ -266,11 +266,11 @@ public static partial class MainForm {
   [Serializable]
   [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
   [CompilerGenerated]
-  internal sealed class CallbackRelay {
+  internal sealed class MirrorClickInvoker {
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     public FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback;
 
-    public CallbackRelay(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) {
+    public MirrorClickInvoker(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) {
       this.callback = callback;
     }
 
@@ -280,15 +280,15 @@ public static partial class MainForm {
   }
 
   [Serializable]
-  internal sealed class CallbackRelayFactory : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler> {
+  internal sealed class MirrorClickHandlerFactory : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler> {
     [DebuggerNonUserCode]
-    internal CallbackRelayFactory() { }
+    internal MirrorClickHandlerFactory() { }
 
     public override EventHandler Invoke(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) {
-      return new EventHandler(new CallbackRelay(callback).Invoke);
+      return new EventHandler(new MirrorClickInvoker(callback).Invoke);
     }
 
-    internal static readonly CallbackRelayFactory Instance = new CallbackRelayFactory();
+    internal static readonly MirrorClickHandlerFactory Instance = new MirrorClickHandlerFactory();
   }
 
   [Serializable]
@@ -449,12 +449,12 @@ public static partial class MainForm {
   }
 
   [Serializable]
-  internal sealed class FlatButtonClickLinker : FSharpFunc<EventHandler, Unit> {
+  internal sealed class UninstallClickAdder : FSharpFunc<EventHandler, Unit> {
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     public Theme.FlatButton eventTarget;
 
     [DebuggerNonUserCode]
-    internal FlatButtonClickLinker(Theme.FlatButton eventTarget) {
+    internal UninstallClickAdder(Theme.FlatButton eventTarget) {
       this.eventTarget = eventTarget;
     }
 
@@ -466,12 +466,12 @@ public static partial class MainForm {
   }
 
   [Serializable]
-  internal sealed class FlatButtonClickUnlinker : FSharpFunc<EventHandler, Unit> {
+  internal sealed class UninstallClickRemover : FSharpFunc<EventHandler, Unit> {
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     public Theme.FlatButton eventTarget;
 
     [DebuggerNonUserCode]
-    internal FlatButtonClickUnlinker(Theme.FlatButton eventTarget) {
+    internal UninstallClickRemover(Theme.FlatButton eventTarget) {
       this.eventTarget = eventTarget;
     }
 
@@ -485,11 +485,11 @@ public static partial class MainForm {
   [Serializable]
   [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
   [CompilerGenerated]
-  internal sealed class CallbackAdapter {
+  internal sealed class UninstallClickInvoker {
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     public FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback;
 
-    public CallbackAdapter(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) {
+    public UninstallClickInvoker(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) {
       this.callback = callback;
     }
 
@@ -499,15 +499,15 @@ public static partial class MainForm {
   }
 
   [Serializable]
-  internal sealed class CallbackAdapterFactory : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler> {
+  internal sealed class UninstallClickHandlerFactory : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler> {
     [DebuggerNonUserCode]
-    internal CallbackAdapterFactory() { }
+    internal UninstallClickHandlerFactory() { }
 
     public override EventHandler Invoke(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) {
-      return new EventHandler(new CallbackAdapter(callback).Invoke);
+      return new EventHandler(new UninstallClickInvoker(callback).Invoke);
     }
 
-    internal static readonly CallbackAdapterFactory Instance = new CallbackAdapterFactory();
+    internal static readonly UninstallClickHandlerFactory Instance = new UninstallClickHandlerFactory();
   }
 
   [Serializable]
@@ -553,12 +553,12 @@ public static partial class MainForm {
   }
 
   [Serializable]
-  internal sealed class FlatButtonClickSubscriber : FSharpFunc<EventHandler, Unit> {
+  internal sealed class PlayClickAdder : FSharpFunc<EventHandler, Unit> {
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     public Theme.FlatButton eventTarget;
 
     [DebuggerNonUserCode]
-    internal FlatButtonClickSubscriber(Theme.FlatButton eventTarget) {
+    internal PlayClickAdder(Theme.FlatButton eventTarget) {
       this.eventTarget = eventTarget;
     }
 
@@ -570,12 +570,12 @@ public static partial class MainForm {
   }
 
   [Serializable]
-  internal sealed class FlatButtonClickUnsubscriber : FSharpFunc<EventHandler, Unit> {
+  internal sealed class PlayClickRemover : FSharpFunc<EventHandler, Unit> {
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     public Theme.FlatButton eventTarget;
 
     [DebuggerNonUserCode]
-    internal FlatButtonClickUnsubscriber(Theme.FlatButton eventTarget) {
+    internal PlayClickRemover(Theme.FlatButton eventTarget) {
       this.eventTarget = eventTarget;
     }
 
@@ -589,11 +589,11 @@ public static partial class MainForm {
   [Serializable]
   [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
   [CompilerGenerated]
-  internal sealed class CallbackConnector {
+  internal sealed class PlayClickInvoker {
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     public FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback;
 
-    public CallbackConnector(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) {
+    public PlayClickInvoker(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) {
       this.callback = callback;
     }
 

@@ -9,14 +9,14 @@ public static partial class MainForm
     /// Instance is enough because it holds no state.
     /// </summary>
     [Serializable]
-    internal sealed class CallbackHandlerFactory : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.EventArgs, Microsoft.FSharp.Core.Unit>>, System.EventHandler> {
+    internal sealed class PlayClickHandlerFactory : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.EventArgs, Microsoft.FSharp.Core.Unit>>, System.EventHandler> {
         [System.Diagnostics.DebuggerNonUserCodeAttribute]
-        internal CallbackHandlerFactory() { }
+        internal PlayClickHandlerFactory() { }
         public override System.EventHandler Invoke(Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.EventArgs, Microsoft.FSharp.Core.Unit>> callback) {
-            return new System.EventHandler(new MainForm.CallbackConnector(callback).Invoke);
+            return new System.EventHandler(new MainForm.PlayClickInvoker(callback).Invoke);
         }
 
-        internal static readonly MainForm.CallbackHandlerFactory Instance = new MainForm.CallbackHandlerFactory();
+        internal static readonly MainForm.PlayClickHandlerFactory Instance = new MainForm.PlayClickHandlerFactory();
     }
 
     [Serializable]
@@ -66,12 +66,12 @@ public static partial class MainForm
     /// delegate instance for the detach to take effect.
     /// </summary>
     [Serializable]
-    internal sealed class FlatButtonClickAdder3 : Microsoft.FSharp.Core.FSharpFunc<System.EventHandler, Microsoft.FSharp.Core.Unit> {
+    internal sealed class BrowseConfigClickAdder : Microsoft.FSharp.Core.FSharpFunc<System.EventHandler, Microsoft.FSharp.Core.Unit> {
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
         public Theme.FlatButton eventTarget;
 
         [System.Diagnostics.DebuggerNonUserCodeAttribute]
-        internal FlatButtonClickAdder3(Theme.FlatButton eventTarget) {
+        internal BrowseConfigClickAdder(Theme.FlatButton eventTarget) {
             this.eventTarget = eventTarget;
         }
 
@@ -86,12 +86,12 @@ public static partial class MainForm
     /// removed.
     /// </summary>
     [Serializable]
-    internal sealed class FlatButtonClickRemover3 : Microsoft.FSharp.Core.FSharpFunc<System.EventHandler, Microsoft.FSharp.Core.Unit> {
+    internal sealed class BrowseConfigClickRemover : Microsoft.FSharp.Core.FSharpFunc<System.EventHandler, Microsoft.FSharp.Core.Unit> {
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
         public Theme.FlatButton eventTarget;
 
         [System.Diagnostics.DebuggerNonUserCodeAttribute]
-        internal FlatButtonClickRemover3(Theme.FlatButton eventTarget) {
+        internal BrowseConfigClickRemover(Theme.FlatButton eventTarget) {
             this.eventTarget = eventTarget;
         }
 
@@ -105,11 +105,11 @@ public static partial class MainForm
     [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
     [System.Runtime.CompilerServices.SpecialName]
     [Microsoft.FSharp.Core.CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.Closure)]
-    internal sealed class CallbackEventInvoker {
+    internal sealed class BrowseConfigClickInvoker {
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
         public Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.EventArgs, Microsoft.FSharp.Core.Unit>> callback;
 
-        public CallbackEventInvoker(Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.EventArgs, Microsoft.FSharp.Core.Unit>> callback) {
+        public BrowseConfigClickInvoker(Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.EventArgs, Microsoft.FSharp.Core.Unit>> callback) {
             this.callback = callback;
         }
 
@@ -123,14 +123,14 @@ public static partial class MainForm
     }
 
     [Serializable]
-    internal sealed class ClosureHandlerFactory : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.EventArgs, Microsoft.FSharp.Core.Unit>>, System.EventHandler> {
+    internal sealed class BrowseConfigClickHandlerFactory : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.EventArgs, Microsoft.FSharp.Core.Unit>>, System.EventHandler> {
         [System.Diagnostics.DebuggerNonUserCodeAttribute]
-        internal ClosureHandlerFactory() { }
+        internal BrowseConfigClickHandlerFactory() { }
         public override System.EventHandler Invoke(Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.EventArgs, Microsoft.FSharp.Core.Unit>> callback) {
-            return new System.EventHandler(new MainForm.CallbackEventInvoker(callback).Invoke);
+            return new System.EventHandler(new MainForm.BrowseConfigClickInvoker(callback).Invoke);
         }
 
-        internal static readonly MainForm.ClosureHandlerFactory Instance = new MainForm.ClosureHandlerFactory();
+        internal static readonly MainForm.BrowseConfigClickHandlerFactory Instance = new MainForm.BrowseConfigClickHandlerFactory();
     }
 
     /// <summary>
