@@ -187,11 +187,11 @@ public static partial class MainForm
     [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
     [System.Runtime.CompilerServices.SpecialName]
     [Microsoft.FSharp.Core.CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.Closure)]
-    internal sealed class CallbackEventInvoker2 {
+    internal sealed class TimerTickInvoker {
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
         public Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.EventArgs, Microsoft.FSharp.Core.Unit>> callback;
 
-        public CallbackEventInvoker2(Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.EventArgs, Microsoft.FSharp.Core.Unit>> callback) {
+        public TimerTickInvoker(Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.EventArgs, Microsoft.FSharp.Core.Unit>> callback) {
             this.callback = callback;
         }
 
@@ -201,14 +201,14 @@ public static partial class MainForm
     }
 
     [Serializable]
-    internal sealed class ClosureHandlerFactory2 : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.EventArgs, Microsoft.FSharp.Core.Unit>>, System.EventHandler> {
+    internal sealed class TimerTickHandlerFactory : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.EventArgs, Microsoft.FSharp.Core.Unit>>, System.EventHandler> {
         [System.Diagnostics.DebuggerNonUserCodeAttribute]
-        internal ClosureHandlerFactory2() { }
+        internal TimerTickHandlerFactory() { }
         public override System.EventHandler Invoke(Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.EventArgs, Microsoft.FSharp.Core.Unit>> callback) {
-            return new System.EventHandler(new MainForm.CallbackEventInvoker2(callback).Invoke);
+            return new System.EventHandler(new MainForm.TimerTickInvoker(callback).Invoke);
         }
 
-        internal static readonly MainForm.ClosureHandlerFactory2 Instance = new MainForm.ClosureHandlerFactory2();
+        internal static readonly MainForm.TimerTickHandlerFactory Instance = new MainForm.TimerTickHandlerFactory();
     }
 
     /// <summary>
@@ -265,11 +265,11 @@ public static partial class MainForm
     [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
     [System.Runtime.CompilerServices.SpecialName]
     [Microsoft.FSharp.Core.CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.Closure)]
-    internal sealed class CallbackEventInvoker3 {
+    internal sealed class LoadEventInvoker {
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
         public Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.EventArgs, Microsoft.FSharp.Core.Unit>> callback;
 
-        public CallbackEventInvoker3(Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.EventArgs, Microsoft.FSharp.Core.Unit>> callback) {
+        public LoadEventInvoker(Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.EventArgs, Microsoft.FSharp.Core.Unit>> callback) {
             this.callback = callback;
         }
 
@@ -279,14 +279,14 @@ public static partial class MainForm
     }
 
     [Serializable]
-    internal sealed class ClosureHandlerFactory3 : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.EventArgs, Microsoft.FSharp.Core.Unit>>, System.EventHandler> {
+    internal sealed class LoadEventHandlerFactory : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.EventArgs, Microsoft.FSharp.Core.Unit>>, System.EventHandler> {
         [System.Diagnostics.DebuggerNonUserCodeAttribute]
-        internal ClosureHandlerFactory3() { }
+        internal LoadEventHandlerFactory() { }
         public override System.EventHandler Invoke(Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.EventArgs, Microsoft.FSharp.Core.Unit>> callback) {
-            return new System.EventHandler(new MainForm.CallbackEventInvoker3(callback).Invoke);
+            return new System.EventHandler(new MainForm.LoadEventInvoker(callback).Invoke);
         }
 
-        internal static readonly MainForm.ClosureHandlerFactory3 Instance = new MainForm.ClosureHandlerFactory3();
+        internal static readonly MainForm.LoadEventHandlerFactory Instance = new MainForm.LoadEventHandlerFactory();
     }
 
     [Serializable]
@@ -359,11 +359,11 @@ public static partial class MainForm
     [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
     [System.Runtime.CompilerServices.SpecialName]
     [Microsoft.FSharp.Core.CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.Closure)]
-    internal sealed class CallbackEventInvoker4 {
+    internal sealed class ShownEventInvoker {
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
         public Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.EventArgs, Microsoft.FSharp.Core.Unit>> callback;
 
-        public CallbackEventInvoker4(Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.EventArgs, Microsoft.FSharp.Core.Unit>> callback) {
+        public ShownEventInvoker(Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.EventArgs, Microsoft.FSharp.Core.Unit>> callback) {
             this.callback = callback;
         }
 
@@ -373,14 +373,14 @@ public static partial class MainForm
     }
 
     [Serializable]
-    internal sealed class ClosureHandlerFactory4 : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.EventArgs, Microsoft.FSharp.Core.Unit>>, System.EventHandler> {
+    internal sealed class ShownEventHandlerFactory : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.EventArgs, Microsoft.FSharp.Core.Unit>>, System.EventHandler> {
         [System.Diagnostics.DebuggerNonUserCodeAttribute]
-        internal ClosureHandlerFactory4() { }
+        internal ShownEventHandlerFactory() { }
         public override System.EventHandler Invoke(Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.EventArgs, Microsoft.FSharp.Core.Unit>> callback) {
-            return new System.EventHandler(new MainForm.CallbackEventInvoker4(callback).Invoke);
+            return new System.EventHandler(new MainForm.ShownEventInvoker(callback).Invoke);
         }
 
-        internal static readonly MainForm.ClosureHandlerFactory4 Instance = new MainForm.ClosureHandlerFactory4();
+        internal static readonly MainForm.ShownEventHandlerFactory Instance = new MainForm.ShownEventHandlerFactory();
     }
 
     [Serializable]
@@ -471,11 +471,11 @@ public static partial class MainForm
     [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
     [System.Runtime.CompilerServices.SpecialName]
     [Microsoft.FSharp.Core.CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.Closure)]
-    internal sealed class CallbackEventInvoker5 {
+    internal sealed class FormClosingEventInvoker {
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
         public Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.Windows.Forms.FormClosingEventArgs, Microsoft.FSharp.Core.Unit>> callback;
 
-        public CallbackEventInvoker5(Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.Windows.Forms.FormClosingEventArgs, Microsoft.FSharp.Core.Unit>> callback) {
+        public FormClosingEventInvoker(Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.Windows.Forms.FormClosingEventArgs, Microsoft.FSharp.Core.Unit>> callback) {
             this.callback = callback;
         }
 
@@ -489,14 +489,14 @@ public static partial class MainForm
     /// FormClosing needs that delegate type.
     /// </summary>
     [Serializable]
-    internal sealed class ClosureHandlerFactory5 : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.Windows.Forms.FormClosingEventArgs, Microsoft.FSharp.Core.Unit>>, System.Windows.Forms.FormClosingEventHandler> {
+    internal sealed class FormClosingEventHandlerFactory : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.Windows.Forms.FormClosingEventArgs, Microsoft.FSharp.Core.Unit>>, System.Windows.Forms.FormClosingEventHandler> {
         [System.Diagnostics.DebuggerNonUserCodeAttribute]
-        internal ClosureHandlerFactory5() { }
+        internal FormClosingEventHandlerFactory() { }
         public override System.Windows.Forms.FormClosingEventHandler Invoke(Microsoft.FSharp.Core.FSharpFunc<object, Microsoft.FSharp.Core.FSharpFunc<System.Windows.Forms.FormClosingEventArgs, Microsoft.FSharp.Core.Unit>> callback) {
-            return new System.Windows.Forms.FormClosingEventHandler(new MainForm.CallbackEventInvoker5(callback).Invoke);
+            return new System.Windows.Forms.FormClosingEventHandler(new MainForm.FormClosingEventInvoker(callback).Invoke);
         }
 
-        internal static readonly MainForm.ClosureHandlerFactory5 Instance = new MainForm.ClosureHandlerFactory5();
+        internal static readonly MainForm.FormClosingEventHandlerFactory Instance = new MainForm.FormClosingEventHandlerFactory();
     }
 
     [Serializable]
