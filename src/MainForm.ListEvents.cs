@@ -324,11 +324,11 @@ public static partial class MainForm
     }
   }
 
-  internal sealed class ObjectEventInvokerB
+  internal sealed class ListGotFocusInvoker
   {
     public FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback;
 
-    public ObjectEventInvokerB(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) : base()
+    public ListGotFocusInvoker(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) : base()
     {
       this.callback = callback;
     }
@@ -343,22 +343,22 @@ public static partial class MainForm
   /// Separate factory for the GotFocus handler. It is interchangeable in shape with the other
   /// EventHandler factories.
   /// </summary>
-  internal sealed class ObjectEventHandlerFactoryB : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler>
+  internal sealed class ListGotFocusHandlerFactory : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler>
   {
-    internal static readonly ObjectEventHandlerFactoryB Instance;
+    internal static readonly ListGotFocusHandlerFactory Instance;
 
-    static ObjectEventHandlerFactoryB()
+    static ListGotFocusHandlerFactory()
     {
-      ObjectEventHandlerFactoryB.Instance = new ObjectEventHandlerFactoryB();
+      ListGotFocusHandlerFactory.Instance = new ListGotFocusHandlerFactory();
     }
 
-    internal ObjectEventHandlerFactoryB()
+    internal ListGotFocusHandlerFactory()
     {
     }
 
     public override EventHandler Invoke(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback)
     {
-      return new EventHandler(new ObjectEventInvokerB(callback).Invoke);
+      return new EventHandler(new ListGotFocusInvoker(callback).Invoke);
     }
   }
 
@@ -410,11 +410,11 @@ public static partial class MainForm
     }
   }
 
-  internal sealed class ObjectEventInvokerC
+  internal sealed class ListLostFocusInvoker
   {
     public FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback;
 
-    public ObjectEventInvokerC(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) : base()
+    public ListLostFocusInvoker(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) : base()
     {
       this.callback = callback;
     }
@@ -428,22 +428,22 @@ public static partial class MainForm
   /// <summary>
   /// Factory for the LostFocus handler.
   /// </summary>
-  internal sealed class ObjectEventHandlerFactoryC : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler>
+  internal sealed class ListLostFocusHandlerFactory : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler>
   {
-    internal static readonly ObjectEventHandlerFactoryC Instance;
+    internal static readonly ListLostFocusHandlerFactory Instance;
 
-    static ObjectEventHandlerFactoryC()
+    static ListLostFocusHandlerFactory()
     {
-      ObjectEventHandlerFactoryC.Instance = new ObjectEventHandlerFactoryC();
+      ListLostFocusHandlerFactory.Instance = new ListLostFocusHandlerFactory();
     }
 
-    internal ObjectEventHandlerFactoryC()
+    internal ListLostFocusHandlerFactory()
     {
     }
 
     public override EventHandler Invoke(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback)
     {
-      return new EventHandler(new ObjectEventInvokerC(callback).Invoke);
+      return new EventHandler(new ListLostFocusInvoker(callback).Invoke);
     }
   }
 
@@ -494,11 +494,11 @@ public static partial class MainForm
     }
   }
 
-  internal sealed class ObjectEventInvokerD
+  internal sealed class ChannelClickInvoker
   {
     public FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback;
 
-    public ObjectEventInvokerD(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) : base()
+    public ChannelClickInvoker(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) : base()
     {
       this.callback = callback;
     }
@@ -512,22 +512,22 @@ public static partial class MainForm
   /// <summary>
   /// Factory for the channel button's Click handler.
   /// </summary>
-  internal sealed class ObjectEventHandlerFactoryD : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler>
+  internal sealed class ChannelClickHandlerFactory : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler>
   {
-    internal static readonly ObjectEventHandlerFactoryD Instance;
+    internal static readonly ChannelClickHandlerFactory Instance;
 
-    static ObjectEventHandlerFactoryD()
+    static ChannelClickHandlerFactory()
     {
-      ObjectEventHandlerFactoryD.Instance = new ObjectEventHandlerFactoryD();
+      ChannelClickHandlerFactory.Instance = new ChannelClickHandlerFactory();
     }
 
-    internal ObjectEventHandlerFactoryD()
+    internal ChannelClickHandlerFactory()
     {
     }
 
     public override EventHandler Invoke(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback)
     {
-      return new EventHandler(new ObjectEventInvokerD(callback).Invoke);
+      return new EventHandler(new ChannelClickInvoker(callback).Invoke);
     }
   }
 
@@ -557,7 +557,7 @@ public static partial class MainForm
         ToolStripMenuItem item = this.@this.choiceItem(channel.Tag == 1 ? "Testing" : "Production");
         // The handler captures this loop's channel, so each item selects its own channel and not
         // the last one in the list.
-        CommonExtensions.AddToObservable<EventArgs>(RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new ChoiceClickAdder(item), new ChoiceClickRemover(item), ChoiceEventSource.Instance), new ChannelSelectHandler(this.@this, channel));
+        CommonExtensions.AddToObservable<EventArgs>(RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new ChannelChoiceClickAdder(item), new ChannelChoiceClickRemover(item), ChannelChoiceClickHandlerFactory.Instance), new ChannelSelectHandler(this.@this, channel));
         this.@this.channelMenu.Items.Add(item);
         // The list is advanced here rather than in the for header, so the head read above always
         // comes from the cell whose tail is tested.
@@ -569,11 +569,11 @@ public static partial class MainForm
     }
   }
 
-  internal sealed class ChoiceClickAdder : FSharpFunc<EventHandler, Unit>
+  internal sealed class ChannelChoiceClickAdder : FSharpFunc<EventHandler, Unit>
   {
     public ToolStripMenuItem entry;
 
-    internal ChoiceClickAdder(ToolStripMenuItem entry)
+    internal ChannelChoiceClickAdder(ToolStripMenuItem entry)
     {
       this.entry = entry;
     }
@@ -585,11 +585,11 @@ public static partial class MainForm
     }
   }
 
-  internal sealed class ChoiceClickRemover : FSharpFunc<EventHandler, Unit>
+  internal sealed class ChannelChoiceClickRemover : FSharpFunc<EventHandler, Unit>
   {
     public ToolStripMenuItem entry;
 
-    internal ChoiceClickRemover(ToolStripMenuItem entry)
+    internal ChannelChoiceClickRemover(ToolStripMenuItem entry)
     {
       this.entry = entry;
     }
@@ -604,11 +604,11 @@ public static partial class MainForm
   /// <summary>
   /// Invoker for the channel choice items' Click handlers.
   /// </summary>
-  internal sealed class ObjectEventInvokerE
+  internal sealed class ChannelChoiceClickInvoker
   {
     public FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback;
 
-    public ObjectEventInvokerE(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) : base()
+    public ChannelChoiceClickInvoker(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) : base()
     {
       this.callback = callback;
     }
@@ -620,19 +620,19 @@ public static partial class MainForm
   }
 
   /// <summary>
-  /// Builds the EventHandler for a channel choice item, through ObjectEventInvokerE.
+  /// Builds the EventHandler for a channel choice item, through ChannelChoiceClickInvoker.
   /// </summary>
-  internal sealed class ChoiceEventSource : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler>
+  internal sealed class ChannelChoiceClickHandlerFactory : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler>
   {
-    internal static readonly ChoiceEventSource Instance = new ChoiceEventSource();
+    internal static readonly ChannelChoiceClickHandlerFactory Instance = new ChannelChoiceClickHandlerFactory();
 
-    internal ChoiceEventSource()
+    internal ChannelChoiceClickHandlerFactory()
     {
     }
 
     public override EventHandler Invoke(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback)
     {
-      return new EventHandler(new ObjectEventInvokerE(callback).Invoke);
+      return new EventHandler(new ChannelChoiceClickInvoker(callback).Invoke);
     }
   }
 
