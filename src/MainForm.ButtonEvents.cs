@@ -342,11 +342,11 @@ public static partial class MainForm {
   }
 
   [Serializable]
-  internal sealed class MenuItemAddHandler : FSharpFunc<EventHandler, Unit> {
+  internal sealed class MirrorChoiceClickAdder : FSharpFunc<EventHandler, Unit> {
     public ToolStripMenuItem entry;
 
     [DebuggerNonUserCode]
-    internal MenuItemAddHandler(ToolStripMenuItem entry) {
+    internal MirrorChoiceClickAdder(ToolStripMenuItem entry) {
       this.entry = entry;
     }
 
@@ -358,11 +358,11 @@ public static partial class MainForm {
   }
 
   [Serializable]
-  internal sealed class MenuItemClickRemover : FSharpFunc<EventHandler, Unit> {
+  internal sealed class MirrorChoiceClickRemover : FSharpFunc<EventHandler, Unit> {
     public ToolStripMenuItem entry;
 
     [DebuggerNonUserCode]
-    internal MenuItemClickRemover(ToolStripMenuItem entry) {
+    internal MirrorChoiceClickRemover(ToolStripMenuItem entry) {
       this.entry = entry;
     }
 
@@ -376,11 +376,11 @@ public static partial class MainForm {
   [Serializable]
   [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
   [CompilerGenerated]
-  internal sealed class CallbackBridge {
+  internal sealed class MirrorChoiceClickInvoker {
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     public FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback;
 
-    public CallbackBridge(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) {
+    public MirrorChoiceClickInvoker(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) {
       this.callback = callback;
     }
 
@@ -390,25 +390,25 @@ public static partial class MainForm {
   }
 
   [Serializable]
-  internal sealed class CallbackBridgeFactory : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler> {
+  internal sealed class MirrorChoiceClickHandlerFactory : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler> {
     [DebuggerNonUserCode]
-    internal CallbackBridgeFactory() { }
+    internal MirrorChoiceClickHandlerFactory() { }
 
     public override EventHandler Invoke(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback) {
-      return new EventHandler(new CallbackBridge(callback).Invoke);
+      return new EventHandler(new MirrorChoiceClickInvoker(callback).Invoke);
     }
 
-    internal static readonly CallbackBridgeFactory Instance = new CallbackBridgeFactory();
+    internal static readonly MirrorChoiceClickHandlerFactory Instance = new MirrorChoiceClickHandlerFactory();
   }
 
   [Serializable]
-  internal sealed class ChoiceClickHandler : FSharpFunc<EventArgs, Unit> {
+  internal sealed class MirrorSelectHandler : FSharpFunc<EventArgs, Unit> {
     public FSharpOption<string> choice;
 
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     public LauncherForm @this;
 
-    internal ChoiceClickHandler(FSharpOption<string> choice, LauncherForm @this) {
+    internal MirrorSelectHandler(FSharpOption<string> choice, LauncherForm @this) {
       this.choice = choice;
       this.@this = @this;
     }

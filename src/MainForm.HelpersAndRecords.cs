@@ -59,9 +59,9 @@ public static partial class MainForm
   {
     MainForm.LauncherForm self = @this;
     System.Windows.Forms.ToolStripMenuItem item = self.choiceItem(text);
-    // Click is wrapped as an F# event so the ChoiceClickHandler observer can subscribe to it. The
+    // Click is wrapped as an F# event so the MirrorSelectHandler observer can subscribe to it. The
     // handler holds `choice` and the form for the lifetime of the item.
-    Microsoft.FSharp.Control.CommonExtensions.AddToObservable<System.EventArgs>(Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<System.EventHandler, System.EventArgs>(new MainForm.MenuItemAddHandler(item), new MainForm.MenuItemClickRemover(item), MainForm.CallbackBridgeFactory.Instance), new MainForm.ChoiceClickHandler(choice, self));
+    Microsoft.FSharp.Control.CommonExtensions.AddToObservable<System.EventArgs>(Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<System.EventHandler, System.EventArgs>(new MainForm.MirrorChoiceClickAdder(item), new MainForm.MirrorChoiceClickRemover(item), MainForm.MirrorChoiceClickHandlerFactory.Instance), new MainForm.MirrorSelectHandler(choice, self));
     return item;
   }
 
