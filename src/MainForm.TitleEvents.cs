@@ -162,14 +162,14 @@ public static partial class MainForm
 
     /// <summary>
     /// Subscription half of an F# event binding for HandleCreated; paired with
-    /// HandleCreatedUnsubscriber, which must be given the same delegate instance for removal to
+    /// HandleCreatedEventRemover, which must be given the same delegate instance for removal to
     /// take effect.
     /// </summary>
-    internal sealed class HandleCreatedSubscriber : FSharpFunc<EventHandler, Unit>
+    internal sealed class HandleCreatedEventAdder : FSharpFunc<EventHandler, Unit>
     {
         public LauncherForm eventTarget;
 
-        internal HandleCreatedSubscriber(LauncherForm eventTarget)
+        internal HandleCreatedEventAdder(LauncherForm eventTarget)
         {
             this.eventTarget = eventTarget;
         }
@@ -181,11 +181,11 @@ public static partial class MainForm
         }
     }
 
-    internal sealed class HandleCreatedUnsubscriber : FSharpFunc<EventHandler, Unit>
+    internal sealed class HandleCreatedEventRemover : FSharpFunc<EventHandler, Unit>
     {
         public LauncherForm eventTarget;
 
-        internal HandleCreatedUnsubscriber(LauncherForm eventTarget)
+        internal HandleCreatedEventRemover(LauncherForm eventTarget)
         {
             this.eventTarget = eventTarget;
         }
@@ -200,11 +200,11 @@ public static partial class MainForm
     /// <summary>
     /// Bridges a curried F# callback (sender, then args) to the .NET EventHandler signature.
     /// </summary>
-    internal sealed class EventArgsCallbackAdapter
+    internal sealed class HandleCreatedEventInvoker
     {
         public FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback;
 
-        public EventArgsCallbackAdapter(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback)
+        public HandleCreatedEventInvoker(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback)
         {
             this.callback = callback;
         }
@@ -221,17 +221,17 @@ public static partial class MainForm
     /// Builds a new delegate per callback; two handlers from the same callback are distinct
     /// delegates, so each must be unsubscribed with the instance it was subscribed with.
     /// </summary>
-    internal sealed class EventHandlerFactory : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler>
+    internal sealed class HandleCreatedEventHandlerFactory : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler>
     {
-        internal static readonly EventHandlerFactory Instance = new EventHandlerFactory();
+        internal static readonly HandleCreatedEventHandlerFactory Instance = new HandleCreatedEventHandlerFactory();
 
-        internal EventHandlerFactory()
+        internal HandleCreatedEventHandlerFactory()
         {
         }
 
         public override EventHandler Invoke(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback)
         {
-            return new EventHandler(new EventArgsCallbackAdapter(callback).Invoke);
+            return new EventHandler(new HandleCreatedEventInvoker(callback).Invoke);
         }
     }
 
@@ -252,11 +252,11 @@ public static partial class MainForm
         }
     }
 
-    internal sealed class PaintSubscriber : FSharpFunc<PaintEventHandler, Unit>
+    internal sealed class TitlesPaintAdder : FSharpFunc<PaintEventHandler, Unit>
     {
         public Panel listTitles;
 
-        internal PaintSubscriber(Panel listTitles)
+        internal TitlesPaintAdder(Panel listTitles)
         {
             this.listTitles = listTitles;
         }
@@ -268,11 +268,11 @@ public static partial class MainForm
         }
     }
 
-    internal sealed class PaintUnsubscriber : FSharpFunc<PaintEventHandler, Unit>
+    internal sealed class TitlesPaintRemover : FSharpFunc<PaintEventHandler, Unit>
     {
         public Panel listTitles;
 
-        internal PaintUnsubscriber(Panel listTitles)
+        internal TitlesPaintRemover(Panel listTitles)
         {
             this.listTitles = listTitles;
         }
@@ -284,11 +284,11 @@ public static partial class MainForm
         }
     }
 
-    internal sealed class PaintEventArgsCallbackAdapter
+    internal sealed class TitlesPaintInvoker
     {
         public FSharpFunc<object, FSharpFunc<PaintEventArgs, Unit>> callback;
 
-        public PaintEventArgsCallbackAdapter(FSharpFunc<object, FSharpFunc<PaintEventArgs, Unit>> callback)
+        public TitlesPaintInvoker(FSharpFunc<object, FSharpFunc<PaintEventArgs, Unit>> callback)
         {
             this.callback = callback;
         }
@@ -299,17 +299,17 @@ public static partial class MainForm
         }
     }
 
-    internal sealed class PaintHandlerFactory : FSharpFunc<FSharpFunc<object, FSharpFunc<PaintEventArgs, Unit>>, PaintEventHandler>
+    internal sealed class TitlesPaintHandlerFactory : FSharpFunc<FSharpFunc<object, FSharpFunc<PaintEventArgs, Unit>>, PaintEventHandler>
     {
-        internal static readonly PaintHandlerFactory Instance = new PaintHandlerFactory();
+        internal static readonly TitlesPaintHandlerFactory Instance = new TitlesPaintHandlerFactory();
 
-        internal PaintHandlerFactory()
+        internal TitlesPaintHandlerFactory()
         {
         }
 
         public override PaintEventHandler Invoke(FSharpFunc<object, FSharpFunc<PaintEventArgs, Unit>> callback)
         {
-            return new PaintEventHandler(new PaintEventArgsCallbackAdapter(callback).Invoke);
+            return new PaintEventHandler(new TitlesPaintInvoker(callback).Invoke);
         }
     }
 
@@ -335,11 +335,11 @@ public static partial class MainForm
         }
     }
 
-    internal sealed class ClickSubscriber : FSharpFunc<EventHandler, Unit>
+    internal sealed class CopyClickAdder : FSharpFunc<EventHandler, Unit>
     {
         public ToolStripMenuItem copyItem;
 
-        internal ClickSubscriber(ToolStripMenuItem copyItem)
+        internal CopyClickAdder(ToolStripMenuItem copyItem)
         {
             this.copyItem = copyItem;
         }
@@ -351,11 +351,11 @@ public static partial class MainForm
         }
     }
 
-    internal sealed class ClickUnsubscriber : FSharpFunc<EventHandler, Unit>
+    internal sealed class CopyClickRemover : FSharpFunc<EventHandler, Unit>
     {
         public ToolStripMenuItem copyItem;
 
-        internal ClickUnsubscriber(ToolStripMenuItem copyItem)
+        internal CopyClickRemover(ToolStripMenuItem copyItem)
         {
             this.copyItem = copyItem;
         }
@@ -367,11 +367,11 @@ public static partial class MainForm
         }
     }
 
-    internal sealed class ClickEventArgsCallbackAdapter
+    internal sealed class CopyClickInvoker
     {
         public FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback;
 
-        public ClickEventArgsCallbackAdapter(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback)
+        public CopyClickInvoker(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback)
         {
             this.callback = callback;
         }
@@ -382,17 +382,17 @@ public static partial class MainForm
         }
     }
 
-    internal sealed class ClickHandlerFactory : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler>
+    internal sealed class CopyClickHandlerFactory : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler>
     {
-        internal static readonly ClickHandlerFactory Instance = new ClickHandlerFactory();
+        internal static readonly CopyClickHandlerFactory Instance = new CopyClickHandlerFactory();
 
-        internal ClickHandlerFactory()
+        internal CopyClickHandlerFactory()
         {
         }
 
         public override EventHandler Invoke(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback)
         {
-            return new EventHandler(new ClickEventArgsCallbackAdapter(callback).Invoke);
+            return new EventHandler(new CopyClickInvoker(callback).Invoke);
         }
     }
 
