@@ -552,9 +552,9 @@ public static partial class MainForm
       {
         Channel channel = channels.HeadOrDefault;
 
-        // Tag 1 is labelled "Testing" and every other tag is labelled "Production", so any added
+        // Testing is labelled "Testing" and every other tag is labelled "Production", so any added
         // channel kind shows as Production until this test changes.
-        ToolStripMenuItem item = this.@this.choiceItem(channel.Tag == 1 ? "Testing" : "Production");
+        ToolStripMenuItem item = this.@this.choiceItem(channel.Tag == Channel.Tags.Testing ? "Testing" : "Production");
         // The handler captures this loop's channel, so each item selects its own channel and not
         // the last one in the list.
         CommonExtensions.AddToObservable<EventArgs>(RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new ChannelChoiceClickAdder(item), new ChannelChoiceClickRemover(item), ChannelChoiceClickHandlerFactory.Instance), new ChannelSelectHandler(this.@this, channel));
