@@ -48,7 +48,7 @@ public static partial class MainForm {
     /// <summary>
     /// Switches the interface to Russian; the F# click handler returns unit, given here as null.
     /// </summary>
-    public override Unit Invoke(EventArgs _arg13) {
+    public override Unit Invoke(EventArgs e) {
       ApplyLocale(@this, Locale.Ru);
 
       return null;
@@ -149,7 +149,7 @@ public static partial class MainForm {
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     public LauncherForm @this;
 
-    public override Unit Invoke(EventArgs _arg14) {
+    public override Unit Invoke(EventArgs e) {
       // Check order sets priority: a running download is cancelled first, then a running check,
       // and only with neither does the click act on the selected row, so one button serves as both
       // Cancel and Play/Download.
@@ -296,7 +296,7 @@ public static partial class MainForm {
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     public LauncherForm @this;
 
-    public override Unit Invoke(EventArgs _arg16) {
+    public override Unit Invoke(EventArgs e) {
       ToolStripItemCollection items = @this.mirrorMenu.Items;
 
       // The menu is rebuilt from scratch on every open, so the silent marks and notes reflect the
@@ -413,7 +413,7 @@ public static partial class MainForm {
       this.@this = @this;
     }
 
-    public override Unit Invoke(EventArgs _arg15) {
+    public override Unit Invoke(EventArgs e) {
       // The settings are replaced and saved only when the choice differs from the stored mirror,
       // so picking the current item again writes nothing; updateMirrors still runs either way.
       FSharpOption<string> current = @this.settings.Mirror;
@@ -515,7 +515,7 @@ public static partial class MainForm {
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     public LauncherForm @this;
 
-    public override Unit Invoke(EventArgs _arg17) {
+    public override Unit Invoke(EventArgs e) {
       FSharpOption<BuildRow> row = @this.selectedRow();
 
       // With no selected row, uninstall does nothing.
