@@ -174,14 +174,14 @@ public static partial class MainForm {
         switch (b.State.Tag) {
         case BuildState.Tags.Broken:
           if (@this.index != null && b.Entry != null)
-            @this.fire(new StartDownloadTask(@this, b));
+            @this.fire(new RecoverBuildTask(@this, b));
           else RaiseBuildSelected(@this, b, null);
           break;
         case BuildState.Tags.Available:
         // An available build and an incomplete download share one path: runDownload with false
         // as its second argument, where a recovery passes true.
         case BuildState.Tags.Incomplete:
-          @this.fire(new StartDownloadWithFlagTask(@this, b));
+          @this.fire(new DownloadOrResumeTask(@this, b));
           break;
         default:
           RaiseBuildSelected(@this, b, null);
@@ -194,13 +194,13 @@ public static partial class MainForm {
   }
 
   [Serializable]
-  internal sealed class StartDownloadTask : FSharpFunc<Unit, Task<Unit>> {
+  internal sealed class RecoverBuildTask : FSharpFunc<Unit, Task<Unit>> {
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     public LauncherForm @this;
 
     public BuildRow row;
 
-    internal StartDownloadTask(LauncherForm @this, BuildRow row) {
+    internal RecoverBuildTask(LauncherForm @this, BuildRow row) {
       this.@this = @this;
       this.row = row;
     }
@@ -212,13 +212,13 @@ public static partial class MainForm {
   }
 
   [Serializable]
-  internal sealed class StartDownloadWithFlagTask : FSharpFunc<Unit, Task<Unit>> {
+  internal sealed class DownloadOrResumeTask : FSharpFunc<Unit, Task<Unit>> {
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     public LauncherForm @this;
 
     public BuildRow row;
 
-    internal StartDownloadWithFlagTask(LauncherForm @this, BuildRow row) {
+    internal DownloadOrResumeTask(LauncherForm @this, BuildRow row) {
       this.@this = @this;
       this.row = row;
     }
