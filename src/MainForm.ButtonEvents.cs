@@ -158,16 +158,13 @@ public static partial class MainForm {
       var row = @this.selectedRow();
 
       if (download != null) {
-        var _ = download;
-        var d = _.Value;
+        var d = download.Value;
         d.cancel.Cancel();
       } else if (checking != null) {
-        var _ = checking;
-        var c = _.Value;
+        var c = checking.Value;
         c.cancel.Cancel();
       } else if (row != null) {
-        var _ = row;
-        var b = _.Value;
+        var b = row.Value;
 
         // A broken build is recovered only when both the index and the row's entry exist; without
         // them the click falls through to the plain build-selected path, which verifies it again.
@@ -320,11 +317,10 @@ public static partial class MainForm {
         if (@this.silentMirrors.Contains(item.Name))
           entry.ForeColor = Theme.dim;
 
-        var _ = @this.mirrorNotes.TryFind(item.Name);
+        var found = @this.mirrorNotes.TryFind(item.Name);
 
-        if (_ != null) {
-          var _2 = _;
-          var note = _2.Value;
+        if (found != null) {
+          var note = found.Value;
 
           // The note is shown in the shortcut-key column on the right of the item; mirrors without
           // a note leave that column empty.
@@ -521,10 +517,9 @@ public static partial class MainForm {
       // With no selected row, uninstall does nothing.
       if (row == null) {
       } else {
-        var _ = row;
-        var b2 = _.Value;
+        var b = row.Value;
 
-        @this.fire(new UninstallTask(@this, b2));
+        @this.fire(new UninstallTask(@this, b));
 
         return null;
       }
