@@ -306,18 +306,18 @@ public static partial class MainForm {
       FSharpList<MirrorUrl> urls = ListModule.Map(MirrorEntryToUrl.Instance, Mirrors.known(@this.layout, @this.keys, @this.options.mirrors2));
       // The rows come out in the order of the known mirror URLs, so the menu order follows
       // Mirrors.known, not the order in which entries arrived in @this.mirrors.
-      FSharpList<MirrorEntry> row = Presentation.inListOrder(urls, @this.mirrors);
+      FSharpList<MirrorEntry> rows = Presentation.inListOrder(urls, @this.mirrors);
 
-      foreach (var item in row) {
-        var title = MirrorEntryModule.title(item);
+      foreach (var mirror in rows) {
+        var title = MirrorEntryModule.title(mirror);
 
-        var entry = CreateChoiceMenuItem(@this, title, FSharpOption<string>.Some(item.Name));
+        var entry = CreateChoiceMenuItem(@this, title, FSharpOption<string>.Some(mirror.Name));
 
         // Silent mirrors stay listed and selectable; they are only drawn in the dimmed colour.
-        if (@this.silentMirrors.Contains(item.Name))
+        if (@this.silentMirrors.Contains(mirror.Name))
           entry.ForeColor = Theme.dim;
 
-        var found = @this.mirrorNotes.TryFind(item.Name);
+        var found = @this.mirrorNotes.TryFind(mirror.Name);
 
         if (found != null) {
           var note = found.Value;
