@@ -55,9 +55,7 @@ public static partial class MainForm
         public override System.Threading.Tasks.Task<Microsoft.FSharp.Core.Unit> Invoke(Microsoft.FSharp.Core.Unit unit) {
             // The channel is read when the task runs, not when it was queued, while the version
             // comes from the row captured at click time.
-            System.Threading.Tasks.Task<Microsoft.FSharp.Core.Unit> task = this.@this.play(this.@this.channel, row.Version);
-
-            return task;
+            return this.@this.play(this.@this.channel, row.Version);
         }
     }
 
@@ -421,9 +419,7 @@ public static partial class MainForm
         public override System.Threading.Tasks.Task<Microsoft.FSharp.Core.FSharpResult<Dramelin.Launcher.Launch.RootLauncher, Dramelin.Launcher.UpdateError>> Invoke(Microsoft.FSharp.Core.Unit unit) {
             // Passes CancellationToken.None, so this root maintenance cannot be cancelled from the
             // form, including during closing.
-            System.Threading.Tasks.Task<Microsoft.FSharp.Core.FSharpResult<Dramelin.Launcher.Launch.RootLauncher, Dramelin.Launcher.UpdateError>> task = Dramelin.Launcher.Launch.maintainRoot(this.@this.layout, System.Threading.CancellationToken.None);
-
-            return task;
+            return Dramelin.Launcher.Launch.maintainRoot(this.@this.layout, System.Threading.CancellationToken.None);
         }
     }
 
