@@ -412,7 +412,7 @@ public static partial class MainForm
     }
 
     [Serializable]
-    internal sealed class MaintainRootFunc2 : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, System.Threading.Tasks.Task<Microsoft.FSharp.Core.FSharpResult<Dramelin.Launcher.Launch.RootLauncher, Dramelin.Launcher.UpdateError>>> {
+    internal sealed class MaintainRootOnRefreshFunc : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, System.Threading.Tasks.Task<Microsoft.FSharp.Core.FSharpResult<Dramelin.Launcher.Launch.RootLauncher, Dramelin.Launcher.UpdateError>>> {
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
         public MainForm.LauncherForm @this;
 
@@ -602,7 +602,7 @@ public static partial class MainForm
         /// A failure of the first is shown and does not stop the check.
         /// </summary>
         public override async System.Threading.Tasks.Task<Microsoft.FSharp.Core.Unit> Invoke(Microsoft.FSharp.Core.Unit unit) {
-            Microsoft.FSharp.Core.FSharpResult<Dramelin.Launcher.Launch.RootLauncher, Dramelin.Launcher.UpdateError> root = await MainForm.background(new MainForm.MaintainRootFunc2 { @this = this.@this });
+            Microsoft.FSharp.Core.FSharpResult<Dramelin.Launcher.Launch.RootLauncher, Dramelin.Launcher.UpdateError> root = await MainForm.background(new MainForm.MaintainRootOnRefreshFunc { @this = this.@this });
             if (root.IsError) {
                 this.@this.showError(Dramelin.Launcher.UpdateErrorModule.message(root.ErrorValue));
             }
