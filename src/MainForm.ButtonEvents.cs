@@ -303,7 +303,7 @@ public static partial class MainForm {
       // The "Auto" item carries None as its choice, which clears the saved mirror; every other
       // item carries Some of the mirror's name.
       items.Add(CreateChoiceMenuItem(@this, "Auto", null));
-      FSharpList<MirrorUrl> urls = ListModule.Map(MirrorEntryToUrl.Instance, Mirrors.known(@this.layout, @this.keys, @this.options.mirrors2));
+      FSharpList<MirrorUrl> urls = ListModule.Map(MirrorEntryToUrl.Instance, Mirrors.known(@this.layout, @this.keys, @this.options.mirrors));
       // The rows come out in the order of the known mirror URLs, so the menu order follows
       // Mirrors.known, not the order in which entries arrived in @this.mirrors.
       FSharpList<MirrorEntry> rows = Presentation.inListOrder(urls, @this.mirrors);

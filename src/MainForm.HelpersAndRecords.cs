@@ -105,7 +105,7 @@ public static partial class MainForm
     [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
     internal string root;
     [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-    internal Dramelin.Launcher.Mirrors.Source mirrors2;
+    internal Dramelin.Launcher.Mirrors.Source mirrors;
     [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
     internal Dramelin.Launcher.ManifestRules rules;
 
@@ -118,7 +118,7 @@ public static partial class MainForm
     [Microsoft.FSharp.Core.CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.Field, 1)]
     public Dramelin.Launcher.Mirrors.Source Mirrors
     {
-      [System.Diagnostics.DebuggerNonUserCodeAttribute] get { return this.mirrors2; }
+      [System.Diagnostics.DebuggerNonUserCodeAttribute] get { return this.mirrors; }
     }
 
     [Microsoft.FSharp.Core.CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.Field, 2)]
@@ -131,7 +131,7 @@ public static partial class MainForm
     public StartOptions(string root, Dramelin.Launcher.Mirrors.Source mirrors, Dramelin.Launcher.ManifestRules rules)
     {
       this.root = root;
-      this.mirrors2 = mirrors;
+      this.mirrors = mirrors;
       this.rules = rules;
     }
 
@@ -167,7 +167,7 @@ public static partial class MainForm
           else
           {
             gcomp = Microsoft.FSharp.Core.LanguagePrimitives.GenericComparer;
-            int r0_1 = _.mirrors2.CompareTo(obj1.mirrors2, gcomp);
+            int r0_1 = _.mirrors.CompareTo(obj1.mirrors, gcomp);
             if (r0_1 < 0)
             {
               return r0_1;
@@ -227,7 +227,7 @@ public static partial class MainForm
           }
           else
           {
-            int r0_1 = _1.mirrors2.CompareTo(obj1.mirrors2, comp);
+            int r0_1 = _1.mirrors.CompareTo(obj1.mirrors, comp);
             if (r0_1 < 0)
             {
               return r0_1;
@@ -264,7 +264,7 @@ public static partial class MainForm
         MainForm.StartOptions _ = this;
         int num = 0;
         num = -1640531527 + (Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<Dramelin.Launcher.ManifestRules>(comp, _.rules) + ((num << 6) + (num >> 2)));
-        num = -1640531527 + (Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<Dramelin.Launcher.Mirrors.Source>(comp, _.mirrors2) + ((num << 6) + (num >> 2)));
+        num = -1640531527 + (Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<Dramelin.Launcher.Mirrors.Source>(comp, _.mirrors) + ((num << 6) + (num >> 2)));
         // A null Root counts as 0 so hashing never throws.
         num = -1640531527 + ((_.root == null ? 0 : _.root.GetHashCode()) + ((num << 6) + (num >> 2)));
         return num;
@@ -294,7 +294,7 @@ public static partial class MainForm
           MainForm.StartOptions obj1 = obj;
           if (string.Equals(_.root, obj1.root))
           {
-            if (Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<Dramelin.Launcher.Mirrors.Source>(comp, _.mirrors2, obj1.mirrors2))
+            if (Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<Dramelin.Launcher.Mirrors.Source>(comp, _.mirrors, obj1.mirrors))
             {
               return Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<Dramelin.Launcher.ManifestRules>(comp, _.rules, obj1.rules);
             }
@@ -342,7 +342,7 @@ public static partial class MainForm
           MainForm.StartOptions _ = this;
           MainForm.StartOptions obj1 = obj;
           // Stops at the first field that differs.
-          return string.Equals(_.root, obj1.root) && (_.mirrors2.Equals(obj1.mirrors2) && _.rules.Equals(obj1.rules));
+          return string.Equals(_.root, obj1.root) && (_.mirrors.Equals(obj1.mirrors) && _.rules.Equals(obj1.rules));
         }
         else
         {

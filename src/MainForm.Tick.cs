@@ -319,7 +319,7 @@ public static partial class MainForm
         public override global::System.Threading.Tasks.Task<global::Dramelin.Launcher.Mirrors.Refreshed> Invoke(Unit unitVar0)
         {
             LauncherForm @this = this.@this;
-            return global::Dramelin.Launcher.Mirrors.refresh(@this.client, @this.keys, @this.layout, @this.options.mirrors2, this.Channel3, this.held, CancellationToken.None);
+            return global::Dramelin.Launcher.Mirrors.refresh(@this.client, @this.keys, @this.layout, @this.options.mirrors, this.Channel3, this.held, CancellationToken.None);
         }
     }
 

@@ -577,7 +577,7 @@ public static partial class MainForm
                 return await refresh();
             // Every mirror in force, silent ones too (the picker dims them and notes "no answer"),
             // with those of a newer mirror list the refresh saved.
-            mirrors = global::Dramelin.Launcher.Mirrors.known(layout, keys, options.mirrors2);
+            mirrors = global::Dramelin.Launcher.Mirrors.known(layout, keys, options.mirrors);
             silentMirrors = global::Dramelin.Launcher.Presentation.silentMirrors(refreshed.Answers);
             mirrorNotes = global::Dramelin.Launcher.Presentation.mirrorNotes(refreshed.Answers);
             checkedAt = FSharpOption<DateTime>.Some(DateTime.Now);
@@ -643,7 +643,7 @@ public static partial class MainForm
             global::Dramelin.Launcher.Channel ch = channel;
             FSharpList<global::Dramelin.Launcher.MirrorEntry> from = global::Dramelin.Launcher.Presentation.downloadMirrors(mirrors, chosenMirror());
             global::System.Threading.CancellationTokenSource cancellation = new global::System.Threading.CancellationTokenSource();
-            FSharpList<global::Dramelin.Launcher.MirrorUrl> listed = ListModule.Map(global::MainForm.MirrorUrlSelector.Instance, global::Dramelin.Launcher.Mirrors.known(layout, keys, options.mirrors2));
+            FSharpList<global::Dramelin.Launcher.MirrorUrl> listed = ListModule.Map(global::MainForm.MirrorUrlSelector.Instance, global::Dramelin.Launcher.Mirrors.known(layout, keys, options.mirrors));
             download = FSharpOption<global::MainForm.ActiveDownload>.Some(new global::MainForm.ActiveDownload(ch, version, cancellation, entry != null ? entry.Value.TotalSize : null, repair, listed));
             latestProgress = null;
             speed.Reset();

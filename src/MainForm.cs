@@ -412,7 +412,7 @@ public static partial class MainForm
             fetchError = null;
             offlineSince = null;
             checkedAt = null;
-            mirrors = Dramelin.Launcher.Mirrors.known(layout, keys, options.mirrors2);
+            mirrors = Dramelin.Launcher.Mirrors.known(layout, keys, options.mirrors);
             silentMirrors = SetModule.Empty<string>();
             mirrorNotes = MapModule.Empty<string, string>();
             refreshing = false;

@@ -60,7 +60,7 @@ public static class Program
                 var path = args.TailOrNull.HeadOrDefault;
                 var newOpts = new StartOptions(
                     root: Path.GetFullPath(path),
-                    mirrors: opts.mirrors2,
+                    mirrors: opts.mirrors,
                     rules: opts.rules);
                 args = args.TailOrNull.TailOrNull;
                 opts = newOpts;
@@ -80,7 +80,7 @@ public static class Program
                 // The entry is labelled with the URL's authority taken from the parsed URL.
                 var entry = new MirrorEntry(MirrorUrlModule.authority(url), url);
                 FSharpList<MirrorEntry> mirrors;
-                switch (opts.mirrors2)
+                switch (opts.mirrors)
                 {
                     // The first --mirror-url replaces the built-in list with a list holding only
                     // this entry, so giving any mirror drops the defaults.
@@ -91,7 +91,7 @@ public static class Program
                     // keep command-line order. For example, "--mirror-url a --mirror-url b" gives
                     // [a; b].
                     default:
-                        var f = (Dramelin.Launcher.Mirrors.Source.Fixed)opts.mirrors2;
+                        var f = (Dramelin.Launcher.Mirrors.Source.Fixed)opts.mirrors;
                         mirrors = Operators.op_Append(f.Item, FSharpList<MirrorEntry>.Cons(entry, FSharpList<MirrorEntry>.Empty));
                         break;
                 }
@@ -110,7 +110,7 @@ public static class Program
                 args = args.TailOrNull;
                 var newOpts = new StartOptions(
                     root: opts.root,
-                    mirrors: opts.mirrors2,
+                    mirrors: opts.mirrors,
                     rules: new ManifestRules(true));
                 opts = newOpts;
                 continue;
