@@ -372,9 +372,9 @@ public static partial class MainForm
   internal sealed class ActiveDownload : System.IEquatable<MainForm.ActiveDownload>, System.Collections.IStructuralEquatable
   {
     [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-    internal Dramelin.Launcher.Channel channel3;
+    internal Dramelin.Launcher.Channel channel;
     [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-    internal Dramelin.Launcher.BuildVersion version3;
+    internal Dramelin.Launcher.BuildVersion version;
     [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
     internal System.Threading.CancellationTokenSource cancel;
     /// <summary>
@@ -384,20 +384,20 @@ public static partial class MainForm
     [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
     internal Microsoft.FSharp.Core.FSharpOption<long> totalBytes;
     [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-    internal bool repair2;
+    internal bool repair;
     [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
     internal Microsoft.FSharp.Collections.FSharpList<Dramelin.Launcher.MirrorUrl> listed;
 
     [Microsoft.FSharp.Core.CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.Field, 0)]
     internal Dramelin.Launcher.Channel Channel
     {
-      [System.Diagnostics.DebuggerNonUserCodeAttribute] get { return this.channel3; }
+      [System.Diagnostics.DebuggerNonUserCodeAttribute] get { return this.channel; }
     }
 
     [Microsoft.FSharp.Core.CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.Field, 1)]
     internal Dramelin.Launcher.BuildVersion Version
     {
-      [System.Diagnostics.DebuggerNonUserCodeAttribute] get { return this.version3; }
+      [System.Diagnostics.DebuggerNonUserCodeAttribute] get { return this.version; }
     }
 
     [Microsoft.FSharp.Core.CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.Field, 2)]
@@ -415,7 +415,7 @@ public static partial class MainForm
     [Microsoft.FSharp.Core.CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.Field, 4)]
     internal bool Repair
     {
-      [System.Diagnostics.DebuggerNonUserCodeAttribute] get { return this.repair2; }
+      [System.Diagnostics.DebuggerNonUserCodeAttribute] get { return this.repair; }
     }
 
     [Microsoft.FSharp.Core.CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.Field, 5)]
@@ -427,11 +427,11 @@ public static partial class MainForm
     [System.Diagnostics.CodeAnalysis.DynamicDependency(System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.PublicFields | System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.NonPublicFields | System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.PublicProperties | System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.NonPublicProperties, typeof(MainForm.ActiveDownload))]
     internal ActiveDownload(Dramelin.Launcher.Channel channel, Dramelin.Launcher.BuildVersion version, System.Threading.CancellationTokenSource cancel, Microsoft.FSharp.Core.FSharpOption<long> totalBytes, bool repair, Microsoft.FSharp.Collections.FSharpList<Dramelin.Launcher.MirrorUrl> listed)
     {
-      this.channel3 = channel;
-      this.version3 = version;
+      this.channel = channel;
+      this.version = version;
       this.cancel = cancel;
       this.totalBytes = totalBytes;
-      this.repair2 = repair;
+      this.repair = repair;
       this.listed = listed;
     }
 
@@ -451,11 +451,11 @@ public static partial class MainForm
         MainForm.ActiveDownload _ = this;
         int num = 0;
         num = -1640531527 + (Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<Microsoft.FSharp.Collections.FSharpList<Dramelin.Launcher.MirrorUrl>>(comp, _.listed) + ((num << 6) + (num >> 2)));
-        num = -1640531527 + ((_.repair2 ? 1 : 0) + ((num << 6) + (num >> 2)));
+        num = -1640531527 + ((_.repair ? 1 : 0) + ((num << 6) + (num >> 2)));
         num = -1640531527 + (Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<Microsoft.FSharp.Core.FSharpOption<long>>(comp, _.totalBytes) + ((num << 6) + (num >> 2)));
         num = -1640531527 + (Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<System.Threading.CancellationTokenSource>(comp, _.cancel) + ((num << 6) + (num >> 2)));
-        num = -1640531527 + (Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<Dramelin.Launcher.BuildVersion>(comp, _.version3) + ((num << 6) + (num >> 2)));
-        num = -1640531527 + (Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<Dramelin.Launcher.Channel>(comp, _.channel3) + ((num << 6) + (num >> 2)));
+        num = -1640531527 + (Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<Dramelin.Launcher.BuildVersion>(comp, _.version) + ((num << 6) + (num >> 2)));
+        num = -1640531527 + (Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<Dramelin.Launcher.Channel>(comp, _.channel) + ((num << 6) + (num >> 2)));
         return num;
       }
       else
@@ -477,9 +477,9 @@ public static partial class MainForm
         {
           MainForm.ActiveDownload _ = this;
           MainForm.ActiveDownload obj1 = obj;
-          if (Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<Dramelin.Launcher.Channel>(comp, _.channel3, obj1.channel3))
+          if (Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<Dramelin.Launcher.Channel>(comp, _.channel, obj1.channel))
           {
-            if (Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<Dramelin.Launcher.BuildVersion>(comp, _.version3, obj1.version3))
+            if (Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<Dramelin.Launcher.BuildVersion>(comp, _.version, obj1.version))
             {
               // The cancellation source is compared too. Records built with different sources are
               // unequal even when every other field matches.
@@ -487,7 +487,7 @@ public static partial class MainForm
               {
                 if (Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<Microsoft.FSharp.Core.FSharpOption<long>>(comp, _.totalBytes, obj1.totalBytes))
                 {
-                  if (_.repair2 == obj1.repair2)
+                  if (_.repair == obj1.repair)
                   {
                     return Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<Microsoft.FSharp.Collections.FSharpList<Dramelin.Launcher.MirrorUrl>>(comp, _.listed, obj1.listed);
                   }
@@ -549,7 +549,7 @@ public static partial class MainForm
         {
           MainForm.ActiveDownload _ = this;
           MainForm.ActiveDownload obj1 = obj;
-          return _.channel3.Equals(obj1.channel3) && (_.version3.Equals(obj1.version3) && (Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<System.Threading.CancellationTokenSource>(_.cancel, obj1.cancel) && (Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<Microsoft.FSharp.Core.FSharpOption<long>>(_.totalBytes, obj1.totalBytes) && (_.repair2 == obj1.repair2 && Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<Microsoft.FSharp.Collections.FSharpList<Dramelin.Launcher.MirrorUrl>>(_.listed, obj1.listed)))));
+          return _.channel.Equals(obj1.channel) && (_.version.Equals(obj1.version) && (Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<System.Threading.CancellationTokenSource>(_.cancel, obj1.cancel) && (Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<Microsoft.FSharp.Core.FSharpOption<long>>(_.totalBytes, obj1.totalBytes) && (_.repair == obj1.repair && Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<Microsoft.FSharp.Collections.FSharpList<Dramelin.Launcher.MirrorUrl>>(_.listed, obj1.listed)))));
         }
         else
         {
@@ -578,22 +578,22 @@ public static partial class MainForm
   internal sealed class ActiveCheck : System.IEquatable<MainForm.ActiveCheck>, System.Collections.IStructuralEquatable
   {
     [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-    internal Dramelin.Launcher.Channel channel2;
+    internal Dramelin.Launcher.Channel channel;
     [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-    internal Dramelin.Launcher.BuildVersion version2;
+    internal Dramelin.Launcher.BuildVersion version;
     [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
     internal System.Threading.CancellationTokenSource cancel;
 
     [Microsoft.FSharp.Core.CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.Field, 0)]
     internal Dramelin.Launcher.Channel Channel
     {
-      [System.Diagnostics.DebuggerNonUserCodeAttribute] get { return this.channel2; }
+      [System.Diagnostics.DebuggerNonUserCodeAttribute] get { return this.channel; }
     }
 
     [Microsoft.FSharp.Core.CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.Field, 1)]
     internal Dramelin.Launcher.BuildVersion Version
     {
-      [System.Diagnostics.DebuggerNonUserCodeAttribute] get { return this.version2; }
+      [System.Diagnostics.DebuggerNonUserCodeAttribute] get { return this.version; }
     }
 
     [Microsoft.FSharp.Core.CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.Field, 2)]
@@ -605,8 +605,8 @@ public static partial class MainForm
     [System.Diagnostics.CodeAnalysis.DynamicDependency(System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.PublicFields | System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.NonPublicFields | System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.PublicProperties | System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.NonPublicProperties, typeof(MainForm.ActiveCheck))]
     internal ActiveCheck(Dramelin.Launcher.Channel channel, Dramelin.Launcher.BuildVersion version, System.Threading.CancellationTokenSource cancel)
     {
-      this.channel2 = channel;
-      this.version2 = version;
+      this.channel = channel;
+      this.version = version;
       this.cancel = cancel;
     }
 
@@ -622,8 +622,8 @@ public static partial class MainForm
         MainForm.ActiveCheck _ = this;
         int num = 0;
         num = -1640531527 + (Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<System.Threading.CancellationTokenSource>(comp, _.cancel) + ((num << 6) + (num >> 2)));
-        num = -1640531527 + (Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<Dramelin.Launcher.BuildVersion>(comp, _.version2) + ((num << 6) + (num >> 2)));
-        num = -1640531527 + (Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<Dramelin.Launcher.Channel>(comp, _.channel2) + ((num << 6) + (num >> 2)));
+        num = -1640531527 + (Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<Dramelin.Launcher.BuildVersion>(comp, _.version) + ((num << 6) + (num >> 2)));
+        num = -1640531527 + (Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<Dramelin.Launcher.Channel>(comp, _.channel) + ((num << 6) + (num >> 2)));
         return num;
       }
       else
@@ -645,9 +645,9 @@ public static partial class MainForm
         {
           MainForm.ActiveCheck _ = this;
           MainForm.ActiveCheck obj1 = obj;
-          if (Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<Dramelin.Launcher.Channel>(comp, _.channel2, obj1.channel2))
+          if (Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<Dramelin.Launcher.Channel>(comp, _.channel, obj1.channel))
           {
-            if (Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<Dramelin.Launcher.BuildVersion>(comp, _.version2, obj1.version2))
+            if (Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<Dramelin.Launcher.BuildVersion>(comp, _.version, obj1.version))
             {
               // Because the source is part of equality, a new check for the same channel and
               // version is a different record.
@@ -696,7 +696,7 @@ public static partial class MainForm
         {
           MainForm.ActiveCheck _ = this;
           MainForm.ActiveCheck obj1 = obj;
-          return _.channel2.Equals(obj1.channel2) && (_.version2.Equals(obj1.version2) && Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<System.Threading.CancellationTokenSource>(_.cancel, obj1.cancel));
+          return _.channel.Equals(obj1.channel) && (_.version.Equals(obj1.version) && Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<System.Threading.CancellationTokenSource>(_.cancel, obj1.cancel));
         }
         else
         {

@@ -51,14 +51,14 @@ public static partial class MainForm
                         }
                         else
                         {
-                            if (download.Value.repair2)
+                            if (download.Value.repair)
                             {
                                 ActiveDownload repairing = download.Value;
                                 // While repairing, no plan text is shown until the total is known;
                                 // a zero total leaves the label as it was.
                                 if (value.TotalBytes > 0L)
                                 {
-                                    planText = FSharpOption<string>.Some(global::Dramelin.Launcher.Presentation.recoveringText(repairing.version3, global::Dramelin.Launcher.Presentation.inListOrder(repairing.listed, value.Mirrors), value.TotalBytes));
+                                    planText = FSharpOption<string>.Some(global::Dramelin.Launcher.Presentation.recoveringText(repairing.version, global::Dramelin.Launcher.Presentation.inListOrder(repairing.listed, value.Mirrors), value.TotalBytes));
                                 }
                                 else
                                 {
@@ -71,7 +71,7 @@ public static partial class MainForm
                                 // The amount passed here is the total minus what was carried, so
                                 // bytes counted as carried are not presented as still to download,
                                 // while the build's own total is passed separately.
-                                planText = FSharpOption<string>.Some(global::Dramelin.Launcher.Presentation.downloadingText(downloading.version3, global::Dramelin.Launcher.Presentation.inListOrder(downloading.listed, value.Mirrors), value.TotalBytes - value.Carried, downloading.totalBytes));
+                                planText = FSharpOption<string>.Some(global::Dramelin.Launcher.Presentation.downloadingText(downloading.version, global::Dramelin.Launcher.Presentation.inListOrder(downloading.listed, value.Mirrors), value.TotalBytes - value.Carried, downloading.totalBytes));
                             }
                         }
                         if (planText != null)

@@ -75,9 +75,9 @@ public static partial class MainForm
                 global::MainForm.ActiveDownload value = fSharpOption2.Value;
                 // A download counts for a row only when both its channel and its version match, so
                 // the same version number on the other channel is not shown as downloading.
-                if (value.channel3.Equals(channel, global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer))
+                if (value.channel.Equals(channel, global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer))
                 {
-                    return value.version3.Equals(row.Version, global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
+                    return value.version.Equals(row.Version, global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
                 }
                 return false;
             }
@@ -91,9 +91,9 @@ public static partial class MainForm
             {
                 global::Microsoft.FSharp.Core.FSharpOption<global::MainForm.ActiveCheck> fSharpOption2 = fSharpOption;
                 global::MainForm.ActiveCheck value = fSharpOption2.Value;
-                if (value.channel2.Equals(channel, global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer))
+                if (value.channel.Equals(channel, global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer))
                 {
-                    return value.version2.Equals(row.Version, global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
+                    return value.version.Equals(row.Version, global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
                 }
                 return false;
             }
@@ -109,7 +109,7 @@ public static partial class MainForm
             if (fSharpOption != null && isDownloading(row))
             {
                 global::MainForm.ActiveDownload value = fSharpOption.Value;
-                text = value.repair2 ? "Recovering" : "Downloading";
+                text = value.repair ? "Recovering" : "Downloading";
             }
             else
             {
