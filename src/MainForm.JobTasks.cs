@@ -61,7 +61,7 @@ public static partial class MainForm
         /// </summary>
         public Dramelin.Launcher.Builds.BuildRow row;
 
-        public Dramelin.Launcher.Channel channel4;
+        public Dramelin.Launcher.Channel channel;
 
         public bool online;
 
@@ -70,9 +70,9 @@ public static partial class MainForm
             LauncherForm self = this.@this;
             if (this.online)
             {
-                return Dramelin.Launcher.Changelogs.fetch(self.client, self.layout, this.channel4, this.row.Entry.Value, Dramelin.Launcher.Presentation.notesMirrors(self.mirrors, self.chosenMirror()), CancellationToken.None);
+                return Dramelin.Launcher.Changelogs.fetch(self.client, self.layout, this.channel, this.row.Entry.Value, Dramelin.Launcher.Presentation.notesMirrors(self.mirrors, self.chosenMirror()), CancellationToken.None);
             }
-            return System.Threading.Tasks.Task.FromResult(Dramelin.Launcher.Changelogs.readLocal(self.layout, this.channel4, this.row.Version));
+            return System.Threading.Tasks.Task.FromResult(Dramelin.Launcher.Changelogs.readLocal(self.layout, this.channel, this.row.Version));
         }
     }
 
@@ -110,7 +110,7 @@ public static partial class MainForm
         /// </summary>
         public Dramelin.Launcher.BuildVersion version;
 
-        public Dramelin.Launcher.Channel channel5;
+        public Dramelin.Launcher.Channel channel;
 
         /// <summary>
         /// This source is shared with whoever started the job, so cancelling it stops the running
@@ -129,7 +129,7 @@ public static partial class MainForm
             LauncherForm self = this.@this;
             try
             {
-                return System.Threading.Tasks.Task.FromResult(FSharpOption<FSharpResult<Dramelin.Launcher.Verify.Report, Dramelin.Launcher.UpdateError>>.Some(Dramelin.Launcher.Verify.check(self.layout, self.keys, self.options.rules, this.channel5, this.version, this.report, this.cancellation.Token)));
+                return System.Threading.Tasks.Task.FromResult(FSharpOption<FSharpResult<Dramelin.Launcher.Verify.Report, Dramelin.Launcher.UpdateError>>.Some(Dramelin.Launcher.Verify.check(self.layout, self.keys, self.options.rules, this.channel, this.version, this.report, this.cancellation.Token)));
             }
             catch (OperationCanceledException)
             {
@@ -155,7 +155,7 @@ public static partial class MainForm
         /// </summary>
         public Dramelin.Launcher.Mirror.SignedDocument<Dramelin.Launcher.Index> idx;
 
-        public Dramelin.Launcher.Channel channel6;
+        public Dramelin.Launcher.Channel channel;
 
         public FSharpList<Dramelin.Launcher.MirrorEntry> from;
 
@@ -170,10 +170,10 @@ public static partial class MainForm
             {
                 if (this.repair)
                 {
-                    FSharpResult<Dramelin.Launcher.Download.Repaired, Dramelin.Launcher.UpdateError> repaired = await Dramelin.Launcher.Download.repair(self.client, self.keys, self.layout, self.options.rules, this.idx, this.channel6, this.version, this.from, this.report, this.cancellation.Token);
+                    FSharpResult<Dramelin.Launcher.Download.Repaired, Dramelin.Launcher.UpdateError> repaired = await Dramelin.Launcher.Download.repair(self.client, self.keys, self.layout, self.options.rules, this.idx, this.channel, this.version, this.from, this.report, this.cancellation.Token);
                     return repaired.IsOk ? MainForm.JobOutcome.NewDone(Dramelin.Launcher.Presentation.repairedText(this.version, repaired.ResultValue)) : MainForm.JobOutcome.NewFailed(repaired.ErrorValue);
                 }
-                FSharpResult<Dramelin.Launcher.Download.Outcome, Dramelin.Launcher.UpdateError> installed = await Dramelin.Launcher.Download.install(self.client, self.keys, self.layout, self.options.rules, this.idx, this.channel6, this.version, this.from, this.report, this.cancellation.Token);
+                FSharpResult<Dramelin.Launcher.Download.Outcome, Dramelin.Launcher.UpdateError> installed = await Dramelin.Launcher.Download.install(self.client, self.keys, self.layout, self.options.rules, this.idx, this.channel, this.version, this.from, this.report, this.cancellation.Token);
                 return installed.IsOk ? MainForm.JobOutcome.NewDone(Dramelin.Launcher.Presentation.installedText(this.version, installed.ResultValue)) : MainForm.JobOutcome.NewFailed(installed.ErrorValue);
             }
             catch (OperationCanceledException)
@@ -196,14 +196,14 @@ public static partial class MainForm
         /// Removal takes no cancellation source, so once it starts it cannot be stopped through
         /// this closure.
         /// </summary>
-        public Dramelin.Launcher.Channel channel7;
+        public Dramelin.Launcher.Channel channel;
 
         public FSharpFunc<Dramelin.Launcher.Verify.Progress, Unit> report;
 
         public override System.Threading.Tasks.Task<FSharpResult<Dramelin.Launcher.Remove.Removed, Dramelin.Launcher.UpdateError>> Invoke(Unit unitVar0)
         {
             LauncherForm self = this.@this;
-            return System.Threading.Tasks.Task.FromResult(Dramelin.Launcher.Remove.uninstall(self.layout, self.keys, this.channel7, this.version, this.report));
+            return System.Threading.Tasks.Task.FromResult(Dramelin.Launcher.Remove.uninstall(self.layout, self.keys, this.channel, this.version, this.report));
         }
     }
 }

@@ -141,13 +141,13 @@ public static partial class MainForm
     [Serializable]
     internal sealed class VersionMatch : FSharpFunc<global::Dramelin.Launcher.Builds.BuildRow, bool>
     {
-        public global::Dramelin.Launcher.BuildVersion Version2;
+        public global::Dramelin.Launcher.BuildVersion version;
 
         [DebuggerNonUserCode]
-        internal VersionMatch(global::Dramelin.Launcher.BuildVersion v) { this.Version2 = v; }
+        internal VersionMatch(global::Dramelin.Launcher.BuildVersion version) { this.version = version; }
         public override bool Invoke(global::Dramelin.Launcher.Builds.BuildRow r)
         {
-            return r.Version.Equals(Version2, LanguagePrimitives.GenericEqualityComparer);
+            return r.Version.Equals(version, LanguagePrimitives.GenericEqualityComparer);
         }
     }
 
@@ -292,13 +292,13 @@ public static partial class MainForm
     [Serializable]
     internal sealed class BuildVersionFilter : FSharpFunc<global::Dramelin.Launcher.Builds.BuildRow, bool>
     {
-        public global::Dramelin.Launcher.BuildVersion Version3;
+        public global::Dramelin.Launcher.BuildVersion version;
 
         [DebuggerNonUserCode]
-        internal BuildVersionFilter(global::Dramelin.Launcher.BuildVersion v) { this.Version3 = v; }
+        internal BuildVersionFilter(global::Dramelin.Launcher.BuildVersion version) { this.version = version; }
         public override bool Invoke(global::Dramelin.Launcher.Builds.BuildRow r)
         {
-            return r.Version.Equals(Version3, LanguagePrimitives.GenericEqualityComparer);
+            return r.Version.Equals(version, LanguagePrimitives.GenericEqualityComparer);
         }
     }
 
@@ -308,7 +308,7 @@ public static partial class MainForm
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         public LauncherForm @this;
 
-        public global::Dramelin.Launcher.Channel Channel3;
+        public global::Dramelin.Launcher.Channel channel;
 
         public FSharpOption<global::Dramelin.Launcher.Mirror.SignedDocument<global::Dramelin.Launcher.Index>> held;
 
@@ -319,7 +319,7 @@ public static partial class MainForm
         public override global::System.Threading.Tasks.Task<global::Dramelin.Launcher.Mirrors.Refreshed> Invoke(Unit unitVar0)
         {
             LauncherForm @this = this.@this;
-            return global::Dramelin.Launcher.Mirrors.refresh(@this.client, @this.keys, @this.layout, @this.options.mirrors, this.Channel3, this.held, CancellationToken.None);
+            return global::Dramelin.Launcher.Mirrors.refresh(@this.client, @this.keys, @this.layout, @this.options.mirrors, this.channel, this.held, CancellationToken.None);
         }
     }
 

@@ -565,7 +565,7 @@ public static partial class MainForm
             global::Dramelin.Launcher.Mirrors.Refreshed refreshed;
             try
             {
-                refreshed = await global::MainForm.background(new global::MainForm.MirrorRefreshFunc { @this = this, Channel3 = ch, held = index });
+                refreshed = await global::MainForm.background(new global::MainForm.MirrorRefreshFunc { @this = this, channel = ch, held = index });
             }
             finally
             {
@@ -621,7 +621,7 @@ public static partial class MainForm
             FSharpMap<global::Dramelin.Launcher.Locale, string> texts;
             if (!changelogs.TryGetValue(key, out texts))
             {
-                texts = await global::MainForm.background(new global::MainForm.LocaleLoader { @this = this, row = row, channel4 = channel, online = index != null && row.Entry != null });
+                texts = await global::MainForm.background(new global::MainForm.LocaleLoader { @this = this, row = row, channel = channel, online = index != null && row.Entry != null });
                 // Nothing found is not kept, so a later look can still find the texts.
                 if (!texts.IsEmpty)
                     changelogs[key] = texts;
@@ -673,7 +673,7 @@ public static partial class MainForm
                             cancellation.Cancel();
                     }
                 }
-                outcome = cancellation.IsCancellationRequested ? global::MainForm.JobOutcome.Stopped : await global::MainForm.background(new global::MainForm.DownloadTask { @this = this, version = version, repair = repair, idx = idx, channel6 = ch, from = from, cancellation = cancellation, report = new global::MainForm.ProgressStateSetter { owner = this } });
+                outcome = cancellation.IsCancellationRequested ? global::MainForm.JobOutcome.Stopped : await global::MainForm.background(new global::MainForm.DownloadTask { @this = this, version = version, repair = repair, idx = idx, channel = ch, from = from, cancellation = cancellation, report = new global::MainForm.ProgressStateSetter { owner = this } });
             }
             finally
             {
@@ -720,7 +720,7 @@ public static partial class MainForm
             FSharpOption<FSharpResult<global::Dramelin.Launcher.Verify.Report, global::Dramelin.Launcher.UpdateError>> result;
             try
             {
-                result = await global::MainForm.background(new global::MainForm.VerifyTask { @this = this, version = row.Version, channel5 = ch, cancellation = cancellation, report = new global::MainForm.ProgressReporter { @this = this } });
+                result = await global::MainForm.background(new global::MainForm.VerifyTask { @this = this, version = row.Version, channel = ch, cancellation = cancellation, report = new global::MainForm.ProgressReporter { @this = this } });
             }
             finally
             {
@@ -755,7 +755,7 @@ public static partial class MainForm
             FSharpResult<global::Dramelin.Launcher.Remove.Removed, global::Dramelin.Launcher.UpdateError> result;
             try
             {
-                result = await global::MainForm.background(new global::MainForm.RemoveTask { @this = this, version = version, channel7 = ch, report = new global::MainForm.VerifyProgressStateSetter { owner = this } });
+                result = await global::MainForm.background(new global::MainForm.RemoveTask { @this = this, version = version, channel = ch, report = new global::MainForm.VerifyProgressStateSetter { owner = this } });
             }
             finally
             {
