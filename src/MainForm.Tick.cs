@@ -19,7 +19,6 @@ public static partial class MainForm
         /// </summary>
         internal void onTick()
         {
-            LauncherForm x = this;
             FSharpOption<global::Dramelin.Launcher.Download.Progress> latestProgress = this.latestProgress;
             if (latestProgress == null)
             {
@@ -38,7 +37,7 @@ public static partial class MainForm
                         // Only a single "done / total" field is shown in these stages, with no
                         // speed or time left.
                         figuresPanel.Fields = FSharpList<string>.Cons(FSharpFunc<string, string>.InvokeFast<string>(new MainForm.ComposedStringFuncFactory(format), global::Dramelin.Launcher.Presentation.sizeText(value.Bytes), global::Dramelin.Launcher.Presentation.sizeText(value.TotalBytes)), FSharpList<string>.Empty);
-                        x.setProgress(MainForm.ComputePercent(value.Bytes, value.TotalBytes));
+                        this.setProgress(MainForm.ComputePercent(value.Bytes, value.TotalBytes));
                         break;
                     }
                 case 3:
@@ -79,9 +78,9 @@ public static partial class MainForm
                             string text = planText.Value;
                             // The label is only rewritten when the text differs, so a tick with an
                             // unchanged plan does not call showInfo again.
-                            if (!string.Equals(text, ((Control)this.planLabel).Text))
+                            if (!string.Equals(text, this.planLabel.Text))
                             {
-                                x.showInfo(text);
+                                this.showInfo(text);
                             }
                         }
                         global::Dramelin.Launcher.Presentation.SpeedMeter meter = this.speed;
@@ -103,11 +102,11 @@ public static partial class MainForm
                         // A zero total in the transfer stage shows the bar as full instead of
                         // dividing by zero; the 1000 here and in the done stage suggests the bar
                         // runs from 0 to 1000, not 0 to 100.
-                        x.setProgress((value.TotalBytes == 0L) ? 1000 : MainForm.ComputePercent(value.Bytes, value.TotalBytes));
+                        this.setProgress((value.TotalBytes == 0L) ? 1000 : MainForm.ComputePercent(value.Bytes, value.TotalBytes));
                         break;
                     }
                 case 4:
-                    x.setProgress(1000);
+                    this.setProgress(1000);
                     break;
                 default:
                     // Clearing the fields leaves the progress bar at whatever value it last had.
@@ -126,14 +125,14 @@ public static partial class MainForm
     {
         [DebuggerNonUserCode]
         internal MaxItemWidth() { }
-        public override int Invoke(int w, ToolStripItem item)
+        public override int Invoke(int widest, ToolStripItem item)
         {
-            int val = item.GetPreferredSize(Size.Empty).Width;
-            if (w < val)
+            int width = item.GetPreferredSize(Size.Empty).Width;
+            if (widest < width)
             {
-                return val;
+                return width;
             }
-            return w;
+            return widest;
         }
         internal static readonly MainForm.MaxItemWidth Instance = new MainForm.MaxItemWidth();
     }
@@ -196,9 +195,9 @@ public static partial class MainForm
 
         [DebuggerNonUserCode]
         internal StringFuncStep(FSharpFunc<string, string> inner) { this.Inner = inner; }
-        public override string Invoke(string arg20)
+        public override string Invoke(string value)
         {
-            return Inner.Invoke(arg20);
+            return Inner.Invoke(value);
         }
     }
 
@@ -214,10 +213,10 @@ public static partial class MainForm
 
         [DebuggerNonUserCode]
         internal PartialStringApply(FSharpFunc<string, FSharpFunc<string, string>> first) { this.First = first; }
-        public override FSharpFunc<string, string> Invoke(string arg10)
+        public override FSharpFunc<string, string> Invoke(string value)
         {
-            FSharpFunc<string, string> clo = First.Invoke(arg10);
-            return new MainForm.StringFuncStep(clo);
+            FSharpFunc<string, string> next = First.Invoke(value);
+            return new MainForm.StringFuncStep(next);
         }
     }
 
@@ -229,9 +228,9 @@ public static partial class MainForm
 
         [DebuggerNonUserCode]
         internal StringFuncTail(FSharpFunc<string, string> last) { this.Last = last; }
-        public override string Invoke(string arg30)
+        public override string Invoke(string value)
         {
-            return Last.Invoke(arg30);
+            return Last.Invoke(value);
         }
     }
 
@@ -243,10 +242,10 @@ public static partial class MainForm
 
         [DebuggerNonUserCode]
         internal PartialStringApplyTwo(FSharpFunc<string, FSharpFunc<string, string>> second) { this.Second = second; }
-        public override FSharpFunc<string, string> Invoke(string arg20)
+        public override FSharpFunc<string, string> Invoke(string value)
         {
-            FSharpFunc<string, string> clo = Second.Invoke(arg20);
-            return new MainForm.StringFuncTail(clo);
+            FSharpFunc<string, string> next = Second.Invoke(value);
+            return new MainForm.StringFuncTail(next);
         }
     }
 
@@ -262,10 +261,10 @@ public static partial class MainForm
 
         [DebuggerNonUserCode]
         internal FallbackNoticeFormatter(FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> first) { this.First = first; }
-        public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string arg10)
+        public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string value)
         {
-            FSharpFunc<string, FSharpFunc<string, string>> clo = First.Invoke(arg10);
-            return new MainForm.PartialStringApplyTwo(clo);
+            FSharpFunc<string, FSharpFunc<string, string>> next = First.Invoke(value);
+            return new MainForm.PartialStringApplyTwo(next);
         }
     }
 
