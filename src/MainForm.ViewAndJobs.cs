@@ -24,17 +24,17 @@ public static partial class MainForm
             // Every item gets the larger of the widest item and the button's width less 2, so the
             // menu is never narrower than the button it drops from.
             itemWidth = widest >= fieldWidth ? widest : fieldWidth;
-            global::Microsoft.FSharp.Collections.FSharpList<global::System.Windows.Forms.ToolStripItem> fSharpList = toolStripItems;
+            global::Microsoft.FSharp.Collections.FSharpList<global::System.Windows.Forms.ToolStripItem> rest = toolStripItems;
             // Walks the F# list by hand: the loop stops at the empty list, whose tail is null, so
             // every real item is sized once.
-            for (global::Microsoft.FSharp.Collections.FSharpList<global::System.Windows.Forms.ToolStripItem> tailOrNull = fSharpList.TailOrNull; tailOrNull != null; tailOrNull = fSharpList.TailOrNull)
+            for (global::Microsoft.FSharp.Collections.FSharpList<global::System.Windows.Forms.ToolStripItem> tailOrNull = rest.TailOrNull; tailOrNull != null; tailOrNull = rest.TailOrNull)
             {
-                global::System.Windows.Forms.ToolStripItem headOrDefault = fSharpList.HeadOrDefault;
+                global::System.Windows.Forms.ToolStripItem item = rest.HeadOrDefault;
                 // AutoSize must be off, or the item recalculates its own size and ignores the
                 // width and height set next.
-                headOrDefault.AutoSize = false;
-                headOrDefault.Size = new global::System.Drawing.Size(itemWidth, field.Height);
-                fSharpList = tailOrNull;
+                item.AutoSize = false;
+                item.Size = new global::System.Drawing.Size(itemWidth, field.Height);
+                rest = tailOrNull;
             }
             menu.MinimumSize = new global::System.Drawing.Size(field.Width, 0);
             // Shown at the button's bottom-left corner so it drops down directly below it.
@@ -55,24 +55,22 @@ public static partial class MainForm
 
         internal global::Microsoft.FSharp.Core.FSharpOption<global::Dramelin.Launcher.Builds.BuildRow> selectedRow()
         {
-            global::Microsoft.FSharp.Core.FSharpOption<global::Dramelin.Launcher.BuildVersion> fSharpOption = this.selectedVersion();
-            if (fSharpOption == null)
+            global::Microsoft.FSharp.Core.FSharpOption<global::Dramelin.Launcher.BuildVersion> selected = this.selectedVersion();
+            if (selected == null)
             {
                 return null;
             }
-            global::Microsoft.FSharp.Core.FSharpOption<global::Dramelin.Launcher.BuildVersion> fSharpOption2 = fSharpOption;
-            global::Dramelin.Launcher.BuildVersion value = fSharpOption2.Value;
+            global::Dramelin.Launcher.BuildVersion value = selected.Value;
             // None when the selected version has no row in the current merged list.
             return global::Microsoft.FSharp.Collections.ListModule.TryFind<global::Dramelin.Launcher.Builds.BuildRow>(new global::MainForm.VersionMatch(value), list.Rows);
         }
 
         internal bool isDownloading(global::Dramelin.Launcher.Builds.BuildRow row)
         {
-            global::Microsoft.FSharp.Core.FSharpOption<global::MainForm.ActiveDownload> fSharpOption = download;
-            if (fSharpOption != null)
+            global::Microsoft.FSharp.Core.FSharpOption<global::MainForm.ActiveDownload> running = download;
+            if (running != null)
             {
-                global::Microsoft.FSharp.Core.FSharpOption<global::MainForm.ActiveDownload> fSharpOption2 = fSharpOption;
-                global::MainForm.ActiveDownload value = fSharpOption2.Value;
+                global::MainForm.ActiveDownload value = running.Value;
                 // A download counts for a row only when both its channel and its version match, so
                 // the same version number on the other channel is not shown as downloading.
                 if (value.channel.Equals(channel, global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer))
@@ -86,11 +84,10 @@ public static partial class MainForm
 
         internal bool isChecking(global::Dramelin.Launcher.Builds.BuildRow row)
         {
-            global::Microsoft.FSharp.Core.FSharpOption<global::MainForm.ActiveCheck> fSharpOption = checking;
-            if (fSharpOption != null)
+            global::Microsoft.FSharp.Core.FSharpOption<global::MainForm.ActiveCheck> running = checking;
+            if (running != null)
             {
-                global::Microsoft.FSharp.Core.FSharpOption<global::MainForm.ActiveCheck> fSharpOption2 = fSharpOption;
-                global::MainForm.ActiveCheck value = fSharpOption2.Value;
+                global::MainForm.ActiveCheck value = running.Value;
                 if (value.channel.Equals(channel, global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer))
                 {
                     return value.version.Equals(row.Version, global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
@@ -102,13 +99,13 @@ public static partial class MainForm
 
         internal string stateText(global::Dramelin.Launcher.Builds.BuildRow row)
         {
-            global::Microsoft.FSharp.Core.FSharpOption<global::MainForm.ActiveDownload> fSharpOption = download;
+            global::Microsoft.FSharp.Core.FSharpOption<global::MainForm.ActiveDownload> running = download;
             string text;
             // A running download takes priority over a running check, and both take priority over
             // the stored state of the row.
-            if (fSharpOption != null && isDownloading(row))
+            if (running != null && isDownloading(row))
             {
-                global::MainForm.ActiveDownload value = fSharpOption.Value;
+                global::MainForm.ActiveDownload value = running.Value;
                 text = value.repair ? "Recovering" : "Downloading";
             }
             else
@@ -174,11 +171,10 @@ public static partial class MainForm
         {
             // Does nothing if the version is not in the list, leaving the current selection as it
             // is.
-            global::Microsoft.FSharp.Core.FSharpOption<int> fSharpOption = global::Microsoft.FSharp.Collections.SeqModule.TryFindIndex<global::Dramelin.Launcher.BuildVersion>(new global::MainForm.SameVersionIndex(version), global::Microsoft.FSharp.Collections.SeqModule.Cast<global::Dramelin.Launcher.BuildVersion>(buildList.Items));
-            if (fSharpOption != null)
+            global::Microsoft.FSharp.Core.FSharpOption<int> found = global::Microsoft.FSharp.Collections.SeqModule.TryFindIndex<global::Dramelin.Launcher.BuildVersion>(new global::MainForm.SameVersionIndex(version), global::Microsoft.FSharp.Collections.SeqModule.Cast<global::Dramelin.Launcher.BuildVersion>(buildList.Items));
+            if (found != null)
             {
-                global::Microsoft.FSharp.Core.FSharpOption<int> fSharpOption2 = fSharpOption;
-                buildList.SelectedIndex = fSharpOption2.Value;
+                buildList.SelectedIndex = found.Value;
             }
         }
 
@@ -354,13 +350,12 @@ public static partial class MainForm
                 checkedLabel.Text = "Checking...";
                 return;
             }
-            FSharpOption<DateTime> checkedAt1 = checkedAt;
-            if (checkedAt1 != null)
+            if (checkedAt != null)
             {
-                DateTime dateTime1 = checkedAt1.Value;
+                DateTime checkedTime = checkedAt.Value;
                 // An invariant culture and a fixed pattern keep the timestamp the same on every
                 // system locale.
-                checkedLabel.Text = "Checked " + dateTime1.ToString("yyyy-MM-dd HH:mm", global::System.Globalization.CultureInfo.InvariantCulture);
+                checkedLabel.Text = "Checked " + checkedTime.ToString("yyyy-MM-dd HH:mm", global::System.Globalization.CultureInfo.InvariantCulture);
             }
             else
             {
@@ -383,9 +378,9 @@ public static partial class MainForm
         internal void updateMirrors()
         {
             // The mirror picker is shown only when there is more than one mirror to choose from.
-            bool flag = mirrors.Length > 1;
-            mirrorTitle.Visible = flag;
-            mirrorButton.Visible = flag;
+            bool several = mirrors.Length > 1;
+            mirrorTitle.Visible = several;
+            mirrorButton.Visible = several;
             mirrorButton.Text = global::Dramelin.Launcher.Presentation.mirrorLabel(mirrors, settings.Mirror);
         }
 
@@ -396,47 +391,47 @@ public static partial class MainForm
         })]
         internal void showNotes(global::Dramelin.Launcher.Builds.BuildRow row, FSharpMap<global::Dramelin.Launcher.Locale, string> texts)
         {
-            bool flag;
+            bool expected;
             FSharpOption<global::Dramelin.Launcher.IndexVersion> entry = row.Entry;
             // A changelog is expected unless the index entry lists none; a row with no index entry
             // still counts as possibly having one.
-            flag = (entry == null || !entry.Value.Changelogs.IsEmpty);
+            expected = (entry == null || !entry.Value.Changelogs.IsEmpty);
             enButton.Accent = notesLocale.Equals(global::Dramelin.Launcher.Locale.En, global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
             ruButton.Accent = notesLocale.Equals(global::Dramelin.Launcher.Locale.Ru, global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
-            global::Dramelin.Launcher.Changelogs.Shown shown = global::Dramelin.Launcher.Changelogs.choose(texts, notesLocale, flag);
-            string headOrDefault;
+            global::Dramelin.Launcher.Changelogs.Shown shown = global::Dramelin.Launcher.Changelogs.choose(texts, notesLocale, expected);
+            string notes;
             if (!shown.IsNoChangelog)
             {
                 if (!shown.IsNotAvailable)
                 {
                     global::Dramelin.Launcher.Changelogs.Shown.Text text = (global::Dramelin.Launcher.Changelogs.Shown.Text)shown;
-                    FSharpOption<global::Dramelin.Launcher.Locale> fSharpOption = text.fallbackFrom;
-                    if (fSharpOption != null)
+                    FSharpOption<global::Dramelin.Launcher.Locale> fallbackFrom = text.fallbackFrom;
+                    if (fallbackFrom != null)
                     {
-                        global::Dramelin.Launcher.Locale value3 = fSharpOption.Value;
-                        string text4 = text.text;
+                        global::Dramelin.Launcher.Locale wanted = fallbackFrom.Value;
+                        string body = text.text;
                         global::Dramelin.Launcher.Locale locale = text.locale;
-                        FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> fSharpFunc = PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>, Unit, string, string, Tuple<string, string, string>>("Not available in %s, showing %s\r\n\r\n%s"));
+                        FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> format = PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>, Unit, string, string, Tuple<string, string, string>>("Not available in %s, showing %s\r\n\r\n%s"));
                         // Locale tag 1 is Russian and everything else is English, for both the
                         // locale asked for and the locale shown.
-                        string str = (value3.Tag == 1) ? "Russian" : "English";
-                        headOrDefault = FSharpFunc<string, string>.InvokeFast<string, string>(new global::MainForm.FallbackNoticeFormatter(fSharpFunc), str, (locale.Tag == 1) ? "Russian" : "English", normalizeNewlines(text4));
+                        string wantedName = (wanted.Tag == 1) ? "Russian" : "English";
+                        notes = FSharpFunc<string, string>.InvokeFast<string, string>(new global::MainForm.FallbackNoticeFormatter(format), wantedName, (locale.Tag == 1) ? "Russian" : "English", normalizeNewlines(body));
                     }
                     else
                     {
-                        headOrDefault = normalizeNewlines(text.text);
+                        notes = normalizeNewlines(text.text);
                     }
                 }
                 else
                 {
-                    headOrDefault = "The changelog is not available offline";
+                    notes = "The changelog is not available offline";
                 }
             }
             else
             {
-                headOrDefault = "No changelog";
+                notes = "No changelog";
             }
-            notesBox.Text = headOrDefault;
+            notesBox.Text = notes;
         }
 
         internal void refreshView()
@@ -458,22 +453,22 @@ public static partial class MainForm
             // The last launched build on this channel is preferred, then the first installed or
             // local build, then the first row at all; an empty list selects nothing.
             FSharpList<global::Dramelin.Launcher.Builds.BuildRow> candidates = global::Microsoft.FSharp.Collections.ListModule.Filter<global::Dramelin.Launcher.Builds.BuildRow>(global::MainForm.InstalledOrLocalMatcher.Instance, list.Rows);
-            FSharpOption<global::Dramelin.Launcher.Builds.BuildRow> fSharpOption;
+            FSharpOption<global::Dramelin.Launcher.Builds.BuildRow> lastRow;
             var option = settings.LastLaunched;
             if (option != null
                 && option.Value.Item1.Equals(channel, global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer))
             {
                 var lastVersion = option.Value.Item2;
-                fSharpOption = global::Microsoft.FSharp.Collections.ListModule.TryFind<global::Dramelin.Launcher.Builds.BuildRow>(new global::MainForm.BuildVersionFilter(lastVersion), candidates);
+                lastRow = global::Microsoft.FSharp.Collections.ListModule.TryFind<global::Dramelin.Launcher.Builds.BuildRow>(new global::MainForm.BuildVersionFilter(lastVersion), candidates);
             }
             else
             {
-                fSharpOption = null;
+                lastRow = null;
             }
             var rows = list.Rows;
-            if (fSharpOption != null)
+            if (lastRow != null)
             {
-                select(fSharpOption.Value.Version);
+                select(lastRow.Value.Version);
             }
             else if (!candidates.IsEmpty)
             {
