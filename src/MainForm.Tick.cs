@@ -29,8 +29,8 @@ public static partial class MainForm
             // left, tag 4 fills the bar, and any other tag clears the figures.
             switch (value.Stage.Tag)
             {
-                case 1:
-                case 2:
+                case global::Dramelin.Launcher.Download.Stage.Tags.ScanningLocalFiles:
+                case global::Dramelin.Launcher.Download.Stage.Tags.Verifying:
                     {
                         global::Theme.Figures figuresPanel = this.figures;
                         FSharpFunc<string, FSharpFunc<string, string>> format = PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s / %s"));
@@ -40,7 +40,7 @@ public static partial class MainForm
                         this.setProgress(MainForm.ComputePercent(value.Bytes, value.TotalBytes));
                         break;
                     }
-                case 3:
+                case global::Dramelin.Launcher.Download.Stage.Tags.Downloading:
                     {
                         FSharpOption<string> planText;
                         FSharpOption<ActiveDownload> download = this.download;
@@ -105,7 +105,7 @@ public static partial class MainForm
                         this.setProgress((value.TotalBytes == 0L) ? 1000 : MainForm.ComputePercent(value.Bytes, value.TotalBytes));
                         break;
                     }
-                case 4:
+                case global::Dramelin.Launcher.Download.Stage.Tags.Finishing:
                     this.setProgress(1000);
                     break;
                 default:

@@ -126,12 +126,12 @@ public static partial class MainForm
             {
                 default:
                     return global::Theme.badgeInstalled;
-                case 1:
+                case global::Dramelin.Launcher.Builds.BuildState.Tags.Broken:
                     return global::Theme.badgeBroken;
-                case 4:
+                case global::Dramelin.Launcher.Builds.BuildState.Tags.LocalOnly:
                     return global::Theme.badgeOrphan;
-                case 2:
-                case 3:
+                case global::Dramelin.Launcher.Builds.BuildState.Tags.Incomplete:
+                case global::Dramelin.Launcher.Builds.BuildState.Tags.Available:
                     break;
             }
             return global::Theme.badgePlain;
@@ -260,8 +260,8 @@ public static partial class MainForm
             {
                 switch (state.Value.Tag)
                 {
-                    case 2:
-                    case 3:
+                    case global::Dramelin.Launcher.Builds.BuildState.Tags.Incomplete:
+                    case global::Dramelin.Launcher.Builds.BuildState.Tags.Available:
                         // States 2 and 3 need index data to act on, so without an index entry for
                         // the row, or with no index loaded, the button is disabled.
                         canDownload = hasIndex;
@@ -318,9 +318,9 @@ public static partial class MainForm
                 {
                     // Play is allowed for states 0, 1 and 4, the same states that stateColor shows
                     // as installed, broken and orphan; 2 and 3 cannot be launched.
-                    case 0:
-                    case 1:
-                    case 4:
+                    case global::Dramelin.Launcher.Builds.BuildState.Tags.Installed:
+                    case global::Dramelin.Launcher.Builds.BuildState.Tags.Broken:
+                    case global::Dramelin.Launcher.Builds.BuildState.Tags.LocalOnly:
                         canPlay = true;
                         break;
                     default:
@@ -414,8 +414,8 @@ public static partial class MainForm
                         FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> format = PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>, Unit, string, string, Tuple<string, string, string>>("Not available in %s, showing %s\r\n\r\n%s"));
                         // Locale tag 1 is Russian and everything else is English, for both the
                         // locale asked for and the locale shown.
-                        string wantedName = (wanted.Tag == 1) ? "Russian" : "English";
-                        notes = FSharpFunc<string, string>.InvokeFast<string, string>(new global::MainForm.FallbackNoticeFormatter(format), wantedName, (locale.Tag == 1) ? "Russian" : "English", normalizeNewlines(body));
+                        string wantedName = (wanted.Tag == global::Dramelin.Launcher.Locale.Tags.Ru) ? "Russian" : "English";
+                        notes = FSharpFunc<string, string>.InvokeFast<string, string>(new global::MainForm.FallbackNoticeFormatter(format), wantedName, (locale.Tag == global::Dramelin.Launcher.Locale.Tags.Ru) ? "Russian" : "English", normalizeNewlines(body));
                     }
                     else
                     {
@@ -485,7 +485,7 @@ public static partial class MainForm
             if (!ch.Equals(this.channel, global::Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer))
             {
                 channel = ch;
-                channelButton.Text = ((ch.Tag == 1) ? "Testing" : "Production");
+                channelButton.Text = ((ch.Tag == global::Dramelin.Launcher.Channel.Tags.Testing) ? "Testing" : "Production");
                 global::Dramelin.Launcher.Settings.LauncherConfig current = settings;
                 // Only the channel changes; the other saved settings are carried over. The save is
                 // started but not awaited.

@@ -453,7 +453,7 @@ public static partial class MainForm
             resp.Size = new Size(40, 40);
             channelTitle = title("Channel");
             channelTitle.Visible = channel.IsTesting;
-            channelButton = button(channel.Tag == 1 ? "Testing" : "Production", false);
+            channelButton = button(channel.Tag == Channel.Tags.Testing ? "Testing" : "Production", false);
             channelButton.Drop = true;
             channelButton.Visible = channel.IsTesting;
             channelButton.Anchor = AnchorStyles.Right;
@@ -513,8 +513,8 @@ public static partial class MainForm
             buildList.Font = nameFont;
             buildList.Dock = DockStyle.Fill;
             Theme.darkScrollBars(buildList);
-            enButton = button("EN", notesLocale.Tag != 1);
-            ruButton = button("RU", notesLocale.Tag == 1);
+            enButton = button("EN", notesLocale.Tag != Locale.Tags.Ru);
+            ruButton = button("RU", notesLocale.Tag == Locale.Tags.Ru);
             enButton.MinimumSize = new Size(44, 26);
             ruButton.MinimumSize = new Size(44, 26);
             enButton.Size = enButton.MinimumSize;
