@@ -21,11 +21,11 @@ public static partial class MainForm
     MainForm.LauncherForm self = @this;
     // Exactly one of the two buttons is accented for En or Ru. Any other locale leaves both
     // unaccented.
-    self.enButton.Accent = locale.Equals((object) Dramelin.Launcher.Locale.En, (System.Collections.IEqualityComparer) Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
-    self.ruButton.Accent = locale.Equals((object) Dramelin.Launcher.Locale.Ru, (System.Collections.IEqualityComparer) Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
+    self.enButton.Accent = locale.Equals(Dramelin.Launcher.Locale.En, Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
+    self.ruButton.Accent = locale.Equals(Dramelin.Launcher.Locale.Ru, Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
     // Stops repeat clicks on the already active language from rewriting settings and raising a
     // second LocaleChangedMessage.
-    if (!self.notesLocale.Equals((object) locale, (System.Collections.IEqualityComparer) Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer))
+    if (!self.notesLocale.Equals(locale, Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer))
     {
       // Updated before the save and the message, so listeners that read notesLocale see the new
       // value.
@@ -75,8 +75,8 @@ public static partial class MainForm
     // The arithmetic is done in float and the cast truncates toward zero, so results are never
     // rounded up. The DPI is read from the form's Graphics, which Mono has too (it lacks
     // Control.DeviceDpi).
-    using (System.Drawing.Graphics graphics = ((System.Windows.Forms.Control)self.form.contents).CreateGraphics())
-      return (int)((float)n * graphics.DpiX / 96f);
+    using (System.Drawing.Graphics graphics = self.form.contents.CreateGraphics())
+      return (int)(n * graphics.DpiX / 96f);
   }
 
   /// <summary>
@@ -277,7 +277,7 @@ public static partial class MainForm
 
     public sealed override int GetHashCode()
     {
-      return this.GetHashCode((System.Collections.IEqualityComparer) Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
+      return this.GetHashCode(Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
     }
 
     /// <summary>
@@ -466,7 +466,7 @@ public static partial class MainForm
 
     public sealed override int GetHashCode()
     {
-      return this.GetHashCode((System.Collections.IEqualityComparer) Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
+      return this.GetHashCode(Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
     }
 
     internal bool Equals(MainForm.ActiveDownload obj, System.Collections.IEqualityComparer comp)
@@ -634,7 +634,7 @@ public static partial class MainForm
 
     public sealed override int GetHashCode()
     {
-      return this.GetHashCode((System.Collections.IEqualityComparer) Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
+      return this.GetHashCode(Microsoft.FSharp.Core.LanguagePrimitives.GenericEqualityComparer);
     }
 
     internal bool Equals(MainForm.ActiveCheck obj, System.Collections.IEqualityComparer comp)
@@ -727,7 +727,7 @@ public static partial class MainForm
     /// reference.
     /// </summary>
     [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-    internal static readonly MainForm.JobOutcome _unique_Stopped = (MainForm.JobOutcome) new MainForm.JobOutcome._Stopped();
+    internal static readonly MainForm.JobOutcome _unique_Stopped = new MainForm.JobOutcome._Stopped();
 
     [System.Diagnostics.CodeAnalysis.DynamicDependency(System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.PublicFields|System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.NonPublicFields|System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.PublicNestedTypes|System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.NonPublicNestedTypes|System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.PublicProperties|System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.NonPublicProperties, typeof(JobOutcome))]
     [System.Diagnostics.DebuggerNonUserCodeAttribute]
@@ -743,7 +743,7 @@ public static partial class MainForm
     [Microsoft.FSharp.Core.CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.UnionCase, 0)]
     internal static MainForm.JobOutcome NewDone(string _text)
     {
-      return (MainForm.JobOutcome) new MainForm.JobOutcome.Done(_text);
+      return new MainForm.JobOutcome.Done(_text);
     }
 
     [System.Diagnostics.DebuggerNonUserCodeAttribute]
@@ -755,7 +755,7 @@ public static partial class MainForm
       {
         // A type test, so a null JobOutcome reference throws on property access instead of
         // returning false.
-        return (object) this is MainForm.JobOutcome.Done;
+        return this is MainForm.JobOutcome.Done;
       }
     }
 
@@ -766,7 +766,7 @@ public static partial class MainForm
     [Microsoft.FSharp.Core.CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.UnionCase, 1)]
     internal static MainForm.JobOutcome NewFailed(Dramelin.Launcher.UpdateError item)
     {
-      return (MainForm.JobOutcome) new MainForm.JobOutcome.Failed(item);
+      return new MainForm.JobOutcome.Failed(item);
     }
   }
 }

@@ -73,7 +73,7 @@ public static partial class MainForm
                         // Failed payloads are compared with the generic F# comparer, so
                         // UpdateError's structural ordering decides the result.
                         IComparer comp = LanguagePrimitives.GenericComparer;
-                        return failed.item.CompareTo((object)((Failed)obj).item, comp);
+                        return failed.item.CompareTo(((Failed)obj).item, comp);
                     }
                     return 0;
                 }
@@ -108,7 +108,7 @@ public static partial class MainForm
                     }
                     if (this is Failed failed)
                     {
-                        return failed.item.CompareTo((object)((Failed)other).item, comp);
+                        return failed.item.CompareTo(((Failed)other).item, comp);
                     }
                     return 0;
                 }
@@ -154,7 +154,7 @@ public static partial class MainForm
                     }
                     if (this is Failed failed)
                     {
-                        return failed.item.Equals((object)((Failed)obj).item, comp);
+                        return failed.item.Equals(((Failed)obj).item, comp);
                     }
                     return true;
                 }
