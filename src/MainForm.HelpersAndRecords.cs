@@ -30,13 +30,12 @@ public static partial class MainForm
       // Updated before the save and the message, so listeners that read notesLocale see the new
       // value.
       self.notesLocale = locale;
-      MainForm.LauncherForm target = self;
       Dramelin.Launcher.Settings.LauncherConfig config = self.settings;
       // Settings is rebuilt rather than edited. Channel, LastLaunched and Mirror are carried over
       // unchanged, and only the locale slot becomes Some(locale).
-      target.settings = new Dramelin.Launcher.Settings.LauncherConfig(config.Channel, config.LastLaunched, Microsoft.FSharp.Core.FSharpOption<Dramelin.Launcher.Locale>.Some(locale), config.Mirror);
+      self.settings = new Dramelin.Launcher.Settings.LauncherConfig(config.Channel, config.LastLaunched, Microsoft.FSharp.Core.FSharpOption<Dramelin.Launcher.Locale>.Some(locale), config.Mirror);
       // The returned task is not awaited, so the message below fires before the save has finished.
-      System.Threading.Tasks.Task<Microsoft.FSharp.Core.Unit> task = self.saveSettings();
+      self.saveSettings();
       self.fire(new MainForm.LocaleChangedMessage(self));
     }
   }
