@@ -679,14 +679,14 @@ public static partial class MainForm
             // Layout has to run before the notes box height is measured, or the rounding below
             // works from stale sizes.
             PerformLayout();
-            var n = notesBox.Font.Height;
+            var lineHeight = notesBox.Font.Height;
             // This is the leftover pixel height of a partial text line. For example, with a 15 px
             // font and a 100 px box, the leftover is 10, so the form grows by 5 px to show exactly
             // 7 whole lines. A zero font height skips the adjustment, which avoids dividing by
             // zero.
-            var rows = n > 0 ? notesBox.ClientSize.Height % n : 0;
-            if (rows > 0)
-                ClientSize = new Size(ClientSize.Width, ClientSize.Height + n - rows);
+            var leftover = lineHeight > 0 ? notesBox.ClientSize.Height % lineHeight : 0;
+            if (leftover > 0)
+                ClientSize = new Size(ClientSize.Width, ClientSize.Height + lineHeight - leftover);
             // Centring comes after the resize so the final size is the one that gets centred.
             CenterToScreen();
         }
