@@ -674,7 +674,7 @@ public static partial class MainForm
         {
             // Every override checks initStage first, so a call that arrives before the constructor
             // has finished initialising fields fails at once instead of reading null controls.
-            if (initStage < 1) Microsoft.FSharp.Core.LanguagePrimitives.IntrinsicFunctions.FailInit();
+            if (initStage < 1) LanguagePrimitives.IntrinsicFunctions.FailInit();
             base.OnLoad(e);
             // Layout has to run before the notes box height is measured, or the rounding below
             // works from stale sizes.
@@ -693,7 +693,7 @@ public static partial class MainForm
 
         protected override bool ProcessCmdKey(ref Message msg, Keys keys)
         {
-            if (initStage < 1) Microsoft.FSharp.Core.LanguagePrimitives.IntrinsicFunctions.FailInit();
+            if (initStage < 1) LanguagePrimitives.IntrinsicFunctions.FailInit();
             switch (keys)
             {
                 // The shortcut is consumed here, so child controls never see Ctrl+Alt+C.
@@ -706,7 +706,7 @@ public static partial class MainForm
 
         protected override void Dispose(bool disposing)
         {
-            if (initStage < 1) Microsoft.FSharp.Core.LanguagePrimitives.IntrinsicFunctions.FailInit();
+            if (initStage < 1) LanguagePrimitives.IntrinsicFunctions.FailInit();
             if (disposing)
             {
                 // Menus and the timer are not in the Controls collection, so base.Dispose would

@@ -56,7 +56,7 @@ public static class Program
                 // name.
                 if (args.TailOrNull.TailOrNull is null)
                     return FSharpResult<StartOptions, string>.NewError(
-                        Microsoft.FSharp.Core.PrintfModule.PrintFormatToStringThen<FSharpFunc<string, string>>(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string, string>, Microsoft.FSharp.Core.Unit, string, string, string>("unknown argument %s")).Invoke(head));
+                        PrintfModule.PrintFormatToStringThen<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("unknown argument %s")).Invoke(head));
                 var path = args.TailOrNull.HeadOrDefault;
                 var newOpts = new StartOptions(
                     root: Path.GetFullPath(path),
@@ -70,7 +70,7 @@ public static class Program
             {
                 if (args.TailOrNull.TailOrNull is null)
                     return FSharpResult<StartOptions, string>.NewError(
-                        Microsoft.FSharp.Core.PrintfModule.PrintFormatToStringThen<FSharpFunc<string, string>>(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string, string>, Microsoft.FSharp.Core.Unit, string, string, string>("unknown argument %s")).Invoke(head));
+                        PrintfModule.PrintFormatToStringThen<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("unknown argument %s")).Invoke(head));
                 var urlStr = args.TailOrNull.HeadOrDefault;
                 // A malformed URL stops parsing and returns the parser's own error text unchanged.
                 var urlResult = MirrorUrlModule.parse(urlStr);
@@ -116,7 +116,7 @@ public static class Program
                 continue;
             }
             return FSharpResult<StartOptions, string>.NewError(
-                Microsoft.FSharp.Core.PrintfModule.PrintFormatToStringThen<FSharpFunc<string, string>>(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string, string>, Microsoft.FSharp.Core.Unit, string, string, string>("unknown argument %s")).Invoke(head));
+                PrintfModule.PrintFormatToStringThen<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("unknown argument %s")).Invoke(head));
         }
     }
 }
