@@ -91,8 +91,8 @@ public static class Program
                     // keep command-line order. For example, "--mirror-url a --mirror-url b" gives
                     // [a; b].
                     default:
-                        var f = (Dramelin.Launcher.Mirrors.Source.Fixed)opts.mirrors;
-                        mirrors = Operators.op_Append(f.Item, FSharpList<MirrorEntry>.Cons(entry, FSharpList<MirrorEntry>.Empty));
+                        var fixedSource = (Dramelin.Launcher.Mirrors.Source.Fixed)opts.mirrors;
+                        mirrors = Operators.op_Append(fixedSource.Item, FSharpList<MirrorEntry>.Cons(entry, FSharpList<MirrorEntry>.Empty));
                         break;
                 }
                 var newOpts = new StartOptions(
