@@ -82,11 +82,11 @@ namespace Dramelin.Launcher
         /// </summary>
         internal static ManifestFile file(Json.JsonValue item)
         {
-            FSharpList<Tuple<string, Json.JsonValue>> fsharpList = Json.Read.obj("manifest file entry", item);
-            string ownedPath = Json.Read.str("manifest file path", Json.Read.field("manifest file entry", "path", fsharpList));
+            FSharpList<Tuple<string, Json.JsonValue>> entry = Json.Read.obj("manifest file entry", item);
+            string ownedPath = Json.Read.str("manifest file path", Json.Read.field("manifest file entry", "path", entry));
             string what = PrintfModule.PrintFormatToStringThen<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("file %A")).Invoke(ownedPath);
-            long size = Json.Read.nonNegative(what + " size", Json.Read.field(what, "size", fsharpList));
-            string sha256 = Json.Read.str(what + " sha256", Json.Read.field(what, "sha256", fsharpList));
+            long size = Json.Read.nonNegative(what + " size", Json.Read.field(what, "size", entry));
+            string sha256 = Json.Read.str(what + " sha256", Json.Read.field(what, "sha256", entry));
             // Upper-case digits are valid hex but fail this check, so digests in the document must
             // be written in lower case.
             if (ManifestModule.isSha256(sha256))
@@ -216,9 +216,9 @@ namespace Dramelin.Launcher
                 this.Inner = inner;
             }
 
-            public override Unit Invoke(string arg20)
+            public override Unit Invoke(string expected)
             {
-                return this.Inner.Invoke(arg20);
+                return this.Inner.Invoke(expected);
             }
         }
 
@@ -234,9 +234,9 @@ namespace Dramelin.Launcher
                 this.Inner = inner;
             }
 
-            public override FSharpFunc<string, Unit> Invoke(string arg10)
+            public override FSharpFunc<string, Unit> Invoke(string found)
             {
-                FSharpFunc<string, Unit> func = this.Inner.Invoke(arg10);
+                FSharpFunc<string, Unit> func = this.Inner.Invoke(found);
                 return new ManifestModule.StringSinkAdapter(func);
             }
         }
@@ -253,9 +253,9 @@ namespace Dramelin.Launcher
                 this.Inner = inner;
             }
 
-            public override Unit Invoke(string arg20)
+            public override Unit Invoke(string expected)
             {
-                return this.Inner.Invoke(arg20);
+                return this.Inner.Invoke(expected);
             }
         }
 
@@ -271,9 +271,9 @@ namespace Dramelin.Launcher
                 this.Inner = inner;
             }
 
-            public override FSharpFunc<string, Unit> Invoke(string arg10)
+            public override FSharpFunc<string, Unit> Invoke(string found)
             {
-                FSharpFunc<string, Unit> func = this.Inner.Invoke(arg10);
+                FSharpFunc<string, Unit> func = this.Inner.Invoke(found);
                 return new ManifestModule.StringLogAdapter(func);
             }
         }
