@@ -10,9 +10,8 @@ namespace Dramelin.Launcher
     public static partial class ManifestModule
     {
         /// <summary>
-        /// Upper bound of 8 MiB (8 × 1024 × 1024 = 8388608 bytes). ManifestJsonParser passes the
-        /// same literal to Json.parse rather than reading this property, so the two values must be
-        /// changed together.
+        /// Upper bound of 8 MiB (8 × 1024 × 1024 = 8388608 bytes). ManifestJsonParser passes it
+        /// to Json.parse.
         /// </summary>
         public static int maxBytes
         {
@@ -376,12 +375,12 @@ namespace Dramelin.Launcher
             }
 
             /// <summary>
-            /// Parses the bytes with the same 8388608-byte limit as maxBytes, then builds the
+            /// Parses the bytes with the maxBytes limit, then builds the
             /// manifest from the JSON tree using the captured rules, channel and version.
             /// </summary>
             public override Manifest Invoke(Unit unitVar0)
             {
-                return ManifestModule.fromJson(this.rules, this.channel, this.version, Json.parse(8388608, this.bytes));
+                return ManifestModule.fromJson(this.rules, this.channel, this.version, Json.parse(ManifestModule.maxBytes, this.bytes));
             }
         }
     }
