@@ -49,13 +49,13 @@ namespace Dramelin.Launcher
                 if (jInt.item > 1L)
                 {
                     long newer = jInt.item;
-                    FSharpFunc<string, FSharpFunc<long, FSharpFunc<long, Unit>>> fsharpFunc = Common.fail<FSharpFunc<string, FSharpFunc<long, FSharpFunc<long, Unit>>>, Unit>(new PrintfFormat<FSharpFunc<string, FSharpFunc<long, FSharpFunc<long, Unit>>>, Unit, string, Unit, Tuple<string, long, long>>("%s has schema %d, this launcher reads %d: a newer launcher is needed"));
-                    FSharpFunc<string, long>.InvokeFast<long, Unit>(fsharpFunc, what, newer, 1L);
+                    FSharpFunc<string, FSharpFunc<long, FSharpFunc<long, Unit>>> failNewer = Common.fail<FSharpFunc<string, FSharpFunc<long, FSharpFunc<long, Unit>>>, Unit>(new PrintfFormat<FSharpFunc<string, FSharpFunc<long, FSharpFunc<long, Unit>>>, Unit, string, Unit, Tuple<string, long, long>>("%s has schema %d, this launcher reads %d: a newer launcher is needed"));
+                    FSharpFunc<string, long>.InvokeFast<long, Unit>(failNewer, what, newer, 1L);
                     return;
                 }
             }
-            FSharpFunc<string, FSharpFunc<long, Unit>> fsharpFunc3 = Common.fail<FSharpFunc<string, FSharpFunc<long, Unit>>, Unit>(new PrintfFormat<FSharpFunc<string, FSharpFunc<long, Unit>>, Unit, string, Unit, Tuple<string, long>>("%s schema is not %d"));
-            Unit unit = FSharpFunc<string, long>.InvokeFast<Unit>(fsharpFunc3, what, 1L);
+            FSharpFunc<string, FSharpFunc<long, Unit>> failNotSupported = Common.fail<FSharpFunc<string, FSharpFunc<long, Unit>>, Unit>(new PrintfFormat<FSharpFunc<string, FSharpFunc<long, Unit>>, Unit, string, Unit, Tuple<string, long>>("%s schema is not %d"));
+            FSharpFunc<string, long>.InvokeFast<Unit>(failNotSupported, what, 1L);
         }
 
         [CompilationMapping(SourceConstructFlags.Value)]
@@ -76,19 +76,17 @@ namespace Dramelin.Launcher
         {
             // released_at is optional: an absent field gives None. When present, it must be a
             // string in the accepted UTC form.
-            FSharpOption<Json.JsonValue> fsharpOption = Json.Read.tryField("released_at", m);
+            FSharpOption<Json.JsonValue> field = Json.Read.tryField("released_at", m);
             FSharpOption<Json.JsonValue> optionValue;
-            if (fsharpOption != null)
+            if (field != null)
             {
-                optionValue = fsharpOption;
+                optionValue = field;
             }
             else
             {
-                FSharpOption<DateTime> fsharpOption2 = null;
-                return fsharpOption2;
+                return null;
             }
-            FSharpOption<Json.JsonValue> fsharpOption3 = optionValue;
-            Json.JsonValue value = fsharpOption3.Value;
+            Json.JsonValue value = optionValue.Value;
             string text = Json.Read.str(what + " released_at", value);
             Match match = DocRules.rfc3339Utc.Match(text);
             DateTime dateTime;
@@ -96,23 +94,23 @@ namespace Dramelin.Launcher
             // Groups[1].Value is empty and TryParseExact returns false, so both are tested
             // together below. Group 1 holds only the part down to whole seconds. AssumeUniversal
             // with AdjustToUniversal reads it as UTC and keeps it in UTC.
-            bool flag = DateTime.TryParseExact(match.Groups[1].Value, "yyyy'-'MM'-'dd'T'HH':'mm':'ss", (IFormatProvider)CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out dateTime);
-            if (match.Success && flag)
+            bool parsed = DateTime.TryParseExact(match.Groups[1].Value, "yyyy'-'MM'-'dd'T'HH':'mm':'ss", CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out dateTime);
+            if (match.Success && parsed)
             {
             }
             else
             {
                 Common.fail<FSharpFunc<string, FSharpFunc<string, Unit>>, Unit>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, Unit>>, Unit, string, Unit, Tuple<string, string>>("%s released_at %A is not an RFC 3339 UTC time")).Invoke(what).Invoke(text);
             }
-            string value2 = match.Groups[2].Value;
+            string fraction = match.Groups[2].Value;
             // Group 2 holds the fraction with its separator first. Dropping the separator,
             // right-padding with zeros and cutting to seven digits gives 100-ns ticks. ".5"
             // becomes 5000000 ticks (0.5 s), and ".123" becomes 1230000 ticks. Digits past the
             // seventh are cut off, not rounded.
-            long construction = value2.Length == 0 ? 0L : long.Parse((value2.Substring(1) + "000000").Substring(0, 7), (IFormatProvider)CultureInfo.InvariantCulture);
+            long ticks = fraction.Length == 0 ? 0L : long.Parse((fraction.Substring(1) + "000000").Substring(0, 7), CultureInfo.InvariantCulture);
             // The Kind is set to Utc explicitly so the returned value is always marked UTC after
             // the ticks are added.
-            DateTime result = DateTime.SpecifyKind(dateTime.AddTicks(construction), DateTimeKind.Utc);
+            DateTime result = DateTime.SpecifyKind(dateTime.AddTicks(ticks), DateTimeKind.Utc);
             return FSharpOption<DateTime>.Some(result);
         }
 
@@ -138,16 +136,16 @@ namespace Dramelin.Launcher
             // The Z is a quoted literal, so this parse checks only that the date and time exist,
             // for example rejecting month 13 or the 31st of a 30-day month. The parsed value
             // itself is not kept.
-            bool flag = DateTime.TryParseExact(text, "yyyy'-'MM'-'dd'T'HH':'mm':'ss'Z'", (IFormatProvider)CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out dateTime);
-            // The text must pass both the PublishedAtFormat pattern and the exact parse. Either
+            bool parsed = DateTime.TryParseExact(text, "yyyy'-'MM'-'dd'T'HH':'mm':'ss'Z'", CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out dateTime);
+            // The text must pass both the publishedAtFormat pattern and the exact parse. Either
             // failure is reported.
-            if (DocRules.publishedAtFormat.IsMatch(text) && flag)
+            if (DocRules.publishedAtFormat.IsMatch(text) && parsed)
             {
             }
             else
             {
-                FSharpFunc<string, FSharpFunc<string, Unit>> fsharpFunc = Common.fail<FSharpFunc<string, FSharpFunc<string, Unit>>, Unit>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, Unit>>, Unit, string, Unit, Tuple<string, string>>("%s published_at %A is not YYYY-MM-DDTHH:MM:SSZ"));
-                Unit unit = FSharpFunc<string, string>.InvokeFast<Unit>(fsharpFunc, what, text);
+                FSharpFunc<string, FSharpFunc<string, Unit>> failFormat = Common.fail<FSharpFunc<string, FSharpFunc<string, Unit>>, Unit>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, Unit>>, Unit, string, Unit, Tuple<string, string>>("%s published_at %A is not YYYY-MM-DDTHH:MM:SSZ"));
+                FSharpFunc<string, string>.InvokeFast<Unit>(failFormat, what, text);
             }
             // The original string is returned as written, not the parsed DateTime, so callers see
             // exactly the text in the document.
