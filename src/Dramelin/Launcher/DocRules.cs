@@ -168,9 +168,9 @@ namespace Dramelin.Launcher
                 this.Inner = inner;
             }
 
-            public override Unit Invoke(long arg30)
+            public override Unit Invoke(long supported)
             {
-                return this.Inner.Invoke(arg30);
+                return this.Inner.Invoke(supported);
             }
         }
 
@@ -186,9 +186,9 @@ namespace Dramelin.Launcher
                 this.Inner = inner;
             }
 
-            public override FSharpFunc<long, Unit> Invoke(long arg20)
+            public override FSharpFunc<long, Unit> Invoke(long schema)
             {
-                FSharpFunc<long, Unit> result = this.Inner.Invoke(arg20);
+                FSharpFunc<long, Unit> result = this.Inner.Invoke(schema);
                 return new DocRules.LongSinkWrapper(result);
             }
         }
@@ -205,9 +205,9 @@ namespace Dramelin.Launcher
                 this.Inner = inner;
             }
 
-            public override FSharpFunc<long, FSharpFunc<long, Unit>> Invoke(string arg10)
+            public override FSharpFunc<long, FSharpFunc<long, Unit>> Invoke(string what)
             {
-                FSharpFunc<long, FSharpFunc<long, Unit>> result = this.Inner.Invoke(arg10);
+                FSharpFunc<long, FSharpFunc<long, Unit>> result = this.Inner.Invoke(what);
                 return new DocRules.CurriedLongSink(result);
             }
         }
@@ -224,9 +224,9 @@ namespace Dramelin.Launcher
                 this.Inner = inner;
             }
 
-            public override Unit Invoke(long arg20)
+            public override Unit Invoke(long supported)
             {
-                return this.Inner.Invoke(arg20);
+                return this.Inner.Invoke(supported);
             }
         }
 
@@ -242,9 +242,9 @@ namespace Dramelin.Launcher
                 this.Inner = inner;
             }
 
-            public override FSharpFunc<long, Unit> Invoke(string arg10)
+            public override FSharpFunc<long, Unit> Invoke(string what)
             {
-                FSharpFunc<long, Unit> result = this.Inner.Invoke(arg10);
+                FSharpFunc<long, Unit> result = this.Inner.Invoke(what);
                 return new DocRules.LongSinkAdapter(result);
             }
         }
@@ -261,9 +261,9 @@ namespace Dramelin.Launcher
                 this.Inner = inner;
             }
 
-            public override Unit Invoke(string arg20)
+            public override Unit Invoke(string text)
             {
-                return this.Inner.Invoke(arg20);
+                return this.Inner.Invoke(text);
             }
         }
 
@@ -279,9 +279,9 @@ namespace Dramelin.Launcher
                 this.Inner = inner;
             }
 
-            public override FSharpFunc<string, Unit> Invoke(string arg10)
+            public override FSharpFunc<string, Unit> Invoke(string what)
             {
-                FSharpFunc<string, Unit> result = this.Inner.Invoke(arg10);
+                FSharpFunc<string, Unit> result = this.Inner.Invoke(what);
                 return new DocRules.StringSinkWrapper(result);
             }
         }
@@ -298,9 +298,9 @@ namespace Dramelin.Launcher
                 this.Inner = inner;
             }
 
-            public override Unit Invoke(string arg20)
+            public override Unit Invoke(string text)
             {
-                return this.Inner.Invoke(arg20);
+                return this.Inner.Invoke(text);
             }
         }
 
@@ -316,9 +316,9 @@ namespace Dramelin.Launcher
                 this.Inner = inner;
             }
 
-            public override FSharpFunc<string, Unit> Invoke(string arg10)
+            public override FSharpFunc<string, Unit> Invoke(string what)
             {
-                FSharpFunc<string, Unit> result = this.Inner.Invoke(arg10);
+                FSharpFunc<string, Unit> result = this.Inner.Invoke(what);
                 return new DocRules.StringCheckAdapter(result);
             }
         }
