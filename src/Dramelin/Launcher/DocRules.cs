@@ -13,8 +13,7 @@ namespace Dramelin.Launcher
     internal static class DocRules
     {
         /// <summary>
-        /// schema compares against the literal 1 rather than this property, so both must change
-        /// together to support a new schema.
+        /// The one schema this launcher reads; schema compares against it.
         /// </summary>
         internal static long supportedSchema
         {
@@ -40,22 +39,22 @@ namespace Dramelin.Launcher
             if (jsonValue.IsJInt)
             {
                 Json.JsonValue.JInt jInt = (Json.JsonValue.JInt)jsonValue;
-                if (jInt.item == 1L)
+                if (jInt.item == supportedSchema)
                 {
                     return;
                 }
                 // Only a value above 1 gets the message asking for a newer launcher. Zero,
                 // negative values and non-integers fall through to the generic "is not 1" message.
-                if (jInt.item > 1L)
+                if (jInt.item > supportedSchema)
                 {
                     long newer = jInt.item;
                     FSharpFunc<string, FSharpFunc<long, FSharpFunc<long, Unit>>> failNewer = Common.fail<FSharpFunc<string, FSharpFunc<long, FSharpFunc<long, Unit>>>, Unit>(new PrintfFormat<FSharpFunc<string, FSharpFunc<long, FSharpFunc<long, Unit>>>, Unit, string, Unit, Tuple<string, long, long>>("%s has schema %d, this launcher reads %d: a newer launcher is needed"));
-                    FSharpFunc<string, long>.InvokeFast<long, Unit>(failNewer, what, newer, 1L);
+                    FSharpFunc<string, long>.InvokeFast<long, Unit>(failNewer, what, newer, supportedSchema);
                     return;
                 }
             }
             FSharpFunc<string, FSharpFunc<long, Unit>> failNotSupported = Common.fail<FSharpFunc<string, FSharpFunc<long, Unit>>, Unit>(new PrintfFormat<FSharpFunc<string, FSharpFunc<long, Unit>>, Unit, string, Unit, Tuple<string, long>>("%s schema is not %d"));
-            FSharpFunc<string, long>.InvokeFast<Unit>(failNotSupported, what, 1L);
+            FSharpFunc<string, long>.InvokeFast<Unit>(failNotSupported, what, supportedSchema);
         }
 
         [CompilationMapping(SourceConstructFlags.Value)]
