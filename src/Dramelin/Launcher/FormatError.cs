@@ -31,7 +31,7 @@ namespace Dramelin.Launcher
         [DebuggerNonUserCode]
         protected FormatError(SerializationInfo info, StreamingContext context) : base(info, context) { }
 
-        [CompilationMapping(SourceConstructFlags.Field, (int)0)]
+        [CompilationMapping(SourceConstructFlags.Field, 0)]
         public string Data0
         {
             get
@@ -52,15 +52,15 @@ namespace Dramelin.Launcher
 
         public int GetHashCode(IEqualityComparer comp)
         {
-            if ((object)this != null)
+            if (this != null)
             {
-                int a = 0;
-                int c = -1640531527;
-                string b = ((FormatError)(object)this).Data0;
-                // a is still 0 here, so the shift terms add nothing: the hash is -1640531527 plus
-                // Data0's hash, or exactly -1640531527 when Data0 is null.
-                a = c + ((b != null ? ((object)b).GetHashCode() : 0) + ((a << 6) + (a >> 2)));
-                return a;
+                int hash = 0;
+                int seed = -1640531527;
+                string data = this.Data0;
+                // hash is still 0 here, so the shift terms add nothing: the hash is -1640531527
+                // plus Data0's hash, or exactly -1640531527 when Data0 is null.
+                hash = seed + ((data != null ? data.GetHashCode() : 0) + ((hash << 6) + (hash >> 2)));
+                return hash;
             }
             else
             {
@@ -70,48 +70,46 @@ namespace Dramelin.Launcher
 
         public override int GetHashCode()
         {
-            return this.GetHashCode((IEqualityComparer)LanguagePrimitives.GenericEqualityComparer);
+            return this.GetHashCode(LanguagePrimitives.GenericEqualityComparer);
         }
 
         public bool Equals(Exception obj, IEqualityComparer comp)
         {
-            if ((object)this != null)
+            if (this != null)
             {
                 // Equal only to another FormatError whose Data0 matches by ordinal string
                 // comparison; comp is not consulted, and two null Data0 values match.
-                return (object)obj != null && ((object)obj is FormatError && string.Equals(((FormatError)(object)this).Data0, ((FormatError)(object)obj).Data0));
+                return obj != null && (obj is FormatError && string.Equals(this.Data0, ((FormatError)obj).Data0));
             }
             else
             {
-                return !((object)obj != null);
+                return !(obj != null);
             }
         }
 
         public bool Equals(object obj, IEqualityComparer comp)
         {
-            FormatError b = this;
-            Exception a = obj as Exception;
-            return (object)a != null && b.Equals(a, comp);
+            Exception other = obj as Exception;
+            return other != null && this.Equals(other, comp);
         }
 
         public bool Equals(Exception obj)
         {
-            if ((object)this != null)
+            if (this != null)
             {
-                return (object)obj != null && ((object)obj is FormatError && string.Equals(((FormatError)(object)this).Data0, ((FormatError)(object)obj).Data0));
+                return obj != null && (obj is FormatError && string.Equals(this.Data0, ((FormatError)obj).Data0));
             }
             else
             {
-                return !((object)obj != null);
+                return !(obj != null);
             }
         }
 
         public override bool Equals(object obj)
         {
-            FormatError b = this;
-            Exception a = obj as Exception;
+            Exception other = obj as Exception;
             // Anything that is not an Exception, null included, is unequal.
-            return (object)a != null && b.Equals(a);
+            return other != null && this.Equals(other);
         }
     }
 }
