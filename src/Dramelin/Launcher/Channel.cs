@@ -28,7 +28,7 @@ namespace Dramelin.Launcher
 
         public bool IsProduction
         {
-            get => _tag == 0;
+            get => _tag == Tags.Production;
         }
 
         [CompilationMapping(SourceConstructFlags.UnionCase, 1)]
@@ -39,7 +39,7 @@ namespace Dramelin.Launcher
 
         public bool IsTesting
         {
-            get => _tag == 1;
+            get => _tag == Tags.Testing;
         }
 
         public int Tag
@@ -48,10 +48,10 @@ namespace Dramelin.Launcher
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal readonly static Channel _unique_Production = new Channel(0);
+        internal readonly static Channel _unique_Production = new Channel(Tags.Production);
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal readonly static Channel _unique_Testing = new Channel(1);
+        internal readonly static Channel _unique_Testing = new Channel(Tags.Testing);
 
         public int CompareTo(Channel obj)
         {

@@ -28,7 +28,7 @@ namespace Dramelin.Launcher
 
         public bool IsEn
         {
-            get => _tag == 0;
+            get => _tag == Tags.En;
         }
 
         [CompilationMapping(SourceConstructFlags.UnionCase, 1)]
@@ -39,7 +39,7 @@ namespace Dramelin.Launcher
 
         public bool IsRu
         {
-            get => _tag == 1;
+            get => _tag == Tags.Ru;
         }
 
         public int Tag
@@ -48,10 +48,10 @@ namespace Dramelin.Launcher
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal readonly static Locale _unique_En = new Locale(0);
+        internal readonly static Locale _unique_En = new Locale(Tags.En);
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal readonly static Locale _unique_Ru = new Locale(1);
+        internal readonly static Locale _unique_Ru = new Locale(Tags.Ru);
 
         public int CompareTo(Locale obj)
         {

@@ -26,27 +26,27 @@ namespace Dramelin.Launcher
         [CompilationMapping(SourceConstructFlags.UnionCase, 0)]
         public static UpdateError NewNetwork(string item) => new Network(item);
 
-        public bool IsNetwork => _tag == 0;
+        public bool IsNetwork => _tag == Tags.Network;
 
         [CompilationMapping(SourceConstructFlags.UnionCase, 1)]
         public static UpdateError NewMissing(string item) => new Missing(item);
 
-        public bool IsMissing => _tag == 1;
+        public bool IsMissing => _tag == Tags.Missing;
 
         [CompilationMapping(SourceConstructFlags.UnionCase, 2)]
         public static UpdateError NewSignature(string item) => new Signature(item);
 
-        public bool IsSignature => _tag == 2;
+        public bool IsSignature => _tag == Tags.Signature;
 
         [CompilationMapping(SourceConstructFlags.UnionCase, 3)]
         public static UpdateError NewFormat(string item) => new Format(item);
 
-        public bool IsFormat => _tag == 3;
+        public bool IsFormat => _tag == Tags.Format;
 
         [CompilationMapping(SourceConstructFlags.UnionCase, 4)]
         public static UpdateError NewDisk(string item) => new Disk(item);
 
-        public bool IsDisk => _tag == 4;
+        public bool IsDisk => _tag == Tags.Disk;
 
         /// <summary>
         /// The message of any case; the cases keep it in their own item field.
@@ -57,10 +57,10 @@ namespace Dramelin.Launcher
             {
                 switch (_tag)
                 {
-                    case 1: return ((Missing)this).item;
-                    case 2: return ((Signature)this).item;
-                    case 3: return ((Format)this).item;
-                    case 4: return ((Disk)this).item;
+                    case Tags.Missing: return ((Missing)this).item;
+                    case Tags.Signature: return ((Signature)this).item;
+                    case Tags.Format: return ((Format)this).item;
+                    case Tags.Disk: return ((Disk)this).item;
                     default: return ((Network)this).item;
                 }
             }
@@ -109,7 +109,7 @@ namespace Dramelin.Launcher
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             internal readonly string item;
 
-            internal Network(string item) : base(0)
+            internal Network(string item) : base(Tags.Network)
             {
                 this.item = item;
             }
@@ -124,7 +124,7 @@ namespace Dramelin.Launcher
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             internal readonly string item;
 
-            internal Missing(string item) : base(1)
+            internal Missing(string item) : base(Tags.Missing)
             {
                 this.item = item;
             }
@@ -139,7 +139,7 @@ namespace Dramelin.Launcher
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             internal readonly string item;
 
-            internal Signature(string item) : base(2)
+            internal Signature(string item) : base(Tags.Signature)
             {
                 this.item = item;
             }
@@ -154,7 +154,7 @@ namespace Dramelin.Launcher
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             internal readonly string item;
 
-            internal Format(string item) : base(3)
+            internal Format(string item) : base(Tags.Format)
             {
                 this.item = item;
             }
@@ -169,7 +169,7 @@ namespace Dramelin.Launcher
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             internal readonly string item;
 
-            internal Disk(string item) : base(4)
+            internal Disk(string item) : base(Tags.Disk)
             {
                 this.item = item;
             }
@@ -186,13 +186,13 @@ namespace Dramelin.Launcher
         {
             switch (error.Tag)
             {
-                case 1:
+                case UpdateError.Tags.Missing:
                     return "Not found: " + ((UpdateError.Missing)error).item;
-                case 2:
+                case UpdateError.Tags.Signature:
                     return "Signature: " + ((UpdateError.Signature)error).item;
-                case 3:
+                case UpdateError.Tags.Format:
                     return "Format: " + ((UpdateError.Format)error).item;
-                case 4:
+                case UpdateError.Tags.Disk:
                     return "Disk: " + ((UpdateError.Disk)error).item;
                 default:
                     return "Network: " + ((UpdateError.Network)error).item;
@@ -218,19 +218,19 @@ namespace Dramelin.Support
             string item;
             switch (@this.Tag)
             {
-                case 1:
+                case global::Dramelin.Launcher.UpdateError.Tags.Missing:
                     tag = 1;
                     item = ((global::Dramelin.Launcher.UpdateError.Missing)@this).item;
                     break;
-                case 2:
+                case global::Dramelin.Launcher.UpdateError.Tags.Signature:
                     tag = 2;
                     item = ((global::Dramelin.Launcher.UpdateError.Signature)@this).item;
                     break;
-                case 3:
+                case global::Dramelin.Launcher.UpdateError.Tags.Format:
                     tag = 3;
                     item = ((global::Dramelin.Launcher.UpdateError.Format)@this).item;
                     break;
-                case 4:
+                case global::Dramelin.Launcher.UpdateError.Tags.Disk:
                     tag = 4;
                     item = ((global::Dramelin.Launcher.UpdateError.Disk)@this).item;
                     break;
