@@ -32,7 +32,7 @@ namespace Dramelin.Launcher
 
         public int CompareTo(BuildVersion obj)
         {
-            return CompareTo((object)obj, LanguagePrimitives.GenericComparer);
+            return CompareTo(obj, LanguagePrimitives.GenericComparer);
         }
 
         public int CompareTo(object obj)

@@ -34,7 +34,7 @@ namespace Dramelin.Launcher
         [CompilationMapping(SourceConstructFlags.Field, 1)]
         public string PublishedAt => publishedAt;
 
-        public int CompareTo(Index obj) => CompareTo((object)obj, LanguagePrimitives.GenericComparer);
+        public int CompareTo(Index obj) => CompareTo(obj, LanguagePrimitives.GenericComparer);
 
         public int CompareTo(object obj) => CompareTo((Index)obj);
 

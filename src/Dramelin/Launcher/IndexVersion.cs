@@ -46,7 +46,7 @@ namespace Dramelin.Launcher
         [CompilationMapping(SourceConstructFlags.Field, 4)]
         public FSharpOption<long> TotalSize => totalSize;
 
-        public int CompareTo(IndexVersion obj) => CompareTo((object)obj, LanguagePrimitives.GenericComparer);
+        public int CompareTo(IndexVersion obj) => CompareTo(obj, LanguagePrimitives.GenericComparer);
 
         public int CompareTo(object obj) => CompareTo((IndexVersion)obj);
 

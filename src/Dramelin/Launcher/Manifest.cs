@@ -37,7 +37,7 @@ namespace Dramelin.Launcher
         [CompilationMapping(SourceConstructFlags.Field, 3)]
         public FSharpList<ManifestFile> Files => files;
 
-        public int CompareTo(Manifest obj) => CompareTo((object)obj, LanguagePrimitives.GenericComparer);
+        public int CompareTo(Manifest obj) => CompareTo(obj, LanguagePrimitives.GenericComparer);
 
         public int CompareTo(object obj) => CompareTo((Manifest)obj);
 

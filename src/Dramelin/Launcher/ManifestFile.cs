@@ -36,7 +36,7 @@ namespace Dramelin.Launcher
         [CompilationMapping(SourceConstructFlags.Field, 2)]
         public string Sha256 => sha256;
 
-        public int CompareTo(ManifestFile obj) => CompareTo((object)obj, LanguagePrimitives.GenericComparer);
+        public int CompareTo(ManifestFile obj) => CompareTo(obj, LanguagePrimitives.GenericComparer);
 
         public int CompareTo(object obj) => CompareTo((ManifestFile)obj);
 

@@ -25,7 +25,7 @@ namespace Dramelin.Launcher
         [CompilationMapping(SourceConstructFlags.Field, 0)]
         public bool AllowMissingRequired => allowMissingRequired;
 
-        public int CompareTo(ManifestRules obj) => CompareTo((object)obj, LanguagePrimitives.GenericComparer);
+        public int CompareTo(ManifestRules obj) => CompareTo(obj, LanguagePrimitives.GenericComparer);
 
         public int CompareTo(object obj) => CompareTo((ManifestRules)obj);
 
