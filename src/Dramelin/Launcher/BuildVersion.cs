@@ -56,10 +56,10 @@ namespace Dramelin.Launcher
         public int GetHashCode(IEqualityComparer comp)
         {
             // Fields are folded in reverse order, as for any record.
-            int num = 0;
-            num = -1640531527 + ((name == null ? 0 : name.GetHashCode()) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, key) + ((num << 6) + (num >> 2)));
-            return num;
+            int hash = 0;
+            hash = -1640531527 + ((name == null ? 0 : name.GetHashCode()) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, key) + ((hash << 6) + (hash >> 2)));
+            return hash;
         }
 
         public override int GetHashCode()

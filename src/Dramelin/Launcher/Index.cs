@@ -51,12 +51,12 @@ namespace Dramelin.Launcher
         public int GetHashCode(IEqualityComparer comp)
         {
             // Fields are folded in reverse order, as for any record.
-            int num = 0;
-            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, versions) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, latest) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + ((publishedAt == null ? 0 : publishedAt.GetHashCode()) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, channel) + ((num << 6) + (num >> 2)));
-            return num;
+            int hash = 0;
+            hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, versions) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, latest) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + ((publishedAt == null ? 0 : publishedAt.GetHashCode()) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, channel) + ((hash << 6) + (hash >> 2)));
+            return hash;
         }
 
         public override int GetHashCode() => GetHashCode(LanguagePrimitives.GenericEqualityComparer);

@@ -54,12 +54,12 @@ namespace Dramelin.Launcher
         public int GetHashCode(IEqualityComparer comp)
         {
             // Fields are folded in reverse order, as for any record.
-            int num = 0;
-            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, files) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (totalBytes.GetHashCode() + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, releasedAt) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, version) + ((num << 6) + (num >> 2)));
-            return num;
+            int hash = 0;
+            hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, files) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (totalBytes.GetHashCode() + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, releasedAt) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, version) + ((hash << 6) + (hash >> 2)));
+            return hash;
         }
 
         public override int GetHashCode() => GetHashCode(LanguagePrimitives.GenericEqualityComparer);

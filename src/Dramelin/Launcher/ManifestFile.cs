@@ -58,11 +58,11 @@ namespace Dramelin.Launcher
         public int GetHashCode(IEqualityComparer comp)
         {
             // Fields are folded in reverse order, as for any record.
-            int num = 0;
-            num = -1640531527 + ((sha256 == null ? 0 : sha256.GetHashCode()) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (size.GetHashCode() + ((num << 6) + (num >> 2)));
-            num = -1640531527 + ((path == null ? 0 : path.GetHashCode()) + ((num << 6) + (num >> 2)));
-            return num;
+            int hash = 0;
+            hash = -1640531527 + ((sha256 == null ? 0 : sha256.GetHashCode()) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (size.GetHashCode() + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + ((path == null ? 0 : path.GetHashCode()) + ((hash << 6) + (hash >> 2)));
+            return hash;
         }
 
         public override int GetHashCode() => GetHashCode(LanguagePrimitives.GenericEqualityComparer);

@@ -39,9 +39,9 @@ namespace Dramelin.Launcher
         public int GetHashCode(IEqualityComparer comp)
         {
             // Fields are folded in reverse order, as for any record.
-            int num = 0;
-            num = -1640531527 + ((allowMissingRequired ? 1 : 0) + ((num << 6) + (num >> 2)));
-            return num;
+            int hash = 0;
+            hash = -1640531527 + ((allowMissingRequired ? 1 : 0) + ((hash << 6) + (hash >> 2)));
+            return hash;
         }
 
         public override int GetHashCode() => GetHashCode(LanguagePrimitives.GenericEqualityComparer);
