@@ -41,18 +41,18 @@ public static class IndexModule
 		{
 			string key = tupledArg.Item1;
 			Json.JsonValue value = tupledArg.Item2;
-			FSharpOption<Locale> result = LocaleModule.tryParse(key);
+			FSharpOption<Locale> locale = LocaleModule.tryParse(key);
 			// An unknown locale key is dropped before its value is read, so that value is never
 			// type-checked.
-			if (result == null)
+			if (locale == null)
 			{
 				return null;
 			}
 
-			string asOf = $"{what} changelog {key}";
-			string file = Json.Read.str(asOf, value);
+			string changelogWhat = $"{what} changelog {key}";
+			string file = Json.Read.str(changelogWhat, value);
 			BuildPath.checkFileName(file);
-			return FSharpOption<Tuple<Locale, string>>.Some(new Tuple<Locale, string>(result.Value, file));
+			return FSharpOption<Tuple<Locale, string>>.Some(new Tuple<Locale, string>(locale.Value, file));
 		}), bindings);
 		return ListModule.Fold(FuncConvert.FromFunc<FSharpMap<Locale, string>, Tuple<Locale, string>, FSharpMap<Locale, string>>((acc, tupledArg) =>
 		{
@@ -75,11 +75,11 @@ public static class IndexModule
 	/// </summary>
 	internal static IndexVersion entry(Json.JsonValue item)
 	{
-		FSharpList<Tuple<string, Json.JsonValue>> @object = Json.Read.obj("index version", item);
-		string name = Json.Read.str("index version name", Json.Read.field("index version", "name", @object));
+		FSharpList<Tuple<string, Json.JsonValue>> members = Json.Read.obj("index version", item);
+		string name = Json.Read.str("index version name", Json.Read.field("index version", "name", members));
 		BuildVersion version = BuildVersionModule.parse(name);
-		string asOf = $"index version {name}";
-		FSharpOption<Json.JsonValue> json = Json.Read.tryField("manifest", @object);
+		string versionWhat = $"index version {name}";
+		FSharpOption<Json.JsonValue> json = Json.Read.tryField("manifest", members);
 		string manifest;
 		if (json == null)
 		{
@@ -87,17 +87,17 @@ public static class IndexModule
 		}
 		else
 		{
-			string file = Json.Read.str($"{asOf} manifest", json.Value);
+			string file = Json.Read.str($"{versionWhat} manifest", json.Value);
 			// Only a manifest name taken from the document is checked; the default built from the
 			// version is not.
 			BuildPath.checkFileName(file);
 			manifest = file;
 		}
 
-		FSharpOption<DateTime> released = DocRules.releasedAt(asOf, @object);
-		FSharpMap<Locale, string> links = changelogs(asOf, Json.Read.tryField("changelogs", @object));
-		json = Json.Read.tryField("total_size", @object);
-		string sizeWhat = $"{asOf} total_size";
+		FSharpOption<DateTime> released = DocRules.releasedAt(versionWhat, members);
+		FSharpMap<Locale, string> links = changelogs(versionWhat, Json.Read.tryField("changelogs", members));
+		json = Json.Read.tryField("total_size", members);
+		string sizeWhat = $"{versionWhat} total_size";
 		// An absent total_size stays None, and a present one must be non-negative.
 		FSharpOption<long> totalSize = json == null ? null : FSharpOption<long>.Some(Json.Read.nonNegative(sizeWhat, json.Value));
 		return new IndexVersion(version, released, manifest, links, totalSize);
@@ -116,7 +116,7 @@ public static class IndexModule
 			_ = Common.fail<FSharpFunc<string, FSharpFunc<string, Unit>>, Unit>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, Unit>>, Unit, string, Unit, Tuple<string, string>>("index channel %A is not %A")).Invoke(channelText).Invoke(channel.Tag == Channel.Tags.Testing ? "testing" : "production");
 		}
 
-		string passed_at = DocRules.publishedAt("index", top);
+		string publishedAt = DocRules.publishedAt("index", top);
 		FSharpList<Json.JsonValue> items = Json.Read.array("index versions", Json.Read.field("index", "versions", top));
 		// An F# list has a null tail only when it is empty, so this rejects a versions array with
 		// no items.
@@ -146,6 +146,6 @@ public static class IndexModule
 		}
 
 		// Comparing b to a rather than a to b sorts the entries newest first.
-		return new Index(channel, passed_at, latest, ListModule.SortWith(FuncConvert.FromFunc<IndexVersion, IndexVersion, int>((a, b) => b.version.CompareTo(a.version)), entries));
+		return new Index(channel, publishedAt, latest, ListModule.SortWith(FuncConvert.FromFunc<IndexVersion, IndexVersion, int>((a, b) => b.version.CompareTo(a.version)), entries));
 	}
 }
