@@ -74,16 +74,15 @@ namespace Dramelin.Launcher {
       }
       // The suffix must have 1 to 4 digits with no leading zero, so N ranges from 1 to 9999. A
       // missing suffix gives 0, which a written "-0" cannot.
-      var fourTh = s.Length == p + 10
+      var suffix = s.Length == p + 10
         ? FSharpOption<int>.Some(0)
         : s[p + 10] == '-' && s.Length <= p + 15 && s.Length >= p + 12 && s[p + 11] != '0'
           ? digits(s, p + 11, s.Length - (p + 11))
           : null;
-      if (fourTh == null) {
+      if (suffix == null) {
         return null;
       }
-      var ft = fourTh.Value;
-      return FSharpOption<BuildVersion>.Some(new BuildVersion((y, m, d, ft), s));
+      return FSharpOption<BuildVersion>.Some(new BuildVersion((y, m, d, suffix.Value), s));
     }
 
     public static BuildVersion parse(string s) {
