@@ -40,9 +40,9 @@ namespace Dramelin.Launcher
             int num = c.Length - 1;
             for (int i = 0; i <= num; i++)
             {
-                char c3 = c[i];
+                char ch = c[i];
                 // Rejects characters below a space and DEL, as well as the forbidden set.
-                if (c3 < ' ' || c3 == '\u007f' || BuildPath.forbidden.Contains(c3))
+                if (ch < ' ' || ch == '\u007f' || BuildPath.forbidden.Contains(ch))
                 {
                     Common.fail<FSharpFunc<string, Unit>, Unit>(new PrintfFormat<FSharpFunc<string, Unit>, Unit, string, Unit, string>("forbidden character in path %A")).Invoke(whole);
                 }
@@ -51,19 +51,18 @@ namespace Dramelin.Launcher
             {
                 Common.fail<FSharpFunc<string, Unit>, Unit>(new PrintfFormat<FSharpFunc<string, Unit>, Unit, string, Unit, string>("component ends with a space or a dot in path %A")).Invoke(whole);
             }
-            string a;
+            string stem;
             // Only the text before the first dot is tested, so "con.txt" and "con.tar.gz" are both
             // checked as "con". The name is lowercased before lookup.
             if ((num = c.IndexOf('.')) != -1)
             {
-                a = c.Substring(0, num);
+                stem = c.Substring(0, num);
             }
             else
             {
-                a = c;
+                stem = c;
             }
-            string item = a;
-            if (BuildPath.reserved.Contains(item.ToLowerInvariant()))
+            if (BuildPath.reserved.Contains(stem.ToLowerInvariant()))
             {
                 Common.fail<FSharpFunc<string, Unit>, Unit>(new PrintfFormat<FSharpFunc<string, Unit>, Unit, string, Unit, string>("reserved Windows name in path %A")).Invoke(whole);
             }
@@ -82,19 +81,19 @@ namespace Dramelin.Launcher
             }
             // Only '/' separates components. A leading, trailing or doubled slash yields an empty
             // component, e.g. "a//b" gives "a", "", "b", which checkComponent rejects.
-            string[] array = path.Split(new char[]
+            string[] components = path.Split(new char[]
             {
                 '/'
             });
             // Only the first component is compared, ignoring case, so "maps/baseq3/x" passes this
             // test.
-            if (string.Equals(array[0], "baseq3", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(components[0], "baseq3", StringComparison.OrdinalIgnoreCase))
             {
                 Common.fail<FSharpFunc<string, Unit>, Unit>(new PrintfFormat<FSharpFunc<string, Unit>, Unit, string, Unit, string>("path %A is inside baseq3")).Invoke(path);
             }
-            for (int i = 0; i < array.Length; i++)
+            for (int i = 0; i < components.Length; i++)
             {
-                string c = array[i];
+                string c = components[i];
                 checkComponent(path, c);
             }
         }
