@@ -20,7 +20,7 @@ namespace Dramelin.Launcher
         internal static System.Globalization.CultureInfo InvariantCulture = System.Globalization.CultureInfo.InvariantCulture;
         static public string sizeText(long bytes)
         {
-            double fb = (double)bytes;
+            double fb = bytes;
             if (bytes < 1024L) return string.Format(InvariantCulture, "{0} B", bytes);
             if (bytes < 1048576L) return string.Format(InvariantCulture, "{0:0} KiB", fb / 1024);
             if (bytes < 10485760L) return string.Format(InvariantCulture, "{0:0.0} MiB", fb / 1048576);
@@ -96,8 +96,8 @@ namespace Dramelin.Launcher
             int rank(MirrorEntry m)
             {
                 var url = m.Url;
-                var x = ML.TryFindIndex(FSharpFunc<MirrorUrl, bool>.FromConverter(y => url.Equals(y)), listed);
-                return x != null ? x.Value : int.MaxValue;
+                var index = ML.TryFindIndex(FSharpFunc<MirrorUrl, bool>.FromConverter(u => url.Equals(u)), listed);
+                return index != null ? index.Value : int.MaxValue;
             }
             // ListModule.SortBy is a stable sort. That is what keeps unlisted mirrors, which all
             // rank int.MaxValue, in their given order.
@@ -140,9 +140,9 @@ namespace Dramelin.Launcher
             if (outcome.IsAlreadyInstalled) return $"{build} is already installed";
             // Any outcome other than AlreadyInstalled is cast to Installed; any other case throws
             // InvalidCastException.
-            var o = (Outcome.Installed)outcome;
-            if (o.downloadedBytes == 0) return $"Installed {build}: everything was on disk";
-            return $"Installed {build}: {sizeText(o.downloadedBytes)} downloaded";
+            var installed = (Outcome.Installed)outcome;
+            if (installed.downloadedBytes == 0) return $"Installed {build}: everything was on disk";
+            return $"Installed {build}: {sizeText(installed.downloadedBytes)} downloaded";
         }
 
         static public string verifiedText(BuildVersion version, Verify.Report report)
@@ -240,7 +240,7 @@ namespace Dramelin.Launcher
             // No fetch error means no notice.
             if (fetchError == null)
                 return null;
-            // An Empty error is reported as such even when offline.
+            // A Missing error is reported as such even when offline.
             if (fetchError.Value.Tag == UpdateError.Tags.Missing)
                 return FSharpOption<string>.Some($"The {(channel.Tag == Channel.Tags.Testing ? "testing" : "production")} channel has no builds on the mirrors");
             var error = fetchError.Value;
@@ -300,8 +300,8 @@ namespace Dramelin.Launcher
         static public Microsoft.FSharp.Collections.FSharpSet<string>
             silentMirrors(Microsoft.FSharp.Collections.FSharpList<AR> answers)
         {
-            // A mirror is silent when it gave no index answer, or an error other than Empty. An
-            // Empty error still counts as an answer.
+            // A mirror is silent when it gave no index answer, or an error other than Missing. A
+            // Missing error still counts as an answer.
             FSharpOption<string> choose(AR a)
                 => a.index != null
                 && (!a.index.Value.IsError || a.index.Value.ErrorValue.IsMissing)
