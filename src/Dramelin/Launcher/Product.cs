@@ -27,11 +27,10 @@ namespace Dramelin.Launcher
 
         public static string versionText(string program)
         {
-            var str = "\n";
             // A curried two-argument formatter; the first %s takes program and the second takes
             // version.
-            var fsFunc = PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s %s"));
-            return StringModule.Concat(str, FSharpList<string>.Cons(FSharpFunc<string, string>.InvokeFast<string>(new CurriedPartial(fsFunc), program, version), FSharpList<string>.Cons("Copyright (C) 2026 MILEREL (Sample Gaming Group)", FSharpList<string>.Cons(PrintfModule.PrintFormatToStringThen<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("License %s: GNU GPL version 2 or later <https://www.gnu.org/licenses/>.")).Invoke("GPL-2.0-or-later"), FSharpList<string>.Cons("This is free software: you are free to change and redistribute it.", FSharpList<string>.Cons("There is NO WARRANTY, to the extent permitted by law.", FSharpList<string>.Empty))))));
+            var format = PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s %s"));
+            return StringModule.Concat("\n", FSharpList<string>.Cons(FSharpFunc<string, string>.InvokeFast<string>(new CurriedPartial(format), program, version), FSharpList<string>.Cons("Copyright (C) 2026 MILEREL (Sample Gaming Group)", FSharpList<string>.Cons(PrintfModule.PrintFormatToStringThen<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("License %s: GNU GPL version 2 or later <https://www.gnu.org/licenses/>.")).Invoke("GPL-2.0-or-later"), FSharpList<string>.Cons("This is free software: you are free to change and redistribute it.", FSharpList<string>.Cons("There is NO WARRANTY, to the extent permitted by law.", FSharpList<string>.Empty))))));
         }
 
         [Serializable]
