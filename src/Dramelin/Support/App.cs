@@ -94,12 +94,12 @@ namespace Dramelin.Support {
         /// comparer, so a custom IComparer reaches the build version, the optional timestamp and
         /// each file entry.
         /// </summary>
-        internal static int CompareManifestsWithComparer(global::System.Collections.IComparer comp, global::Dramelin.Launcher.Manifest @this, global::Dramelin.Launcher.Manifest objTemp, int n, global::Microsoft.FSharp.Core.Unit unitVar) {
+        internal static int CompareManifestsWithComparer(global::System.Collections.IComparer comp, global::Dramelin.Launcher.Manifest @this, global::Dramelin.Launcher.Manifest obj, int n, global::Microsoft.FSharp.Core.Unit unitVar) {
             if (n > 0)
             { return n; }
             int a;
             global::Dramelin.Launcher.BuildVersion b = @this.version;
-            global::Dramelin.Launcher.BuildVersion c = objTemp.version;
+            global::Dramelin.Launcher.BuildVersion c = obj.version;
             a = b.CompareTo(c, comp);
             if (a < 0)
             {
@@ -111,7 +111,7 @@ namespace Dramelin.Support {
                 return a;
             }
 
-            int d = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.DateTime>>(comp, @this.releasedAt, objTemp.releasedAt);
+            int d = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.DateTime>>(comp, @this.releasedAt, obj.releasedAt);
             if (d < 0)
             {
                 return d;
@@ -124,7 +124,7 @@ namespace Dramelin.Support {
 
             int e;
             long f = @this.totalBytes;
-            long g = objTemp.totalBytes;
+            long g = obj.totalBytes;
             // Same overflow-free sign as the parameterless overload: with f = long.MaxValue and g
             // = -1, f - g would wrap negative, while this yields 1.
             e = (f > g ? 1 : 0) - (f < g ? 1 : 0);
@@ -139,7 +139,7 @@ namespace Dramelin.Support {
             }
 
             global::Microsoft.FSharp.Collections.FSharpList<global::Dramelin.Launcher.ManifestFile> h = @this.files;
-            global::Microsoft.FSharp.Collections.FSharpList<global::Dramelin.Launcher.ManifestFile> i = objTemp.files;
+            global::Microsoft.FSharp.Collections.FSharpList<global::Dramelin.Launcher.ManifestFile> i = obj.files;
             return h.CompareTo(i, comp);
         }
 
@@ -185,16 +185,16 @@ namespace Dramelin.Support {
         /// Mirrors CompareIndexVersions but threads comp into every step except the string field,
         /// which stays ordinal either way.
         /// </summary>
-        internal static int CompareIndexVersionsWithComparer(global::System.Collections.IComparer comp, global::Dramelin.Launcher.IndexVersion @this, global::Dramelin.Launcher.IndexVersion objTemp, global::Microsoft.FSharp.Core.Unit unitVar) {
+        internal static int CompareIndexVersionsWithComparer(global::System.Collections.IComparer comp, global::Dramelin.Launcher.IndexVersion @this, global::Dramelin.Launcher.IndexVersion obj, global::Microsoft.FSharp.Core.Unit unitVar) {
             int a;
             global::Dramelin.Launcher.BuildVersion b = @this.version;
-            global::Dramelin.Launcher.BuildVersion c = objTemp.version;
+            global::Dramelin.Launcher.BuildVersion c = obj.version;
             a = b.CompareTo(c, comp);
             if (a < 0)
             { return a; }
             if (a > 0)
             { return a; }
-            int d = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.DateTime>>(comp, @this.releasedAt, objTemp.releasedAt);
+            int d = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<global::System.DateTime>>(comp, @this.releasedAt, obj.releasedAt);
             if (d < 0)
             {
                 return d;
@@ -205,7 +205,7 @@ namespace Dramelin.Support {
                 return d;
             }
 
-            int e = global::System.String.CompareOrdinal(@this.manifestPath, objTemp.manifestPath);
+            int e = global::System.String.CompareOrdinal(@this.manifestPath, obj.manifestPath);
             if (e < 0)
             {
                 return e;
@@ -216,7 +216,7 @@ namespace Dramelin.Support {
                 return e;
             }
 
-            int f = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpMap<global::Dramelin.Launcher.Locale, string>>(comp, @this.changelogs, objTemp.changelogs);
+            int f = global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Collections.FSharpMap<global::Dramelin.Launcher.Locale, string>>(comp, @this.changelogs, obj.changelogs);
             if (f < 0)
             {
                 return f;
@@ -227,7 +227,7 @@ namespace Dramelin.Support {
                 return f;
             }
 
-            return global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<long>>(comp, @this.totalSize, objTemp.totalSize);
+            return global::Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<global::Microsoft.FSharp.Core.FSharpOption<long>>(comp, @this.totalSize, obj.totalSize);
         }
 
         /// <summary>
