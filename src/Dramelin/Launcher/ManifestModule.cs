@@ -82,8 +82,8 @@ namespace Dramelin.Launcher
         internal static ManifestFile file(Json.JsonValue item)
         {
             FSharpList<Tuple<string, Json.JsonValue>> entry = Json.Read.obj("manifest file entry", item);
-            string ownedPath = Json.Read.str("manifest file path", Json.Read.field("manifest file entry", "path", entry));
-            string what = PrintfModule.PrintFormatToStringThen<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("file %A")).Invoke(ownedPath);
+            string path = Json.Read.str("manifest file path", Json.Read.field("manifest file entry", "path", entry));
+            string what = PrintfModule.PrintFormatToStringThen<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("file %A")).Invoke(path);
             long size = Json.Read.nonNegative(what + " size", Json.Read.field(what, "size", entry));
             string sha256 = Json.Read.str(what + " sha256", Json.Read.field(what, "sha256", entry));
             // Upper-case digits are valid hex but fail this check, so digests in the document must
@@ -95,7 +95,7 @@ namespace Dramelin.Launcher
             {
                 Common.fail<FSharpFunc<string, Unit>, Unit>(new PrintfFormat<FSharpFunc<string, Unit>, Unit, string, Unit, string>("%s sha256 is not 64 lower-case hex digits")).Invoke(what);
             }
-            return new ManifestFile(ownedPath, size, sha256);
+            return new ManifestFile(path, size, sha256);
         }
 
         /// <summary>
