@@ -35,7 +35,7 @@ namespace Dramelin.Launcher
         {
             get
             {
-                return ManifestComparers.LocalePattern;
+                return ManifestComparers.MirrorNamePattern;
             }
         }
 

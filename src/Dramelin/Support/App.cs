@@ -22,7 +22,7 @@ namespace Dramelin.Support {
         internal static readonly global::System.Text.RegularExpressions.Regex TimestampPattern;
 
         [global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
-        internal static readonly global::System.Text.RegularExpressions.Regex LocalePattern;
+        internal static readonly global::System.Text.RegularExpressions.Regex MirrorNamePattern;
 
         /// <summary>
         /// Pattern fields are set before the list and rules; each initializer is independent, so
@@ -40,9 +40,9 @@ namespace Dramelin.Support {
             // normalises case.
             ExecutableNames = global::Microsoft.FSharp.Collections.FSharpList<string>.Cons("dramelin.exe", global::Microsoft.FSharp.Collections.FSharpList<string>.Empty);
             DefaultRules = new global::Dramelin.Launcher.ManifestRules(false);
-            // Locale tags are lowercase ASCII letters, digits and hyphens, one to 32 characters;
+            // Mirror names are lowercase ASCII letters, digits and hyphens, one to 32 characters;
             // an empty string or any uppercase letter does not match.
-            LocalePattern = new global::System.Text.RegularExpressions.Regex("\\A[a-z0-9-]{1,32}\\z", global::System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+            MirrorNamePattern = new global::System.Text.RegularExpressions.Regex("\\A[a-z0-9-]{1,32}\\z", global::System.Text.RegularExpressions.RegexOptions.CultureInvariant);
         }
 
         /// <summary>
